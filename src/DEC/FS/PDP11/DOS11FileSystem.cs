@@ -1,0 +1,1596 @@
+#region Using
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+using MyDECOS11DOS11 = Ru.RenleRen.DEC.OS.PDP11.DOS11;
+
+using Images=Ru.RenleRen.Common.FS.Images;
+using Ru.RenleRen.Helpers;
+using Ru.RenleRen.Common.Devices;
+using Ru.RenleRen.Support.Interfaces;
+using Ru.RenleRen.Common.FS;
+using Ru.RenleRen.Support.Std;
+using Ru.RenleRen.DEC.Common.PDP11;
+using Ru.RenleRen.DEC.OS.PDP11.DOS11;
+using Ru.RenleRen.DEC.OS.PDP11;
+using WindowsFSUtils=Ru.RenleRen.Windows.WindowsFSUtils.Utils;
+using Ru.RenleRen.Types;
+using Ru.RenleRen.Support.SupportLibs;
+using Ru.RenleRen.Support.Converters;
+#endregion
+
+namespace Ru.RenleRen.DEC.FS.PDP11
+{
+	public class DOS11FileSystem: ImageBasedFileSystem
+	{
+		#region Constructor
+		public DOS11FileSystem(IInformator pInformator, DOS11FSInfo pFSInfo, bool pIsReadonly, Images.BlocksImage pImageData, BoolArray pChangedblocks, BadBlockInfo[] badBlocks, bool pIsDDMayBePatched)
+				: base(pInformator, pImageData, pChangedblocks, pIsReadonly, badBlocks)
+		{
+			deviceInfo=pFSInfo.Parent;
+			fsInfo=pFSInfo;
+
+			MyImage.SetBlockSize(fsInfo.BlockSize);
+			RecalcFSInfo();
+			if(fsInfo.BlockCount<BlocksCount)
+				if(RecalcFSInfo()!=StatusCode.OK)
+					informator.Set(StatusCode.FileSystemFormatError, "Can not calculate new layout params");
+
+			BootBlock=new BFixedBlocksSizeStream();
+			if(this is XXDPFileSystem)
+				Monitor=new BFixedBlocksSizeStream();
+
+			Bitmap=new DOS11BitMapList();
+			MFDBlockList=new DOS11BlockList();
+			Init();
+		}
+		#endregion
+		#region  BFileSystem methods
+		public override FileSystem FileSystem
+		{
+			get { return FileSystem.DOS11; }
+		}
+		public override Stream Streams
+		{
+			get { return Stream.Data; }
+		}
+		public override int FilesCount
+		{
+			get { return Files.Count; }
+		}
+		public override void Init()
+		{
+			BlockDesc=new BlocksInfo(MyImage.BlocksCount, (int)(fsInfo.BlockSize/deviceInfo.BlockSize), deviceInfo);
+
+			Bitmap.BlockList.BlockNums.Clear();
+			Bitmap.Used.Clear();
+			Bitmap.UsedAsBitMap.Clear();
+			for(int i=0; i<BlocksCount; ++i)
+			{
+				Bitmap.Used.Add(false);
+				Bitmap.UsedAsBitMap.Add(false);
+			}
+
+			PreallocatedBlockCount=fsInfo.PreallocatedBlocks;
+
+			BootBlock.BlkNum=fsInfo.BootBlockN;
+			BootBlock.BlkCount=0;
+			if(this is XXDPFileSystem)
+				Monitor.BlkNum=fsInfo.MonitorFirstBlock;
+
+			Interleave=fsInfo.Interleave;
+			if(this is XXDPFileSystem)
+				Monitor.BlkCount=0;
+			MFDBlockList.BlockNums.Clear();
+
+			if(fsInfo.MFD2>=0)
+				MFDVariety=1;
+			else
+				MFDVariety=2;
+
+			BootBlock.Data=null;
+			BootBlock.Type=Stream.Fixed;
+			if(this is XXDPFileSystem)
+			{
+				Monitor.Data=null;
+				Monitor.Type=Stream.Fixed;
+			}
+
+			MFD=new DOSUfd(this, String.Empty);
+			Files=new List<DOS11File>();
+		}
+		public override void Destroy()
+		{
+			BlockDesc=null;
+			BootBlock=null;
+			if(this is XXDPFileSystem)
+				Monitor=null;
+			Bitmap=null;
+			MFDBlockList=null;
+			MFD=null;
+			Files=null;
+		}
+		public override StatusCode Parse()
+		{
+			Init();
+
+			ParseStream(BootBlock, BootBlock.BlkNum, 1);
+			Bitmap.Used[(int)BootBlock.BlkNum]=true;
+			BlockDesc.Set(BootBlock.BlkNum, "$PrimaryBootloader", "", 0);
+
+			if(this is XXDPFileSystem)
+			{
+				int firstDataBlock=PreallocatedBlockCount-fsInfo.BitmapsBlocksCount-fsInfo.UFDBlocksCount-2;
+				if(fsInfo.MFD2>0)
+					--firstDataBlock;
+				ParseStream(Monitor, Monitor.BlkNum, (UInt16)firstDataBlock);
+				for(long i2=Monitor.BlkNum; i2<Monitor.BlkNum+firstDataBlock; ++i2)
+				{
+					Bitmap.Used[(int)i2]=true;
+					BlockDesc.Set(i2, "$Monitor", "", 0);
+				}
+			}
+
+			ParseMFD();
+			ParseBitmap();
+			ParseUFD();
+			foreach(DOS11File f in Files)
+				ParseFileData(f);
+
+			MarkFilesAsChanged();
+
+			CheckLostFiles();
+			return StatusCode.OK;
+		}
+		public override StatusCode Zero()
+		{
+			throw new NotImplementedException("DOS11FileSystem.Zero");
+		}
+		public override BFile Get(int fileIdx)
+		{
+			BFile result=null;
+			if(fileIdx<0)
+			{
+				MetaFileDescription mf=MetaFiles.Get(fileIdx);
+				if(GenericHelpers.IsNotNull(mf))
+				{
+					DOSUfd outFileDir=(DOSUfd)MFD.SearchOrAddDirectory(this, mf.DirectoryName);
+
+					if(mf.Type==MetaFileTypes.MetaInfo)
+					{
+						MetaFile outFile=new MetaFile(this, mf.Type){Name=mf.FileName, Extension=mf.ExtensionName};
+						outFile.Directories.Add(outFileDir);
+						outFile.IsFixed=true;
+						RenderMetaInfo(outFile);
+						result=outFile;
+					}
+					else if(mf.Type==MetaFileTypes.OrderInfo)
+					{
+						MetaFile outFile=new MetaFile(this, mf.Type){Name=mf.FileName, Extension=mf.ExtensionName};
+						outFile.Directories.Add(outFileDir);
+						outFile.IsFixed=true;
+						RenderOrderInfo(outFile);
+						result=outFile;
+					}
+					else if(mf.Type==MetaFileTypes.VolumeInfo)
+					{
+						MetaFile outFile=new MetaFile(this, mf.Type){Name=mf.FileName, Extension=mf.ExtensionName};
+						outFile.Directories.Add(outFileDir);
+						outFile.IsFixed=true;
+						RenderVolumeInfo(outFile);
+						result=outFile;
+					}
+					else if(mf.Type==MetaFileTypes.BootBlock)
+					{
+						if(!ArrayHelpers.IsArrayEqual(BootBlock.Data.Bytes, 0))
+						{
+							MetaFile outFile=new MetaFile(this, mf.Type);
+							outFile.Name=mf.FileName;
+							outFile.Extension=mf.ExtensionName;
+							outFile.Directories.Add(outFileDir);
+							outFile.IsFixed=false;
+
+							outFile.FixedDataStream=BootBlock;
+							outFile.FixedDataStream.IsValid=true;
+							result=outFile;
+						}
+						else
+						{
+							result=null;
+						}
+					}
+					else if(mf.Type==MetaFileTypes.Monitor)
+					{
+						if((this is XXDPFileSystem)&&!ArrayHelpers.IsArrayEqual(Monitor.Data.Bytes, 0))
+						{
+							MetaFile outFile=new MetaFile(this, mf.Type);
+							outFile.Name=mf.FileName;
+							outFile.Extension=mf.ExtensionName;
+							outFile.Directories.Add(outFileDir);
+							outFile.IsFixed=false;
+
+							outFile.FixedDataStream=Monitor;
+							outFile.FixedDataStream.IsValid=true;
+							result=outFile;
+						}
+						else
+						{
+							result=null;
+						}
+					}
+				}
+			}
+			else if(fileIdx<Files.Count)
+				result=Files[fileIdx];
+
+			return result;
+		}
+		public override StatusCode Put(String hostFileName, DateTime hostFileDate, bool isReadonly, byte[] data)
+		{
+			int dataSize=data.Length;
+			int sysFileIdx=MetaFiles.CheckAndCreate(hostFileName, this, data, out MetaFile sysFile);
+			if(sysFileIdx>0)
+			{
+				MyMetaFiles[sysFileIdx]=sysFile;
+				if(sysFile.Type==MetaFileTypes.BootBlock)
+				{
+					if(dataSize!=MyImage.LogicalBlockSize)
+						return informator.Set(StatusCode.FileSystemFormatError, String.Format("Boot block not {0} bytes", DOS11Consts.DOS11BlockSize));
+					BootBlock.Data=new Images.FixedSizeBlocksImage(data);
+				}
+				else if((sysFile.Type==MetaFileTypes.Monitor)&&(this is XXDPFileSystem))
+				{
+					long availBlockCount=PreallocatedBlockCount-Monitor.BlkNum+1;
+					long availBytes=availBlockCount*MyImage.LogicalBlockSize;
+					if((PreallocatedBlockCount<(Monitor.BlkNum-1))||(MyImage.NeededBlocks(dataSize)>(PreallocatedBlockCount-Monitor.BlkNum+1)))
+						return informator.Set(StatusCode.FileSystemOverflow, String.Format("Monitor too big: is {0} bytes, only {1} allowed", dataSize, availBytes));
+					Monitor.Data=new Images.FixedSizeBlocksImage(data);
+				}
+
+			}
+			else
+			{
+				if(TestLayout(dataSize)!=StatusCode.OK)
+					return informator.Set(StatusCode.FileSystemOverflow, String.Format("Disk full, file \"{0}\" with {1} bytes too large", hostFileName, dataSize));
+
+// Проверить, что такого имени в этой папке еще нет.
+				string fn1, fn2;
+				WindowsFSUtils.FileNameFromHost(hostFileName, 6, 3, out fn1, out fn2);
+				for(int i=0; i<Files.Count; ++i)
+				{
+					DOS11File tmpFile=Files[i];
+					if(StringHelpers.IsCIEQ(fn1, tmpFile.Name)&&StringHelpers.IsCIEQ("."+fn2, tmpFile.Extension))
+						return informator.Set(StatusCode.FileSystemDuplicate, "Duplicate filename "+fn1+fn2);
+				}
+
+				DOS11File outFile=new DOS11File(this)
+						{
+								Name=fn1,
+								Extension="."+fn2,
+								Version="1",
+								CreationDateTime=WDateTime.Convert(hostFileDate.Date)
+						};
+
+				if(outFile.CreationDateTime.Date.Year<1970)
+					outFile.CreationDateTime.Date.Year=1970;
+				else if(outFile.CreationDateTime.Date.Year>1999)
+					outFile.CreationDateTime.Date.Year=1999; // System limits :(
+
+				outFile.DataStream=new BFixedBlocksSizeStream{Type=Stream.Data, Data=new Images.FixedSizeBlocksImage(data)};
+
+				Files.Add(outFile);
+			}
+
+			return StatusCode.OK;
+		}
+		public override StatusCode Put(BFile file)
+		{
+			throw new NotImplementedException("DOS11FileSystem.Put");
+		}
+		public override void SortFiles()
+		{
+			FileSort.SortFiles(MyMetaFiles[2], Files);
+		}
+		public override StatusCode Render()
+		{
+			SortFiles();
+
+			if(Layout()!=StatusCode.OK)
+				return informator.ErrorCode;
+
+			if(BlocksCount>BlocksCount)
+				return informator.Set(StatusCode.FileSystemOverflow, String.Format("Image only {0} blocks large, filesystem needs {1}.", BlocksCount, BlocksCount));
+
+			MyImage.Bytes.Set(0);
+			RenderMultiBlock(BootBlock);
+			if(this is XXDPFileSystem)
+				RenderMultiBlock(Monitor);
+			RenderBitmap();
+			RenderMFD();
+			RenderUFD();
+			for(int i=0; i<Files.Count; ++i)
+				RenderFileData(Files[i]);
+
+			return StatusCode.OK;
+		}
+		public override StatusCode Patch()
+		{
+			return StatusCode.OK;
+		}
+		public override StatusCode UnPatch()
+		{
+			return StatusCode.OK;
+		}
+		public override bool IsWideListingNeeded
+		{
+			get { return false; }
+		}
+		public override void DiagDir(TextWriter stream)
+		{
+			StringBuilder filterStodr=new StringBuilder();
+			StringBuilder info=new StringBuilder();
+
+			stream.WriteLine(String.Format("Filesystem has {0} blocks, usage:", BlocksCount));
+			int blkDigits=(int)(Math.Ceiling(Math.Log10(BlocksCount)));
+			String formatLine="{0,"+blkDigits+"}";
+			string prefix=new String(' ', 26+blkDigits);
+
+			for(UInt16 i=0; i<BlocksCount; ++i)
+			{
+				filterStodr.Clear();
+				string bootBlock=String.Empty;
+				string monitor=string.Empty;
+				string mfdFile=String.Empty;
+				info.Clear();
+				if(i==BootBlock.BlkNum)
+					bootBlock=" BOOTBLOCK \""+MetaFiles.Get(MetaFileTypes.BootBlock).FullName+"\"";
+				else if((this is XXDPFileSystem)&&(Monitor.BlkNum<=i)&&(i<(Monitor.BlkNum+Monitor.BlkCount)))
+					monitor=String.Format(" MONITOR \"{0}\" - {1}/{2}", MetaFiles.Get(MetaFileTypes.Monitor).FullName, i-Monitor.BlkNum, Monitor.BlkCount);
+				else
+				{
+					bool found=true;
+					for(int j=0; j<MFDBlockList.BlockNums.Count; ++j)
+						if(MFDBlockList.BlockNums[j]==i)
+						{
+							found=false;
+							mfdFile=String.Format(" MFD - {0}/{1}", j, MFDBlockList.BlockNums.Count);
+						}
+
+					if(found)
+					{
+						int outaddCount=0;
+						foreach(DOSUfd ufd in GenericHelpers.MyCast<DOSUfd>(MFD.Directories))
+						{
+							DOS11BlockList uFDBlockList=ufd.UFDBlockList;
+							for(int j=0; j<uFDBlockList.Count; ++j)
+								if(uFDBlockList.BlockNums[j]==i)
+								{
+									found=false;
+									if(StringHelpers.IsNotNullOrEmpty(bootBlock))
+									{
+										filterStodr.AppendLine(bootBlock);
+										filterStodr.Append(prefix);
+										bootBlock=String.Empty;
+									}
+									if(StringHelpers.IsNotNullOrEmpty(monitor))
+									{
+										filterStodr.AppendLine(monitor);
+										filterStodr.Append(prefix);
+										monitor=string.Empty;
+									}
+									if(StringHelpers.IsNotNullOrEmpty(mfdFile))
+									{
+										filterStodr.AppendLine(mfdFile);
+										filterStodr.Append(prefix);
+										mfdFile=string.Empty;
+									}
+									if(outaddCount<0)
+									{
+										outaddCount=0;
+										filterStodr.AppendLine();
+										filterStodr.Append(prefix);
+									}
+									filterStodr.Append(String.Format(" UFD {0} - {1}/{2}", (ufd.DirectoryName+"    ").Substring(0, 9), j, uFDBlockList.Count));
+									++outaddCount;
+									if(outaddCount>=5)
+										outaddCount=-1;
+								}
+						}
+					}
+					if(found) //-V3022
+					{
+						for(int j=0; j<Bitmap.BlockList.Count; ++j)
+							if(Bitmap.BlockList.BlockNums[j]==i)
+							{
+								found=false;
+								if(StringHelpers.IsNotNullOrEmpty(bootBlock))
+								{
+									filterStodr.AppendLine(bootBlock);
+									filterStodr.Append(prefix);
+									bootBlock=String.Empty;
+								}
+								if(StringHelpers.IsNotNullOrEmpty(monitor))
+								{
+									filterStodr.AppendLine(monitor);
+									filterStodr.Append(prefix);
+									monitor=string.Empty;
+								}
+								if(StringHelpers.IsNotNullOrEmpty(mfdFile))
+								{
+									filterStodr.AppendLine(mfdFile);
+									filterStodr.Append(prefix);
+									mfdFile=string.Empty;
+								}
+								filterStodr.Append(String.Format(" BITMAP - {0}/{1}", j, Bitmap.BlockList.Count));
+							}
+
+					}
+					if(found) //-V3022
+					{
+						for(int j=0; j<Files.Count; ++j)
+						{
+							DOS11File file=Files[j];
+							if(file.IsContiguous)
+							{
+								UInt16 first=(UInt16)file.DataStream.BlkNum;
+								UInt16 last=(UInt16)(file.DataStream.BlkNum+file.DataStream.BlkCount-1);
+								if((file.DataStream.BlkNum<=i)&&(i<=last))
+								{
+									if(StringHelpers.IsNotNullOrEmpty(bootBlock))
+									{
+										filterStodr.AppendLine(bootBlock);
+										filterStodr.Append(prefix);
+										bootBlock=String.Empty;
+									}
+									if(StringHelpers.IsNotNullOrEmpty(monitor))
+									{
+										filterStodr.AppendLine(monitor);
+										filterStodr.Append(prefix);
+										monitor=string.Empty;
+									}
+									if(StringHelpers.IsNotNullOrEmpty(mfdFile))
+									{
+										filterStodr.AppendLine(mfdFile);
+										filterStodr.Append(prefix);
+										mfdFile=string.Empty;
+									}
+									filterStodr.Append(String.Format(" file #{0}: \"{1}\" - {2}/{3}", j, file.FullName, (i-first+1), file.DataStream.BlkCount));
+								}
+							}
+							else
+							{
+								for(int k=0; k<file.BlockList.Count; ++k)
+								{
+									UInt16 blk=file.BlockList.BlockNums[k];
+									DOS11Helpers.ConvertReverseBlockNum(ref blk, fsInfo.Parent.HasReverseIO);
+									if(blk==i)
+									{
+										if(StringHelpers.IsNotNullOrEmpty(bootBlock))
+										{
+											filterStodr.AppendLine(bootBlock);
+											filterStodr.Append(prefix);
+											bootBlock=String.Empty;
+										}
+										if(StringHelpers.IsNotNullOrEmpty(monitor))
+										{
+											filterStodr.AppendLine(monitor);
+											filterStodr.Append(prefix);
+											monitor=string.Empty;
+										}
+										if(StringHelpers.IsNotNullOrEmpty(mfdFile))
+										{
+											filterStodr.AppendLine(mfdFile);
+											filterStodr.Append(prefix);
+											mfdFile=string.Empty;
+										}
+										string filename="\""+file.FullName+"\"";
+										filterStodr.Append(String.Format(" file #{0}: {1,-21} - {2}/{3}", j, filename, k+1, file.BlockList.Count));
+									}
+								}
+							}
+						}
+					}
+				}
+				if(StringHelpers.IsNotNullOrEmpty(bootBlock))
+					filterStodr.Append(bootBlock);
+				if(StringHelpers.IsNotNullOrEmpty(monitor))
+				{
+					if(StringHelpers.IsNotNullOrEmpty(bootBlock))
+					{
+						filterStodr.AppendLine();
+						filterStodr.Append(prefix);
+					}
+
+					filterStodr.Append(monitor);
+				}
+				if(StringHelpers.IsNotNullOrEmpty(mfdFile))
+				{
+					if(StringHelpers.IsNotNullOrEmpty(bootBlock)||StringHelpers.IsNotNullOrEmpty(monitor))
+					{
+						filterStodr.AppendLine();
+						filterStodr.Append(prefix);
+					}
+
+					filterStodr.Append(mfdFile);
+				}
+
+				bool bitvalue=Bitmap.Used[i];
+				bool bitmapline=Bitmap.UsedAsBitMap[i];
+				if(bitvalue!=bitmapline)
+				{
+					String vs=bitmapline?"USED":"NOT USED";
+					filterStodr.Append(" Bitmap mismatch, marked as "+vs+"!");
+				}
+				UInt32 posval=(UInt32)(i*MyImage.LogicalBlockSize);
+				if(bitvalue)
+					stream.WriteLine(String.Format("{0} @ 0x{1:X6} = #{2,8}:  {3}", String.Format(formatLine, i), posval, Convert.ToString(posval, 8), filterStodr));
+				else
+				{
+					UInt16 free=MyImage.BlkGetWordByWordOffset(i, 0);
+					if(free<BlocksCount)
+						stream.WriteLine(String.Format("{0} @ 0x{1:X6} = #{2,8}:   free (->{3})", String.Format(formatLine, i), posval, Convert.ToString(posval, 8), String.Format(formatLine, free)));
+					else
+						stream.WriteLine(String.Format("{0} @ 0x{1:X6} = #{2,8}:   free", String.Format(formatLine, i), posval, Convert.ToString(posval, 8)));
+				}
+			}
+
+			uint blkUsed=BitmapUsedBlocksCount();
+			stream.WriteLine(String.Format("Blocks marked as \"used\" in bitmap: {0}. Free: {1} - {2} = {3}.\n", blkUsed, BlocksCount, blkUsed, BlocksCount-blkUsed));
+		}
+		public override void Dir(TextWriter stream)
+		{
+			DiagDir(stream);
+
+			stream.WriteLine();
+			foreach(DOSUfd ufd in GenericHelpers.MyCast<DOSUfd>(MFD.Directories))
+			{
+				if(!ufd.IsMetaDirectory)
+				{
+					if(StringHelpers.IsNotNullOrEmpty(ufd.SimpleDirectoryName)||(ufd.Files.Count>0))
+					{
+						int blockCount=0;
+						int fileCount=0;
+
+						stream.WriteLine();
+						stream.WriteLine("DIRECTORY "+ufd.DirectoryName);
+						stream.WriteLine();
+						stream.WriteLine(DateTime.Now.ToString("dd-MMM-yyyy", CultureInfo.InvariantCulture).ToUpperInvariant());
+						stream.WriteLine();
+						for(int i=0; i<ufd.Files.Count; ++i)
+						{
+							DOS11File file=(DOS11File)ufd.Files[i];
+							blockCount+=file.DataStream.BlkCount;
+							++fileCount;
+							stream.WriteLine(DirectoryEntryAsText(file)??"");
+						}
+						stream.WriteLine();
+						stream.WriteLine(String.Format("TOTL BLKS: {0,5}", blockCount));
+						stream.WriteLine(String.Format("TOTL FILES:{0,5}", fileCount));
+					}
+				}
+			}
+			stream.WriteLine();
+		}
+		public override String ToHostFileName(BFile file, String streamName)
+		{
+			String fn=WindowsFSUtils.CheckSpecialNames(file.Name.Trim());
+			String ext=file.Extension.Trim();
+
+			if(fn.Length==0)
+				fn="_";
+
+			String result=fn+ext;
+
+			return result;
+		}
+		public override String FromHostFileName(String hostFileName, out String fileName, out String fileExtension)
+		{
+			return WindowsFSUtils.FileNameFromHost(hostFileName, 6, 3, out fileName, out fileExtension);
+		}
+		public override String[] FileOrder()
+		{
+			return DOS11Consts.DOS11FileOrder;
+		}
+		#endregion
+		#region Protected
+		// частный класс структуры диска.
+		protected virtual DOS11FSInfo fsInfo { get; set; }
+
+		// описание физических параметров устройства.
+		protected BlockDeviceInfo deviceInfo;
+
+		// начало и конец списков блоков распрделения.
+		// также конец системного пространства - начало блоков с файлами.
+		protected UInt16 PreallocatedBlockCount;
+		// Фактор чередования (для совместимости).
+		protected UInt16 Interleave;
+
+		/* уточнение типа ufd, можно быть DOS_blocknum == 0.*/
+		protected UInt16 MFDVariety;
+
+		/*
+		 * Адреса файлов с информацией о бэд-блоках.
+		 */
+		protected DiskAddr BADSectorFileSD;
+		protected DiskAddr BADSectorFileDD;
+
+		// Сразу описываем файлы, соответствующие блокам dos
+		protected BFixedBlocksSizeStream BootBlock ;
+		protected BFixedBlocksSizeStream Monitor;
+
+		// список блоков битмапа.
+		protected DOS11BitMapList Bitmap;
+		// список блоков первого master file directory.
+		protected DOS11BlockList MFDBlockList;
+
+		// диагностика
+		protected BlocksInfo BlockDesc;
+
+		protected class DOSUfd: UserFilesDirectory
+		{
+			public DOS11BlockList UFDBlockList=new DOS11BlockList();
+			// количество слов данных под длину 
+			public int WordNumIntUFDEntry=9;
+
+			public DOSUfd(BFileSystem parent)
+					: base(parent) {}
+			public DOSUfd(BFileSystem parent, UIC uic)
+					: base(parent, uic) {}
+			public DOSUfd(BFileSystem parent, String directoryName)
+					: base(parent, directoryName) {}
+		};
+		protected DOSUfd MFD; // в старых системах - два блока.
+
+		// список файлов
+		protected List<DOS11File> Files;
+		#endregion
+		#region Protected
+		#region Accessors
+		protected Images.FixedSizeBlocksImageOverSized MyImage
+		{
+			get { return (Images.FixedSizeBlocksImageOverSized)Image; }
+		}
+
+		protected Int64 BlocksCount
+		{
+			get { return MyImage.UsableBlocksCount>65536 ? 65536 : MyImage.UsableBlocksCount;}
+		}
+
+		#endregion
+
+		#region Helpers
+		protected StatusCode GetBlockList(DOS11BlockList bl, UInt16 start)
+		{
+			UInt16 block0=start;
+			UInt16 numchecked=0;
+
+			bool isok;
+			do
+			{
+				UInt16 tmpVal=block0;
+				byte intraOffset=0;
+				if(DOS11Helpers.ConvertReverseBlockNum(ref tmpVal, fsInfo.Parent.HasReverseIO))
+					intraOffset=0xFF;
+
+				isok=tmpVal<BlocksCount; // Блок с таким номером существует?
+				if(!isok)
+					break;
+
+				bl.BlockNums.Add(block0);
+				++numchecked;
+
+				block0=MyImage.BlkGetWordByWordOffset(tmpVal, intraOffset);
+			}
+			while(numchecked<1024 && block0!=0);
+
+			if(isok && block0!=0)
+				return informator.Set(StatusCode.FileSystemFormatError, "DOS11_blocklist_get(): block list too long or recursion");
+			if(!isok)
+				return informator.Set(StatusCode.FileSystemFormatError, "DOS11_blocklist_get(): block num too high");
+			return StatusCode.OK;
+		}
+
+		protected void SetBlockList(DOS11BlockList bl)
+		{
+			for(int i=0; i<bl.Count-1; ++i)
+				MyImage.BlkPutWordByWordOffset(bl.BlockNums[i], 0, bl.BlockNums[i+1]);
+			MyImage.BlkPutWordByWordOffset(bl.BlockNums[bl.Count-1], 0, 0);
+		}
+
+		protected UInt32 BitmapUsedBlocksCount()
+		{
+			UInt32 blkUsed=0;
+			for(int i=0; i<Bitmap.BlockList.Count; ++i)
+			{
+				UInt16 blk=Bitmap.BlockList.BlockNums[i];
+				UInt16 lines=MyImage.BlkGetWordByWordOffset(blk, 2);
+				for(int j=0; j<lines; ++j)
+				{
+					UInt16 val=MyImage.BlkGetWordByWordOffset(blk, (byte)(j+4));
+					if(val==0xFFFF) {blkUsed+=16; continue;}
+					for(int k=0; k<16; ++k)
+					{
+						if((val&(1<<k))!=0)
+							++blkUsed;
+					}
+				}
+			}
+			return blkUsed;
+		}
+
+		protected virtual StatusCode RecalcFSInfo()
+		{
+			if(fsInfo.BlockCount==0)
+				fsInfo.BlockCount=BlocksCount;
+			return StatusCode.OK;
+		}
+
+		protected void MarkFilesAsChanged()
+		{
+			for(int i=0; i<Files.Count; ++i)
+			{
+				DOS11File file=Files[i];
+				file.IsChanged=false;
+				if(GenericHelpers.IsNotNull(ChangedData))
+				{
+					for(int j=0; !file.IsChanged&&(j<file.BlockList.Count); ++j)
+					{
+						UInt16 blk=file.BlockList.BlockNums[j];
+						DOS11Helpers.ConvertReverseBlockNum(ref blk, fsInfo.Parent.HasReverseIO);
+						if(blk<BlocksCount)
+							file.IsChanged|=ChangedData.Get(blk);
+						else
+							informator.Error(String.Format("Block {0} in file description list too high - max num is {1}", blk, BlocksCount), null);
+					}
+				}
+			}
+		}
+
+// Проверяет, можно ли сохранить файл с такими размерами.
+		protected StatusCode TestLayout(int dataSize)
+		{
+			UInt16 UFDBlockCountUpdt=(UInt16)((Files.Count+1)/CurrentUFDEntriesPerBlock());
+			long neededblocks=0;
+
+			for(int i=0; i<Files.Count; ++i)
+			{
+DOS11File f=Files[i];
+long fileblocks=MyImage.NeededLinkedBlocks(f.DataStream.Data.Length);
+neededblocks+=fileblocks;
+			}
+			neededblocks+=MyImage.NeededLinkedBlocks(dataSize);
+
+			long availableblocks=BlocksCount-PreallocatedBlockCount;
+
+			if(UFDBlockCountUpdt>fsInfo.UFDBlocksCount)
+				neededblocks=neededblocks+UFDBlockCountUpdt-fsInfo.UFDBlocksCount;
+
+			if(neededblocks>availableblocks)
+				return informator.Set(StatusCode.FileSystemOverflow, "DOS11_filesystem_layout_test");
+			return StatusCode.OK;
+		}
+
+		protected StatusCode Layout()
+		{
+			throw new NotImplementedException("DOS11FileSystem.Layout need checking");
+		}
+		#endregion
+		#region Render
+		void RenderMetaInfo(MetaFile outFile)
+		{
+			List<string> outline=new List<string>(Files.Count);
+			for(int i=0; i<Files.Count; ++i)
+			{
+				DOS11File file=Files[i];
+				outline.Add(String.Format("File[{0}]={1}", i, file.FullName));
+			}
+
+			outFile.TextStream=new BTextStream{Type=Stream.Text};
+			outFile.TextStream.Data.Add(outline);
+			outFile.TextStream.IsValid=true;
+		}
+
+		protected void RenderOrderInfo(MetaFile outFile)
+		{
+			List<String> outline=new List<String>(Files.Count);
+			for(int i=0; i<Files.Count; ++i)
+			{
+				DOS11File file=Files[i];
+				outline.Add(file.FullName??"");
+			}
+
+			outFile.TextStream=new BTextStream{Type=Stream.Text};
+			outFile.TextStream.Data.Add(outline);
+			outFile.TextStream.IsValid=true;
+		}
+
+		protected void RenderVolumeInfo(MetaFile outFile)
+		{
+			List<String> outline=new List<String>(Files.Count);
+
+			outline.Add("# "+outFile.FileName+" - info about DOS11 volume on "+deviceInfo.DeviceName+" device.");
+			outline.Add("# Produced by DOS11FileSystem");
+			outline.Add(String.Empty);
+			outline.Add("# Blocks on device");
+			outline.Add(String.Format("nblockcount={0}", BlocksCount));
+			if(BlocksCount!=fsInfo.BlockCount)
+				outline.Add(String.Format("# But DOS11 doc says {0}", fsInfo.BlockCount));
+			if(this is XXDPFileSystem)
+				outline.Add(String.Format("prealloc_blocks_num={0}", fsInfo.PreallocatedBlocks));
+			outline.Add(String.Format("interleave={0}", fsInfo.Interleave));
+			outline.Add(String.Format("boot_block={0}", fsInfo.BootBlockN));
+			if(this is XXDPFileSystem)
+				outline.Add(String.Format("monitor_block={0}", fsInfo.MonitorFirstBlock));
+			outline.Add(String.Empty);
+			String variety=fsInfo.MFD2<0?"Var2: MFD1/2":"Var1: MFD1+MFD2";
+			outline.Add("# Master File Directory "+variety);
+			outline.Add(String.Format("mfd1={0}", fsInfo.MFD1));
+			if(fsInfo.MFD2>0)
+				outline.Add(String.Format("mfd2={0}", fsInfo.MFD2));
+			outline.Add(String.Empty);
+			outline.Add("# Bitmap of used blocks:");
+			outline.Add(String.Format("bitmap_block_1={0}", Bitmap.BlockList.BlockNums[0]));
+			outline.Add(String.Format("bitmaps_num={0}", Bitmap.BlockList.Count));
+			if(this is XXDPFileSystem)
+			{
+				outline.Add(String.Empty);
+				outline.Add("# User File Directory:");
+				outline.Add(String.Format("ufd_block_1={0}", ((DOSUfd)MFD.Directories[0]).UFDBlockList.BlockNums[0]));
+				outline.Add(String.Format("ufd_blocks_num={0}", fsInfo.UFDBlocksCount));
+			}
+
+			//-V:LE_SPACE:112
+			int formatLeSp=13;
+			if((Files.Count>0)&&(Files[0].Directories.Count>0)&&StringHelpers.IsNotNullOrEmpty(Files[0].Directories[0].DirectoryName))
+				formatLeSp=22;
+			String outstr=String.Empty;
+			for(int i=0; i<Files.Count; ++i)
+			{
+				outline.Add(outstr);
+				outstr=String.Empty;
+				DOS11File file=Files[i];
+				String fname=(file.FullName+"                     ").Substring(0, formatLeSp);
+				if(file.IsContiguous)
+					outstr+=String.Format("# File {0,-4} {1} (C) Data {2,8}/{3} bytes, start block {4,6}/{5} @ 0x{6:X}", i, fname,
+							file.DataStream.Data.Length, file.DataStream.Data.Length.Octal(9), file.DataStream.BlkNum, file.DataStream.BlkNum.Octal(6), (file.DataStream.BlkNum*(DOS11Consts.DOS11BlockSize)));
+				else
+				{
+					outline.Add(String.Format("{0}# File {1,-4} {2}     Data {3,8}/{4} bytes, start block {5,6}/{6} @ 0x{7:X}", outstr, i, fname,
+							file.DataStream.Data.Length, file.DataStream.Data.Length.Octal(9), file.BlockList.BlockNums[0], file.BlockList.BlockNums[0].Octal(6), file.BlockList.BlockNums[0]*(DOS11Consts.DOS11BlockSize)));
+					outstr=String.Empty;
+					for(int j=0; j<(file.BlockList.Count+7)/8; ++j)
+					{
+						outstr+=String.Empty.PadRight(49, ' ');
+						for(int k=0; k<8; ++k)
+						{
+							if(j*8+k>=file.BlockList.Count)
+								break;
+							UInt16 blockVal=file.BlockList.BlockNums[j*8+k];
+							DOS11Helpers.ConvertReverseBlockNum(ref blockVal, fsInfo.Parent.HasReverseIO);
+							outstr+=String.Format("{0,6}", blockVal);
+						}
+
+						if(j!=(file.BlockList.Count+7)/8-1)
+						{
+							outline.Add(outstr);
+							outstr=String.Empty;
+						}
+					}
+				}
+			}
+			outline.Add(outstr);
+
+			outline.Add(String.Empty);
+			BlockDesc.Render(outline, BadBlocks);
+
+			outFile.TextStream=new BTextStream{Type=Stream.Text};
+			outFile.TextStream.Data.Add(outline);
+			outFile.TextStream.IsValid=true;
+		}
+		protected void RenderMultiBlock(BFixedBlocksSizeStream stream)
+		{
+			MyImage.BlkPutBytes(stream.BlkNum, 0, stream.Data.Bytes);
+		}
+
+		protected void RenderBitmap()
+		{
+			throw new NotImplementedException("DOS11FileSystem.RenderBitmap need checking");
+		}
+
+		protected void RenderMFD()
+		{
+			SetBlockList(MFDBlockList);
+			UInt16 MFD0BlockNum;
+
+			DOSUfd mfd2=(DOSUfd)MFD.Directories[0];
+			if(MFDVariety==1)
+			{
+				MFD0BlockNum=MFDBlockList.BlockNums[0];
+				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 1, Interleave);
+				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 2, Bitmap.BlockList.BlockNums[0]);
+				int bitmaps_len=Bitmap.BlockList.Count;
+				for(byte j=0; j<bitmaps_len; ++j)
+					MyImage.BlkPutWordByWordOffset(MFD0BlockNum, (byte)(j+3), Bitmap.BlockList.BlockNums[j]);
+				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, (byte)(bitmaps_len+3), 0);
+
+				MFD0BlockNum=MFDBlockList.BlockNums[1];
+				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 1, 401);
+				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 2, mfd2.UFDBlockList.BlockNums[0]);
+				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 3, 9);
+				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 4, 0);
+			}
+			else if(MFDVariety==2)
+			{
+				MFD0BlockNum=MFDBlockList.BlockNums[0];
+				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 1, mfd2.UFDBlockList.BlockNums[0]);
+				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 2, (UInt16)mfd2.UFDBlockList.BlockNums.Count);
+				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 3, Bitmap.BlockList.BlockNums[0]);
+				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 4, (UInt16)Bitmap.BlockList.BlockNums.Count);
+				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 5, MFD0BlockNum);
+				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 6, 0);
+				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 7, (UInt16)BlocksCount);
+				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 8, PreallocatedBlockCount);
+				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 9, Interleave);
+				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 10, 0);
+				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 11, (UInt16)Monitor.BlkNum);
+				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 12, 0);
+				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 13, 0);
+				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 14, 0);
+				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 15, 0);
+				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 16, 0);
+			}
+			else
+				informator.Fatal("MFD variety must be 1 or 2", null);
+		}
+
+		protected void RenderUFD()
+		{
+			SetBlockList(((DOSUfd)MFD.Directories[0]).UFDBlockList);
+
+// Записать всю ufd.
+			for(int i=0; i<Files.Count; ++i)
+			{
+				UInt16 entriesPerBlock=CurrentUFDEntriesPerBlock();
+				UInt16 blockInUFD=(UInt16)(fsInfo.UFDFirstBlockN+i/entriesPerBlock);
+				int intraBlockOffset=1+(i%entriesPerBlock)*9; // Первое слово - адрес следующего блока.
+				DOS11File file=Files[i];
+				SetBlockList(file.BlockList);
+				String fileName=StringHelpers.MySubstring(file.Name, 0, 3);
+				MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)intraBlockOffset, fileName.Rad50Encode());
+				fileName=StringHelpers.MySubstring(file.Name, 3, 3);
+				MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)(intraBlockOffset+1), fileName.Rad50Encode());
+				MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)(intraBlockOffset+2), file.OnlyExtension.Rad50Encode());
+				MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)(intraBlockOffset+3), MyDECOS11DOS11.DOS11Date.Encode(file.CreationDateTime.Date));
+				MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)(intraBlockOffset+4), 0);
+				MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)(intraBlockOffset+5), file.BlockList.BlockNums[0]);
+				MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)(intraBlockOffset+6), (UInt16)file.BlockList.BlockNums.Count);
+				UInt16 word7=file.BlockList.BlockNums[file.BlockList.Count-1];
+				MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)(intraBlockOffset+7), word7);
+				MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)(intraBlockOffset+8), 0);
+			}
+		}
+
+		protected virtual void RenderFileData(DOS11File f)
+		{
+			uint filesize=(uint)f.DataStream.Data.Length;
+			uint possize=0;
+			for(UInt16 j=0; j<f.BlockList.Count; ++j)
+			{
+				UInt16 outBlock=f.BlockList.BlockNums[j];
+				UInt16 cursize=DOS11Consts.DOS11BlockSize-2;
+				if(filesize<cursize)
+					cursize=(UInt16)filesize;
+				MyImage.BlkPutBytes(outBlock, 2, f.DataStream.Data.Bytes);
+				possize+=cursize;
+				filesize-=cursize;
+			}
+		}
+		#endregion
+		#region Parser
+		protected void ParseMFD()
+		{
+			GetBlockList(MFDBlockList, fsInfo.MFD1);
+			if(MFDBlockList.Count==2)
+			{
+				if(MFDVariety!=1)
+					informator.Warning(String.Format("MFD is 2 blocks, variety 1 expected, but variety {0} defined", MFDVariety), null);
+				UInt16 block0=MFDBlockList.BlockNums[0];
+				Bitmap.Used[block0]=true; //-V3106
+				BlockDesc.Set(block0, "$MFD1", "", 0);
+				Interleave=MyImage.BlkGetWordByWordOffset(block0, 1);
+				UInt16 blockOffset=0;
+				UInt16 block2;
+				do
+				{
+					block2=MyImage.BlkGetWordByWordOffset(block0, (byte)(blockOffset+3));
+					if(block2>=fsInfo.BlockCount)
+					{
+						informator.Warning(String.Format("Bitmap block number '{0}' too high, max {1}", block2, fsInfo.BlockCount), null);
+						break;
+					}
+					if(block2>0)
+					{
+						Bitmap.BlockList.BlockNums.Add(block2);
+						Bitmap.Used[block2]=true;
+						BlockDesc.Set(block2, "$BitMap", "", 0);
+						++blockOffset;
+					}
+				}
+				while(block2>0);
+				block0=MFDBlockList.BlockNums[1];
+				Bitmap.Used[block0]=true;
+				BlockDesc.Set(block0, "$MFD2", "", 0);
+				GetUFDs(block0, 1);
+			}
+			else if(MFDBlockList.Count==1)
+			{
+				if(MFDVariety!=2)
+					informator.Warning(String.Format("MFD is 1 blocks, variety 2 expected, but variety {0} defined", MFDVariety), null);
+				UInt16 block0=MFDBlockList.BlockNums[0];
+				Bitmap.Used[block0]=true; //-V3106
+				BlockDesc.Set(block0, "$MFD1/2", "", 0);
+				if(MyImage.BlkGetWordByWordOffset(block0, 0)==0&&
+						MyImage.BlkGetWordByWordOffset(block0, 1)==("00401").Octal()&&
+						MyImage.BlkGetWordByWordOffset(block0, 4)==0)
+				{
+					GetUFD(block0);
+					DOSUfd tDir=(DOSUfd)MFD.Directories[0];
+					if(fsInfo.UFDBlocksCount!=tDir.UFDBlockList.Count)
+						informator.Warning(String.Format("UFD block count is {0}, but {1} in fsInfo", tDir.UFDBlockList.Count, fsInfo.UFDBlocksCount), null);
+
+					GetBlockList(Bitmap.BlockList, fsInfo.BitmapFirstBlockN);
+					if(fsInfo.BitmapsBlocksCount!=Bitmap.BlockList.Count)
+						informator.Warning(String.Format("Bitmap block count is {0}, but {1} in fsInfo", Bitmap.BlockList.Count, fsInfo.BitmapsBlocksCount), null);
+					for(int i=0; i<Bitmap.BlockList.Count; ++i)
+					{
+						Bitmap.Used[Bitmap.BlockList.BlockNums[i]]=true;
+						BlockDesc.Set(Bitmap.BlockList.BlockNums[i], "$BitMap", "", 0);
+					}
+
+					PreallocatedBlockCount=fsInfo.PreallocatedBlocks;
+					Interleave=fsInfo.Interleave;
+					Monitor.BlkNum=fsInfo.MonitorFirstBlock;
+				}
+				else
+				{
+					UInt16 blockval=MyImage.BlkGetWordByWordOffset(block0, 1);
+					if(blockval!=0)
+					{
+						GetUFD(blockval);
+						UInt16 blockvalb2=MyImage.BlkGetWordByWordOffset(block0, 2);
+						DOSUfd tDir=(DOSUfd)MFD.Directories[0];
+						if(blockvalb2!=tDir.UFDBlockList.Count)
+							informator.Warning(String.Format("UFD block count is {0}, but {1} in MFD1/2", tDir.UFDBlockList.Count, blockvalb2), null); //-V525
+						blockval=MyImage.BlkGetWordByWordOffset(block0, 3);
+						GetBlockList(Bitmap.BlockList, blockval);
+						for(int i=0; i<Bitmap.BlockList.Count; ++i)
+						{
+							Bitmap.Used[Bitmap.BlockList.BlockNums[i]]=true;
+							BlockDesc.Set(Bitmap.BlockList.BlockNums[i], "$BitMap", "", 0);
+						}
+						blockvalb2=MyImage.BlkGetWordByWordOffset(block0, 4);
+						if(blockvalb2!=Bitmap.BlockList.Count)
+							informator.Warning(String.Format("Bitmap block count is {0}, but {1} in MFD1/2", Bitmap.BlockList.Count, blockvalb2), null);
+						blockvalb2=MyImage.BlkGetWordByWordOffset(block0, 7);
+						if(blockvalb2!=BlocksCount)
+							informator.Warning(String.Format("Device blockcount is {0} in fsInfo, but {1} in MFD1/2", BlocksCount-deviceInfo.BadBlockCount, blockvalb2), null);
+						blockvalb2=PreallocatedBlockCount=MyImage.BlkGetWordByWordOffset(block0, 8);
+						if(blockvalb2!=fsInfo.PreallocatedBlocks)
+							informator.Warning(String.Format("Device preallocated blocks are {0} in fsInfo, but {1} in MFD1/2", fsInfo.PreallocatedBlocks, blockvalb2), null);
+						Interleave=MyImage.BlkGetWordByWordOffset(block0, 9);
+						if(Interleave!=fsInfo.Interleave)
+							informator.Warning(String.Format("Device interleave is {0} in fsInfo, but {1} in MFD1/2", fsInfo.Interleave, Interleave), null);
+						blockvalb2=MyImage.BlkGetWordByWordOffset(block0, 11);
+						Monitor.BlkNum=blockvalb2;
+						if(blockvalb2!=fsInfo.MonitorFirstBlock)
+							informator.Warning(String.Format("Monitor core start is {0} in fsInfo, but {1} in MFD1/2", fsInfo.MonitorFirstBlock, blockvalb2), null);
+					}
+					else
+					{
+						informator.Error("No MFD block found, trying access to file system with fsInfo info", null);
+						DOSUfd tDir=(DOSUfd)MFD.Directories[0];
+						tDir.UFDBlockList=new DOS11BlockList();
+						GetBlockList(tDir.UFDBlockList, fsInfo.UFDFirstBlockN);
+						for(int i=0; i<tDir.UFDBlockList.Count; ++i)
+						{
+							Bitmap.Used[tDir.UFDBlockList.BlockNums[i]]=true;
+							BlockDesc.Set(tDir.UFDBlockList.BlockNums[i], "$UFD", "", 0);
+						}
+						if(fsInfo.UFDBlocksCount!=tDir.UFDBlockList.Count)
+							informator.Warning(String.Format("UFD block count is {0}, but {1} in fsInfo", tDir.UFDBlockList.Count, fsInfo.UFDBlocksCount), null);
+
+						GetBlockList(Bitmap.BlockList, fsInfo.BitmapFirstBlockN);
+						for(int i=0; i<Bitmap.BlockList.Count; ++i)
+						{
+							Bitmap.Used[Bitmap.BlockList.BlockNums[i]]=true;
+							BlockDesc.Set(Bitmap.BlockList.BlockNums[i], "$BitMap", "", 0);
+						}
+						if(fsInfo.BitmapsBlocksCount!=Bitmap.BlockList.Count)
+							informator.Warning(String.Format("Bitmap block count is {0}, but {1} in fsInfo", Bitmap.BlockList.Count, fsInfo.BitmapsBlocksCount), null);
+
+						PreallocatedBlockCount=fsInfo.PreallocatedBlocks;
+						Interleave=fsInfo.Interleave;
+						Monitor.BlkNum=fsInfo.MonitorFirstBlock;
+					}
+				}
+				Monitor.BlkCount=(UInt16)(PreallocatedBlockCount-Monitor.BlkNum);
+				informator.Warning("Position of bad block file not yet evaluated", null);
+			}
+			else
+				informator.Fatal("Invalid block count in MFD: "+MFDBlockList.Count, null);
+		}
+
+		protected void GetUFDs(UInt16 mfdBlkNr, int startOffset=1)
+		{
+			UInt16 uicCode;
+			while((uicCode=MyImage.BlkGetWordByWordOffset(mfdBlkNr, startOffset++))!=0)
+			{
+				UInt16 ufdBlkNr=MyImage.BlkGetWordByWordOffset(mfdBlkNr, startOffset++);
+				DOSUfd userufd=new DOSUfd(this, new UIC(uicCode))
+				{
+						WordNumIntUFDEntry=MyImage.BlkGetWordByWordOffset(mfdBlkNr, startOffset++)
+				};
+				MFD.Directories.Add(userufd);
+				startOffset++;
+				DOS11BlockList ufd2=userufd.UFDBlockList;
+
+				if(ufdBlkNr!=0)
+				{
+					GetBlockList(ufd2, ufdBlkNr);
+				}
+				for(int j=0; j<ufd2.Count; ++j)
+				{
+					Bitmap.Used[ufd2.BlockNums[j]]=true;
+					BlockDesc.Set(ufd2.BlockNums[j], "$UFD", "", 0);
+				}
+			}
+		}
+
+		protected void GetUFD(UInt16 blknr)
+		{
+			DOSUfd userufd=new DOSUfd(this, new UIC(1, 1));
+			MFD.Directories.Add(userufd);
+			DOS11BlockList ufd2=userufd.UFDBlockList;
+			if(blknr!=0)
+			{
+				GetBlockList(ufd2, blknr);
+			}
+			for(int j=0; j<ufd2.Count; ++j)
+			{
+				Bitmap.Used[ufd2.BlockNums[j]]=true;
+				BlockDesc.Set(ufd2.BlockNums[j], "$UFD", "", 0);
+			}
+		}
+
+		protected void ParseBitmap()
+		{
+			UInt16 bitmapBits=0;
+			for(int i=0; i<Bitmap.BlockList.Count; ++i)
+			{
+				UInt16 bitmapBlock=Bitmap.BlockList.BlockNums[i];
+				UInt16 wordCount=MyImage.BlkGetWordByWordOffset(bitmapBlock, 2);
+				UInt16 startBlock=MyImage.BlkGetWordByWordOffset(bitmapBlock, 3);
+				if(!((wordCount==0&&startBlock==0)||(wordCount<=60&&startBlock==Bitmap.BlockList.BlockNums[0])))
+				{
+					if(wordCount>60)
+					{
+						informator.Error(String.Format("Map word count {0} at BitMap block {1} greater when BITMAP_WORDS_PER_MAP:{2}", wordCount, bitmapBlock, (UInt16)0x3C), null);
+					}
+					if(startBlock!=Bitmap.BlockList.BlockNums[0])
+					{
+						informator.Error(String.Format("Map Start block num {0} at BitMap block {1} not equal Map Start block num from MFD :{2}", startBlock, bitmapBlock, Bitmap.BlockList.BlockNums[0]), null);
+					}
+					informator.Error(String.Format("BitMap block {0} ignored", bitmapBlock), null);
+					bitmapBits+=60*16;
+				}
+				else
+				{
+					if(wordCount==0)
+						wordCount=0x3C;
+					for(UInt32 j=0; j<wordCount; ++j)
+					{
+						UInt16 isFreeBlock=MyImage.BlkGetWordByWordOffset(bitmapBlock, (byte)(j+4));
+						for(UInt32 k=0; k<16; ++k)
+						{
+							if(bitmapBits>=fsInfo.BlockCount)
+								break;
+							Bitmap.UsedAsBitMap[bitmapBits]=((isFreeBlock&(1<<(int)k))!=0);
+							++bitmapBits;
+						}
+						if(bitmapBits>=fsInfo.BlockCount)
+							break;
+					}
+				}
+				if(bitmapBits>=fsInfo.BlockCount)
+					break;
+			}
+		}
+
+		protected void ParseStream(BFixedBlocksSizeStream stream, Int64 start, Int64 blockCount)
+		{
+			stream.BlkCount=blockCount;
+			stream.BlkNum=start;
+			stream.Data=MyImage[new MyRange(start, start+blockCount)];
+		}
+
+		protected UInt16 CurrentUFDEntriesPerBlock()
+		{
+			return (UInt16)(((MyImage.LogicalBlockSize-2)/9)/2); // Слово длины и нулевые пропуски в значащих данных.
+		}
+
+		protected StatusCode ParseUFD()
+		{
+			UInt16 entriesPerBlock=CurrentUFDEntriesPerBlock();
+			foreach(DOSUfd ufd in GenericHelpers.MyCast<DOSUfd>(MFD.Directories))
+			{
+				DOS11BlockList userFileDirList=ufd.UFDBlockList;
+				for(UInt16 i=0; i<userFileDirList.Count; ++i)
+				{
+					UInt16 blockN=userFileDirList.BlockNums[i];
+					for(UInt32 j=0; j<entriesPerBlock; ++j)
+					{
+						byte offset=(byte)(1+j*ufd.WordNumIntUFDEntry);
+						UInt16 fileName=MyImage.BlkGetWordByWordOffset(blockN, offset);
+						if(fileName==0)
+							continue;
+						DOS11File outFile=new DOS11File(this){IsChanged=false, IsFixed=false, Name=fileName.Rad50Decode()};
+						fileName=MyImage.BlkGetWordByWordOffset(blockN, (byte)(offset+1));
+						outFile.Name+=fileName.Rad50Decode();
+						outFile.Name=outFile.Name.TrimEnd();
+						fileName=MyImage.BlkGetWordByWordOffset(blockN, (byte)(offset+2));
+						outFile.Extension="."+fileName.Rad50Decode().Trim();
+
+						fileName=MyImage.BlkGetWordByWordOffset(blockN, (byte)(offset+3));
+						outFile.IsContiguous=((fileName&0x8000)!=0);
+						outFile.CreationDateTime.Date=MyDECOS11DOS11.DOS11Date.Decode((UInt16)(fileName&0x7FFF), informator);
+
+						fileName=MyImage.BlkGetWordByWordOffset(blockN, (byte)(offset+7));
+						outFile.ProtectionCode=MyImage[blockN, (offset+8)*2]; //-V2007
+						BFileSystem.CheckDoubles(ufd, outFile);
+						outFile.Directories.Add(ufd);
+						ufd.Files.Add(outFile);
+						Files.Add(outFile);
+						outFile.DataStream=new BFixedBlocksSizeStream{Type=Stream.Data};
+
+						fileName=MyImage.BlkGetWordByWordOffset(blockN, (byte)(offset+5));
+						if(outFile.IsContiguous)
+						{
+							outFile.DataStream.BlkNum=fileName;
+							outFile.DataStream.BlkCount=MyImage.BlkGetWordByWordOffset(blockN, (byte)(offset+6));
+							for(int k=0; k<outFile.DataStream.BlkCount; ++k)
+							{
+								UInt16 block=(UInt16)(outFile.DataStream.BlkNum+k);
+								DOS11Helpers.ConvertReverseBlockNum(ref block, fsInfo.Parent.HasReverseIO);
+								if(block>=BlocksCount)
+								{
+									informator.Error(String.Format("DOS11 UFD read: file {0}: block {1} too high - max num is {2}", outFile.FullName, block, BlocksCount), null);
+									break;
+								}
+								Bitmap.Used[block]=true;
+								BlockDesc.Set(block, outFile.FullName, "", 0);
+							}
+						}
+						else
+						{
+							if(GetBlockList(outFile.BlockList, fileName)!=StatusCode.OK)
+							{
+								informator.Error("DOS11 UFD read: file "+outFile.FullName+": error getting block list.", null);
+							}
+							outFile.DataStream.BlkCount=MyImage.BlkGetWordByWordOffset(blockN, (byte)(offset+6));
+							for(int k=0; k<outFile.BlockList.Count; ++k)
+							{
+								UInt16 block=outFile.BlockList.BlockNums[k];
+								DOS11Helpers.ConvertReverseBlockNum(ref block, fsInfo.Parent.HasReverseIO);
+								Bitmap.Used[block]=true;
+								BlockDesc.Set(block, outFile.FullName, "", 0);
+							}
+							if(outFile.DataStream.BlkCount!=outFile.BlockList.Count)
+							{
+								informator.Warning(String.Format("DOS11 UFD read: file {0}: saved file size is {1}, blocklist len is {2}.", outFile.FullName, outFile.DataStream.BlkCount, outFile.BlockList.Count), null);
+							}
+						}
+					}
+				}
+			}
+			return StatusCode.OK;
+		}
+
+		protected void ParseFileData(DOS11File f)
+		{
+			if(GenericHelpers.IsNotNull(f.DataStream.Data))
+				f.DataStream.Data=null;
+
+			if(f.IsContiguous)
+			{
+				f.DataStream.Data=MyImage[new MyRange(f.DataStream.BlkNum, f.DataStream.BlkNum+f.DataStream.BlkCount)];
+			}
+			else
+			{
+				long blkSize=MyImage.LogicalBlockSize-2;
+				long bytes=f.BlockList.Count*blkSize;
+				f.DataStream.Data=new Images.FixedSizeBlocksImage(bytes);
+				f.DataStream.Data.Bytes.Set(0);
+
+				long localPos=0;
+				for(UInt16 j=0; j<f.BlockList.Count; ++j)
+				{
+					UInt16 outBlock=f.BlockList.BlockNums[j];
+					bool reverse=DOS11Helpers.ConvertReverseBlockNum(ref outBlock, fsInfo.Parent.HasReverseIO);
+
+					for(byte k=0; k<blkSize/2; ++k)
+					{
+						if(reverse)
+						{
+							f.DataStream.Data.Bytes[localPos+k*2]=MyImage[outBlock, 2+blkSize-2-2-k*2];
+							f.DataStream.Data.Bytes[localPos+k*2+1]=MyImage[outBlock, 2+blkSize-2-2-k*2+1];
+						}
+						else
+						{
+							f.DataStream.Data.Bytes[localPos+k*2]=MyImage[outBlock, 2+k*2];
+							f.DataStream.Data.Bytes[localPos+k*2+1]=MyImage[outBlock, 2+k*2+1];
+						}
+					}
+
+					localPos+=blkSize;
+				}
+			}
+			f.DataStream.IsValid=true;
+		}
+
+		class BlockDescr
+		{
+			public UInt16 BlockNum;
+			public UInt16 BlockNumAt0;
+			public UInt16 BlockNumAt0Fixed;
+			public UInt16 BlockNumAt255;
+			public UInt16 BlockNumAt255Fixed;
+			public Int64 UsableBlocksCount;
+
+			public bool IsBlockNumAt0Good { get { return BlockNumAt0Fixed<UsableBlocksCount; } }
+			public bool IsBlockNumAt255Good { get { return BlockNumAt0Fixed<UsableBlocksCount; } }
+		}
+		protected void CheckLostFiles()
+		{
+			List<BlockDescr> unusedBlocks=new List<BlockDescr>();
+			for(UInt16 i=0; i<BlocksCount; ++i)
+			{
+				if(!Bitmap.Used[i])
+				{
+					UInt16 at0=MyImage.BlkGetWordByWordOffset(i, 0);
+					UInt16 at0Fixed=at0;
+					DOS11Helpers.ConvertReverseBlockNum(ref at0Fixed, fsInfo.Parent.HasReverseIO);
+					UInt16 at255=MyImage.BlkGetWordByWordOffset(i, 0xFF);
+					UInt16 at255Fixed=at255;
+					DOS11Helpers.ConvertReverseBlockNum(ref at255Fixed, fsInfo.Parent.HasReverseIO);
+					unusedBlocks.Add(new BlockDescr()
+					{
+						BlockNum=i,
+						BlockNumAt0=at0,
+						BlockNumAt0Fixed=at0Fixed,
+						BlockNumAt255=at255,
+						BlockNumAt255Fixed=at255Fixed,
+						UsableBlocksCount=BlocksCount
+					});
+				}
+			}
+
+			DOSUfd lafDir=null;
+			List<DOS11BlockList> freeBlockLists=new List<DOS11BlockList>();
+			List<DOS11BlockList> freeBlockListsInst=new List<DOS11BlockList>();
+			int pos=0;
+			while(unusedBlocks.Count>0)
+			{
+				BlockDescr descr=unusedBlocks[pos];
+				bool A=true;
+				UInt16 block=descr.BlockNum;
+				UInt16 instance=descr.BlockNum;
+				bool found=false;
+				for(int k=0; (!found)&&(k<freeBlockLists.Count); ++k)
+				{
+					DOS11BlockList bla=freeBlockLists[k];
+					for(int j=0; (!found)&&(j<bla.Count); ++j)
+						if(bla.BlockNums[j]==block)
+							found=true;
+				}
+				if(!found)
+				{
+					DOS11BlockList outbl=null;
+					DOS11BlockList outblinst=null;
+					if(descr.IsBlockNumAt0Good&&descr.BlockNumAt0!=0) // Варианты - в конце может быть 0,  или -
+					{
+						outbl=new DOS11BlockList();
+						outblinst=new DOS11BlockList();
+
+						outbl.BlockNums.Add(block);
+						outblinst.BlockNums.Add(block);
+
+						unusedBlocks.RemoveAt(pos);
+						block=descr.BlockNumAt0Fixed;
+						instance=descr.BlockNumAt0;
+
+						A=true;
+						while(block!=0)
+						{
+							found=false;
+							for(int k=0; (!found)&&(k<outbl.Count); ++k)
+								found=outbl.BlockNums[k]==block;
+							if(!found)
+							{
+								found=false;
+								for(int k=0; (!found)&&(k<unusedBlocks.Count); ++k)
+								{
+									found=unusedBlocks[k].BlockNum==block;
+									if(found)
+									{
+										descr=unusedBlocks[k];
+										unusedBlocks.RemoveAt(k);
+									}
+								}
+
+								if(found)
+								{
+									found=false; // Нашли - и все, включаем в текущую цепочку
+									for(int k=0; (!found)&&(k<freeBlockLists.Count); ++k)
+									{
+										if(block==freeBlockLists[k].BlockNums[0])
+										{
+											found=true;
+											for(int j=0; j<outbl.Count; ++j)
+											{
+												freeBlockLists[k].BlockNums.Insert(j, outbl.BlockNums[j]);
+												freeBlockListsInst[k].BlockNums.Insert(j, outblinst.BlockNums[j]);
+											}
+											outbl=null;
+											outblinst=null;
+											block=0;
+										}
+									}
+									if(!found)
+									{
+										outbl.BlockNums.Add(block);
+										outblinst.BlockNums.Add(instance);
+										if(A)
+										{
+											block=descr.BlockNumAt0;
+											instance=descr.BlockNumAt0;
+										}
+										else
+										{
+											block=descr.BlockNumAt255;
+											instance=descr.BlockNumAt255;
+										}
+										A=!DOS11Helpers.ConvertReverseBlockNum(ref block, fsInfo.Parent.HasReverseIO);
+									}
+								}
+								else
+									block=0;
+							}
+							else
+								block=0;
+						}
+					}
+					else
+					{
+						++pos;
+						if(pos>=unusedBlocks.Count)
+							break;
+					}
+
+					if(GenericHelpers.IsNotNull(outbl))
+					{
+						freeBlockLists.Add(outbl);
+						freeBlockListsInst.Add(outblinst);
+						pos=0;
+					}
+				}
+				else
+				{
+					unusedBlocks.RemoveAt(pos);
+					pos=0;
+				}
+			}
+
+			for(int u=0; u<freeBlockListsInst.Count; ++u)
+			{
+				DOS11BlockList bl=freeBlockListsInst[u];
+				if(GenericHelpers.IsNotNull(bl))
+				{
+					if(lafDir==null)
+						lafDir=(DOSUfd)MFD.SearchOrAddDirectory(this, "@LostAndFound@");
+
+//Есть некоторая вероятность длины блоков, не совпадающей с длиной файла и выходящей за EOF.
+					DOS11File outFile=new DOS11File(this)
+					{
+						IsChanged=false, IsFixed=false, IsPermanent=false,
+								Extension=".LAF", CreationDateTime=WDateTime.Now,
+								DataStream=new BFixedBlocksSizeStream{Type=Stream.Data}
+					};
+					if(bl.Count>1)
+					{
+						outFile.Name="L"+bl.BlockNums[0];
+						outFile.IsContiguous=false;
+						outFile.BlockList=bl;
+					}
+					else
+					{
+						outFile.Name="C"+bl.BlockNums[0];
+						outFile.IsContiguous=true;
+						outFile.DataStream.BlkNum=bl.BlockNums[0];
+					}
+					outFile.DataStream.BlkCount=(UInt16)(bl.Count);
+
+					ParseFileData(outFile);
+					if(!ArrayHelpers.IsArrayEqual(outFile.DataStream.Data.Bytes, 0))
+					{
+						BFileSystem.CheckDoubles(lafDir, outFile);
+						outFile.Directories.Add(lafDir);
+						lafDir.Files.Add(outFile);
+						Files.Add(outFile);
+					}
+				}
+			}
+			if(unusedBlocks.Count>0)
+			{
+				if(lafDir==null)
+					lafDir=(DOSUfd)MFD.SearchOrAddDirectory(this, "@LostAndFound@");
+				int firstDiscont=0;
+				int i=1;
+				UInt16 expected=unusedBlocks[firstDiscont].BlockNum;
+				expected++;
+				for(; i<unusedBlocks.Count+1; ++i)
+				{
+					int tBlockNum=0;
+					if(i<unusedBlocks.Count)
+						tBlockNum=unusedBlocks[i].BlockNum;
+					if(tBlockNum!=expected)
+					{
+						UInt16 currentBlock=unusedBlocks[firstDiscont].BlockNum;
+//Есть некоторая вероятность длины блоков, не совпадающей с длиной файла и выходящей за EOF.
+						DOS11File outFile=new DOS11File(this) //-V612
+						{
+							IsChanged=false, IsFixed=false, IsPermanent=false,
+									Name="C"+currentBlock,
+									Extension=".LAF", CreationDateTime=WDateTime.Now,
+									IsContiguous=true, DataStream=new BFixedBlocksSizeStream{Type=Stream.Data}
+						};
+						outFile.DataStream.BlkNum=currentBlock;
+						outFile.DataStream.BlkCount=(UInt16)(i-firstDiscont);
+
+						ParseFileData(outFile);
+						if(!ArrayHelpers.IsArrayEqual(outFile.DataStream.Data.Bytes, 0))
+						{
+							BFileSystem.CheckDoubles(lafDir, outFile);
+							outFile.Directories.Add(lafDir);
+							lafDir.Files.Add(outFile);
+							Files.Add(outFile);
+						}
+
+						if(i<unusedBlocks.Count)
+						{
+							firstDiscont=i;
+							expected=unusedBlocks[firstDiscont].BlockNum;
+							++expected;
+						}
+					}
+					else
+						++expected;
+				}
+			}
+		}
+
+		#endregion
+		#endregion
+		#region Protected
+		protected virtual string DirectoryEntryAsText(DOS11File f)
+		{
+			if(!f.IsContiguous)
+				return String.Format("{0,-6}{1,-4}{2,6}  {3,11} <{4}>", f.Name, f.Extension, f.BlockList.Count, f.CreationDateTime.Date.DisplayDate, f.ProtectionCode.Octal(3));
+			return String.Format("{0,-6}{1,-4}{2,6}C {3,11} <{4}>", f.Name, f.Extension, f.DataStream.BlkCount, f.CreationDateTime.Date.DisplayDate, f.ProtectionCode.Octal(3));
+		}
+		#endregion
+	};
+}
