@@ -17,6 +17,21 @@ public static class  ArrayHelpers
     {
         return arr != null && arr.Length != 0;
     }
+    ///<summary>Tests, whether a COLLECTION is null or empty.</summary>
+    public static bool IsNullOrEmpty<T>(this ICollection<T> coll)
+    {
+        return coll == null || coll.Count == 0;
+    }
+    ///<summary>Tests, whether a COLLECTION is not null an not empty.</summary>
+    public static bool IsNotNullOrEmpty<T>(this ICollection<T> coll)
+    {
+        return coll != null && coll.Count != 0;
+    }
+    ///<summary>Fills every element of an ARRAY with val.</summary>
+    public static void Clear<T>(this T[] arr, T val)
+    {
+        Array.Fill(arr, val);
+    }
 
     /// <summary>
     /// Compares with the default comparer of T, so null matches null elements. A null array throws.

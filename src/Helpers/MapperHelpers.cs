@@ -659,7 +659,8 @@ namespace Ru.RenleRen.Helpers
 
 		public static void StaticFieldsValueUpdater<T>()
 		{
-			var classMembers = typeof(T).GetMembers();
+			// in declaration order: GetMembers() lists static fields after all instance fields, so a label got the end offset
+			var classMembers = typeof(T).GetMembers().OrderBy(m => m.MetadataToken).ToArray();
 			long currentOffset = 0;
 
 			foreach (var member in classMembers)
@@ -815,8 +816,8 @@ namespace Ru.RenleRen.Helpers
 												{
 													if (attrMap.MapName.IsNullOrEmpty())
 													{
-														var elements = (data.Length - currentOffset) / elemLen;
-														vLen = elements * elemLen;
+														// a fixed .BLKB n takes its n bytes (whole elements), not the rest of the data
+														vLen = vLen / elemLen * elemLen;
 													}
 													else
 													{
@@ -899,7 +900,9 @@ namespace Ru.RenleRen.Helpers
 										{
 											vLen = 0;
 										}
-										instQuiter.SetValue(member, temp, attrMap);
+										// An Int32 member takes the word's bits as they are (a SIMH length word with
+										// its class bits set is above Int32.MaxValue).
+										instQuiter.SetValue(member, typeName.IsCIEQ("System.Int32") ? unchecked((int)temp) : temp, attrMap);
 									}
 									else // остальные типы данных
 									{
@@ -1080,7 +1083,7 @@ namespace Ru.RenleRen.Helpers
 					len *= 2;
 
 				var elements = attr.Field == FieldType.Byte
-								? (attr.MapName.IsNullOrEmpty() ? (data.Length - offset) / aLen : len)
+								? (attr.MapName.IsNullOrEmpty() ? len / aLen : len)	// a fixed .BLKB n holds n bytes, not the rest of the data
 								: (aLen != 0 ? len / aLen : 0);
 				long available = data.Length - offset;
 				if (elements < 0 || (aLen > 0 && elements > available / aLen))

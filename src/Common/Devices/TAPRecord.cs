@@ -36,9 +36,9 @@ namespace Ru.RenleRen.Common.Devices
         public bool IsReservedData => 0x09 <= BeforeClass && BeforeClass <= 0x0d;
         public bool IsTapeDescriptionData => BeforeClass == 0x0e;
         /// <summary>
-        /// Uses the same test as IsTapeDescriptionData, so both are true for class 0x0e.
+        /// Class 0x0f: end of medium, erase gaps and the markers reserved for the future.
         /// </summary>
-        public bool IsReservedMarker => BeforeClass == 0x0e;
+        public bool IsReservedMarker => BeforeClass == 0x0f;
         /// <summary>
         /// A four byte value indicating the number of bytes of data in the record that follows. If this value is zero, the record is a tape mark.
         /// Also called 'Record length before'
@@ -48,8 +48,15 @@ namespace Ru.RenleRen.Common.Devices
         public int BeforeLength
         {
             get => beforeLength;
-            // Only the low 28 bits are kept; the top four bits of the word hold the class.
-            set => beforeLength = value & 0x0fffffff;
+            // Only the low 28 bits are kept; the top four bits of the word hold the class. A marker
+            // (class 7 or 0x0f) is a single word with no data and no trailer, so its length is 0 and
+            // its value is kept apart for ToArray.
+            set
+            {
+                var cls = (value >> 28) & 0x0f;
+                marker = cls == 0x07 || cls == 0x0f ? value & 0x0fffffff : 0;
+                beforeLength = cls == 0x07 || cls == 0x0f ? 0 : value & 0x0fffffff;
+            }
         }
         /// <summary>
         /// four bit value that, depending on the media format, identifies special record types. The only two defined values are for normal data records
@@ -67,6 +74,11 @@ namespace Ru.RenleRen.Common.Devices
             // over it by the ".=.-1" step.
             set => beforeClass = (byte)(value / 16);
         }
+        /// <summary>
+        /// An odd-length record is followed by one pad byte, so the next record starts on an even
+        /// offset.
+        /// </summary>
+        [Round(2)]
         [Map(".BLKB ?BLength", PDP11Type.ByDescription, ByteOrder.LittleByteEndian)]
         public SmartArray<byte> Data { get; set; }
         /// <summary>
@@ -95,6 +107,7 @@ namespace Ru.RenleRen.Common.Devices
         }
 
         private int beforeLength;
+        private int marker;
         private byte beforeClass;
         private int afterLength;
         private byte afterClass;
@@ -150,7 +163,7 @@ namespace Ru.RenleRen.Common.Devices
         public byte[] ToArray()
         {
             var res = new byte[this.FullLength];
-            var bef = BitConverter.GetBytes(BeforeLength);
+            var bef = BitConverter.GetBytes(BeforeLength | marker);
             // Puts the class back into the high nibble of the last little-endian length byte,
             // keeping its low nibble.
             bef[3] = (byte) ((BeforeClass * 16) + bef[3] % 16);
@@ -166,7 +179,9 @@ namespace Ru.RenleRen.Common.Devices
                 }
             }
 
-            // The trailer occupies the last four bytes, so this assumes FullLength includes it.
+            // The trailer occupies the last four bytes; tape marks and markers have none.
+            if (BeforeLength == 0)
+                return res;
             var aft = BitConverter.GetBytes(AfterLength);
             aft[3] = (byte)((AfterClass * 16) + aft[3] % 16);
             res[res.Length - 4] = aft[0];

@@ -315,18 +315,17 @@ namespace Ru.RenleRen.Common.FS
 
         public override void Save(string path, long fileOffset, long offset = 0, long length = 0)
         {
-            using (FileStream fs = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read))
+            using (FileStream fs = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read))
             using (BinaryWriter writer = new BinaryWriter(fs))
             {
-                // Writing starts at file position 0 whatever fileOffset, offset and length are
-                // given; fixed blocks are written as bare data, variable records through
-                // TAPRecord.ToArray.
+                // The whole tape is written from file position 0 whatever fileOffset, offset and
+                // length are given; every record, loaded or written, through TAPRecord.ToArray.
                 writer.Seek(0, SeekOrigin.Begin);
                 if (fixedPartCount > 0)
                 {
                     for (int i = 0; i < fixedPartCount; i++)
                     {
-                        var block = fixedPart.Tape[i].Data.ToArray();
+                        var block = fixedPart.Tape[i].ToArray();
                         writer.Write(block);
                     }
                 }

@@ -12,7 +12,6 @@ using Ru.RenleRen.Helpers;
 using Ru.RenleRen.Support.Interfaces;
 using Ru.RenleRen.Support.SupportLibs;
 using Ru.RenleRen.Windows.WindowsFSUtils;
-using Ru.RenleRen.Common.FS.Printers;
 
 using Stream = Ru.RenleRen.Common.FS.Stream;
 
@@ -20,6 +19,9 @@ using Stream = Ru.RenleRen.Common.FS.Stream;
 
 
 namespace Ru.RenleRen.DigitalResearch.FS {
+    // Inside the namespace, so that Utils does not bind to the namespace Ru.RenleRen.Utils.
+    using Utils = Ru.RenleRen.Windows.WindowsFSUtils.Utils;
+
     public class CPMFileSystem : ImageBasedFileSystem {
         #region Header
         public const int MaxDirectorySegmentCount = 31;
@@ -27,8 +29,17 @@ namespace Ru.RenleRen.DigitalResearch.FS {
         
         const ushort CPM_BLOCKSIZE = 128;
         const uint CPM_MAX_BLOCKCOUNT = 65535;
+        // One directory entry maps a 16 KB logical extent of 128 records (EXM = 0).
+        const int RecordsPerExtent = 128;
+        // Allocation pointers in one directory entry: 16 bytes while DSM < 256.
+        const int ClustersPerEntry = 16;
 
-        const int MonitorMaxSize = 512;
+        // The monitor is the whole system area.
+        private int MonitorMaxSize {
+            get {
+                return fsInfo.SystemAreaSize * CPM_BLOCKSIZE;
+            }
+        }
 
         private BlocksInfo BlockDesc;
         private readonly BlockDeviceInfo deviceInfo;
@@ -43,6 +54,7 @@ namespace Ru.RenleRen.DigitalResearch.FS {
         private ushort fsFreeBlocks;
         private ushort fileSpaceBlockNum;
         private ushort renderFreeSpaceBlockNum;
+        private int renderDirectoryEntryNum;
         private CPMFilesDirectory MFD;
         private List<CPMFile> Files;
 
@@ -88,6 +100,24 @@ namespace Ru.RenleRen.DigitalResearch.FS {
         private FixedSizeBlocksImageOverSized MyImage {
             get {
                 return (FixedSizeBlocksImageOverSized)base.Image;
+            }
+        }
+        // Allocation blocks on the disk (DSM + 1), the directory's included.
+        private int ClustersCount {
+            get {
+                return (int)((BlocksCount - GetBlockNumsForCluster(0).Item1) / fsInfo.ClusterLengthInBlocks);
+            }
+        }
+        // Allocation blocks left for files after the directory.
+        private int FileClustersCount {
+            get {
+                return ClustersCount - (fsInfo.DirectoryClusterEnd + 1);
+            }
+        }
+        // Entries the directory clusters hold.
+        private int DirectoryEntriesCount {
+            get {
+                return (fsInfo.DirectoryClusterEnd - fsInfo.DirectoryClusterStart + 1) * fsInfo.ClusterLengthInBlocks * CPM_BLOCKSIZE / fsInfo.DirectoryEntryLength;
             }
         }
         #endregion
@@ -151,6 +181,7 @@ namespace Ru.RenleRen.DigitalResearch.FS {
             for (int i = 0; i < Files.Count; i++) {
                 ParseFileData(Files[i]);
             }
+            CalcBlockUsage(0);
             // Done after every stream exists, so that the changed-block flags can be compared
             // against each file.
             MarkFilestreamsAsChanged();
@@ -354,7 +385,7 @@ namespace Ru.RenleRen.DigitalResearch.FS {
                     }
                     if (GenericHelpers.IsNull(cpmFile)) {
                         CPMFilesDirectory dir = MFD;
-                        cpmFile = new CPMFile(this) { Name = fileName, Extension = fileExt, Version = file.Version, CreationDateTime = creationDate, IsPermanent = file.IsPermanent, DoubleCount = file.DoubleCount };
+                        cpmFile = new CPMFile(this) { Name = fileName, Extension = fileExt, Version = file.Version, CreationDateTime = creationDate, IsPermanent = file.IsPermanent, IsReadonly = file.IsReadonly, DoubleCount = file.DoubleCount };
                         if (cpmFile.CreationDateTime.Date.Year < 1972) {
                             cpmFile.CreationDateTime.Date.Year = 1972;
                         } else if (cpmFile.CreationDateTime.Date.Year > 2099) {
@@ -418,6 +449,9 @@ namespace Ru.RenleRen.DigitalResearch.FS {
             if (Layout() != StatusCode.OK) {
                 return informator.ErrorCode;
             }
+            bootBlock.BlkNum = fsInfo.BootBlockFrom;
+            noBootBlock.BlkNum = fsInfo.BootBlockFrom;
+            systemArea.BlkNum = fsInfo.SystemAreaFrom;
             if (GenericHelpers.IsNotNull(bootBlock.Data)) {
                 Render(bootBlock);
             } else {
@@ -453,9 +487,6 @@ namespace Ru.RenleRen.DigitalResearch.FS {
                 line = DirectoryEntryAsText(Files[i]);
                 stream.WriteLine(line);
             }
-            if (StringHelpers.IsNotNullOrEmpty(line)) {
-                stream.WriteLine(line);
-            }
             // The note appears only when the block count computed here differs from the one
             // recorded in the file system.
             note = usedFileBlocks != fsUsedFileBlocks ? string.Format(" (FS specified {0} blocks)", fsUsedFileBlocks) : string.Empty;
@@ -474,7 +505,8 @@ namespace Ru.RenleRen.DigitalResearch.FS {
                 name = "_";
             }
             result = name;
-            if (StringHelpers.IsNotNullOrEmpty(ext)) {
+            // An empty type leaves only the dot, which is not put on the host name.
+            if (StringHelpers.IsNotNullOrEmpty(ext) && ext != ".") {
                 // The extension already begins with a dot, so the two parts are joined with no
                 // separator.
                 result += ext;
@@ -533,7 +565,14 @@ namespace Ru.RenleRen.DigitalResearch.FS {
             stream.Data = new FixedSizeBlocksImage(data);
         }
 
+        /// <summary>
+        /// Writes the stream's bytes into the image from its block BlkNum on. The device applies
+        /// the skew when the image is saved.
+        /// </summary>
         private void Render(BFixedBlocksSizeStream stream) {
+            if (GenericHelpers.IsNotNull(stream.Data) && stream.Data.Length > 0) {
+                MyImage.BlkPutBytes(stream.BlkNum, 0, stream.Data.ToArray());
+            }
         }
 
         private void MarkFilestreamAsChanged(BFixedBlocksSizeStream stream) {
@@ -562,25 +601,49 @@ namespace Ru.RenleRen.DigitalResearch.FS {
         }
 
         /// <summary>
-        /// When testDataSize is above zero, the method returns OK without comparing the size
-        /// against free space, so it never reports an overflow. Only a call with 0 updates
-        /// usedFileBlocks and freeBlocks.
+        /// Counts the allocation blocks and directory entries the files' data streams need.
+        /// When testDataSize is above zero, a file of that size is added to the count and the
+        /// result says whether both still fit. Only a call with 0 updates usedFileBlocks and
+        /// freeBlocks.
         /// </summary>
         private StatusCode CalcBlockUsage(int testDataSize) {
             ushort used = 0;
             ushort total;
-            if (testDataSize > 0) {
-                used = (ushort)(used + MyImage.NeededBlocks(testDataSize));
+            int entries = 0;
+            for (int i = 0; i < Files.Count; i++) {
+                CPMFile file = Files[i];
+                if (GenericHelpers.IsNotNull(file.DataStream)) {
+                    used = (ushort)(used + NeededClusters(file.DataStream.Data.Length));
+                    entries += NeededExtents(file.DataStream.Data.Length);
+                }
             }
-            total = (ushort)BlocksCount;
             if (testDataSize > 0) {
-                return StatusCode.OK;
+                used = (ushort)(used + NeededClusters(testDataSize));
+                entries += NeededExtents(testDataSize);
+            }
+            total = (ushort)FileClustersCount;
+            if (testDataSize > 0) {
+                return used > total || entries > DirectoryEntriesCount ? StatusCode.FileSystemOverflow : StatusCode.OK;
             }
             usedFileBlocks = used;
             // Counting is done in ushort. BlocksCount is capped at 65535, so total always fits in
             // that type.
-            freeBlocks = (ushort)(total - usedFileBlocks);
+            freeBlocks = (ushort)Math.Max(0, total - usedFileBlocks);
             return StatusCode.OK;
+        }
+
+        /// <summary>
+        /// Allocation blocks for a file of byteCount bytes.
+        /// </summary>
+        private int NeededClusters(long byteCount) {
+            return (int)FixedSizeBlocksImage.NeededBlocks(byteCount, fsInfo.ClusterLengthInBlocks * CPM_BLOCKSIZE);
+        }
+
+        /// <summary>
+        /// Directory entries for a file of byteCount bytes: one per 128 records, at least one.
+        /// </summary>
+        private int NeededExtents(long byteCount) {
+            return Math.Max(1, (int)FixedSizeBlocksImage.NeededBlocks(byteCount, RecordsPerExtent * CPM_BLOCKSIZE));
         }
 
         private CPMFile Find(string filnam, string ext) {
@@ -618,28 +681,34 @@ namespace Ru.RenleRen.DigitalResearch.FS {
             for (long blk = dirFrom; blk < dirTo; blk++) {
                 BlockDesc.Set(blk, "$Directory", "", 0);
             }
-            long pos = 0;
             // Walks the directory one entry at a time, each entry being DirectoryEntryLength bytes
             // long. Only entries whose first byte is 0 are read; all other entries are passed
-            // over.
-            while (pos < dirBytes.Length) {
+            // over. The entries are taken in extent order (directory order within one extent
+            // number), so that each file's extent 0 comes first and its clusters are joined in
+            // extent order.
+            List<long> entries = new List<long>();
+            for (long entryPos = 0; entryPos < dirBytes.Length; entryPos += fsInfo.DirectoryEntryLength) {
+                entries.Add(entryPos);
+            }
+            entries.Sort((a, b) => ExtentNumber(dirBytes, a) != ExtentNumber(dirBytes, b) ? ExtentNumber(dirBytes, a).CompareTo(ExtentNumber(dirBytes, b)) : a.CompareTo(b));
+            foreach (long pos in entries) {
                 if (dirBytes[pos] == 0) {
                     // Bytes 1..8 hold the name and bytes 9..11 the extension, both padded with
                     // spaces, which TrimEnd removes.
-                    string name = StringHelpers.ToASCII((IArray<byte>)dirBytes[new MyRange((MyIndex)(pos + 1), (MyIndex)(pos + 9))]).TrimEnd();
+                    string name = EntryText(dirBytes, pos + 1, 8);
                     // The extension is stored with a leading dot. Every comparison against
                     // Extension relies on that dot, so it also shows up in host names and
                     // listings.
-                    string ext = "." + StringHelpers.ToASCII((IArray<byte>)dirBytes[new MyRange((MyIndex)(pos + 9), (MyIndex)(pos + 12))]).TrimEnd();
-                    // Byte 12 is the extent number. Extent 0 starts a new file; any later extent
-                    // is added to the file already read under the same name.
-                    ushort extent = dirBytes[pos + 12];
+                    string ext = "." + EntryText(dirBytes, pos + 9, 3);
+                    // Bytes 12 and 14 give the extent number. Extent 0 starts a new file; any
+                    // later extent is added to the file already read under the same name.
+                    int extent = ExtentNumber(dirBytes, pos);
                     CPMFile file = null;
-                    // Because of this, an extent 0 entry must come before that file's higher
-                    // extents in the directory. If it does not, the lookup below finds nothing and
+                    // A later extent whose file has no extent 0 at all finds nothing below, and
                     // parsing throws.
                     if (extent == 0) {
-                        file = new CPMFile(this) { Name = name, Extension = ext, IsPermanent = true };
+                        // The high bit of the first type byte marks a read-only file.
+                        file = new CPMFile(this) { Name = name, Extension = ext, IsPermanent = true, IsReadonly = (dirBytes[pos + 9] & 0x80) != 0 };
                     } else {
                         for (int i = 0; i < Files.Count; i++) {
                             if (StringHelpers.IsCIEQ(Files[i].Name, name) && StringHelpers.IsCIEQ(Files[i].Extension, ext)) {
@@ -673,8 +742,12 @@ namespace Ru.RenleRen.DigitalResearch.FS {
                         Files.Add(file);
                     }
                 }
-                pos += fsInfo.DirectoryEntryLength;
             }
+            // The directory's own count: every allocation pointer of the files.
+            for (int i = 0; i < Files.Count; i++) {
+                fsUsedFileBlocks = (ushort)(fsUsedFileBlocks + Files[i].Clusters.Count);
+            }
+            fsFreeBlocks = (ushort)Math.Max(0, FileClustersCount - fsUsedFileBlocks);
             for (int i = 0; i < Files.Count; i++) {
                 CPMFile file = Files[i];
                 // Marks only as many blocks as the file has records. This stops the last, partly
@@ -698,6 +771,25 @@ namespace Ru.RenleRen.DigitalResearch.FS {
         }
 
         /// <summary>
+        /// Extent number of a directory entry: EX (byte 12, 5 bits) plus 32 times S2 (byte 14).
+        /// </summary>
+        private static int ExtentNumber(SmartArray<byte> dirBytes, long pos) {
+            return dirBytes[pos + 14] * 32 + (dirBytes[pos + 12] & 0x1F);
+        }
+
+        /// <summary>
+        /// Name or type text of a directory entry, without the attribute bit 7 of each character
+        /// and without trailing spaces.
+        /// </summary>
+        private static string EntryText(SmartArray<byte> dirBytes, long from, int count) {
+            byte[] text = new byte[count];
+            for (int i = 0; i < count; i++) {
+                text[i] = (byte)(dirBytes[from + i] & 0x7F);
+            }
+            return StringHelpers.koi8r.GetString(text).TrimEnd();
+        }
+
+        /// <summary>
         /// Builds the file's data stream from its clusters in list order. One disk block is copied
         /// per record until SectorsCount records have been taken.
         /// </summary>
@@ -716,7 +808,8 @@ namespace Ru.RenleRen.DigitalResearch.FS {
                 for (long blk = blocks.Item1; blk < blocks.Item2; blk++) {
                     // Stops in the middle of a cluster once the record count runs out, so the rest
                     // of the last cluster is not copied.
-                    if (sectorsLeft == 0) {
+                    // Blocks past the end of the disk leave the file truncated.
+                    if (sectorsLeft == 0 || blk >= BlocksCount) {
                         break;
                     }
                     stream.Data.BlkPutBytes(dstBlk, 0, MyImage.BlkGetBlocks(blk, 1));
@@ -727,6 +820,8 @@ namespace Ru.RenleRen.DigitalResearch.FS {
                     break;
                 }
             }
+            file.IsTruncated = sectorsLeft > 0;
+            file.IsGoodFile = sectorsLeft < file.SectorsCount || file.SectorsCount == 0;
             stream.IsValid = true;
         }
 
@@ -799,16 +894,76 @@ namespace Ru.RenleRen.DigitalResearch.FS {
             return StatusCode.OK;
         }
 
+        /// <summary>
+        /// Gives the file the next free allocation blocks and writes its directory entries, one
+        /// per extent of up to 16 blocks. A null file marks every entry left as free (0xE5).
+        /// </summary>
         private StatusCode RenderDirectoryEntry(CPMFile f) {
+            long dirBlk = GetBlockNumsForCluster(fsInfo.DirectoryClusterStart).Item1;
+            byte[] entry = new byte[fsInfo.DirectoryEntryLength];
+            if (GenericHelpers.IsNull(f)) {
+                for (int i = 0; i < entry.Length; i++) {
+                    entry[i] = 0xE5;
+                }
+                for (; renderDirectoryEntryNum < DirectoryEntriesCount; renderDirectoryEntryNum++) {
+                    MyImage.BlkPutBytes(dirBlk, (long)renderDirectoryEntryNum * entry.Length, entry);
+                }
+                return StatusCode.OK;
+            }
+            long length = GenericHelpers.IsNotNull(f.DataStream) ? f.DataStream.Data.Length : 0;
+            int clusters = NeededClusters(length);
+            int extents = NeededExtents(length);
+            if (renderFreeSpaceBlockNum + clusters > ClustersCount) {
+                return informator.Set(StatusCode.FileSystemOverflow, string.Format("Disk full, file \"{0}\" with {1} bytes too large", f.FileName, length));
+            }
+            if (renderDirectoryEntryNum + extents > DirectoryEntriesCount) {
+                return informator.Set(StatusCode.FileSystemOverflow, string.Format("Directory full, no entry for file \"{0}\"", f.FileName));
+            }
+            f.SectorsCount = (int)FixedSizeBlocksImage.NeededBlocks(length, CPM_BLOCKSIZE);
+            f.Clusters.Clear();
+            for (int c = 0; c < clusters; c++) {
+                f.Clusters.Add((ushort)(renderFreeSpaceBlockNum + c));
+            }
+            if (clusters > 0) {
+                // The clusters are consecutive, so the data is written in one piece.
+                f.DataStream.BlkNum = GetBlockNumsForCluster(renderFreeSpaceBlockNum).Item1;
+            }
+            renderFreeSpaceBlockNum = (ushort)(renderFreeSpaceBlockNum + clusters);
+            // 8.3 upper-case name and type, padded with spaces; user 0.
+            string name = f.Name.ToUpperInvariant().PadRight(8).Substring(0, 8);
+            string ext = f.Extension.TrimStart('.').ToUpperInvariant().PadRight(3).Substring(0, 3);
+            byte[] text = StringHelpers.koi8r.GetBytes(name + ext);
+            for (int k = 0; k < extents; k++) {
+                Array.Clear(entry, 0, entry.Length);
+                Array.Copy(text, 0, entry, 1, 11);
+                if (f.IsReadonly) {
+                    entry[9] |= 0x80;
+                }
+                entry[12] = (byte)(k % 32);
+                entry[14] = (byte)(k / 32);
+                entry[15] = (byte)Math.Min(RecordsPerExtent, f.SectorsCount - k * RecordsPerExtent);
+                for (int c = k * ClustersPerEntry; c < clusters && c < (k + 1) * ClustersPerEntry; c++) {
+                    entry[16 + c - k * ClustersPerEntry] = (byte)f.Clusters[c];
+                }
+                MyImage.BlkPutBytes(dirBlk, (long)renderDirectoryEntryNum * entry.Length, entry);
+                renderDirectoryEntryNum++;
+            }
+            fsUsedFileBlocks = (ushort)(fsUsedFileBlocks + clusters);
             return StatusCode.OK;
         }
 
         private StatusCode RenderDirectory() {
             fsUsedFileBlocks = 0;
             fsFreeBlocks = 0;
+            // Files start in the first cluster after the directory.
+            fileSpaceBlockNum = (ushort)(fsInfo.DirectoryClusterEnd + 1);
+            renderFreeSpaceBlockNum = fileSpaceBlockNum;
+            renderDirectoryEntryNum = 0;
             for (int i = 0; i < Files.Count; i++) {
                 CPMFile file = Files[i];
-                RenderDirectoryEntry(file);
+                if (RenderDirectoryEntry(file) != StatusCode.OK) {
+                    return informator.ErrorCode;
+                }
             }
             RenderDirectoryEntry(null);
             // The free block count written to the file system is the one Layout has just computed.

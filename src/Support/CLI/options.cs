@@ -39,7 +39,7 @@ public class Options<TOption, TArgument>
         currOptionArgumentValues.Clear();
     }
 
-    public void DefineOption(TOption Option, TArgument[] FixArgs, TArgument[] OptionalArgs, string? DefaultArgs, string? Info, string? ExampleSimpleCLineArgs, string? ExampleSimpleInfo, string? ExampleComplexCLineArgs, string? ExampleComplexInfo)
+    public void DefineOption(TOption Option, TArgument[] FixArgs, TArgument[] OptionalArgs, string? DefaultArgs, string? Info, string? ExampleSimpleCLineArgs = null, string? ExampleSimpleInfo = null, string? ExampleComplexCLineArgs = null, string? ExampleComplexInfo = null)
     {
         OptionDescription<TOption> oDescPtr = new OptionDescription<TOption>();
         // An option with neither a command name nor synonyms becomes the non-option descriptor,

@@ -9,7 +9,7 @@ using System.Globalization;
 using Ru.RenleRen.Attributes.CommonAttributes;
 using Ru.RenleRen.Common.Devices;
 using Ru.RenleRen.Common.FS;
-using Ru.RenleRen.Common.Host;
+using Ru.RenleRen.Support.Std;
 using Ru.RenleRen.Support.CLI;
 using Ru.RenleRen.Support.Interfaces;
 using Ru.RenleRen.Support.SupportLibs;
@@ -112,6 +112,8 @@ Based on code and ideas of Erik Lund's TU58fs";
 
         public static void Main(string[] args)
         {
+            // koi8-r and the OEM code page of command files come from the code-pages provider.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             codePage = CultureInfo.GetCultureInfo(WindowsHelpers.GetSystemDefaultLCID()).TextInfo.OEMCodePage;
             logger = new Logger(true);
             informator = new ErrorInfo(logger);
@@ -420,6 +422,7 @@ Based on code and ideas of Erik Lund's TU58fs";
             // host image file, in RT11 format as target (created in fsHost below)
             HostFileDescription hostFileDescriptionTgt = new HostFileDescription(hostFileName, deviceInfoTgt, sectionSchema,
                 fileSystem);
+            hostFileDescriptionTgt.ForcedDataSize = imageSize;
 
             // The echoed command text is handed on and then cleared, so the next command starts
             // with an empty text.
@@ -578,7 +581,7 @@ Based on code and ideas of Erik Lund's TU58fs";
                 HostImage hostimage = new HostImage(informator, hostFileDescription, false, false, badBlocks);
                 // Any error recorded while the image is being opened is fatal here, before the
                 // directory is listed.
-                if (informator.ErrorCode != ErrorCodes.NoErrors)
+                if (informator.ErrorCode != StatusCode.OK)
                 {
                     informator.Fatal($"HostFileOpen failed");
                 }

@@ -75,7 +75,7 @@ namespace Ru.RenleRen.Windows.WindowsFS
 			var result = StatusCode.OK;
 			var section	= sections[sectionIdx];
 			// In a folder holding several sections, each section is mounted from its own subpath.
-			var diskImageName = DeviceInfo.Device == Device.Path && IsMultiSectionsForWinFS(sections) ? Combine(HostFileDescription.FileName, GetSectionNameForWinFS(section)) : HostFileDescription.FileName;
+			var diskImageName = DeviceInfo.Device == Device.Path && SectionHelpers.IsMultiSectionsForWinFS(sections) ? Combine(HostFileDescription.FileName, SectionHelpers.GetSectionNameForWinFS(section)) : HostFileDescription.FileName;
 			section.IsDDMayBePatched = pIsDDMayBePatched;
 			section.FS = FSUtils.CreateFS(informator, diskImageName, HostFileDescription.DeviceInfo, fileSystem, section.Data, IsReadonly, ChangedBlocks, badBlocks, pIsDDMayBePatched);
 			// Existing content is parsed only when the storage exists and its content is to be
@@ -126,7 +126,7 @@ namespace Ru.RenleRen.Windows.WindowsFS
 			// A section suffix is added when several sections are listed or only some of them are
 			// selected.
 			if(isMultiSections || sections.Count != filteredSections.Count)
-				additionalSuffix = GetAllSectionsSuffix(filteredSections, HostFileDescription.Schema);
+				additionalSuffix = SectionHelpers.GetAllSectionsSuffix(filteredSections, HostFileDescription.Schema);
 			return HostFileDescription.FileName + additionalSuffix + suffix + MyLogSuffix;
 		}
 		
@@ -143,7 +143,7 @@ namespace Ru.RenleRen.Windows.WindowsFS
 				SectionDescription dirSectionDescription = sections[filteredDirSectionIndex.Index];
 				string name = dirSectionDescription.Name.IsNotNullOrEmpty() ? $" ['{ dirSectionDescription.Name }']" : string.Empty;
 				string extLog = IsMultiSections ? string.Format("'{0}'{1} ", dirSectionDescription.Index, name) : string.Empty;
-				if( dirSectionDescription.FileSystem != FileSystem.NONE )
+				if( filteredDirSectionIndex.FileSystem != FileSystem.NONE )
 				{
 					informator.Info($"'{ dirImageFileName }' { extLog }directory show...");
 					if( Mount(filteredDirSectionIndex.Index, filteredDirSectionIndex.FileSystem, true, false) == StatusCode.OK )
@@ -220,9 +220,9 @@ namespace Ru.RenleRen.Windows.WindowsFS
 				informator.Error($"{ toHostFile.DeviceInfo.DeviceName } can't use sections", command);
 			else
 			{
-				if( fromSectionsFilters.IsNotNullOrEmpty() && fromHostFile.Schema == Schema.NONE )
+				if( fromSectionsFilters.IsNotNullOrEmpty() && fromHostFile.Schema == SectionSchemas.None )
 					informator.Fatal($"For -from is not specified schema");
-				if( toSectionsFilters.IsNotNullOrEmpty() && toHostFile.Schema == Schema.NONE )
+				if( toSectionsFilters.IsNotNullOrEmpty() && toHostFile.Schema == SectionSchemas.None )
 					informator.Fatal($"For -to is not specified schema");
 
 				informator.Info($"'{ fromHostFile.FileName }' start proceeding...");
@@ -231,10 +231,12 @@ namespace Ru.RenleRen.Windows.WindowsFS
 					informator.Fatal($"Opening '{ fromHostFile.FileName }' image file failed");
 
 				// The target size is chosen in order: the explicit ForcedDataSize, then the source
-				// file's size, then the sum of the source's section sizes.
-				if( toHostFile.ForcedDataSize == 0 )
+				// file's size, then the sum of the source's section sizes. A device of another kind
+				// that has a standard size keeps its own.
+				bool isSourceSized = toHostFile.DeviceInfo.Device == fromHostFile.DeviceInfo.Device || !(toHostFile.DeviceInfo is BlockDeviceInfo { BlockCount: > 0 });
+				if( toHostFile.ForcedDataSize == 0 && isSourceSized )
 					toHostFile.ForcedDataSize = hostImageFrom.HostFileDescription.FileSize;
-				if( toHostFile.ForcedDataSize == 0 )
+				if( toHostFile.ForcedDataSize == 0 && isSourceSized )
 					toHostFile.ForcedDataSize = hostImageFrom.FullSize;
 				var (fromIsSectionsExists, fromFilteredSectionIndexes) = hostImageFrom.FilterSections(fromSectionsFilters);
 				if( fromIsSectionsExists )
@@ -483,7 +485,7 @@ namespace Ru.RenleRen.Windows.WindowsFS
 			{
 				if(DeviceInfo is BlockDeviceInfo)
 				{
-					(var result, sections) = GetSections(HostFileDescription.Schema, reqFileSize, isCreationAllowed, HostFileDescription.DefaultFileSystem);
+					(var result, sections) = SectionHelpers.GetSections(HostFileDescription.Schema, reqFileSize, isCreationAllowed, HostFileDescription.DefaultFileSystem);
 					if(!result)
 						throw new System.Exception($"HostImage.Connect");
 				}
@@ -578,7 +580,7 @@ namespace Ru.RenleRen.Windows.WindowsFS
 				if(maxBlockCount == 0)
 				{
 					maxBlockCount = blockCount;
-					sectionDescription.Size = maxBlockCount * blockDeviceInfo.BlockSize;
+					sectionDescription.Size = maxBlockCount * HostFileDescription.DeviceInfo.BlockSize;
 				}
 
 				// Only blockCount greater than maxBlockCount throws. Zero or negative counts are
@@ -778,7 +780,7 @@ namespace Ru.RenleRen.Windows.WindowsFS
 					// or as raw when the filter has none.
 					FileSystem fileSystem = filteredIndex.FileSystem != FileSystem.NONE ? HostFileDescription.DefaultFileSystem : FileSystem.NONE;
 					var sectoinDescription = new SectionDescription(filteredIndex.Index, string.Empty, fileSystem);
-					if(FillSectionInfo(sectoinDescription, HostFileDescription.Schema, 0, true))
+					if(SectionHelpers.FillSectionInfo(sectoinDescription, HostFileDescription.Schema, 0, true))
 					{
 						// The new section is appended at the end. EnsureContiguousSections below
 						// relies on ascending Index order.
@@ -846,7 +848,7 @@ namespace Ru.RenleRen.Windows.WindowsFS
 									needToCheckSizes = true;
 									FileSystem fileSystem = sectionsFilter.FileSystem != FileSystem.NONE ? HostFileDescription.DefaultFileSystem : FileSystem.NONE;
 									var sectoinDescription = new SectionDescription(indexSection, string.Empty, fileSystem);
-									if(FillSectionInfo(sectoinDescription, HostFileDescription.Schema, 0, true))
+									if(SectionHelpers.FillSectionInfo(sectoinDescription, HostFileDescription.Schema, 0, true))
 									{
 										// The new section is inserted before the first higher
 										// Index, which keeps the list ascending for
@@ -893,7 +895,7 @@ namespace Ru.RenleRen.Windows.WindowsFS
 				{
 					FileSystem fileSystem = FileSystem.NONE;
 					var sectoinDescription = new SectionDescription(currentIdx, string.Empty, fileSystem);
-					if(FillSectionInfo(sectoinDescription, HostFileDescription.Schema, 0, true))
+					if(SectionHelpers.FillSectionInfo(sectoinDescription, HostFileDescription.Schema, 0, true))
 					{
 						sections.Insert( i, sectoinDescription);
 					}
@@ -1118,9 +1120,9 @@ namespace Ru.RenleRen.Windows.WindowsFS
 					if( toHostImage.Mount(toSectionIndex, toFileSystem, false, false) == StatusCode.OK )
 					{
 						informator.Info($"Converting...");
-						// Indices below MetaFiles.MaxMetaFileCount are skipped, so only ordinary
-						// files are copied. The target file system rebuilds its own metadata in
-						// the Render call below.
+						// Meta files sit at the negative indices from MetaFiles.MaxMetaFileCount, so
+						// they are copied with the ordinary files. The target file system rebuilds
+						// its own metadata in the Render call below.
 						for(int idxFile = MetaFiles.MaxMetaFileCount; idxFile < fromHostImage.sections[fromSectionIndex].FS.FilesCount; idxFile++)
 						{
 							BFile file = fromHostImage.sections[fromSectionIndex].FS.Get(idxFile);
@@ -1197,14 +1199,14 @@ namespace Ru.RenleRen.Windows.WindowsFS
 				// inside it.
 				if(!Directory.Exists(path))
 					Directory.CreateDirectory(path);
-				var baseName = GetSectionNameForWinFS(section);
+				var baseName = SectionHelpers.GetSectionNameForWinFS(section);
 				path = Combine(path, baseName);
 			}
 			else if (section.FileSystem == FileSystem.WinFS)
 			{
 				// A single WinFS section uses the image folder itself, and several sections each
 				// get a subfolder.
-				path = !isOnlySectionInRequest ? Combine(path, GetSectionNameForWinFS(section)) : path;
+				path = !isOnlySectionInRequest ? Combine(path, SectionHelpers.GetSectionNameForWinFS(section)) : path;
 			}
 			else
 				throw new System.NotImplementedException($"HostImage.ModifyPathForWinFS: No {FileSystem.NONE}, no {FileSystem.WinFS} FS!");

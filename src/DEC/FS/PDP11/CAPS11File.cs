@@ -15,7 +15,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
         /// <summary>
         /// Заголовок файла на ленте.
         /// </summary>
-        public CAPS11FileHeader FileHeader;
+        public CAPS11FileHeader FileHeader = new CAPS11FileHeader { SentinelFileFlag = (byte)' ', RecordLength = CAPS11Consts.DefaultBlockSize, UnUsedTrailer = new byte[12] };
 
         /// <summary>
         /// Конструктор.
@@ -31,8 +31,8 @@ namespace Ru.RenleRen.DEC.FS.PDP11
         /// </summary>
         public CAPS11FileTypes FileType
         {
-            // Every header-derived property reads FileHeader directly, so they throw while
-            // FileHeader is unset; Put(string, ...) creates files without one.
+            // Every header-derived property reads FileHeader directly; a file that came without
+            // a tape header has an ordinary one: 128-byte records, not the sentinel.
             get { return FileHeader.FileType; }
         }
 

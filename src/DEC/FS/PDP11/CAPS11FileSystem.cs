@@ -402,7 +402,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
                 CAPS11File file = new CAPS11File(this)
                 {
                     Name = newName,
-                    Extension = '.' + newExtension,
+                    Extension = newExtension,
                     Version = "1",
                     CreationDateTime = WDateTime.Convert(hostFileDate.Date)
                 };
@@ -412,8 +412,8 @@ namespace Ru.RenleRen.DEC.FS.PDP11
                     file.CreationDateTime.Date.Year = 1900;
                 if (file.CreationDateTime.Date.Year > 1999)
                     file.CreationDateTime.Date.Year = 1999;
-                // Data goes in as one block holding the whole file, not 128-byte records. No
-                // FileHeader is set here, which Render relies on through the header properties.
+                // Data goes in as one block holding the whole file, not 128-byte records. The
+                // file keeps the ordinary header CAPS11File starts with.
                 file.DataStream = new BSimpleBlocksStream { Type = Stream.Data, Data = new SimpleBlocksImage() };
                 file.DataStream.Data.Add(new SmartArray<byte>(data));
 
@@ -544,10 +544,13 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 
                             CAPS11FileHeader CAPSFileHeader = LightSerialization.Deserialize<CAPS11FileHeader>((stream.Data as StringBlocksImage).ToStrings());
                             realFile.FileHeader = CAPSFileHeader;
-                            // The stored name is applied only to the sentinel, so its name comes
-                            // back from the header and not from the "_" host name.
+                            // The stored name and date are applied only to the sentinel, so they
+                            // come back from the header and not from the "_" host file.
                             if (CAPSFileHeader.IsSentinelFile)
+                            {
                                 realFile.Name = CAPSFileHeader.FileName;
+                                realFile.CreationDateTime.Date = CAPSFileHeader.FileCreationDate.Date;
+                            }
                         }
                     }
                     else
@@ -588,6 +591,8 @@ namespace Ru.RenleRen.DEC.FS.PDP11
                     FileExt = "   ",
                     SentinelFileFlag = 0x0
                 };
+                // A tape mark ends the last file's data before the sentinel, as before every header.
+                MyImage.WriteEndOfFile();
                 MyImage.Write(CAPSSentinelFileHeader.ToArray());
             };
 
@@ -694,7 +699,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
             return WindowsFSUtils.FileNameFromHost(hostFileName, 9, 3, out fileName, out fileExtension);
         }
 		
-        public override string[] FileOrder() { return DOS11Consts.DOS11FileOrder; }
+        public override string[] FileOrder() { return CAPS11Consts.CAPS11FileOrder; }
 
         /// <summary>
         /// Сброс признака изменения у всех файлов.
@@ -804,7 +809,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
                 RecordLength = file.RecordLength,
                 FileSequenceNumber = file.FileSequenceNumber,
                 HeaderContinuationLength = file.HeaderContinuationLength,
-                FileCreationDate = new CAPS11.CAPS11Date(file.CreationDateTime.Date),
+                FileCreationDate = new OS.PDP11.CAPS11.CAPS11Date(file.CreationDateTime.Date),
                 UnUsedTrailer = file.FileHeader.UnUsedTrailer
             };
             MyImage.Write(CAPS11Header.ToArray());

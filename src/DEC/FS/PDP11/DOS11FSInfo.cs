@@ -163,11 +163,11 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 		private void parentInit()
 		{
 			// With no device table loaded, parent stays null and no exception is raised.
-			if (GenericHelpers.IsNotNull(Devices.DevicesDescription.DevicesInfo))
+			if (GenericHelpers.IsNotNull(DevicesDescription.DevicesInfo))
 			{
 				DeviceInfo parent;
 				// дотошная компиляция
-				IDeviceType[] infos = Devices.DevicesDescription.DevicesInfo;
+				IDeviceType[] infos = DevicesDescription.DevicesInfo;
 				// The double casts through object compile for any type returned by Search; a
 				// mismatched device kind fails at runtime with an invalid cast, not at compile
 				// time.

@@ -20,6 +20,11 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 		/// </summary>
 		public DOS11BlockList BlockList;
 
+		/// <summary>
+		/// Contiguous file: consecutive blocks without link words (bit 15 of the UFD date word).
+		/// </summary>
+		public bool IsContiguous;
+
 		#endregion // DOS-11 spec
 
 		/// <summary>

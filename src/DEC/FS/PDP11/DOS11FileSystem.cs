@@ -21,6 +21,7 @@ using WindowsFSUtils=Ru.RenleRen.Windows.WindowsFSUtils.Utils;
 using Ru.RenleRen.Types;
 using Ru.RenleRen.Support.SupportLibs;
 using Ru.RenleRen.Support.Converters;
+using Stream=Ru.RenleRen.Common.FS.Stream;
 #endregion
 
 namespace Ru.RenleRen.DEC.FS.PDP11
@@ -41,8 +42,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 					informator.Set(StatusCode.FileSystemFormatError, "Can not calculate new layout params");
 
 			BootBlock=new BFixedBlocksSizeStream();
-			if(this is XXDPFileSystem)
-				Monitor=new BFixedBlocksSizeStream();
+			Monitor=new BFixedBlocksSizeStream();
 
 			Bitmap=new DOS11BitMapList();
 			MFDBlockList=new DOS11BlockList();
@@ -124,9 +124,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 
 			if(this is XXDPFileSystem)
 			{
-				int firstDataBlock=PreallocatedBlockCount-fsInfo.BitmapsBlocksCount-fsInfo.UFDBlocksCount-2;
-				if(fsInfo.MFD2>0)
-					--firstDataBlock;
+				long firstDataBlock=MonitorBlocksCount();
 				ParseStream(Monitor, Monitor.BlkNum, (UInt16)firstDataBlock);
 				for(long i2=Monitor.BlkNum; i2<Monitor.BlkNum+firstDataBlock; ++i2)
 				{
@@ -239,7 +237,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 				if(sysFile.Type==MetaFileTypes.BootBlock)
 				{
 					if(dataSize!=MyImage.LogicalBlockSize)
-						return informator.Set(StatusCode.FileSystemFormatError, String.Format("Boot block not {0} bytes", DOS11Consts.DOS11BlockSize));
+						return informator.Set(StatusCode.FileSystemFormatError, String.Format("Boot block not {0} bytes", DOS11Consts.DOS11_BLOCKSIZE));
 					BootBlock.Data=new Images.FixedSizeBlocksImage(data);
 				}
 				else if((sysFile.Type==MetaFileTypes.Monitor)&&(this is XXDPFileSystem))
@@ -263,14 +261,14 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 				for(int i=0; i<Files.Count; ++i)
 				{
 					DOS11File tmpFile=Files[i];
-					if(StringHelpers.IsCIEQ(fn1, tmpFile.Name)&&StringHelpers.IsCIEQ("."+fn2, tmpFile.Extension))
+					if(StringHelpers.IsCIEQ(fn1, tmpFile.Name)&&StringHelpers.IsCIEQ(fn2, tmpFile.Extension))
 						return informator.Set(StatusCode.FileSystemDuplicate, "Duplicate filename "+fn1+fn2);
 				}
 
 				DOS11File outFile=new DOS11File(this)
 						{
 								Name=fn1,
-								Extension="."+fn2,
+								Extension=fn2,
 								Version="1",
 								CreationDateTime=WDateTime.Convert(hostFileDate.Date)
 						};
@@ -289,7 +287,82 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 		}
 		public override StatusCode Put(BFile file)
 		{
-			throw new NotImplementedException("DOS11FileSystem.Put");
+			bool isSpecialDirectory=(file.Directories.Count==1)&&(file.Directories[0].IsMetaDirectory||file.Directories[0].IsLostAndFoundDirectory);
+			if(isSpecialDirectory)
+			{
+				if(file.Directories[0].IsMetaDirectory)
+				{
+					MetaFile metaFile=file as MetaFile;
+					if(metaFile==null)
+						throw new InvalidDataException(file.FullName);
+					MyMetaFiles[(int)metaFile.Type]=metaFile;
+					if(GenericHelpers.IsNotNull(metaFile.FixedDataStream))
+					{
+						byte[] data=metaFile.FixedDataStream.Data.ToArray();
+						if(metaFile.Type==MetaFileTypes.BootBlock)
+						{
+							if(data.Length!=MyImage.LogicalBlockSize)
+								return informator.Set(StatusCode.FileSystemFormatError, String.Format("Boot block not {0} bytes", DOS11Consts.DOS11_BLOCKSIZE));
+							BootBlock.Data=new Images.FixedSizeBlocksImage(data);
+						}
+						else if((metaFile.Type==MetaFileTypes.Monitor)&&(this is XXDPFileSystem))
+						{
+							if(MyImage.NeededBlocks(data.Length)>MonitorBlocksCount())
+								return informator.Set(StatusCode.FileSystemOverflow, String.Format("Monitor too big: is {0} bytes, only {1} allowed", data.Length, MonitorBlocksCount()*MyImage.LogicalBlockSize));
+							Monitor.Data=new Images.FixedSizeBlocksImage(data);
+						}
+					}
+				}
+				return StatusCode.OK;
+			}
+
+			// UFD по UIC каталога; XXDP и MFD из одного блока знают только [1,1].
+			string dirName="1,1";
+			if(!(this is XXDPFileSystem)&&(MFDVariety==1))
+				foreach(BDirectory dir in file.Directories)
+					if(UserFilesDirectory.IsNotNamedAndNotZeroZero(dir.DirectoryName))
+					{
+						dirName=dir.DirectoryName.TrimStart('[').TrimEnd(']');
+						break;
+					}
+			DOSUfd ufd=(DOSUfd)MFD.SearchOrAddDirectory(this, dirName);
+
+			string fn1, fn2;
+			WindowsFSUtils.FileNameFromHost(file.FileName, 6, 3, out fn1, out fn2);
+			foreach(BFile tmpFile in ufd.Files)
+				if(StringHelpers.IsCIEQ(fn1, tmpFile.Name)&&StringHelpers.IsCIEQ(fn2, tmpFile.Extension))
+					return informator.Set(StatusCode.FileSystemDuplicate, "Duplicate filename "+ufd.DirectoryName+fn1+fn2);
+
+			BFileStream stream=file.GetStream(Stream.Data);
+			byte[] fileData=GenericHelpers.IsNotNull(stream) ? stream.Data.ToArray() : new byte[0];
+			if(TestLayout(fileData.Length)!=StatusCode.OK)
+				return informator.Set(StatusCode.FileSystemOverflow, String.Format("Disk full, file \"{0}\" with {1} bytes too large", file.FullName, fileData.Length));
+
+			WDateTime date=file.CreationDateTime;
+			DOS11File outFile=new DOS11File(this)
+					{
+							Name=fn1,
+							Extension=fn2,
+							Version=file.Version,
+							CreationDateTime=new WDateTime{Date=new WDate{Year=date.Date.Year, Month=date.Date.Month, Day=date.Date.Day}, Time=date.Time},
+							IsContiguous=(file is DOS11File dosFile)&&dosFile.IsContiguous
+					};
+			if(file is DOS11File dosSource)
+				outFile.ProtectionCode=dosSource.ProtectionCode;
+			else if(file is MTDOS11File tapeSource)
+				outFile.ProtectionCode=tapeSource.ProtectionCode;
+
+			if(outFile.CreationDateTime.Date.Year<1970)
+				outFile.CreationDateTime.Date.Year=1970;
+			else if(outFile.CreationDateTime.Date.Year>1999)
+				outFile.CreationDateTime.Date.Year=1999; // System limits :(
+
+			outFile.DataStream=new BFixedBlocksSizeStream{Type=Stream.Data, Data=new Images.FixedSizeBlocksImage(fileData), IsValid=true};
+
+			outFile.Directories.Add(ufd);
+			ufd.Files.Add(outFile);
+			Files.Add(outFile);
+			return StatusCode.OK;
 		}
 		public override void SortFiles()
 		{
@@ -302,8 +375,8 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 			if(Layout()!=StatusCode.OK)
 				return informator.ErrorCode;
 
-			if(BlocksCount>BlocksCount)
-				return informator.Set(StatusCode.FileSystemOverflow, String.Format("Image only {0} blocks large, filesystem needs {1}.", BlocksCount, BlocksCount));
+			if(FSBlocksCount>BlocksCount)
+				return informator.Set(StatusCode.FileSystemOverflow, String.Format("Image only {0} blocks large, filesystem needs {1}.", BlocksCount, FSBlocksCount));
 
 			MyImage.Bytes.Set(0);
 			RenderMultiBlock(BootBlock);
@@ -552,7 +625,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 				{
 					if(StringHelpers.IsNotNullOrEmpty(ufd.SimpleDirectoryName)||(ufd.Files.Count>0))
 					{
-						int blockCount=0;
+						long blockCount=0;
 						int fileCount=0;
 
 						stream.WriteLine();
@@ -630,6 +703,9 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 		// диагностика
 		protected BlocksInfo BlockDesc;
 
+		// Blocks the layout needs: up to its highest system block.
+		protected long FSBlocksCount;
+
 		protected class DOSUfd: UserFilesDirectory
 		{
 			public DOS11BlockList UFDBlockList=new DOS11BlockList();
@@ -657,7 +733,15 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 
 		protected Int64 BlocksCount
 		{
-			get { return MyImage.UsableBlocksCount>65536 ? 65536 : MyImage.UsableBlocksCount;}
+			// Whole blocks only: a part block at the end of the image (RX01: 500.5 blocks) holds no DOS-11 block.
+			get { return MyImage.UsableLength/MyImage.LogicalBlockSize>65535 ? 65535 : MyImage.UsableLength/MyImage.LogicalBlockSize;}
+		}
+
+		// Blocks of the volume: the image, but no more than the layout says (it may exceed the image, TU58 rows
+		// say 988, or be unknown, -1).
+		protected Int64 VolumeBlocksCount
+		{
+			get { return (fsInfo.BlockCount>0)&&(fsInfo.BlockCount<BlocksCount) ? fsInfo.BlockCount : BlocksCount; }
 		}
 
 		#endregion
@@ -696,9 +780,13 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 
 		protected void SetBlockList(DOS11BlockList bl)
 		{
-			for(int i=0; i<bl.Count-1; ++i)
-				MyImage.BlkPutWordByWordOffset(bl.BlockNums[i], 0, bl.BlockNums[i+1]);
-			MyImage.BlkPutWordByWordOffset(bl.BlockNums[bl.Count-1], 0, 0);
+			for(int i=0; i<bl.Count; ++i)
+			{
+				// A block written in reverse (TU56) keeps its link in the last word.
+				UInt16 blk=bl.BlockNums[i];
+				byte linkOffset=DOS11Helpers.ConvertReverseBlockNum(ref blk, fsInfo.Parent.HasReverseIO) ? (byte)0xFF : (byte)0;
+				MyImage.BlkPutWordByWordOffset(blk, linkOffset, i<bl.Count-1 ? bl.BlockNums[i+1] : (UInt16)0);
+			}
 		}
 
 		protected UInt32 BitmapUsedBlocksCount()
@@ -764,7 +852,7 @@ neededblocks+=fileblocks;
 			}
 			neededblocks+=MyImage.NeededLinkedBlocks(dataSize);
 
-			long availableblocks=BlocksCount-PreallocatedBlockCount;
+			long availableblocks=VolumeBlocksCount-PreallocatedBlockCount;
 
 			if(UFDBlockCountUpdt>fsInfo.UFDBlocksCount)
 				neededblocks=neededblocks+UFDBlockCountUpdt-fsInfo.UFDBlocksCount;
@@ -774,9 +862,162 @@ neededblocks+=fileblocks;
 			return StatusCode.OK;
 		}
 
+		// Blocks of the XXDP monitor: from its first block up to the end of the system area (TU56: up to the MFD).
+		protected long MonitorBlocksCount()
+		{
+			long firstDataBlock=PreallocatedBlockCount-fsInfo.BitmapsBlocksCount-fsInfo.UFDBlocksCount-2;
+			if(fsInfo.MFD2>0)
+				--firstDataBlock;
+			if(fsInfo.MFD1>Monitor.BlkNum)
+				firstDataBlock=Math.Min(firstDataBlock, fsInfo.MFD1-Monitor.BlkNum);
+			return firstDataBlock;
+		}
+
+		// Marks a system block used; a block past the image only raises FSBlocksCount.
+		void LayoutSystemBlock(long blk)
+		{
+			if(blk<BlocksCount)
+				Bitmap.Used[(int)blk]=true;
+			FSBlocksCount=Math.Max(FSBlocksCount, blk+1);
+		}
+
+		// Next block of a linked file: Interleave blocks after the previous one, forward to the end of
+		// the volume, then (reverse I/O) backward as negative block numbers, then around again.
+		bool LayoutLinkedBlock(ref long pos, ref bool reverse, out UInt16 blk)
+		{
+			for(int turn=0; turn<4; ++turn)
+			{
+				if(!reverse)
+				{
+					for(long b=pos; b<VolumeBlocksCount; ++b)
+						if(!Bitmap.Used[(int)b])
+						{
+							Bitmap.Used[(int)b]=true;
+							pos=b+Interleave;
+							blk=(UInt16)b;
+							return true;
+						}
+					reverse=fsInfo.Parent.HasReverseIO;
+					pos=reverse ? VolumeBlocksCount-1 : PreallocatedBlockCount;
+				}
+				else
+				{
+					for(long b=Math.Min(pos, VolumeBlocksCount-1); b>=PreallocatedBlockCount; --b)
+						if(!Bitmap.Used[(int)b])
+						{
+							Bitmap.Used[(int)b]=true;
+							pos=b-Interleave;
+							blk=(UInt16)(0x10000-b);
+							return true;
+						}
+					reverse=false;
+					pos=PreallocatedBlockCount;
+				}
+			}
+			blk=0;
+			return false;
+		}
+
 		protected StatusCode Layout()
 		{
-			throw new NotImplementedException("DOS11FileSystem.Layout need checking");
+			UInt16 entriesPerBlock=CurrentUFDEntriesPerBlock();
+			for(int i=0; i<BlocksCount; ++i)
+				Bitmap.Used[i]=false;
+			FSBlocksCount=PreallocatedBlockCount;
+
+			// Системная область по описанию устройства.
+			MFDBlockList.BlockNums.Clear();
+			MFDBlockList.BlockNums.Add(fsInfo.MFD1);
+			if(MFDVariety==1)
+				MFDBlockList.BlockNums.Add((UInt16)fsInfo.MFD2);
+			Bitmap.BlockList.BlockNums.Clear();
+			for(int i=0; i<fsInfo.BitmapsBlocksCount; ++i)
+				Bitmap.BlockList.BlockNums.Add((UInt16)(fsInfo.BitmapFirstBlockN+i));
+			// [1,1] takes the preallocated UFD blocks and comes first in the MFD.
+			DOSUfd firstUfd=(DOSUfd)MFD.SearchOrAddDirectory(this, "1,1");
+			MFD.Directories.Remove(firstUfd);
+			MFD.Directories.Insert(0, firstUfd);
+			firstUfd.UFDBlockList.BlockNums.Clear();
+			for(int i=0; i<fsInfo.UFDBlocksCount; ++i)
+				firstUfd.UFDBlockList.BlockNums.Add((UInt16)(fsInfo.UFDFirstBlockN+i));
+			if(firstUfd.Files.Count>firstUfd.UFDBlockList.Count*entriesPerBlock)
+				return informator.Set(StatusCode.FileSystemOverflow, String.Format("UFD {0} full: {1} files, only {2} entries", firstUfd.DirectoryName, firstUfd.Files.Count, firstUfd.UFDBlockList.Count*entriesPerBlock));
+
+			LayoutSystemBlock(BootBlock.BlkNum);
+			foreach(UInt16 blk in MFDBlockList.BlockNums)
+				LayoutSystemBlock(blk);
+			foreach(UInt16 blk in Bitmap.BlockList.BlockNums)
+				LayoutSystemBlock(blk);
+			foreach(UInt16 blk in firstUfd.UFDBlockList.BlockNums)
+				LayoutSystemBlock(blk);
+			if(this is XXDPFileSystem)
+			{
+				Monitor.BlkCount=MonitorBlocksCount();
+				for(long i=Monitor.BlkNum; i<Monitor.BlkNum+Monitor.BlkCount; ++i)
+					LayoutSystemBlock(i);
+			}
+
+			// UFD остальных UIC (только DOS-11) - из свободных блоков.
+			foreach(DOSUfd ufd in GenericHelpers.MyCast<DOSUfd>(MFD.Directories))
+			{
+				if((ufd==firstUfd)||ufd.IsSpecialDirectory)
+					continue;
+				ufd.UFDBlockList.BlockNums.Clear();
+				long pos=PreallocatedBlockCount;
+				bool reverse=false;
+				for(int i=0; i<Math.Max(1, (ufd.Files.Count+entriesPerBlock-1)/entriesPerBlock); ++i)
+				{
+					UInt16 blk;
+					if(!LayoutLinkedBlock(ref pos, ref reverse, out blk)||reverse)
+						return informator.Set(StatusCode.FileSystemOverflow, "Disk full, no block for UFD "+ufd.DirectoryName);
+					ufd.UFDBlockList.BlockNums.Add(blk);
+				}
+			}
+
+			// Файлы: непрерывные - первым подходящим участком, связные - с чередованием.
+			for(int i=0; i<Files.Count; ++i)
+			{
+				DOS11File file=Files[i];
+				file.BlockList.BlockNums.Clear();
+				if(file.IsContiguous)
+				{
+					long count=Math.Max(1, MyImage.NeededBlocks(file.DataStream.Data.Length));
+					long start=PreallocatedBlockCount;
+					long run=0;
+					for(long b=PreallocatedBlockCount; (run<count)&&(b<VolumeBlocksCount); ++b)
+					{
+						if(Bitmap.Used[(int)b])
+						{
+							run=0;
+							start=b+1;
+						}
+						else
+							++run;
+					}
+					if(run<count)
+						return informator.Set(StatusCode.FileSystemOverflow, String.Format("Disk full, no {0} contiguous blocks for file \"{1}\"", count, file.FullName));
+					for(long b=start; b<start+count; ++b)
+						Bitmap.Used[(int)b]=true;
+					file.DataStream.BlkNum=start;
+					file.DataStream.BlkCount=count;
+				}
+				else
+				{
+					long count=Math.Max(1, MyImage.NeededLinkedBlocks(file.DataStream.Data.Length));
+					long pos=PreallocatedBlockCount;
+					bool reverse=false;
+					for(long j=0; j<count; ++j)
+					{
+						UInt16 blk;
+						if(!LayoutLinkedBlock(ref pos, ref reverse, out blk))
+							return informator.Set(StatusCode.FileSystemOverflow, String.Format("Disk full, file \"{0}\" with {1} bytes too large", file.FullName, file.DataStream.Data.Length));
+						file.BlockList.BlockNums.Add(blk);
+					}
+					file.DataStream.BlkNum=file.BlockList.BlockNums[0];
+					file.DataStream.BlkCount=count;
+				}
+			}
+			return StatusCode.OK;
 		}
 		#endregion
 		#region Render
@@ -856,11 +1097,11 @@ neededblocks+=fileblocks;
 				String fname=(file.FullName+"                     ").Substring(0, formatLeSp);
 				if(file.IsContiguous)
 					outstr+=String.Format("# File {0,-4} {1} (C) Data {2,8}/{3} bytes, start block {4,6}/{5} @ 0x{6:X}", i, fname,
-							file.DataStream.Data.Length, file.DataStream.Data.Length.Octal(9), file.DataStream.BlkNum, file.DataStream.BlkNum.Octal(6), (file.DataStream.BlkNum*(DOS11Consts.DOS11BlockSize)));
+							file.DataStream.Data.Length, file.DataStream.Data.Length.Octal(9), file.DataStream.BlkNum, file.DataStream.BlkNum.Octal(6), (file.DataStream.BlkNum*(DOS11Consts.DOS11_BLOCKSIZE)));
 				else
 				{
 					outline.Add(String.Format("{0}# File {1,-4} {2}     Data {3,8}/{4} bytes, start block {5,6}/{6} @ 0x{7:X}", outstr, i, fname,
-							file.DataStream.Data.Length, file.DataStream.Data.Length.Octal(9), file.BlockList.BlockNums[0], file.BlockList.BlockNums[0].Octal(6), file.BlockList.BlockNums[0]*(DOS11Consts.DOS11BlockSize)));
+							file.DataStream.Data.Length, file.DataStream.Data.Length.Octal(9), file.BlockList.BlockNums[0], file.BlockList.BlockNums[0].Octal(6), file.BlockList.BlockNums[0]*(DOS11Consts.DOS11_BLOCKSIZE)));
 					outstr=String.Empty;
 					for(int j=0; j<(file.BlockList.Count+7)/8; ++j)
 					{
@@ -893,12 +1134,32 @@ neededblocks+=fileblocks;
 		}
 		protected void RenderMultiBlock(BFixedBlocksSizeStream stream)
 		{
-			MyImage.BlkPutBytes(stream.BlkNum, 0, stream.Data.Bytes);
+			if(GenericHelpers.IsNotNull(stream.Data))
+				MyImage.BlkPutBytes(stream.BlkNum, 0, stream.Data.Bytes);
 		}
 
 		protected void RenderBitmap()
 		{
-			throw new NotImplementedException("DOS11FileSystem.RenderBitmap need checking");
+			SetBlockList(Bitmap.BlockList);
+			for(int i=0; i<Bitmap.BlockList.Count; ++i)
+			{
+				UInt16 blk=Bitmap.BlockList.BlockNums[i];
+				MyImage.BlkPutWordByWordOffset(blk, 1, (UInt16)(i+1));
+				MyImage.BlkPutWordByWordOffset(blk, 2, DOS11Consts.DOS11_BITMAP_WORDS_PER_MAP);
+				MyImage.BlkPutWordByWordOffset(blk, 3, Bitmap.BlockList.BlockNums[0]);
+				// Map i covers blocks 960*i..960*i+959, bit j of word k is block 960*i+16*k+j.
+				for(int k=0; k<DOS11Consts.DOS11_BITMAP_WORDS_PER_MAP; ++k)
+				{
+					UInt16 word=0;
+					for(int j=0; j<16; ++j)
+					{
+						long b=(i*DOS11Consts.DOS11_BITMAP_WORDS_PER_MAP+k)*16+j;
+						if((b<VolumeBlocksCount)&&Bitmap.Used[(int)b])
+							word|=(UInt16)(1<<j);
+					}
+					MyImage.BlkPutWordByWordOffset(blk, k+4, word);
+				}
+			}
 		}
 
 		protected void RenderMFD()
@@ -918,10 +1179,18 @@ neededblocks+=fileblocks;
 				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, (byte)(bitmaps_len+3), 0);
 
 				MFD0BlockNum=MFDBlockList.BlockNums[1];
-				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 1, 401);
-				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 2, mfd2.UFDBlockList.BlockNums[0]);
-				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 3, 9);
-				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 4, 0);
+				// Группа из 4 слов на каждый UFD: UIC ([1,1] = 0401), первый блок, 9, 0.
+				int k=0;
+				foreach(DOSUfd ufd in GenericHelpers.MyCast<DOSUfd>(MFD.Directories))
+				{
+					if(ufd.UFDBlockList.Count==0)
+						continue;
+					MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 1+k, (UInt16)new UIC(ufd.SimpleDirectoryName));
+					MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 2+k, ufd.UFDBlockList.BlockNums[0]);
+					MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 3+k, 9);
+					MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 4+k, 0);
+					k+=4;
+				}
 			}
 			else if(MFDVariety==2)
 			{
@@ -936,7 +1205,7 @@ neededblocks+=fileblocks;
 				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 8, PreallocatedBlockCount);
 				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 9, Interleave);
 				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 10, 0);
-				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 11, (UInt16)Monitor.BlkNum);
+				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 11, fsInfo.MonitorFirstBlock);
 				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 12, 0);
 				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 13, 0);
 				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 14, 0);
@@ -949,42 +1218,80 @@ neededblocks+=fileblocks;
 
 		protected void RenderUFD()
 		{
-			SetBlockList(((DOSUfd)MFD.Directories[0]).UFDBlockList);
+			foreach(DOSUfd ufd in GenericHelpers.MyCast<DOSUfd>(MFD.Directories))
+			{
+				if(ufd.UFDBlockList.Count==0)
+					continue;
+				SetBlockList(ufd.UFDBlockList);
 
 // Записать всю ufd.
-			for(int i=0; i<Files.Count; ++i)
-			{
-				UInt16 entriesPerBlock=CurrentUFDEntriesPerBlock();
-				UInt16 blockInUFD=(UInt16)(fsInfo.UFDFirstBlockN+i/entriesPerBlock);
-				int intraBlockOffset=1+(i%entriesPerBlock)*9; // Первое слово - адрес следующего блока.
-				DOS11File file=Files[i];
-				SetBlockList(file.BlockList);
-				String fileName=StringHelpers.MySubstring(file.Name, 0, 3);
-				MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)intraBlockOffset, fileName.Rad50Encode());
-				fileName=StringHelpers.MySubstring(file.Name, 3, 3);
-				MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)(intraBlockOffset+1), fileName.Rad50Encode());
-				MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)(intraBlockOffset+2), file.OnlyExtension.Rad50Encode());
-				MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)(intraBlockOffset+3), MyDECOS11DOS11.DOS11Date.Encode(file.CreationDateTime.Date));
-				MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)(intraBlockOffset+4), 0);
-				MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)(intraBlockOffset+5), file.BlockList.BlockNums[0]);
-				MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)(intraBlockOffset+6), (UInt16)file.BlockList.BlockNums.Count);
-				UInt16 word7=file.BlockList.BlockNums[file.BlockList.Count-1];
-				MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)(intraBlockOffset+7), word7);
-				MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)(intraBlockOffset+8), 0);
+				int i=0;
+				foreach(DOS11File file in Files)
+				{
+					if(file.Directories[0]!=ufd)
+						continue;
+					UInt16 entriesPerBlock=CurrentUFDEntriesPerBlock();
+					UInt16 blockInUFD=ufd.UFDBlockList.BlockNums[i/entriesPerBlock];
+					int intraBlockOffset=1+(i%entriesPerBlock)*9; // Первое слово - адрес следующего блока.
+					++i;
+					String fileName=StringHelpers.MySubstring(file.Name, 0, 3);
+					MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)intraBlockOffset, fileName.Rad50Encode());
+					fileName=StringHelpers.MySubstring(file.Name, 3, 3);
+					MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)(intraBlockOffset+1), fileName.Rad50Encode());
+					MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)(intraBlockOffset+2), file.OnlyExtension.Rad50Encode());
+					UInt16 contiguousFlag=file.IsContiguous ? (UInt16)0x8000 : (UInt16)0;
+					MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)(intraBlockOffset+3), (UInt16)(MyDECOS11DOS11.DOS11Date.Encode(file.CreationDateTime.Date)|contiguousFlag));
+					MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)(intraBlockOffset+4), 0);
+					if(file.IsContiguous)
+					{
+						MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)(intraBlockOffset+5), (UInt16)file.DataStream.BlkNum);
+						MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)(intraBlockOffset+6), (UInt16)file.DataStream.BlkCount);
+						MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)(intraBlockOffset+7), (UInt16)(file.DataStream.BlkNum+file.DataStream.BlkCount-1));
+					}
+					else
+					{
+						SetBlockList(file.BlockList);
+						MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)(intraBlockOffset+5), file.BlockList.BlockNums[0]);
+						MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)(intraBlockOffset+6), (UInt16)file.BlockList.BlockNums.Count);
+						UInt16 word7=file.BlockList.BlockNums[file.BlockList.Count-1];
+						MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)(intraBlockOffset+7), word7);
+					}
+					MyImage[blockInUFD, (intraBlockOffset+8)*2]=file.ProtectionCode;
+				}
 			}
 		}
 
 		protected virtual void RenderFileData(DOS11File f)
 		{
-			uint filesize=(uint)f.DataStream.Data.Length;
+			byte[] data=f.DataStream.Data.ToArray();
+			if(f.IsContiguous)
+			{
+				MyImage.BlkPutBytes(f.DataStream.BlkNum, 0, data);
+				return;
+			}
+			uint filesize=(uint)data.Length;
 			uint possize=0;
 			for(UInt16 j=0; j<f.BlockList.Count; ++j)
 			{
 				UInt16 outBlock=f.BlockList.BlockNums[j];
-				UInt16 cursize=DOS11Consts.DOS11BlockSize-2;
+				UInt16 cursize=(UInt16)(MyImage.LogicalBlockSize-2); // RS11 layouts have 128-byte blocks
 				if(filesize<cursize)
 					cursize=(UInt16)filesize;
-				MyImage.BlkPutBytes(outBlock, 2, f.DataStream.Data.Bytes);
+				byte[] part=new byte[MyImage.LogicalBlockSize-2];
+				Array.Copy(data, possize, part, 0, cursize);
+				if(DOS11Helpers.ConvertReverseBlockNum(ref outBlock, fsInfo.Parent.HasReverseIO))
+				{
+					// Block written in reverse: data words from word 254 down to 0, link in word 255.
+					byte[] reversed=new byte[part.Length];
+					for(int k=0; k<part.Length; k+=2)
+					{
+						reversed[part.Length-2-k]=part[k];
+						reversed[part.Length-1-k]=part[k+1];
+					}
+					MyImage.BlkPutBytes(outBlock, 0, reversed);
+				}
+				else
+					MyImage.BlkPutBytes(outBlock, 2, part);
 				possize+=cursize;
 				filesize-=cursize;
 			}
@@ -1007,9 +1314,9 @@ neededblocks+=fileblocks;
 				do
 				{
 					block2=MyImage.BlkGetWordByWordOffset(block0, (byte)(blockOffset+3));
-					if(block2>=fsInfo.BlockCount)
+					if(block2>=VolumeBlocksCount)
 					{
-						informator.Warning(String.Format("Bitmap block number '{0}' too high, max {1}", block2, fsInfo.BlockCount), null);
+						informator.Warning(String.Format("Bitmap block number '{0}' too high, max {1}", block2, VolumeBlocksCount), null);
 						break;
 					}
 					if(block2>0)
@@ -1037,7 +1344,7 @@ neededblocks+=fileblocks;
 						MyImage.BlkGetWordByWordOffset(block0, 1)==("00401").Octal()&&
 						MyImage.BlkGetWordByWordOffset(block0, 4)==0)
 				{
-					GetUFD(block0);
+					GetUFD(MyImage.BlkGetWordByWordOffset(block0, 2));
 					DOSUfd tDir=(DOSUfd)MFD.Directories[0];
 					if(fsInfo.UFDBlocksCount!=tDir.UFDBlockList.Count)
 						informator.Warning(String.Format("UFD block count is {0}, but {1} in fsInfo", tDir.UFDBlockList.Count, fsInfo.UFDBlocksCount), null);
@@ -1092,6 +1399,7 @@ neededblocks+=fileblocks;
 					else
 					{
 						informator.Error("No MFD block found, trying access to file system with fsInfo info", null);
+						GetUFD(0);
 						DOSUfd tDir=(DOSUfd)MFD.Directories[0];
 						tDir.UFDBlockList=new DOS11BlockList();
 						GetBlockList(tDir.UFDBlockList, fsInfo.UFDFirstBlockN);
@@ -1168,6 +1476,7 @@ neededblocks+=fileblocks;
 
 		protected void ParseBitmap()
 		{
+			long bitmapEnd=VolumeBlocksCount;
 			UInt16 bitmapBits=0;
 			for(int i=0; i<Bitmap.BlockList.Count; ++i)
 			{
@@ -1196,16 +1505,16 @@ neededblocks+=fileblocks;
 						UInt16 isFreeBlock=MyImage.BlkGetWordByWordOffset(bitmapBlock, (byte)(j+4));
 						for(UInt32 k=0; k<16; ++k)
 						{
-							if(bitmapBits>=fsInfo.BlockCount)
+							if(bitmapBits>=bitmapEnd)
 								break;
 							Bitmap.UsedAsBitMap[bitmapBits]=((isFreeBlock&(1<<(int)k))!=0);
 							++bitmapBits;
 						}
-						if(bitmapBits>=fsInfo.BlockCount)
+						if(bitmapBits>=bitmapEnd)
 							break;
 					}
 				}
-				if(bitmapBits>=fsInfo.BlockCount)
+				if(bitmapBits>=bitmapEnd)
 					break;
 			}
 		}
@@ -1363,7 +1672,7 @@ neededblocks+=fileblocks;
 					UInt16 at0=MyImage.BlkGetWordByWordOffset(i, 0);
 					UInt16 at0Fixed=at0;
 					DOS11Helpers.ConvertReverseBlockNum(ref at0Fixed, fsInfo.Parent.HasReverseIO);
-					UInt16 at255=MyImage.BlkGetWordByWordOffset(i, 0xFF);
+					UInt16 at255=MyImage.BlkGetWordByWordOffset(i, MyImage.LogicalBlockSize/2-1); // last word, also of 128-byte blocks (RS11)
 					UInt16 at255Fixed=at255;
 					DOS11Helpers.ConvertReverseBlockNum(ref at255Fixed, fsInfo.Parent.HasReverseIO);
 					unusedBlocks.Add(new BlockDescr()
@@ -1535,8 +1844,6 @@ neededblocks+=fileblocks;
 			}
 			if(unusedBlocks.Count>0)
 			{
-				if(lafDir==null)
-					lafDir=(DOSUfd)MFD.SearchOrAddDirectory(this, "@LostAndFound@");
 				int firstDiscont=0;
 				int i=1;
 				UInt16 expected=unusedBlocks[firstDiscont].BlockNum;
@@ -1563,6 +1870,9 @@ neededblocks+=fileblocks;
 						ParseFileData(outFile);
 						if(!ArrayHelpers.IsArrayEqual(outFile.DataStream.Data.Bytes, 0))
 						{
+							// Only a found file makes the lost-and-found directory.
+							if(lafDir==null)
+								lafDir=(DOSUfd)MFD.SearchOrAddDirectory(this, "@LostAndFound@");
 							BFileSystem.CheckDoubles(lafDir, outFile);
 							outFile.Directories.Add(lafDir);
 							lafDir.Files.Add(outFile);

@@ -14,9 +14,9 @@ namespace Ru.RenleRen.DEC.FS.PDP11 {
         public override FileSystem FileSystem => FileSystem.BRU1;
         public uint replacable_bad_blocks;
         private readonly Device parentDevice;
-        private BlockDeviceInfo parent;
+        private RecordDeviceInfo parent;
         public Device Device { get; set; }
-        public BlockDeviceInfo Parent {
+        public RecordDeviceInfo Parent {
             get {
                 // Lazy retry covers construction before the device table was available.
                 if (this.parent.IsNull()) this.parentInit();
@@ -40,7 +40,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11 {
         private void parentInit() {
             // Parent stays null when the device table is not loaded; the Parent getter retries the
             // lookup on each read until it succeeds.
-            if (DevicesDescription.DevicesInfo.IsNotNull()) this.parent = (BlockDeviceInfo)DeviceInfoHelper.Search(DevicesDescription.DevicesInfo, this.parentDevice);
+            if (DevicesDescription.DevicesInfo.IsNotNull()) this.parent = (RecordDeviceInfo)DeviceInfoHelper.Search(DevicesDescription.DevicesInfo, this.parentDevice);
         }
     }
 }

@@ -18,8 +18,8 @@ namespace Ru.RenleRen.DEC.FS.PDP11 {
         public uint BlkCount;
 
         public MTBRU1File(BFileSystem parent) : base(parent) {
-            // Every file starts with version ;1, whatever the header holds.
-            this.Version = ";1";
+            // Every file starts with version 1, whatever the header holds.
+            this.Version = "1";
             this.BlkNum = 0;
             this.BlkCount = 0;
         }
@@ -33,9 +33,9 @@ namespace Ru.RenleRen.DEC.FS.PDP11 {
         /// </summary>
         public RecordTypes FileRecordType => ((byte)this.Header.H_DUFAT.Format <= 6) ? this.Header.H_DUFAT.Format : RecordTypes.R_UND;
         /// <summary>
-        /// Attribute values above 15 are reported as undefined in the same way.
+        /// Record attributes keep their five defined bits (FD_FTN to FD_MSBRCW).
         /// </summary>
-        public RecordAttributes FileRecordAttributes => ((byte)this.Header.H_DUFAT.F_RATT <= 15) ? this.Header.H_DUFAT.F_RATT : RecordAttributes.FD_UND;
+        public RecordAttributes FileRecordAttributes => (RecordAttributes)((byte)this.Header.H_DUFAT.F_RATT & 0x1F);
         public ushort RecordSize => this.Header.H_DUFAT.F_RSIZ;
         /// <summary>
         /// A zero highest block falls back to the header length, so an unset field still gives a
@@ -43,10 +43,9 @@ namespace Ru.RenleRen.DEC.FS.PDP11 {
         /// </summary>
         public uint HighestBlockNo => (this.Header.H_DUFAT.F_HIBK == 0) ? this.Header.Length : this.Header.H_DUFAT.F_HIBK;
         /// <summary>
-        /// A zero end-of-file block falls back to one past the header length, e.g. length 5 gives
-        /// block 6.
+        /// F_EFBK of zero means an empty file, as EffectiveLength reads it.
         /// </summary>
-        public uint EOFBlockNo => (this.Header.H_DUFAT.F_EFBK == 0) ? this.Header.Length+1 : this.Header.H_DUFAT.F_EFBK;
+        public uint EOFBlockNo => this.Header.H_DUFAT.F_EFBK;
         public ushort FirstFreeByte => this.Header.H_DUFAT.F_FFBY;
         public long EffectiveLength => this.Header.EffectiveLength;
         public ushort RevisionNo => this.Header.I_RVNO;

@@ -1,6 +1,7 @@
 using Ru.RenleRen.Common;
 using Ru.RenleRen.Common.Devices;
 using Ru.RenleRen.Common.FS;
+using Ru.RenleRen.Common.FS.Images;
 using Ru.RenleRen.Helpers;
 using Ru.RenleRen.Support.Interfaces;
 using Ru.RenleRen.Support.SupportLibs;

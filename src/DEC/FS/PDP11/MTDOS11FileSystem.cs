@@ -51,7 +51,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
         //  FileSystem
 
         public override FileSystem FileSystem => FileSystem.DOS11;
-        public override Common.FS.Stream Streams => Common.FS.Stream.Data;
+        public override Ru.RenleRen.Common.FS.Stream Streams => Ru.RenleRen.Common.FS.Stream.Data;
         public override int FilesCount => Files.Count;
 
         public MTDOS11FileSystem(
@@ -157,7 +157,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
                             Files.Add(currentFile);
                             // Each header starts an empty valid data stream, so a file with no
                             // data records still has one.
-                            currentFile.DataStream = new BSimpleBlocksStream() {Type = Common.FS.Stream.Data, IsValid = true};
+                            currentFile.DataStream = new BSimpleBlocksStream() {Type = Ru.RenleRen.Common.FS.Stream.Data, IsValid = true};
 
                             BlockDesc.Set(MyImage.CurrentBlockNum,
                                           $"{MyImage.Offset} : {MyImage.CurrentBlock.Length} Header of '{currentFile.FullName}'");
@@ -313,7 +313,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 
                 MTDOS11File uFile = new(this)
                 {
-                    Name = fileName, Extension = "." + fileExtension, Version = "1",
+                    Name = fileName, Extension = fileExtension, Version = "1",
                     CreationDateTime = WDateTime.Convert(hostFileDate.Date)
                 };
                 // Dates are held to the 1970..1999 range, e.g. a file from 2021 is stored as 1999.
@@ -328,7 +328,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 
                 uFile.DataStream = new BSimpleBlocksStream()
                 {
-                    Type = Common.FS.Stream.Data, Data = new SimpleBlocksImage()
+                    Type = Ru.RenleRen.Common.FS.Stream.Data, Data = new SimpleBlocksImage()
                 };
                 // The whole payload goes into one record, unlike Put(BFile), which splits it into
                 // 512-byte records.
@@ -397,9 +397,9 @@ namespace Ru.RenleRen.DEC.FS.PDP11
                     //  Normal user directory
                     string fName = file.FileName;
                     WDateTime fDate = file.CreationDateTime;
-                    Common.FS.Stream fType = Common.FS.Stream.Data;
+                    Ru.RenleRen.Common.FS.Stream fType = Ru.RenleRen.Common.FS.Stream.Data;
                     byte[] fData = null;
-                    BFileStream stream = file.GetStream(Common.FS.Stream.Data);
+                    BFileStream stream = file.GetStream(Ru.RenleRen.Common.FS.Stream.Data);
 
                     if ( stream.IsNotNull() )
                     {
@@ -498,7 +498,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
                                 Files.Add(uFile);
                                 foreach ( BFileStream cfStream in file.Streams )
                                 {
-                                    if ( cfStream.Type == Common.FS.Stream.Data )
+                                    if ( cfStream.Type == Ru.RenleRen.Common.FS.Stream.Data )
                                     {
                                         fType = stream.Type;
                                         if ( uFile.DataStream.IsNotNull() )
@@ -509,7 +509,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 
                                         uFile.DataStream = new()
                                         {
-                                            Type = Common.FS.Stream.Data, IsValid = true
+                                            Type = Ru.RenleRen.Common.FS.Stream.Data, IsValid = true
                                         };
 
                                         BSimpleBlocksStream dataStream = uFile.DataStream;
@@ -661,7 +661,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
                                                           out fileExtension);
         }
 
-        public override string[] FileOrder() => DOS11Consts.DOS11FileOrder;
+        public override string[] FileOrder() => MTDOS11Consts.MTDOS11FileOrder;
 
         //  ---
 
@@ -684,7 +684,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
                 content.Add($@"File[{fi}]={file.FullNameWithDoubleCount}");
             }
 
-            outFile.TextStream = new BTextStream {Type = Common.FS.Stream.Text};
+            outFile.TextStream = new BTextStream {Type = Ru.RenleRen.Common.FS.Stream.Text};
             outFile.TextStream.Data.Add(content);
             outFile.TextStream.IsValid = true;
         }
@@ -698,7 +698,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
                 content.Add(file.FullNameWithDoubleCount);
             }
 
-            outFile.TextStream = new BTextStream {Type = Common.FS.Stream.Text};
+            outFile.TextStream = new BTextStream {Type = Ru.RenleRen.Common.FS.Stream.Text};
             outFile.TextStream.Data.Add(content);
             outFile.TextStream.IsValid = true;
         }
@@ -738,7 +738,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
             // Adds the per-record descriptions gathered during Parse.
             BlockDesc.Render(content, BadBlocks);
 
-            outFile.TextStream = new BTextStream {Type = Common.FS.Stream.Text};
+            outFile.TextStream = new BTextStream {Type = Ru.RenleRen.Common.FS.Stream.Text};
             outFile.TextStream.Data.Add(content);
             outFile.TextStream.IsValid = true;
         }

@@ -155,8 +155,8 @@ namespace Ru.RenleRen.DEC.FS.PDP11
     public ODS1File(BFileSystem parent)
       : base(parent)
     {
-      // A new file starts at version ";1" until set otherwise.
-      Version = ";1";
+      // A new file starts at version 1 until set otherwise.
+      Version = "1";
       BlkNum = 0U;
       BlkCount = 0U;
     }
@@ -166,14 +166,14 @@ namespace Ru.RenleRen.DEC.FS.PDP11
     public String FileProtection { get { return Header.H_FPRO.Protection; } }
     public Byte[] FileAttributes { get { return Header.H_UFAT; } }
     /// <summary>
-    /// Any stored format code above R_UND is reported as R_UND, so callers never see a value
+    /// Any stored format code above R_STMCR is reported as R_UND, so callers never see a value
     /// outside the enumeration.
     /// </summary>
-    public DEC.OS.PDP11.RSXMPl.RSXMAC.RecordTypes FileRecordType { get { return (Byte) Header.H_DUFAT.Format > (Byte) DEC.OS.PDP11.RSXMPl.RSXMAC.RecordTypes.R_UND ? DEC.OS.PDP11.RSXMPl.RSXMAC.RecordTypes.R_UND : Header.H_DUFAT.Format; } }
+    public DEC.OS.PDP11.RSXMPl.RSXMAC.RecordTypes FileRecordType { get { return (Byte) Header.H_DUFAT.Format > (Byte) DEC.OS.PDP11.RSXMPl.RSXMAC.RecordTypes.R_STMCR ? DEC.OS.PDP11.RSXMPl.RSXMAC.RecordTypes.R_UND : Header.H_DUFAT.Format; } }
     /// <summary>
-    /// Record attributes above FD_UND collapse to FD_UND in the same way as the record type.
+    /// Record attributes keep their five defined bits (FD_FTN to FD_MSBRCW).
     /// </summary>
-    public DEC.OS.PDP11.RSXMPl.RSXMAC.RecordAttributes FileRecordAttributes { get { return (Byte) Header.H_DUFAT.F_RATT > (Byte) DEC.OS.PDP11.RSXMPl.RSXMAC.RecordAttributes.FD_UND ? DEC.OS.PDP11.RSXMPl.RSXMAC.RecordAttributes.FD_UND : Header.H_DUFAT.F_RATT; } }
+    public DEC.OS.PDP11.RSXMPl.RSXMAC.RecordAttributes FileRecordAttributes { get { return (DEC.OS.PDP11.RSXMPl.RSXMAC.RecordAttributes) ((Byte) Header.H_DUFAT.F_RATT & 0x1F); } }
 
     public UInt16 RecordSize { get { return Header.H_DUFAT.F_RSIZ; } }
     /// <summary>
@@ -182,10 +182,9 @@ namespace Ru.RenleRen.DEC.FS.PDP11
     /// </summary>
     public UInt32 HighestBlockNo { get { return Header.H_DUFAT.F_HIBK == 0 ? Header.Length : Header.H_DUFAT.F_HIBK; } }
     /// <summary>
-    /// F_EFBK of zero counts as unset; the end of file then falls one block past Length, e.g.
-    /// Length 10 gives block 11.
+    /// F_EFBK of zero means an empty file, as EffectiveLength reads it.
     /// </summary>
-    public UInt32 EOFBlockNo { get { return Header.H_DUFAT.F_EFBK == 0 ? Header.Length + 1 : Header.H_DUFAT.F_EFBK; } }
+    public UInt32 EOFBlockNo { get { return Header.H_DUFAT.F_EFBK; } }
     public UInt16 FirstFreeByte { get { return Header.H_DUFAT.F_FFBY; } }
     public Int64 EffectiveLength { get { return Header.EffectiveLength; } }
     public UInt16 RevisionNo { get { return Header.I_RVNO; } }

@@ -178,7 +178,7 @@ namespace Ru.RenleRen.DEC.OS.PDP11.RSXMPl.RSXMAC
 			}
 		}
 
-		public string I_FileName => this.I_FNAM + "." + this.I_FTYP + ";" + this.I_FVER.ToString();
+		public string I_FileName => this.I_FNAM + "." + this.I_FTYP + ";" + this.I_FVER.Octal(1);
 
 		/// <summary>
 		/// This fills the static offset markers such as S_HDHD and S_IDHD from the layout
@@ -280,7 +280,8 @@ namespace Ru.RenleRen.DEC.OS.PDP11.RSXMPl.RSXMAC
 
 		/// <summary>
 		/// The VBN is 0-based here because pos starts at 0. Pointers are walked in the same order
-		/// as GetRP, and each one covers the range [pos, pos+count).
+		/// as GetRP, and each one covers the range [pos, pos+count); RPCount and GetRP include the
+		/// extension headers.
 		/// </summary>
 		public static UInt32 VBNtoLBN(ODS1FileHeader masterHeader, List<ODS1FileHeader> fileHeaders, UInt32 vbn)
 		{
@@ -298,22 +299,6 @@ namespace Ru.RenleRen.DEC.OS.PDP11.RSXMPl.RSXMAC
 						return addr;
 					}
 					pos += qua;
-				}
-				for (Int32 h = 0; h < fileHeaders.Count; h++)
-				{
-					// The walk stops at the first invalid extension header, so VBNs at or past it
-					// are reported out of range.
-					if (!fileHeaders[h].IsValid) { break; }
-					for (Byte n = 0; n < fileHeaders[h].RPCount; n++)
-					{
-						var (addr, qua) = fileHeaders[h].GetRP(n);
-						if (pos <= vbn && vbn < pos + qua)
-						{
-							addr += vbn - pos;
-							return addr;
-						}
-						pos += qua;
-					}
 				}
 			}
 			throw new ArgumentOutOfRangeException(nameof(vbn), "VBN No out of range");
@@ -398,10 +383,10 @@ namespace Ru.RenleRen.DEC.OS.PDP11.RSXMPl.RSXMAC
 			{
 				sb.AppendLine("File Creation Date/Time        :");
 			}
-			sb.AppendLine("File Revision Date/Time        : " + header.I_RVDTTI.Date + " " + header.I_RVDTTI.HourMin);
+			sb.AppendLine("File Revision Date/Time        :" + (header.I_RVDTTI.IsNotNull() ? " " + header.I_RVDTTI.Date + " " + header.I_RVDTTI.HourMin : string.Empty));
 			String res4 = (header.I_RVNO > 0) ? ((header.I_RVNO).ToString() + ".") : string.Empty;
 			sb.AppendLine("File Revision No               : " + res4);
-			sb.AppendLine("File Expiration Date           : " + header.I_EXDT.Date);
+			sb.AppendLine("File Expiration Date           :" + (header.I_EXDT.IsNotNull() ? " " + header.I_EXDT.Date : string.Empty));
 			sb.AppendLine();
 			sb.AppendLine("Extension Segment No           : " + header.M_ESQN);
 			sb.AppendLine("Extension Relative Volume No   : " + header.M_ERVN);

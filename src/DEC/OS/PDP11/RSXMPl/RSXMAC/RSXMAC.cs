@@ -148,9 +148,8 @@ namespace Ru.RenleRen.DEC.OS.PDP11.RSXMPl.RSXMAC
       // Organization code 0 yields no prefix and no parentheses, so plain sequential files show
       // only the record format.
       get {
-        // Labels are shifted against the flags: REL prints "Sequential", IDX "RMSRelative", DIR
-        // "RMSHashed"; any other high nibble prints "Unknown".
-        String o = IsR_RMS_SEQ ? String.Empty : IsR_RMS_REL ? "Sequential (" : IsR_RMS_IDX ? "RMSRelative (" : IsR_RMS_DIR ? "RMSHashed (" : "Unknown (";
+        // Any other high nibble prints "Unknown".
+        String o = IsR_RMS_SEQ ? String.Empty : IsR_RMS_REL ? "Relative (" : IsR_RMS_IDX ? "Indexed (" : IsR_RMS_DIR ? "Hashed (" : "Unknown (";
         // Format codes outside the known set fall back to "Undefined", the same text as R_UND.
         String i = IsR_UND ? "Undefined" : IsR_FIX ? "Fixed Length" : IsR_VAR ? "Variable Length" : IsR_SEQ ? "Sequential" : IsR_STM ? "Stream" : IsR_STMLF ? "StreamLF" : IsR_STMCR ? "StreamCR" : "Undefined";
         // A closing parenthesis is added only when a prefix was emitted, keeping the brackets

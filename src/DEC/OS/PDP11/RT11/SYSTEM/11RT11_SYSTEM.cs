@@ -1,7 +1,6 @@
 using System;
 using Ru.RenleRen.Helpers;
 using Ru.RenleRen.Support.Converters;
-using Ru.RenleRen.Support.Extensions;
 using Ru.RenleRen.Support.Interfaces;
 using Ru.RenleRen.Types;
 using Ru.RenleRen.Types.MappedArrays.Attributes;

@@ -1,0 +1,164 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Ru.RenleRen.Common.Devices;
+using Ru.RenleRen.Common.FS;
+using Xunit;
+
+namespace Ru.RenleRen.Tests
+{
+    // The program's start and the commands that every file system shares.
+    public class ProgramTests
+    {
+        private static byte[] Bytes(int count, int seed) => Enumerable.Range(0, count).Select(i => (byte)(i * 5 + seed)).ToArray();
+
+        private static string Log(Run r, string name) => File.ReadAllText(r.Path(name), Encoding.Unicode);
+
+        private static Run WithFiles()
+        {
+            var r = new Run();
+            r.Write("in/HELLO.TXT", Encoding.ASCII.GetBytes("hello\r\n"));
+            r.Write("in/DATA.BIN", Bytes(1500, 1));
+            return r;
+        }
+
+        [Theory]
+        [InlineData("-help")]
+        [InlineData("-?")]
+        public void HelpListsDevicesAndTheExample(string option)
+        {
+            using var r = new Run();
+            var (code, output) = r.Exec(option);
+            Assert.Equal(1, code);
+            Assert.Contains("TU58,CPM8,RX01", output);
+            Assert.Contains("-unpack", output);
+            Assert.Contains("rt11", output);
+        }
+
+        [Fact]
+        public void CommandFileJoinsLinesNestsAndReportsLoops()
+        {
+            using var r = WithFiles();
+            r.Write("a.cmd", Encoding.ASCII.GetBytes("; packs and lists\n-pack in t.dsk &\n  TU58 rt11\n@b.cmd\n"));
+            r.Write("b.cmd", Encoding.ASCII.GetBytes("-directory t.dsk TU58 rt11\n@a.cmd\n"));
+            r.Exec("@a.cmd");
+            Assert.Contains("HELLO .TXT", Log(r, "t.dsk.Dir.MyLog.txt"));
+            Assert.Contains("reference from " + r.Path("a.cmd"), Log(r, "!Log.txt"));
+        }
+
+        [Fact]
+        public void ErrorLogsMarkBadBlocksInTheVolumeInfo()
+        {
+            using var r = WithFiles();
+            r.Exec("-pack", "in", "rx.dsk", "RX01", "rt11");
+            // The one-line map: a character other than '3' is a bad physical block.
+            r.Write("one.map", Encoding.ASCII.GetBytes(new string('3', 70) + "1" + new string('3', 20)));
+            // The FluxEngine table: track 2 of head 0 bad in every sector.
+            var table = new[] { "Tracks ->           1", "H.SS 01234567890123" }
+                .Concat(Enumerable.Range(1, 26).Select(s => $"0.{s,2} ..X...........")).Append("Good sectors: 1");
+            r.Write("flux.log", Encoding.ASCII.GetBytes(string.Join("\n", table) + "\n"));
+            r.Write("rx.MAP", Encoding.ASCII.GetBytes(new string('3', 70) + "1"));
+
+            r.Exec("-errlog", "one.map", "-unpack", "rx.dsk", "o1", "RX01", "rt11");
+            r.Exec("-errlog", "flux.log", "-unpack", "rx.dsk", "o2", "RX01", "rt11");
+            r.Exec("-errlog", "-unpack", "rx.dsk", "o3", "RX01", "rt11");
+
+            string Info(string dir) => File.ReadAllText(r.Path(dir + "/@MetaFiles@/$VOLUME.INF"));
+            Assert.Matches(@"Physical block  N   70 .*!! bad block !!\r?\n", Info("o1"));
+            Assert.Matches(@"Physical block  N   70 .*!! bad block !! 2 0 19\r?\n", Info("o2"));
+            Assert.Matches(@"Physical block  N   70 .*!! bad block !!\r?\n", Info("o3"));
+        }
+
+        [Fact]
+        public void SizeEnlargesATU58ImageAndIsRefusedOnFixedDevices()
+        {
+            using var r = WithFiles();
+            r.Exec("-size", "1M", "-pack", "in", "big.dsk", "TU58", "rt11");
+            Assert.Equal(1024 * 1024, new FileInfo(r.Path("big.dsk")).Length);
+            Assert.Matches(@" 20\d\d Free blocks", Log(r, "big.dsk.Pack.MyLog.txt"));
+
+            var (code, output) = r.Exec("-size", "1M", "-pack", "in", "rx.dsk", "RX01", "rt11");
+            Assert.Equal(1, code);
+            Assert.Contains("only for devices with variable size", output);
+        }
+
+        [Fact]
+        public void CassetteAndMagtapeConvertSqueezeAndList()
+        {
+            using var r = WithFiles();
+            r.Exec("-pack", "in", "c.tap", "TU60", "caps11");
+            r.Exec("-from", "c.tap", "TU60", "caps11", "-to", "m.tap", "Tape", "dos11");
+            r.Exec("-from", "m.tap", "Tape", "dos11", "-to", "out", "Path", "winfs");
+            Assert.Equal(Bytes(1500, 1), File.ReadAllBytes(r.Path("out/[1,1]/DATA.BIN")));
+            // A device of another kind keeps its own standard size.
+            r.Exec("-from", "m.tap", "Tape", "dos11", "-to", "t.dsk", "TU58", "rt11");
+            Assert.Equal(512 * 512, new FileInfo(r.Path("t.dsk")).Length);
+
+            var before = File.ReadAllBytes(r.Path("c.tap"));
+            r.Exec("-squeeze", "c.tap", "TU60", "caps11");
+            Assert.Equal(before, File.ReadAllBytes(r.Path("c.tap")));
+            r.Exec("-directory", "c.tap", "TU60", "caps11");
+            Assert.Contains("HELLO .TXT     1", Log(r, "c.tap.Dir.MyLog.txt"));
+            // The closing sentinel follows a tape mark, so it is no data of the last file.
+            Assert.Equal(new byte[] { 0, 0, 0, 0, 32, 0, 0, 0 }, before.Skip(before.Length - 44).Take(8).ToArray());
+        }
+
+        [Fact]
+        public void DevicesConvertWithoutFileSystemsIntoSections()
+        {
+            using var r = WithFiles();
+            r.Exec("-pack", "in", "rx.dsk", "RX01", "rt11");
+            // RX01 interleave is undone in a plain disk image, which then reads as RT-11.
+            r.Exec("-from", "rx.dsk", "RX01", "-to", "plain.dsk", "Disk");
+            r.Exec("-directory", "plain.dsk", "Disk", "rt11");
+            Assert.Contains("HELLO .TXT", Log(r, "plain.dsk.Dir.MyLog.txt"));
+            Assert.NotEqual(File.ReadAllBytes(r.Path("rx.dsk")), File.ReadAllBytes(r.Path("plain.dsk")));
+
+            r.Exec("-pack", "in", "tu.dsk", "TU58", "rt11");
+            r.Exec("-from", "tu.dsk", "TU58", "-to", "du.dsk", "Disk", "du[1]");
+            r.Exec("-directory", "du.dsk", "Disk", "du[1:rt11]");
+            Assert.Contains("HELLO .TXT", Log(r, "du.dsk.du.s001.Dir.MyLog.txt"));
+            Assert.Equal(2 * 32 * 1024 * 1024, new FileInfo(r.Path("du.dsk")).Length);
+        }
+
+        [Fact]
+        public void ErrorsAUserMeets()
+        {
+            using var r = WithFiles();
+            r.Exec("-directory", "in", "Path", "winfs");
+            Assert.Contains("DATA.BIN", Log(r, "in.Dir.MyLog.txt"));
+
+            Assert.Contains("does not exists", r.Exec("-unpack", "none.dsk", "o", "TU58", "rt11").Output);
+            Assert.Contains("Unknown MakeUnpack file system 'XX11'", r.Exec("-unpack", "none.dsk", "o", "XX11", "rt11").Output);
+            Assert.Contains("Less than 2 arguments", r.Exec("-unpack", "none.dsk").Output);
+        }
+
+        [Theory]
+        [InlineData("0..3:rt11,boot", 2, 0, 3, "", true)]
+        [InlineData("5..2:", 1, 5, 2, "", false)]
+        [InlineData("all", 1, -1, -1, "", true)]
+        public void SectionFiltersParse(string text, int count, int from, int to, string error, bool fsNotSet)
+        {
+            var (ok, message, filters, notSet) = text.GetSectionFilters();
+            Assert.True(ok);
+            Assert.Equal(error, message);
+            Assert.Equal(count, filters.Length);
+            Assert.Equal(from, filters[0].FromIndex);
+            Assert.Equal(to, filters[0].ToIndex);
+            Assert.Equal(text.StartsWith("0") ? FileSystem.RT11 : FileSystem.NONE, filters[0].FileSystem);
+            Assert.Equal(fsNotSet && text == "all", notSet[0]);
+        }
+
+        [Theory]
+        [InlineData("1:2:3", "Section '1:2:3' not supported")]
+        [InlineData("1:foo", "Section file system not supported 'foo'")]
+        [InlineData("1..2..3", "Sections range not supported '1..2..3'")]
+        public void SectionFiltersRefuse(string text, string error)
+        {
+            var (ok, message, _, _) = text.GetSectionFilters();
+            Assert.False(ok);
+            Assert.Equal(error, message);
+        }
+    }
+}
