@@ -114,6 +114,9 @@ namespace Ru.RenleRen.Tests
             r.Exec("-directory", "plain.dsk", "Disk", "rt11");
             Assert.Contains("HELLO .TXT", Log(r, "plain.dsk.Dir.MyLog.txt"));
             Assert.NotEqual(File.ReadAllBytes(r.Path("rx.dsk")), File.ReadAllBytes(r.Path("plain.dsk")));
+            // Back again, with the plain image's last block held only in part.
+            r.Exec("-from", "plain.dsk", "Disk", "-to", "back.dsk", "RX01");
+            Assert.Equal(File.ReadAllBytes(r.Path("rx.dsk")), File.ReadAllBytes(r.Path("back.dsk")));
 
             r.Exec("-pack", "in", "tu.dsk", "TU58", "rt11");
             r.Exec("-from", "tu.dsk", "TU58", "-to", "du.dsk", "Disk", "du[1]");

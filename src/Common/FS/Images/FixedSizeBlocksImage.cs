@@ -293,7 +293,8 @@ namespace Ru.RenleRen.Common.FS.Images
 
         public LongArray<byte> BlkGetLongPhysicalBlocks(long startBlock, long blockCount = 1)
         {
-            return data.ToLongArray(startBlock * PhysicalBlockSize, blockCount * PhysicalBlockSize);
+            // A last block that the image holds only in part is read up to the image's end.
+            return data.ToLongArray(startBlock * PhysicalBlockSize, Math.Min(blockCount * PhysicalBlockSize, Length - startBlock * PhysicalBlockSize));
         }
 
         /// <summary>
