@@ -53,18 +53,6 @@ namespace Ru.RenleRen.DEC.FS.PDP11
     /// <summary>Default volume label.</summary>
     protected const String DefaultVolumeName = "ODS1";
 
-    // Record types and attributes of the FCS user attribute area.
-    protected const Byte R_FIX = 1;
-    protected const Byte R_VAR = 2;
-    protected const Byte R_SEQ = 3;
-    protected const Byte FD_FTN = 1;
-    protected const Byte FD_CR = 2;
-    protected const Byte FD_PRN = 4;
-    protected const Byte FD_BLK = 8;
-    // Characteristics bytes.
-    protected const Byte UC_CON = 0x80;
-    protected const Byte SC_DIR = 0x20;
-
     /// <summary>Names of the reserved files 1..5.</summary>
     protected static readonly String[] ReservedNames = { "INDEXF.SYS", "BITMAP.SYS", "BADBLK.SYS", "000000.DIR", "CORIMG.SYS" };
 
@@ -447,7 +435,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
       {
         Byte[] template = HeaderBytes(f.HeaderStream.Data.ToArray());
         RenderEntry e = new RenderEntry { Name = f.Name, Type = f.OnlyExtension, Version = VersionNumber(f.Version), Template = template, Image = f.ImageStream.Data.ToArray() };
-        e.Contiguous = (template[12] & UC_CON) != 0;
+        e.Contiguous = ((F_UCHA)template[12] & F_UCHA.UC_CON) != 0;
         fileEntries[f] = e;
         entries.Add(e);
       }
@@ -558,11 +546,11 @@ namespace Ru.RenleRen.DEC.FS.PDP11
         if (e.Template.IsNull())
         {
           Byte[] ufat = new Byte[32];
-          ufat[0] = R_FIX;
+          ufat[0] = (Byte)RecordTypes.R_FIX;
           PutWord(ufat, 2, e.IsDirectory ? DirRecordSize : BlockSize);
           Int64 length = e.IsDirectory ? DirectoryLength(e.Image) : (Int64)e.Blocks * BlockSize;
           SetEndOfFile(ufat, 0, length);
-          e.Template = MakeTemplate(e.Owner, e.Protection, (Byte)(e.Contiguous ? UC_CON : 0), (Byte)(e.IsDirectory ? SC_DIR : 0), ufat, e.Name, e.Type, 1, now);
+          e.Template = MakeTemplate(e.Owner, e.Protection, (Byte)(e.Contiguous ? F_UCHA.UC_CON : 0), (Byte)(e.IsDirectory ? F_SCHA.SC_DIR : 0), ufat, e.Name, e.Type, 1, now);
         }
         SetIdent(e.Template, e.Name, e.Type, e.Version);
         PutDWord(e.Template, 14 + 4, e.Blocks);
@@ -849,7 +837,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
       else
       {
         Byte[] ufat = new Byte[32];
-        ufat[0] = R_FIX;
+        ufat[0] = (Byte)RecordTypes.R_FIX;
         PutWord(ufat, 2, BlockSize);
         SetEndOfFile(ufat, 0, data.Length);
         UInt16 owner = UfdUic(ufd);
@@ -1219,15 +1207,15 @@ namespace Ru.RenleRen.DEC.FS.PDP11
     /// </summary>
     protected internal static Byte[] DecodeData(Byte[] header, Byte[] image)
     {
-      Byte rtyp = (Byte)(header[14] & 0x0F);
-      Byte ratt = header[15];
+      RecordTypes rtyp = (RecordTypes)(header[14] & 0x0F);
+      RecordAttributes ratt = (RecordAttributes)header[15];
       Int32 rsiz = GetWord(header, 16);
       UInt32 efbk = GetDWord(header, 22);
       Int64 eof = efbk > 0 ? (efbk - 1) * (Int64)BlockSize + GetWord(header, 26) : 0;
       eof = Math.Min(eof, image.Length);
-      Boolean isCC = (ratt & (FD_FTN | FD_CR | FD_PRN)) != 0;
-      Boolean isBlk = (ratt & FD_BLK) != 0;
-      if (rtyp == R_FIX && !isCC || rtyp != R_FIX && rtyp != R_VAR && rtyp != R_SEQ)
+      Boolean isCC = (ratt & (RecordAttributes.FD_FTN | RecordAttributes.FD_CR | RecordAttributes.FD_PRN)) != 0;
+      Boolean isBlk = (ratt & RecordAttributes.FD_BLK) != 0;
+      if (rtyp == RecordTypes.R_FIX && !isCC || rtyp != RecordTypes.R_FIX && rtyp != RecordTypes.R_VAR && rtyp != RecordTypes.R_SEQ)
         return image.Take((Int32)eof).ToArray();
 
       MemoryStream result = new MemoryStream();
@@ -1235,7 +1223,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
       while (pos < eof)
       {
         Int32 count;
-        if (rtyp == R_FIX)
+        if (rtyp == RecordTypes.R_FIX)
         {
           count = rsiz;
           if (count == 0 || isBlk && pos % BlockSize + count > BlockSize)
@@ -1263,12 +1251,12 @@ namespace Ru.RenleRen.DEC.FS.PDP11
         Int32 start = (Int32)pos;
         Int32 length = count;
         pos += count + (count & 1);
-        if (rtyp == R_SEQ)
+        if (rtyp == RecordTypes.R_SEQ)
         {
           start += Math.Min(2, length);
           length -= Math.Min(2, length);
         }
-        if ((ratt & FD_FTN) != 0 && length > 0)
+        if ((ratt & RecordAttributes.FD_FTN) != 0 && length > 0)
         {
           Byte cc = image[start];
           if (cc == (Byte)'0')
@@ -1294,9 +1282,9 @@ namespace Ru.RenleRen.DEC.FS.PDP11
     /// </summary>
     protected internal static Byte[] EncodeData(Byte[] header, Byte[] data)
     {
-      Byte rtyp = (Byte)(header[14] & 0x0F);
-      Byte ratt = header[15];
-      if ((rtyp != R_VAR && rtyp != R_SEQ) || (ratt & FD_CR) == 0)
+      RecordTypes rtyp = (RecordTypes)(header[14] & 0x0F);
+      RecordAttributes ratt = (RecordAttributes)header[15];
+      if ((rtyp != RecordTypes.R_VAR && rtyp != RecordTypes.R_SEQ) || (ratt & RecordAttributes.FD_CR) == 0)
         return data;
       MemoryStream result = new MemoryStream();
       Int32 start = 0;
@@ -1309,8 +1297,8 @@ namespace Ru.RenleRen.DEC.FS.PDP11
           end = data.Length;
         if (end > start && data[end - 1] == 13)
           end--;
-        Int32 count = end - start + (rtyp == R_SEQ ? 2 : 0);
-        if ((ratt & FD_BLK) != 0 && result.Length % BlockSize + 2 + count > BlockSize)
+        Int32 count = end - start + (rtyp == RecordTypes.R_SEQ ? 2 : 0);
+        if ((ratt & RecordAttributes.FD_BLK) != 0 && result.Length % BlockSize + 2 + count > BlockSize)
         {
           if (result.Length % BlockSize <= BlockSize - 2)
           {
@@ -1322,7 +1310,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
         }
         result.WriteByte((Byte)count);
         result.WriteByte((Byte)(count >> 8));
-        if (rtyp == R_SEQ)
+        if (rtyp == RecordTypes.R_SEQ)
         {
           seq++;
           result.WriteByte((Byte)seq);
