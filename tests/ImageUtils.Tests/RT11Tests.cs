@@ -80,6 +80,10 @@ namespace Ru.RenleRen.Tests
         [InlineData("RX02")]
         [InlineData("TU58")]
         [InlineData("RL02")]
+        [InlineData("OSA0")]
+        [InlineData("OSA1")]
+        [InlineData("Apple0")]
+        [InlineData("Apple1")]
         public void PackListUnpackRepack(string device)
         {
             using var r = new Run();
@@ -192,6 +196,25 @@ namespace Ru.RenleRen.Tests
             Assert.Equal(504 - before[0].Length - before[2].Length, d[2].Length);
         }
 
+        [Fact]
+        public void SqueezeKeepsTheSegmentsAndHomeBlockOfTheVolume()
+        {
+            using var r = new Run();
+            for (int i = 0; i < 100; i++)
+                Put(r, $"in/F{i:D3}.DAT", Pattern(10, i));
+            // A 512-block volume of 31 segments, squeezed as a TU58 (whose row gives 1), with names of its own.
+            r.Exec("-size", "256K", "-pack", "in", "v.dsk", "Disk", "rt11");
+            var img = File.ReadAllBytes(r.Path("v.dsk"));
+            const string names = "MYVOL       OWNER       DECRT11X    ";
+            Encoding.ASCII.GetBytes(names).CopyTo(img, 512 + 472);
+            File.WriteAllBytes(r.Path("v.dsk"), img);
+            r.Exec("-squeeze", "v.dsk", "TU58", "rt11");
+            var after = File.ReadAllBytes(r.Path("v.dsk"));
+            Assert.Equal(101, Entries(after).Count);
+            Assert.Equal(31, W(after, 6, 0));
+            Assert.Equal(names, Encoding.ASCII.GetString(after, 512 + 472, 36));
+        }
+
         [Theory]
         [InlineData("TU60", "caps11")]
         [InlineData("Tape", "dos11")]
@@ -228,6 +251,28 @@ namespace Ru.RenleRen.Tests
         }
 
         [Fact]
+        public void RX01VolumeHasTheBlocksOfTheDeviceRow()
+        {
+            using var r = new Run();
+            var data = Pattern(486 * 512, 6);
+            Put(r, "in/BIG.DAT", data);
+            Put(r, "over/BIG.DAT", Pattern(487 * 512, 6));
+            r.Exec("-pack", "in", "v.dsk", "RX01", "rt11");
+            r.Exec("-pack", "over", "w.dsk", "RX01", "rt11");
+            Assert.Contains("Disk full", Logs(r));
+            // A block is 4 logical sectors; sector L lies on track L/26+1, 2:1 interleave, skew 6.
+            var phys = File.ReadAllBytes(r.Path("v.dsk"));
+            var img = Enumerable.Range(0, 494 * 4).SelectMany(l =>
+            {
+                int t = l / 26, s = l % 26, o = ((t + 1) * 26 + ((2 * s + (s >= 13 ? 1 : 0)) % 26 + 6 * t) % 26) * 128;
+                return phys[o..(o + 128)];
+            }).ToArray();
+            var d = Entries(img);
+            Assert.Equal(new long[] { 8, 486, 494 }, new[] { d[0].Start, d[0].Length, d[1].Start + d[1].Length });
+            Assert.Equal(data, img.Skip(8 * 512).Take(486 * 512));
+        }
+
+        [Fact]
         public void HelpExampleUnpacksFromTheDefaultDevice()
         {
             using var r = new Run();
@@ -242,6 +287,7 @@ namespace Ru.RenleRen.Tests
         [InlineData("full volume", "Disk full")]
         [InlineData("full directory", "Directory full")]
         [InlineData("duplicate", "Duplicate filename")]
+        [InlineData("radix-50 duplicate", "Duplicate filename A%B.TXT")]
         [InlineData("sub-folder", "RT11FileSystem does not support directories")]
         public void PackRefusals(string what, string message)
         {
@@ -256,6 +302,11 @@ namespace Ru.RenleRen.Tests
             {
                 Put(r, "in/LONGNAME1.DAT", Pattern(100, 2));
                 Put(r, "in/LONGNAME2.DAT", Pattern(100, 3));
+            }
+            if (what == "radix-50 duplicate")
+            {
+                Put(r, "in/a-b.txt", Pattern(100, 2));
+                Put(r, "in/a_b.txt", Pattern(100, 3));
             }
             if (what == "sub-folder")
                 Put(r, "in/SUB/INNER.DAT", Pattern(100, 2));

@@ -2096,6 +2096,7 @@ namespace Ru.RenleRen.Common.Devices {
         /// This is the same as DSRX50ToPhysical, except the side comes from dev instead of the
         /// block number. A volume of 800 blocks thus reads every other track of a 1600-block image.
         /// dev must be 0 or 1, or tracks of the other side are hit.
+        /// Blocks 800..1599 take the other side, so saving the image keeps both volumes.
         /// </summary>
         public static long OSAToPhysicalC(long dev, long blkNum, long maxBlkNum){
             long trackN = blkNum / 10;
@@ -2104,6 +2105,7 @@ namespace Ru.RenleRen.Common.Devices {
                 sectorI += 1;
             }
             long psn = ( sectorI +2 * trackN) % 10;
+            dev ^= trackN / 80;
             trackN = (trackN + 1) % 80;
             return (trackN*2 + dev ) * 10 + psn;
         }
@@ -2150,10 +2152,13 @@ namespace Ru.RenleRen.Common.Devices {
         /// <summary>
         /// This is the same interleave as AppleToPhysical over an image of 70 tracks. dev 0 selects
         /// the even tracks and dev 1 the odd ones.
+        /// Blocks past the 35 tracks of the volume take the other tracks, so saving the image keeps
+        /// both volumes.
         /// </summary>
         public static long AppleToPhysicalC(long dev, long blkNum, long maxBlkNum){        // 16 секторов в дорожке, 35 дорожек на диске
             long trackN = blkNum / 16;
             long sectorI = blkNum % 16;
+            dev ^= trackN / 35;
             return (((trackN+1) % 35)*2 + dev) * 16 + (4*(trackN%4) + sectorI*3) % 16;
         }
 

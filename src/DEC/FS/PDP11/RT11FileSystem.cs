@@ -112,17 +112,23 @@ namespace Ru.RenleRen.DEC.FS.PDP11
             get { return false; }
         }
         /// <summary>
-        /// Volume size from the image; RT-11 block numbers are 16 bits.
+        /// Volume size: the device row's count, or the image's whole blocks when the row gives none
+        /// or the image is larger than the device (-size); RT-11 block numbers are 16 bits.
         /// </summary>
         private long BlocksCount
         {
             get
             {
-                if (MyImage.UsableBlocksCount > RT11Definitions.RT11MaxBlockCount)
+                long blocks = MyImage.UsableLength / MyImage.LogicalBlockSize;
+                if (fsInfo.BlockCount > 0 && fsInfo.BlockCount < blocks && MyImage.UsableLength <= (long)deviceInfo.BlockCount * deviceInfo.BlockSize)
+                {
+                    blocks = fsInfo.BlockCount;
+                }
+                if (blocks > RT11Definitions.RT11MaxBlockCount)
                 {
                     return RT11Definitions.RT11MaxBlockCount;
                 }
-                return MyImage.UsableBlocksCount;
+                return blocks;
             }
         }
         /// <summary>
@@ -355,6 +361,15 @@ namespace Ru.RenleRen.DEC.FS.PDP11
                         throw new InvalidDataException(string.Format("{0} - '{1}'", file.FullName, metaFile.Type));
                     }
                     MyMetaFiles[metaIdx] = metaFile;
+                    // A volume read on this device and written again (squeeze) keeps its directory
+                    // size and its home block names; a new volume takes the device row's.
+                    if (metaFile.Type == MetaFileTypes.VolumeInfo && file.Parent is RT11FileSystem from && from.fsInfo == fsInfo)
+                    {
+                        segmentCount = from.segmentCount;
+                        volumeId = from.volumeId;
+                        ownerName = from.ownerName;
+                        systemId = from.systemId;
+                    }
                     BFixedBlocksSizeStream stream = metaFile.FixedDataStream;
                     if (metaFile.Type == MetaFileTypes.BootBlock && GenericHelpers.IsNotNull(stream))
                     {
@@ -412,7 +427,8 @@ namespace Ru.RenleRen.DEC.FS.PDP11
         {
             // Files get their blocks in list order, so sorting comes first.
             SortFiles();
-            MyImage.Bytes.Set((byte)0);
+            // Only the volume is cleared: the rest of the image may hold another volume.
+            MyImage.Bytes.Set(0, BlocksCount * MyImage.LogicalBlockSize, (byte)0);
             if (Layout() != StatusCode.OK)
             {
                 return informator.ErrorCode;
@@ -735,11 +751,12 @@ namespace Ru.RenleRen.DEC.FS.PDP11
         }
 
         /// <summary>
-        /// Adds a file under its RT-11 name; the name must not be there yet.
+        /// Adds a file under its RT-11 name, as Radix-50 stores it; the name must not be there yet.
         /// </summary>
         private StatusCode AddFile(string fileName, string fileExt, WDateTime creationDate, bool isReadonly, byte[] data)
         {
-            fileExt = fileExt.TrimStart('.');
+            fileName = Rad50Name(fileName);
+            fileExt = Rad50Name(fileExt.TrimStart('.'));
             fileExt = fileExt.Length > 0 ? "." + fileExt : string.Empty;
             for (int i = 0; i < Files.Count; i++)
             {
@@ -771,6 +788,19 @@ namespace Ru.RenleRen.DEC.FS.PDP11
         }
 
         /// <summary>
+        /// The name as the directory holds it: characters outside Radix-50 become '%'.
+        /// </summary>
+        private static string Rad50Name(string name)
+        {
+            string result = string.Empty;
+            for (int i = 0; i < name.Length; i += 3)
+            {
+                result += StringHelpers.MySubstring(name, i, 3).Rad50Encode().Rad50Decode();
+            }
+            return result.TrimEnd();
+        }
+
+        /// <summary>
         /// Entries a rendered segment takes: 72 without extra bytes, less the reserve.
         /// </summary>
         private int EntriesPerSegment()
@@ -780,11 +810,11 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 
         /// <summary>
         /// Checks that the files, with newFiles more of newBlocks blocks, fit the directory and the
-        /// space of a new volume.
+        /// space of the volume written.
         /// </summary>
         private StatusCode TestLayout(int newFiles, long newBlocks, string fileName)
         {
-            int segments = Math.Min(Math.Max((int)fsInfo.DirectorySegmentCount, 1), MaxDirectorySegmentCount);
+            int segments = segmentCount;
             long dataStart = fsInfo.FirstDirectoryBlockN + 2 * segments;
             string what = StringHelpers.IsNotNullOrEmpty(fileName) ? string.Format(", file \"{0}\" refused", fileName) : string.Empty;
             // One entry more for the empty area after the files.
@@ -826,7 +856,6 @@ namespace Ru.RenleRen.DEC.FS.PDP11
             {
                 return informator.ErrorCode;
             }
-            segmentCount = (UInt16)Math.Min(Math.Max((int)fsInfo.DirectorySegmentCount, 1), MaxDirectorySegmentCount);
             firstDirectoryBlockN = fsInfo.FirstDirectoryBlockN;
             long blk = FirstDataBlockN;
             for (int i = 0; i < Files.Count; i++)
@@ -849,9 +878,9 @@ namespace Ru.RenleRen.DEC.FS.PDP11
             MyImage.BlkPutWordByByteOffset(1, HB_CLUSTER, 1);
             MyImage.BlkPutWordByByteOffset(1, HB_DIRBLK, firstDirectoryBlockN);
             MyImage.BlkPutWordByByteOffset(1, HB_SYSVER, "V3A".Rad50Encode());
-            MyImage.BlkPutBytes(1, HB_VOLID, Encoding.ASCII.GetBytes("RT11A".PadRight(12)));
-            MyImage.BlkPutBytes(1, HB_OWNER, Encoding.ASCII.GetBytes(string.Empty.PadRight(12)));
-            MyImage.BlkPutBytes(1, HB_SYSID, Encoding.ASCII.GetBytes("DECRT11A".PadRight(12)));
+            MyImage.BlkPutBytes(1, HB_VOLID, Encoding.ASCII.GetBytes(volumeId.PadRight(12)));
+            MyImage.BlkPutBytes(1, HB_OWNER, Encoding.ASCII.GetBytes(ownerName.PadRight(12)));
+            MyImage.BlkPutBytes(1, HB_SYSID, Encoding.ASCII.GetBytes(systemId.PadRight(12)));
             UInt16 checksum = 0;
             for (int i = 0; i < HB_CHKSUM; i += 2)
             {
