@@ -205,29 +205,86 @@ namespace Ru.RenleRen.Tests
             Assert.Equal(cont, File.ReadAllBytes(Directory.GetFiles(r.Path("out"), "CONT.SAV", SearchOption.AllDirectories).Single()));
         }
 
-        // Refusals: a file larger than the volume, more files than the UFD holds, two host names giving one name.
+        // Refusals: a file larger than the volume (RK05: whose MFD2 and bitmap end it), two host names giving one name.
         [Theory]
         [InlineData("TU58", "full", 1)]
-        [InlineData("TU56", "ufd", 57)]
+        [InlineData("RK035", "full", 1)]
         [InlineData("TU58", "duplicate", 2)]
         public void Refusals(string device, string kind, int count)
         {
             using var r = new Run();
             r.Write("src/KEEP.TXT", Data(510, 1));
             for (int i = 0; i < count; i++)
-                r.Write(kind == "duplicate" ? (i == 0 ? "src/dup.txt" : "src/DUP.TXT") : $"src/F{i}.DAT", Data(kind == "full" ? 600 * 510 : 100, i));
+                r.Write(kind == "duplicate" ? (i == 0 ? "src/dup.txt" : "src/DUP.TXT") : $"src/F{i}.DAT", Data(kind == "full" ? (device == "RK035" ? 4726 : 600) * 510 : 100, i));
             var pack = r.Exec("-pack", "src", "a.dsk", device, "dos11");
             var text = AllOutput(r, pack);
-            Assert.Contains(kind == "full" ? "Disk full" : kind == "ufd" ? "UFD [1,1] full" : "Duplicate filename", text);
-            if (kind != "ufd")
-            {
-                var dir = r.Exec("-directory", "a.dsk", device, "dos11");
-                var listing = File.ReadAllText(Directory.GetFiles(r.Dir, "*.Dir*").First());
-                Assert.Contains("KEEP", listing);
-                Assert.Equal(kind == "duplicate" ? 1 : 0, System.Text.RegularExpressions.Regex.Matches(listing, @"(?im)^(DUP|F0) *\.(TXT|DAT)").Count);
-            }
-            else
-                Assert.NotEqual(0, pack.Code);
+            Assert.Contains(kind == "full" ? "Disk full" : "Duplicate filename", text);
+            var dir = r.Exec("-directory", "a.dsk", device, "dos11");
+            var listing = File.ReadAllText(Directory.GetFiles(r.Dir, "*.Dir*").First());
+            Assert.Contains("KEEP", listing);
+            Assert.Equal(kind == "duplicate" ? 1 : 0, System.Text.RegularExpressions.Regex.Matches(listing, @"(?im)^(DUP|F0) *\.(TXT|DAT)").Count);
+        }
+
+        // TU58 (461 free blocks, 16 preallocated UFD blocks of 448 entries): [1,1] goes on in a linked block from the
+        // free space; the one file that then no longer fits, or whose new UIC's UFD block does not, is refused alone.
+        [Theory]
+        [InlineData("xxdp", 12, 449, 17, 449)]
+        [InlineData("dos11", 460, 0, 16, 1)]
+        public void FullUFDGoesOnInFreeBlocks(string fs, int bigBlocks, int small, int ufdBlocks, int entries)
+        {
+            using var r = new Run();
+            r.Write("src/BIG.DAT", Data(bigBlocks * 510, 1));
+            for (int i = 0; i < small; i++)
+                r.Write($"src/F{i}.DAT", Data(100, i));
+            if (small == 0)
+                r.Write("src/[2,1]/A.DAT", Data(100, 2));
+            var pack = r.Exec("-pack", "src", "a.dsk", "TU58", fs);
+            Assert.True(pack.Code == 0, pack.Output);
+            Assert.Contains(small == 0 ? "Disk full, file \"[2,1]A.DAT\"" : "Disk full, file \"F", AllOutput(r, pack));
+            var img = File.ReadAllBytes(r.Path("a.dsk"));
+            Assert.Equal(0, Word(img, 2, 5));
+            int blocks = 0, found = 0;
+            for (int blk = Word(img, 2, 2); blk != 0; blk = Word(img, blk, 0), blocks++)
+                found += Enumerable.Range(0, 28).Count(e => Word(img, blk, 1 + e * 9) != 0);
+            Assert.Equal((ufdBlocks, entries), (blocks, found));
+        }
+
+        // A top-level file and 63 [2,n] folders on TU58: the MFD2 block holds 63 UIC groups, so one [2,n] is refused
+        // with "Directory full" naming it; the groups end before word 253 and UFD [1,1] (block 3) keeps its one entry.
+        [Fact]
+        public void TooManyUICsRefusedAtPut()
+        {
+            using var r = new Run();
+            r.Write("src/TOP.TXT", Data(100, 0));
+            for (int n = 1; n <= 63; n++)
+                r.Write($"src/[2,{Convert.ToString(n, 8)}]/F.DAT", Data(100, n));
+            var pack = r.Exec("-pack", "src", "a.dsk", "TU58", "dos11");
+            Assert.True(pack.Code == 0, pack.Output);
+            var m = System.Text.RegularExpressions.Regex.Match(AllOutput(r, pack), @"Directory full.*UIC \[2,([0-7]+)\]");
+            Assert.True(m.Success);
+            var img = File.ReadAllBytes(r.Path("a.dsk"));
+            var uics = Enumerable.Range(0, 64).Select(g => (int)Word(img, 2, 1 + g * 4)).ToArray();
+            Assert.Equal(63, uics.Count(u => u != 0));
+            Assert.DoesNotContain(0x200 | Convert.ToInt32(m.Groups[1].Value, 8), uics);
+            Assert.Equal((4, 1), ((int)Word(img, 3, 0), Enumerable.Range(0, 28).Count(e => Word(img, 3, 1 + e * 9) != 0)));
+        }
+
+        // Free blocks and the volume size are the volume's (RX01: 494 of the image's 500 blocks, RL01: 10200 of 10220):
+        // the XXDP listing, the block usage and word 7 of the one-block MFD of RL01.
+        [Theory]
+        [InlineData("RX01", 454, 494, "FREE BLOCKS: 0")]
+        [InlineData("RL01", 1, 10200, "FREE BLOCKS: 9999")]
+        public void FreeBlocksCountTheVolume(string device, int blocks, int volume, string free)
+        {
+            using var r = new Run();
+            r.Write("src/BIG.BIN", Data(blocks * 510, 3));
+            Assert.Equal(0, r.Exec("-pack", "src", "a.dsk", device, "xxdp").Code);
+            Assert.Equal(0, r.Exec("-directory", "a.dsk", device, "xxdp").Code);
+            var listing = File.ReadAllText(Directory.GetFiles(r.Dir, "*.Dir*").First());
+            Assert.Contains(free, listing);
+            Assert.Contains($"Free: {volume} - ", listing);
+            if (device == "RL01")
+                Assert.Equal(volume, Word(File.ReadAllBytes(r.Path("a.dsk")), 1, 7));
         }
 
         // XXDP with a boot block and a monitor: the boot block goes to block 0, the monitor to its first block (TU58:

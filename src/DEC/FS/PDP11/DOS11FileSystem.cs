@@ -325,7 +325,14 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 						dirName=dir.DirectoryName.TrimStart('[').TrimEnd(']');
 						break;
 					}
+			int dirsCount=MFD.Directories.Count;
 			DOSUfd ufd=(DOSUfd)MFD.SearchOrAddDirectory(this, dirName);
+			// Each UIC, [1,1] too (Layout adds it), has a group of 4 words in the one MFD2 block.
+			if((MFD.Directories.Count>dirsCount)&&(MFD.Directories.Count+(MFD.Directories.Exists(d => StringHelpers.IsCIEQ(d.SimpleDirectoryName, "1,1")) ? 0 : 1)>(MyImage.LogicalBlockSize/2-1)/4))
+			{
+				MFD.Directories.Remove(ufd);
+				return informator.Set(StatusCode.FileSystemOverflow, String.Format("Directory full, no room in the MFD for UIC {0}, file \"{1}\" refused", ufd.DirectoryName, file.FullName));
+			}
 
 			string fn1, fn2;
 			WindowsFSUtils.FileNameFromHost(file.FileName, 6, 3, out fn1, out fn2);
@@ -335,8 +342,12 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 
 			BFileStream stream=file.GetStream(Stream.Data);
 			byte[] fileData=GenericHelpers.IsNotNull(stream) ? stream.Data.ToArray() : new byte[0];
-			if(TestLayout(fileData.Length)!=StatusCode.OK)
+			if(TestLayout(fileData.Length, ufd)!=StatusCode.OK)
+			{
+				if(MFD.Directories.Count>dirsCount)
+					MFD.Directories.Remove(ufd);
 				return informator.Set(StatusCode.FileSystemOverflow, String.Format("Disk full, file \"{0}\" with {1} bytes too large", file.FullName, fileData.Length));
+			}
 
 			WDateTime date=file.CreationDateTime;
 			DOS11File outFile=new DOS11File(this)
@@ -407,12 +418,12 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 			StringBuilder filterStodr=new StringBuilder();
 			StringBuilder info=new StringBuilder();
 
-			stream.WriteLine(String.Format("Filesystem has {0} blocks, usage:", BlocksCount));
+			stream.WriteLine(String.Format("Filesystem has {0} blocks, usage:", VolumeBlocksCount));
 			int blkDigits=(int)(Math.Ceiling(Math.Log10(BlocksCount)));
 			String formatLine="{0,"+blkDigits+"}";
 			string prefix=new String(' ', 26+blkDigits);
 
-			for(UInt16 i=0; i<BlocksCount; ++i)
+			for(UInt16 i=0; i<VolumeBlocksCount; ++i)
 			{
 				filterStodr.Clear();
 				string bootBlock=String.Empty;
@@ -612,7 +623,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 			}
 
 			uint blkUsed=BitmapUsedBlocksCount();
-			stream.WriteLine(String.Format("Blocks marked as \"used\" in bitmap: {0}. Free: {1} - {2} = {3}.\n", blkUsed, BlocksCount, blkUsed, BlocksCount-blkUsed));
+			stream.WriteLine(String.Format("Blocks marked as \"used\" in bitmap: {0}. Free: {1} - {2} = {3}.\n", blkUsed, VolumeBlocksCount, blkUsed, VolumeBlocksCount-blkUsed));
 		}
 		public override void Dir(TextWriter stream)
 		{
@@ -838,24 +849,35 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 			}
 		}
 
-// Проверяет, можно ли сохранить файл с такими размерами.
-		protected StatusCode TestLayout(int dataSize)
+// Can a file of this size go into UFD ufd? Blocks are counted as Layout lays them out.
+		protected StatusCode TestLayout(int dataSize, DOSUfd ufd=null)
 		{
-			UInt16 UFDBlockCountUpdt=(UInt16)((Files.Count+1)/CurrentUFDEntriesPerBlock());
+			UInt16 entriesPerBlock=CurrentUFDEntriesPerBlock();
 			long neededblocks=0;
 
 			for(int i=0; i<Files.Count; ++i)
 			{
 DOS11File f=Files[i];
-long fileblocks=MyImage.NeededLinkedBlocks(f.DataStream.Data.Length);
+long fileblocks=Math.Max(1, f.IsContiguous ? MyImage.NeededBlocks(f.DataStream.Data.Length) : MyImage.NeededLinkedBlocks(f.DataStream.Data.Length));
 neededblocks+=fileblocks;
 			}
-			neededblocks+=MyImage.NeededLinkedBlocks(dataSize);
+			neededblocks+=Math.Max(1, MyImage.NeededLinkedBlocks(dataSize));
 
 			long availableblocks=VolumeBlocksCount-PreallocatedBlockCount;
+			// MFD2 and bitmap blocks past the preallocated area (RK05: at the volume's end) are not free either.
+			if((MFDVariety==1)&&(fsInfo.MFD2>=PreallocatedBlockCount)&&(fsInfo.MFD2<VolumeBlocksCount))
+				--availableblocks;
+			for(long blk=fsInfo.BitmapFirstBlockN; blk<fsInfo.BitmapFirstBlockN+fsInfo.BitmapsBlocksCount; ++blk)
+				if((blk>=PreallocatedBlockCount)&&(blk<VolumeBlocksCount))
+					--availableblocks;
 
-			if(UFDBlockCountUpdt>fsInfo.UFDBlocksCount)
-				neededblocks=neededblocks+UFDBlockCountUpdt-fsInfo.UFDBlocksCount;
+			// Every UIC's UFD takes free blocks; [1,1] only those past its preallocated blocks.
+			foreach(DOSUfd dir in GenericHelpers.MyCast<DOSUfd>(MFD.Directories))
+				if(!dir.IsSpecialDirectory)
+				{
+					long ufdBlocks=Math.Max(1, (dir.Files.Count+(dir==ufd ? 1 : 0)+entriesPerBlock-1)/entriesPerBlock);
+					neededblocks+=StringHelpers.IsCIEQ(dir.SimpleDirectoryName, "1,1") ? Math.Max(0, ufdBlocks-fsInfo.UFDBlocksCount) : ufdBlocks;
+				}
 
 			if(neededblocks>availableblocks)
 				return informator.Set(StatusCode.FileSystemOverflow, "DOS11_filesystem_layout_test");
@@ -940,8 +962,6 @@ neededblocks+=fileblocks;
 			firstUfd.UFDBlockList.BlockNums.Clear();
 			for(int i=0; i<fsInfo.UFDBlocksCount; ++i)
 				firstUfd.UFDBlockList.BlockNums.Add((UInt16)(fsInfo.UFDFirstBlockN+i));
-			if(firstUfd.Files.Count>firstUfd.UFDBlockList.Count*entriesPerBlock)
-				return informator.Set(StatusCode.FileSystemOverflow, String.Format("UFD {0} full: {1} files, only {2} entries", firstUfd.DirectoryName, firstUfd.Files.Count, firstUfd.UFDBlockList.Count*entriesPerBlock));
 
 			LayoutSystemBlock(BootBlock.BlkNum);
 			foreach(UInt16 blk in MFDBlockList.BlockNums)
@@ -957,15 +977,16 @@ neededblocks+=fileblocks;
 					LayoutSystemBlock(i);
 			}
 
-			// UFD остальных UIC (только DOS-11) - из свободных блоков.
+			// UFDs of the other UICs (DOS-11 only), and [1,1] past its preallocated blocks, take free blocks.
 			foreach(DOSUfd ufd in GenericHelpers.MyCast<DOSUfd>(MFD.Directories))
 			{
-				if((ufd==firstUfd)||ufd.IsSpecialDirectory)
+				if(ufd.IsSpecialDirectory)
 					continue;
-				ufd.UFDBlockList.BlockNums.Clear();
+				if(ufd!=firstUfd)
+					ufd.UFDBlockList.BlockNums.Clear();
 				long pos=PreallocatedBlockCount;
 				bool reverse=false;
-				for(int i=0; i<Math.Max(1, (ufd.Files.Count+entriesPerBlock-1)/entriesPerBlock); ++i)
+				for(int i=ufd.UFDBlockList.Count; i<Math.Max(1, (ufd.Files.Count+entriesPerBlock-1)/entriesPerBlock); ++i)
 				{
 					UInt16 blk;
 					if(!LayoutLinkedBlock(ref pos, ref reverse, out blk)||reverse)
@@ -1201,7 +1222,7 @@ neededblocks+=fileblocks;
 				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 4, (UInt16)Bitmap.BlockList.BlockNums.Count);
 				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 5, MFD0BlockNum);
 				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 6, 0);
-				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 7, (UInt16)BlocksCount);
+				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 7, (UInt16)VolumeBlocksCount);
 				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 8, PreallocatedBlockCount);
 				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 9, Interleave);
 				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 10, 0);
@@ -1383,8 +1404,8 @@ neededblocks+=fileblocks;
 						if(blockvalb2!=Bitmap.BlockList.Count)
 							informator.Warning(String.Format("Bitmap block count is {0}, but {1} in MFD1/2", Bitmap.BlockList.Count, blockvalb2), null);
 						blockvalb2=MyImage.BlkGetWordByWordOffset(block0, 7);
-						if(blockvalb2!=BlocksCount)
-							informator.Warning(String.Format("Device blockcount is {0} in fsInfo, but {1} in MFD1/2", BlocksCount-deviceInfo.BadBlockCount, blockvalb2), null);
+						if(blockvalb2!=VolumeBlocksCount)
+							informator.Warning(String.Format("Device blockcount is {0} in fsInfo, but {1} in MFD1/2", VolumeBlocksCount, blockvalb2), null);
 						blockvalb2=PreallocatedBlockCount=MyImage.BlkGetWordByWordOffset(block0, 8);
 						if(blockvalb2!=fsInfo.PreallocatedBlocks)
 							informator.Warning(String.Format("Device preallocated blocks are {0} in fsInfo, but {1} in MFD1/2", fsInfo.PreallocatedBlocks, blockvalb2), null);

@@ -92,9 +92,9 @@ namespace Ru.RenleRen.DEC.FS.PDP11 {
         }
       }
       stream.WriteLine();
-      // Free space is the total block count minus the blocks marked used in the bitmap, not the
+      // Free space is the volume's block count minus the blocks marked used in the bitmap, not the
       // sum of file lengths.
-      stream.WriteLine(String.Format("FREE BLOCKS: {0}", BlocksCount - BitmapUsedBlocksCount()));
+      stream.WriteLine(String.Format("FREE BLOCKS: {0}", VolumeBlocksCount - BitmapUsedBlocksCount()));
     }
 
     public override string[] FileOrder()
