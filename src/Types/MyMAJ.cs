@@ -603,6 +603,8 @@ namespace Ru.RenleRen.Types {
                 if (length < LongArray<byte>.ChunkSize) {
                     byte[] rent = new byte[length];
                     totalRead = br.Read(rent, 0, (int)length);
+                    // As below, a file shorter than length still counts as a full read.
+                    mustRead = Math.Min(length, br.BaseStream.Length - offset);
                     for (long i = 0; i < array.Length; i++) {
                         // makeOffset maps each array index to its position in the raw buffer;
                         // positions beyond what was allocated read as zero.

@@ -167,6 +167,27 @@ namespace Ru.RenleRen.Tests
             Assert.Equal(img, File.ReadAllBytes(r.Path("a.dsk")));
         }
 
+        // Images shorter than the disk, cut as other tools write them: the volume keeps the format's size.
+        [Fact]
+        public void ShortImage_IsTheWholeDisk()
+        {
+            using var r = new Run();
+            var img = PackSample(r);
+            // Cut after the directory's track: blocks past it read as missing.
+            File.WriteAllBytes(r.Path("t.dsk"), img.Take(78 * 128).ToArray());
+            var res = r.Exec("-directory", "t.dsk", "CPM8", "CPM");
+            Assert.True(res.Code == 0, res.Output);
+            Assert.Contains(" 218 Free blocks", File.ReadAllText(r.Path("t.dsk.Dir.MyLog.txt")));
+            res = r.Exec("-unpack", "t.dsk", "out", "CPM8", "CPM");
+            Assert.True(res.Code == 0, res.Output);
+            Assert.Contains("BIG.BIN,truncated", File.ReadAllText(r.Path("out/@MetaFiles@/$META.INF")));
+            // Cut inside a track past the files: squeeze writes the whole image.
+            File.WriteAllBytes(r.Path("s.dsk"), img.Take(325 * 128).ToArray());
+            res = r.Exec("-squeeze", "s.dsk", "CPM8", "CPM");
+            Assert.True(res.Code == 0, res.Output);
+            Assert.Equal(img, File.ReadAllBytes(r.Path("s.dsk")));
+        }
+
         [Fact]
         public void FromTo_BetweenCpmRt11AndFolder()
         {
@@ -223,9 +244,28 @@ namespace Ru.RenleRen.Tests
             Assert.Equal(data, File.ReadAllBytes(path));
         }
 
+        // A type holding '/' is made host-safe, and the files after it are unpacked too.
+        [Fact]
+        public void Unpack_MakesATypeWithSlashHostSafe()
+        {
+            using var r = new Run();
+            var img = PackSample(r);
+            int i = FindEntry(img, "EMPTY   TXT", 0);
+            var e = Entry(img, i);
+            Name("B/N").CopyTo(e, 9);
+            PutEntry(img, i, e);
+            File.WriteAllBytes(r.Path("s.dsk"), img);
+            var res = r.Exec("-unpack", "s.dsk", "out", "CPM8", "CPM");
+            Assert.True(res.Code == 0, res.Output);
+            Assert.True(File.Exists(r.Path("out/EMPTY.B_N")));
+            foreach (var f in Sample.Skip(1))
+                Assert.Equal(Padded(f.Data), File.ReadAllBytes(Find(r.Path("out"), f.Name)));
+        }
+
         [Theory]
         [InlineData("disk")]
         [InlineData("directory")]
+        [InlineData("empty")]
         [InlineData("duplicate")]
         public void Pack_RefusesWhatDoesNotFit(string what)
         {
@@ -238,10 +278,11 @@ namespace Ru.RenleRen.Tests
                     r.Write($"in/F{i}.BIN", Bytes(100000, i));
                 kept = 2;
             }
-            else if (what == "directory")
+            else if (what == "directory" || what == "empty")
             {
+                // With "empty" the last file is empty: it still needs an entry.
                 for (int i = 0; i < 65; i++)
-                    r.Write($"in/F{i:D2}.TXT", new byte[] { (byte)i });
+                    r.Write($"in/F{i:D2}.TXT", what == "empty" && i == 64 ? new byte[0] : new byte[] { (byte)i });
                 kept = 64;
             }
             else
@@ -251,7 +292,8 @@ namespace Ru.RenleRen.Tests
                 kept = 1;
             }
             var res = r.Exec("-pack", "in", "a.dsk", "CPM8", "CPM");
-            Assert.Contains(what == "duplicate" ? "Duplicate filename" : "Disk full", File.ReadAllText(r.Path("!Log.txt")));
+            Assert.True(res.Code == 0, res.Output);
+            Assert.Contains(what == "duplicate" ? "Duplicate filename" : what == "empty" ? "Directory full" : "Disk full", File.ReadAllText(r.Path("!Log.txt")));
             var img = File.ReadAllBytes(r.Path("a.dsk"));
             Assert.Equal(kept, Enumerable.Range(0, 64).Select(i => Entry(img, i)).Count(e => e[0] == 0 && e[12] == 0));
         }

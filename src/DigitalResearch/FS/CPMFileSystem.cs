@@ -90,11 +90,12 @@ namespace Ru.RenleRen.DigitalResearch.FS {
         }
         private long BlocksCount {
             get {
+                // The format's size whatever the image's length: CP/M keeps its parameters off the disk.
                 // Limited to 65535 so the block count fits the ushort counters used in this class.
-                if (MyImage.UsableBlocksCount > CPM_MAX_BLOCKCOUNT) {
+                if (fsInfo.BlockCount > CPM_MAX_BLOCKCOUNT) {
                     return CPM_MAX_BLOCKCOUNT;
                 }
-                return MyImage.UsableBlocksCount;
+                return fsInfo.BlockCount;
             }
         }
         private FixedSizeBlocksImageOverSized MyImage {
@@ -181,7 +182,7 @@ namespace Ru.RenleRen.DigitalResearch.FS {
             for (int i = 0; i < Files.Count; i++) {
                 ParseFileData(Files[i]);
             }
-            CalcBlockUsage(0);
+            CalcBlockUsage(-1);
             // Done after every stream exists, so that the changed-block flags can be compared
             // against each file.
             MarkFilestreamsAsChanged();
@@ -263,7 +264,8 @@ namespace Ru.RenleRen.DigitalResearch.FS {
                 }
             } else {
                 if (CalcBlockUsage(data.Length) != StatusCode.OK) {
-                    return informator.Set(StatusCode.FileSystemOverflow, string.Format("Disk full, file \"{0}\" with {1} bytes too large", hostFileName, data.Length));
+                    // An empty file needs no block, only a directory entry.
+                    return informator.Set(StatusCode.FileSystemOverflow, data.Length == 0 ? string.Format("Directory full, no entry for file \"{0}\"", hostFileName) : string.Format("Disk full, file \"{0}\" with {1} bytes too large", hostFileName, data.Length));
                 }
                 BFixedBlocksSizeStream fileStream;
                 string fileName, fileExt;
@@ -371,7 +373,8 @@ namespace Ru.RenleRen.DigitalResearch.FS {
                     }
                     // The stream is read before the space check so that its byte count is known.
                     if (GenericHelpers.IsNotNull(dataStream) && CalcBlockUsage(data.Length) != StatusCode.OK) {
-                        return informator.Set(StatusCode.FileSystemOverflow, string.Format("Disk full, file \"{0}\" with {1} bytes too large", fullName, data.Length));
+                        // An empty file needs no block, only a directory entry.
+                        return informator.Set(StatusCode.FileSystemOverflow, data.Length == 0 ? string.Format("Directory full, no entry for file \"{0}\"", fullName) : string.Format("Disk full, file \"{0}\" with {1} bytes too large", fullName, data.Length));
                     }
                     string fileName, fileExt;
                     Utils.FileNameFromHost(fullName, 8, 3, out fileName, out fileExt);
@@ -499,7 +502,7 @@ namespace Ru.RenleRen.DigitalResearch.FS {
         public override string ToHostFileName(BFile file, string streamName) {
             string result;
             string name = Utils.CheckSpecialNames(file.Name.TrimEnd());
-            string ext = file.Extension.TrimEnd();
+            string ext = Utils.CheckSpecialNames(file.Extension.TrimEnd());
             // An empty name is turned into "_" so that the host file name always has a stem.
             if (name.Length == 0) {
                 name = "_";
@@ -602,9 +605,9 @@ namespace Ru.RenleRen.DigitalResearch.FS {
 
         /// <summary>
         /// Counts the allocation blocks and directory entries the files' data streams need.
-        /// When testDataSize is above zero, a file of that size is added to the count and the
-        /// result says whether both still fit. Only a call with 0 updates usedFileBlocks and
-        /// freeBlocks.
+        /// When testDataSize is zero or above, a file of that size is added to the count and the
+        /// result says whether both still fit (an empty file still takes an entry). Only a call
+        /// with -1 updates usedFileBlocks and freeBlocks.
         /// </summary>
         private StatusCode CalcBlockUsage(int testDataSize) {
             ushort used = 0;
@@ -617,12 +620,12 @@ namespace Ru.RenleRen.DigitalResearch.FS {
                     entries += NeededExtents(file.DataStream.Data.Length);
                 }
             }
-            if (testDataSize > 0) {
+            if (testDataSize >= 0) {
                 used = (ushort)(used + NeededClusters(testDataSize));
                 entries += NeededExtents(testDataSize);
             }
             total = (ushort)FileClustersCount;
-            if (testDataSize > 0) {
+            if (testDataSize >= 0) {
                 return used > total || entries > DirectoryEntriesCount ? StatusCode.FileSystemOverflow : StatusCode.OK;
             }
             usedFileBlocks = used;
@@ -808,8 +811,9 @@ namespace Ru.RenleRen.DigitalResearch.FS {
                 for (long blk = blocks.Item1; blk < blocks.Item2; blk++) {
                     // Stops in the middle of a cluster once the record count runs out, so the rest
                     // of the last cluster is not copied.
-                    // Blocks past the end of the disk leave the file truncated.
-                    if (sectorsLeft == 0 || blk >= BlocksCount) {
+                    // Blocks past the end of the disk, or whose sector (through the skew) lies past
+                    // the image's end, read as missing and leave the file truncated.
+                    if (sectorsLeft == 0 || blk >= BlocksCount || MyImage.InterlaceOffset(blk * CPM_BLOCKSIZE) >= MyImage.UsableLength) {
                         break;
                     }
                     stream.Data.BlkPutBytes(dstBlk, 0, MyImage.BlkGetBlocks(blk, 1));
@@ -888,7 +892,7 @@ namespace Ru.RenleRen.DigitalResearch.FS {
             if (GenericHelpers.IsNotNull(bootBlock.Data) && bootBlock.Data.Length > 0 && bootBlock.Data.Length != CPM_BLOCKSIZE) {
                 return informator.Set(StatusCode.FileSystemFormatError, string.Format("bootblock has illegal size of {0} bytes.", bootBlock.Data.Length));
             }
-            if (CalcBlockUsage(0) != StatusCode.OK) {
+            if (CalcBlockUsage(-1) != StatusCode.OK) {
                 return informator.ErrorCode;
             }
             return StatusCode.OK;

@@ -559,7 +559,9 @@ namespace Ru.RenleRen.Windows.WindowsFS
 					{
 						if(isContainer || blockCount == 0)
 							blockCount = blockDeviceInfo.BlockCount;
-						if(isContainer || maxBlockCount == 0)
+						// A CP/M volume keeps its parameters off the disk, so a shorter image is
+						// held as the whole disk, its usable size marking the image's end.
+						if(isContainer || maxBlockCount == 0 || sectionDescription.FileSystem == FileSystem.CPM && maxBlockCount < blockDeviceInfo.MaxBlockCount)
 							maxBlockCount = blockDeviceInfo.MaxBlockCount;
 
 						// When the counts were taken the wrong way round from the device limits,
