@@ -42,8 +42,11 @@ namespace Ru.RenleRen.Tests
             using var r = WithFiles();
             r.Write("a.cmd", Encoding.ASCII.GetBytes("; packs and lists\n-pack in t.dsk &\n  TU58 rt11\n@b.cmd\n"));
             r.Write("b.cmd", Encoding.ASCII.GetBytes("-directory t.dsk TU58 rt11\n@a.cmd\n"));
-            r.Exec("@a.cmd");
+            // After the loop is refused, a later include of the same file runs again.
+            r.Write("top.cmd", Encoding.ASCII.GetBytes("@a.cmd\n@a.cmd\n"));
+            r.Exec("@top.cmd");
             Assert.Contains("HELLO .TXT", Log(r, "t.dsk.Dir.MyLog.txt"));
+            Assert.Equal(2, Log(r, "t.dsk.Dir.MyLog.txt").Split("-dir \"t.dsk\"").Length - 1);
             Assert.Contains("reference from " + r.Path("a.cmd"), Log(r, "!Log.txt"));
         }
 
@@ -77,6 +80,8 @@ namespace Ru.RenleRen.Tests
             r.Exec("-size", "1M", "-pack", "in", "big.dsk", "TU58", "rt11");
             Assert.Equal(1024 * 1024, new FileInfo(r.Path("big.dsk")).Length);
             Assert.Matches(@" 20\d\d Free blocks", Log(r, "big.dsk.Pack.MyLog.txt"));
+            r.Exec("-size", "1M", "-size", "std", "-pack", "in", "std.dsk", "TU58", "rt11");
+            Assert.Equal(512 * 512, new FileInfo(r.Path("std.dsk")).Length);
 
             var (code, output) = r.Exec("-size", "1M", "-pack", "in", "rx.dsk", "RX01", "rt11");
             Assert.Equal(1, code);
@@ -123,6 +128,25 @@ namespace Ru.RenleRen.Tests
             r.Exec("-directory", "du.dsk", "Disk", "du[1:rt11]");
             Assert.Contains("HELLO .TXT", Log(r, "du.dsk.du.s001.Dir.MyLog.txt"));
             Assert.Equal(2 * 32 * 1024 * 1024, new FileInfo(r.Path("du.dsk")).Length);
+            // Several sections into a target without a schema keep their places.
+            r.Exec("-from", "du.dsk", "Disk", "du[0..1]", "-to", "copy.dsk", "Disk");
+            Assert.True(File.ReadAllBytes(r.Path("du.dsk")).AsSpan().SequenceEqual(File.ReadAllBytes(r.Path("copy.dsk"))));
+            // One section into a plain image, listed from what was written.
+            Assert.Equal(0, r.Exec("-from", "du.dsk", "Disk", "du[1:rt11]", "-to", "s1.rx01", "RX01", "rt11").Code);
+            Assert.Contains("HELLO .TXT", Log(r, "s1.rx01.s001.FromFsToFs.MyLog.txt"));
+            // A section the image lacks is refused.
+            Assert.Contains("Requested sections not found in 'du.dsk'", r.Exec("-directory", "du.dsk", "Disk", "du[5]", "rt11").Output);
+            Assert.Contains("Requested sections not found in 'du.dsk'", r.Exec("-unpack", "du.dsk", "o", "Disk", "du[5]", "rt11").Output);
+        }
+
+        [Fact]
+        public void FilesOfAFolderWithoutOrderFollowTheTargetsFileOrder()
+        {
+            using var r = new Run();
+            foreach (var name in new[] { "A.BIN", "DATA.DAT", "HELP.TXT", "START.X", "XXDPSM.SYS", "ZZ.SYS" })
+                r.Write("x/" + name, Encoding.ASCII.GetBytes(name));
+            r.Exec("-pack", "x", "x.dsk", "RX01", "xxdp");
+            Assert.Matches(@"(?s)XXDPSM\.SYS.*ZZ +\.SYS.*START +\.X.*HELP +\.TXT.*A +\.BIN.*DATA +\.DAT", Log(r, "x.dsk.Pack.MyLog.txt"));
         }
 
         [Fact]

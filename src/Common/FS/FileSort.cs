@@ -97,7 +97,8 @@ namespace Ru.RenleRen.Common.FS {
           }
         }
       }
-      // Sorts by group, then by name ignoring case.
+      // Sorts by group, then by name ignoring case, ordinal as a host folder lists them, so
+      // names of the root come before "[g,m]" directories whatever the culture.
       Array.Sort(sortEntries, (SortEntry n1, SortEntry n2) => {
         if (n1.Group < n2.Group) {
           return -1;
@@ -105,7 +106,7 @@ namespace Ru.RenleRen.Common.FS {
         else if (n1.Group > n2.Group) {
           return 1;
         }
-        return String.Compare(n1.Name, n2.Name, true);
+        return String.Compare(n1.Name, n2.Name, StringComparison.OrdinalIgnoreCase);
       });
       for (uint i2 = 0; i2 < sortEntries.Length; i2++) {
         pNames[i2] = sortEntries[i2].Name;

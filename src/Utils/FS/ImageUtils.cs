@@ -149,7 +149,7 @@ Based on code and ideas of Erik Lund's TU58fs";
 
             if (isFileExists)
             {
-                // CheckFile always pushes the full path onto the include stack, even on failure,
+                // CheckFile pushes the full path onto the include stack only when no loop is found,
                 // so the pop below stays balanced with that push.
                 if (CheckFile(actual2)) // endless recursion check
                 {
@@ -216,8 +216,7 @@ Based on code and ideas of Erik Lund's TU58fs";
 
         /// <summary>
         /// Reports a loop when the resolved full path is already on the include stack and prints
-        /// the stack with the repeated entry marked. The path is pushed whether or not a loop is
-        /// found.
+        /// the stack with the repeated entry marked. The path is pushed only when no loop is found.
         /// </summary>
         private static bool CheckFile(string fileName)
         {
@@ -237,7 +236,8 @@ Based on code and ideas of Erik Lund's TU58fs";
                     isValid = false;
                 }
             }
-            files.Add(actual);
+            if (isValid)
+                files.Add(actual);
             return isValid;
         }
 
@@ -289,9 +289,8 @@ Based on code and ideas of Erik Lund's TU58fs";
                         if (CmdParser.GetArg(Arguments.Size, out string optArg) != OptionsStatus.OK)
                             OptionError();
 
-                        // "STD" resets to the device's standard size, which is stored as 0. The
-                        // match here is case sensitive.
-                        if (optArg.IsCSEQ("STD"))
+                        // "STD" in any case resets to the device's standard size, which is stored as 0.
+                        if (optArg.IsCIEQ("STD"))
                         {
                             imageSize = 0;
                         }

@@ -133,7 +133,9 @@ namespace Ru.RenleRen.Windows.WindowsFS
 		public void Dir(SectionsFilter[] dirSectionsFilters, string command, string dirImageFileName, string suffixDir)
 		{
 			bool isSectionsInRequest = dirSectionsFilters.IsNotNullOrEmpty();
-			List<FilteredSections> filteredDirSectionIndexes = FilterSections(dirSectionsFilters).filteredSectionIndexes;
+			var (isSectionsExists, filteredDirSectionIndexes) = FilterSections(dirSectionsFilters);
+			if( !isSectionsExists )
+				informator.Fatal($"Requested sections not found in '{ dirImageFileName }'");
 			bool isMultiSections = SectionHelpers.IsMultiSections(dirSectionsFilters);
 
 			TextWriter tw = CreateTWAndWritePrefix( GetFileNameForLog(isMultiSections, filteredDirSectionIndexes, suffixDir), command, IsMultiSections );
@@ -241,6 +243,10 @@ namespace Ru.RenleRen.Windows.WindowsFS
 				var (fromIsSectionsExists, fromFilteredSectionIndexes) = hostImageFrom.FilterSections(fromSectionsFilters);
 				if( fromIsSectionsExists )
 				{
+					// A target without a schema that mirrors several sections takes the source's
+					// schema, when its device has it, so each section keeps its offset.
+					if( toHostFile.Schema == SectionSchemas.None && fromFilteredSectionIndexes.Count > 1 && Array.IndexOf(toHostFile.DeviceInfo.SectionSchemas, fromHostFile.Schema) >= 0 )
+						toHostFile.Schema = fromHostFile.Schema;
 					informator.Info($"'{ toHostFile.FileName }' start proceeding...");
 					HostImage hostImageTo = new HostImage(informator, toHostFile, true, false, null);
 					if( informator.ErrorCode != StatusCode.OK )
@@ -286,12 +292,12 @@ namespace Ru.RenleRen.Windows.WindowsFS
 						}
 					}
 					else
-						throw new System.Exception($"!!!!!!!!!! to");
+						informator.Fatal($"Requested sections not found in '{ toHostFile.FileName }'");
 
 					hostImageTo.Destroy();
 				}
 				else
-					throw new System.Exception($"!!!!!!!!!! from");
+					informator.Fatal($"Requested sections not found in '{ fromHostFile.FileName }'");
 
 				hostImageFrom.Destroy();
 			}
@@ -726,9 +732,11 @@ namespace Ru.RenleRen.Windows.WindowsFS
 						}
 						if(fromIdx != -1 && toIdx != -1)
 						{
-							// Indices in the range with no matching section are skipped silently.
+							// An index in the range with no matching section, or an unknown name,
+							// clears the flag.
 							for(var indexSection = fromIdx; indexSection <= toIdx; indexSection++)
 							{
+								isSectionsExists &= sections.Exists(x => x.Index == indexSection);
 								for(var indexSectionIndex = 0; indexSectionIndex < sections.Count; indexSectionIndex++)
 								{
 									if(sections[indexSectionIndex].Index == indexSection)
@@ -740,6 +748,8 @@ namespace Ru.RenleRen.Windows.WindowsFS
 								}
 							}
 						}
+						else
+							isSectionsExists = false;
 					}
 				}
 				if( isSectionsExists )
@@ -1124,10 +1134,17 @@ namespace Ru.RenleRen.Windows.WindowsFS
 						informator.Info($"Converting...");
 						// Meta files sit at the negative indices from MetaFiles.MaxMetaFileCount, so
 						// they are copied with the ordinary files. The target file system rebuilds
-						// its own metadata in the Render call below.
+						// its own metadata in the Render call below. The files of a host folder
+						// without an order meta file go in the target's own file order.
+						BFileSystem fromFS = fromHostImage.sections[fromSectionIndex].FS;
+						string[] names = new string[fromFS is WinFileSystem && fromFS.Get(-(int)MetaFileTypes.OrderInfo).IsNull() ? fromFS.FilesCount : 0];
+						for(int i = 0; i < names.Length; i++)
+							names[i] = fromFS.Get(i).FullNameWithDoubleCount;
+						string[] sortedNames = (string[])names.Clone();
+						FileSort.SortFileNames(sortedNames, toHostImage.sections[toSectionIndex].FS.FileOrder());
 						for(int idxFile = MetaFiles.MaxMetaFileCount; idxFile < fromHostImage.sections[fromSectionIndex].FS.FilesCount; idxFile++)
 						{
-							BFile file = fromHostImage.sections[fromSectionIndex].FS.Get(idxFile);
+							BFile file = fromFS.Get(idxFile < 0 || names.Length == 0 ? idxFile : Array.IndexOf(names, sortedNames[idxFile]));
 							if(file.IsNotNull())
 								toHostImage.sections[toSectionIndex].FS.Put(file);
 						}
@@ -1184,8 +1201,10 @@ namespace Ru.RenleRen.Windows.WindowsFS
 				// then reflects what actually reached the disk, sized from the file itself rather
 				// than from the requested size.
 				var hostImageRead = new HostImage(informator, hostFileDescription, false, true, null);
-				hostImageRead.Mount(dirIdx, forDir.sections[dirIdx].FS.FileSystem, true, false);
-				hostImageRead.Dir(tw, isSectionsInRequest, dirIdx);
+				// Without a schema the written image is plain: the section written is its section 0.
+				int readIdx = hostFileDescription.Schema == SectionSchemas.None ? 0 : dirIdx;
+				hostImageRead.Mount(readIdx, forDir.sections[dirIdx].FS.FileSystem, true, false);
+				hostImageRead.Dir(tw, isSectionsInRequest, readIdx);
 				hostImageRead.Destroy();
 			}
 			else
