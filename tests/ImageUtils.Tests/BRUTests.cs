@@ -222,6 +222,40 @@ namespace Ru.RenleRen.Tests
             AssertInput(r, "sq");
         }
 
+        // The 512-byte file headers of the records between HEAD and DATA, by file number.
+        static Dictionary<int, byte[]> TapeHeaders(byte[] tape)
+        {
+            var res = new Dictionary<int, byte[]>();
+            bool isHeaders = false;
+            for (int pos = 0, len; pos + 4 <= tape.Length; pos += len == 0 ? 4 : 8 + len + (len & 1))
+            {
+                len = BitConverter.ToInt32(tape, pos);
+                string tag = Encoding.ASCII.GetString(tape, pos + 4, Math.Min(len, 4));
+                if (len == 80 && (tag == "HEAD" || tag == "DATA"))
+                    isHeaders = tag == "HEAD";
+                else if (isHeaders && len % 512 == 0)
+                    for (int i = pos + 4; i < pos + 4 + len; i += 512)
+                        res[BitConverter.ToUInt16(tape, i + 2)] = tape[i..(i + 512)];
+            }
+            return res;
+        }
+
+        // A file of more pointers than one header holds goes on in an extension header on tape.
+        [Fact]
+        public void LargeFileGoesOnInAnExtensionHeader()
+        {
+            using var r = new Run();
+            r.Write("in/[1,1]/HUGE.BIN", ODS1Tests.Huge);
+            r.Exec("-pack", "in", "set.tap", "tape", "bru1");
+            r.Exec("-unpack", "set.tap", "out", "tape", "bru1");
+
+            Assert.Contains("HUGE.BIN;1        26113./26113.", Log(r, "set.tap.Pack.MyLog.txt"));
+            Assert.True(ODS1Tests.Huge.AsSpan().SequenceEqual(File.ReadAllBytes(Path.Combine(r.Path("out"), "[1,1]", "HUGE.BIN"))));
+            var headers = TapeHeaders(File.ReadAllBytes(r.Path("set.tap")));
+            int huge = headers.Keys.Single(n => BitConverter.ToUInt16(headers[n], 46) == "HUG".Rad50Encode() && headers[n][92] == 0);
+            Assert.Equal((2, 26113), ODS1Tests.Chain(n => headers[n], huge));
+        }
+
         // ---- refusals ----
 
         [Theory]

@@ -168,16 +168,14 @@ namespace Ru.RenleRen.Tests
             Assert.Equal((4, 4, 1), (Word(records["000000.DIR"], 0), Word(records["000000.DIR"], 2), Word(records["000000.DIR"], 14)));
             byte[] ufdRecord = records["200200.DIR"];
 
-            // The UFD lists BIG.BIN, whose header needs an extension header.
+            // The UFD lists BIG.BIN, whose 111 blocks one pointer maps.
             byte[] ufd = Block(Pointer(Header(Word(ufdRecord, 0)), 0).Lbn);
             byte[] big = Enumerable.Range(0, 32).Select(i => ufd.Skip(i * 16).Take(16).ToArray())
                 .First(x => Rad50(Word(x, 6)) + Rad50(Word(x, 12)) == "BIGBIN");
             byte[] bigHeader = Header(Word(big, 0));
             Assert.Equal(Sum(bigHeader, 0, 255), Word(bigHeader, 510));
-            int ext = Word(bigHeader, bigHeader[1] * 2 + 2);
-            Assert.NotEqual(0, ext);
-            Assert.Equal(1, Header(ext)[Header(ext)[1] * 2]);
-            Assert.Equal(111, bigHeader[bigHeader[1] * 2 + 8] / 2 + Header(ext)[Header(ext)[1] * 2 + 8] / 2);
+            Assert.Equal(0, Word(bigHeader, bigHeader[1] * 2 + 2));
+            Assert.Equal((2, 111), (bigHeader[bigHeader[1] * 2 + 8], Pointer(bigHeader, 0).Count));
 
             // Storage bitmap: the control block gives the volume size; LBN 0 is in use, the block
             // before the bad block descriptor (the last block) is free.
@@ -190,6 +188,49 @@ namespace Ru.RenleRen.Tests
             Assert.Equal(0, Block(bitmap)[0] & 1);
             Assert.NotEqual(0, Block(bitmap + last / 4096)[last % 4096 / 8] & (1 << (int)(last % 8)));
             Assert.Equal(0, Block(bitmap + (last + 1) / 4096)[(last + 1) % 4096 / 8] & (1 << (int)((last + 1) % 8)));
+        }
+
+        // Walks a file's header chain by the format facts (header n by its file number): segment
+        // numbers 0, 1, ..., each pointer starting where the one before ends. Gives the headers
+        // and the blocks mapped.
+        internal static (int Headers, int Blocks) Chain(Func<int, byte[]> header, int fnum)
+        {
+            int headers = 0, blocks = 0;
+            long next = -1;
+            for (byte[] h = header(fnum); ; h = header(Word(h, h[1] * 2 + 2)))
+            {
+                int map = h[1] * 2;
+                Assert.Equal(Sum(h, 0, 255), Word(h, 510));
+                Assert.Equal(headers++, h[map]);
+                for (int p = map + 10; p < map + 10 + h[map + 8] * 2; p += 4)
+                {
+                    long lbn = h[p] << 16 | Word(h, p + 2);
+                    Assert.True(next < 0 || lbn == next);
+                    next = lbn + h[p + 1] + 1;
+                    blocks += h[p + 1] + 1;
+                }
+                if (Word(h, map + 2) == 0)
+                    return (headers, blocks);
+            }
+        }
+
+        // 26113 blocks need 103 pointers of 256 blocks: one more than a header holds.
+        internal static readonly byte[] Huge = Bytes(102 * 256 * 512 + 1, 3);
+
+        [Fact]
+        public void LargeFileGoesOnInAnExtensionHeader()
+        {
+            using var r = new Run();
+            r.Write("in/[1,1]/HUGE.BIN", Huge);
+            r.Exec("-size", "20M", "-pack", "in", "a.dsk", "disk", "ods1");
+            r.Exec("-unpack", "a.dsk", "out", "disk", "ods1");
+
+            Assert.Contains("HUGE.BIN;1        26113./26113.", Logs(r));
+            Assert.True(Huge.AsSpan().SequenceEqual(File.ReadAllBytes(Path.Combine(r.Path("out"), "[1,1]", "HUGE.BIN"))));
+            byte[] img = File.ReadAllBytes(r.Path("a.dsk"));
+            byte[] Header(int n) => img.AsSpan((Word(img, 514) << 16 | Word(img, 516)) * 512 + (Word(img, 512) + n - 1) * 512, 512).ToArray();
+            int huge = Enumerable.Range(6, 11).First(n => Word(Header(n), 46) == Rad50("HUG") && Header(n)[92] == 0);
+            Assert.Equal((2, 26113), Chain(Header, huge));
         }
 
         // A file header as the format facts give it: ident at word 027, map at word 056.
@@ -282,6 +323,61 @@ namespace Ru.RenleRen.Tests
             return img;
         }
 
+        // A volume whose FRAG.BIN of n blocks is mapped one block per pointer, over headers 7, 8,
+        // ...: boot 0, home 1, index bitmap 2, headers from 3, then the MFD, the UFD and the data.
+        private static byte[] FragmentedVolume(int n)
+        {
+            int fragHeaders = (n + 101) / 102, files = 6 + fragHeaders, mfd = 3 + files;
+            byte[] img = new byte[(mfd + 2 + n + 1) * 512];
+            byte[] home = SmallVolume().AsSpan(512, 512).ToArray();
+            PutWord(home, 6, files);
+            PutWord(home, 58, Sum(home, 0, 29));
+            PutWord(home, 510, Sum(home, 0, 255));
+            home.CopyTo(img, 512);
+            for (int f = 0; f < files; f++)
+                img[1024 + f / 8] |= (byte)(1 << f % 8);
+            var headers = new[]
+            {
+                MakeHeader(1, "INDEXF", "SYS", 1, 0, 512, mfd + 1, 0, (0, mfd)),
+                MakeHeader(2, "BITMAP", "SYS", 1, 0, 512, 1, 0),
+                MakeHeader(3, "BADBLK", "SYS", 1, 0, 512, 1, 0),
+                MakeHeader(4, "000000", "DIR", 1, 0, 16, 1, 16, (mfd, 1)),
+                MakeHeader(5, "CORIMG", "SYS", 1, 0, 512, 1, 0),
+                MakeHeader(6, "001001", "DIR", 1, 0, 16, 1, 16, (mfd + 1, 1)),
+            }.Concat(Enumerable.Range(0, fragHeaders).Select(k =>
+            {
+                byte[] h = MakeHeader(7 + k, "FRAG", "BIN", 1, 0, 512, n + 1, 0, Enumerable.Range(mfd + 2 + k * 102, Math.Min(102, n - k * 102)).Select(l => (l, 1)).ToArray());
+                h[92] = (byte)k;
+                PutWord(h, 94, k + 1 < fragHeaders ? 8 + k : 0);
+                PutWord(h, 96, k + 1 < fragHeaders ? 1 : 0);
+                PutWord(h, 510, Sum(h, 0, 255));
+                return h;
+            })).ToArray();
+            for (int i = 0; i < headers.Length; i++)
+                headers[i].CopyTo(img, (3 + i) * 512);
+            DirRecord(6, "001001", "DIR").CopyTo(img, mfd * 512);
+            DirRecord(7, "FRAG", "BIN").CopyTo(img, (mfd + 1) * 512);
+            Bytes(n * 512, 4).CopyTo(img, (mfd + 2) * 512);
+            return img;
+        }
+
+        // Reading walks the pointers once: a file twice as large takes about twice as long.
+        [Fact]
+        public void ReadingTimeIsInStepWithTheSize()
+        {
+            using var r = new Run();
+            var times = new[] { 2048, 4096 }.Select(n =>
+            {
+                r.Write(n + ".dsk", FragmentedVolume(n));
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                r.Exec("-unpack", n + ".dsk", "out" + n, "disk", "ods1");
+                double seconds = watch.Elapsed.TotalSeconds;
+                Assert.Equal(Bytes(n * 512, 4), File.ReadAllBytes(Path.Combine(r.Path("out" + n), "[1,1]", "FRAG.BIN")));
+                return seconds;
+            }).ToArray();
+            Assert.True(times[1] < 3 * times[0], $"{times[0]} s, {times[1]} s");
+        }
+
         [Fact]
         public void ReadsAVolumeLaidOutByTheFormat()
         {
@@ -292,6 +388,36 @@ namespace Ru.RenleRen.Tests
 
             Assert.Equal("HELLO\r\nWORLD!\r\n", File.ReadAllText(Path.Combine(r.Path("out"), "[1,1]", "TEXT.TXT")));
             Assert.Contains("TEXT.TXT;1", Logs(r));
+        }
+
+        // Versions of one name: SmallVolume's TEXT.TXT becomes ;3, and file 8 at block 24 is TEXT.TXT;2.
+        [Fact]
+        public void VersionsOfOneNameAreKept()
+        {
+            using var r = new Run();
+            byte[] img = SmallVolume();
+            void Fix(int lbn) => PutWord(img, lbn * 512 + 510, Sum(img, lbn * 512, 255));
+            MakeHeader(8, "TEXT", "TXT", 1, 0, 512, 1, 5, (24, 1)).CopyTo(img, 10 * 512);
+            PutWord(img, 9 * 512 + 54, 3);
+            PutWord(img, 10 * 512 + 54, 2);
+            PutWord(img, 8 * 512 + 26, 32);
+            Fix(8); Fix(9); Fix(10);
+            img[2 * 512] = 0xFF;
+            DirRecord(8, "TEXT", "TXT").CopyTo(img, 22 * 512 + 16);
+            PutWord(img, 22 * 512 + 14, 3);
+            PutWord(img, 22 * 512 + 30, 2);
+            Encoding.ASCII.GetBytes("TWO!!").CopyTo(img, 24 * 512);
+            r.Write("v.dsk", img);
+            r.Exec("-unpack", "v.dsk", "out", "disk", "ods1");
+            r.Exec("-pack", "out", "p.dsk", "rx01", "ods1");
+            r.Exec("-from", "v.dsk", "disk", "ods1", "-to", "v.tap", "tape", "bru1");
+            r.Exec("-squeeze", "v.dsk", "disk", "ods1");
+            foreach (var (image, device, fs) in new[] { ("v.dsk", "disk", "ods1"), ("p.dsk", "rx01", "ods1"), ("v.tap", "tape", "bru1") })
+            {
+                r.Exec("-unpack", image, image + ".out", device, fs);
+                Assert.Equal("HELLO\r\nWORLD!\r\n", File.ReadAllText(Path.Combine(r.Path(image + ".out"), "[1,1]", "TEXT.TXT")));
+                Assert.Equal("TWO!!", File.ReadAllText(Path.Combine(r.Path(image + ".out"), "[1,1]", "TEXT.TXT#1")));
+            }
         }
 
         [Theory]

@@ -269,6 +269,8 @@ namespace Ru.RenleRen.DEC.FS.PDP11 {
             var fileIds = new Dictionary<MTBRU1File, ushort>();
             foreach (var f in Files)
                 fileIds[f] = fnum++;
+            // Extension headers are numbered after the files.
+            ushort extFnum = fnum;
 
             MyImage.Rewind();
             var vol1 = new BRUVolumeLabel_S() { LabelId = "VOL1", VolumeId = set.Name.Length > 6 ? set.Name.Substring(0, 6) : set.Name, Reserved1 = "", ImplementationId = "", OwnerId = "", Reserved2 = "", LabelVersion = "3" };
@@ -303,7 +305,9 @@ namespace Ru.RenleRen.DEC.FS.PDP11 {
                     continue;
                 var headers = new List<byte>();
                 foreach (var f in files) {
-                    headers.AddRange(BuildHeader(f, fileIds[f], 1, (ushort)u.UIC, lbn));
+                    var fileHeaders = BuildHeader(f, fileIds[f], 1, (ushort)u.UIC, lbn, extFnum);
+                    extFnum += (ushort)(fileHeaders.Length / BlockLength - 1);
+                    headers.AddRange(fileHeaders);
                     lbn += (uint)BlocksOf(f);
                 }
                 WriteUfd(u == mfd ? (ushort)4 : dirIds[u], u == mfd ? (ushort)4 : (ushort)1, UfdFileName(u));
@@ -481,6 +485,15 @@ namespace Ru.RenleRen.DEC.FS.PDP11 {
                 return null;
             }
             var header = new MTBRU1FileHeaderWithRef(new SmartArray<byte>(bytes), 0);
+            // An extension header goes on the map of the file whose chain names it.
+            if (header.M_ESQN != 0) {
+                var owner = Files.LastOrDefault(f => f.Header.Last_M_EFNU == header.H_FNUM);
+                if (owner.IsNotNull()) {
+                    owner.Header.AddExtensionHeader(header);
+                    owner.BlkCount = owner.Header.Length;
+                }
+                return owner;
+            }
             header.Refs.Add(ufd);
             var entry = (fnum: header.H_FNUM, fseq: header.H_FSEQ, rvn: (ushort)0, name: header.I_FNAM.Trim(), type: header.I_FTYP.Trim(), version: header.I_FVER);
             if (entries.TryGetValue(ufd, out var dir)) {
@@ -529,22 +542,29 @@ namespace Ru.RenleRen.DEC.FS.PDP11 {
         }
 
         /// <summary>Version text is octal; anything else counts as 1.</summary>
-        private static ushort VersionOf(MTBRU1File file) {
+        private static ushort VersionOf(BFile file) {
             var version = (file.Version ?? string.Empty).TrimStart(';');
             return version.Length > 0 && version.IsUInt16Octal() && version.Octal() != 0 ? version.Octal() : (ushort)1;
         }
 
         /// <summary>
-        /// The file's header as BRU writes it: its header and ident areas with this set's file id
-        /// and owner, and a map of contiguous LBNs from lbn.
+        /// The file's headers as BRU writes them: its header and ident areas with this set's file id
+        /// and owner, and a map of contiguous LBNs from lbn; pointers past one header's map area go
+        /// on in extension headers numbered from extFnum.
         /// </summary>
-        private static byte[] BuildHeader(MTBRU1File file, ushort fnum, ushort fseq, ushort uic, uint lbn) {
+        private static byte[] BuildHeader(MTBRU1File file, ushort fnum, ushort fseq, ushort uic, uint lbn, ushort extFnum) {
             var template = HeaderOf(file);
             ODS1FileSystem.PutWord(template, 8, uic);
             var runs = new List<(uint Lbn, uint Count)>();
             for (long done = 0, blocks = BlocksOf(file); done < blocks; done += 256)
                 runs.Add((lbn + (uint)done, (uint)Math.Min(256, blocks - done)));
-            return ODS1FileSystem.MakeHeader(template, fnum, fseq, 0, runs, 0, runs.Count, 0, 0);
+            var res = new List<byte>();
+            for (int h = 0, first = 0, max = ODS1FileSystem.MapWords / 2; h == 0 || first < runs.Count; h++, first += max) {
+                int count = Math.Min(max, runs.Count - first);
+                bool more = first + count < runs.Count;
+                res.AddRange(ODS1FileSystem.MakeHeader(template, h == 0 ? fnum : (ushort)(extFnum + h - 1), fseq, (byte)h, runs, first, count, more ? (ushort)(extFnum + h) : (ushort)0, more ? fseq : (ushort)0));
+            }
+            return res.ToArray();
         }
 
         /// <summary>
@@ -636,11 +656,11 @@ namespace Ru.RenleRen.DEC.FS.PDP11 {
         /// data becomes fixed 512-byte records whose end of file is its length.
         /// </summary>
         private StatusCode AddFile(MTBRU1Ufd ufd, string name, string ext, string version, WDateTime date, byte[] header, byte[] data, byte[] image) {
-            foreach (BFile f in ufd.Files)
-                if (f.Name.IsCIEQ(name) && f.Extension.IsCIEQ(ext))
-                    return informator.Set(StatusCode.FileSystemDuplicate, $"Duplicate filename {ufd.DirectoryName}{name}{ext}");
             var file = new MTBRU1File(this) { Name = name, Extension = ext, Version = version };
             ushort ver = VersionOf(file);
+            foreach (BFile f in ufd.Files)
+                if (f.Name.IsCIEQ(name) && f.Extension.IsCIEQ(ext) && VersionOf(f) == ver)
+                    return informator.Set(StatusCode.FileSystemDuplicate, $"Duplicate filename {ufd.DirectoryName}{name}{ext};{ver.Octal(1)}");
             byte[] template;
             if (header.IsNotNull()) {
                 template = header.Take(BlockLength).ToArray();
@@ -665,8 +685,11 @@ namespace Ru.RenleRen.DEC.FS.PDP11 {
             file.CreationDateTime = ODS1FileSystem.TextToDate(template, template[0] * 2 + 25);
             file.HeaderStream = new BFixedBlocksSizeStream() { Type = Stream.Header, IsValid = true, Data = new FixedSizeBlocksImage(template) };
             file.ImageStream = new BFixedBlocksSizeStream() { Type = Stream.Image, IsValid = true, Data = new FixedSizeBlocksImage(padded) };
-            // The header as Render writes it, so that its accessors give the file's map.
-            file.Header = new MTBRU1FileHeaderWithRef(new SmartArray<byte>(BuildHeader(file, 0, 0, (ushort)ufd.UIC, FirstFileLBN)), 0);
+            // The headers as Render writes them, so that their accessors give the file's map.
+            var headers = BuildHeader(file, 0, 0, (ushort)ufd.UIC, FirstFileLBN, 0);
+            file.Header = new MTBRU1FileHeaderWithRef(new SmartArray<byte>(headers.Take(BlockLength).ToArray()), 0);
+            for (int h = BlockLength; h < headers.Length; h += BlockLength)
+                file.Header.AddExtensionHeader(new MTBRU1FileHeaderWithRef(new SmartArray<byte>(headers.Skip(h).Take(BlockLength).ToArray()), 0));
             file.Header.Refs.Add(ufd);
             file.IsDirectory = file.Header.IsDirectory;
             file.BlkCount = file.Header.Length;

@@ -43,7 +43,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
     /// <summary>Offset of the map area in words (056).</summary>
     protected const Byte MapOffset = 46;
     /// <summary>Map words available in a header (0314): 102 format-1 retrieval pointers.</summary>
-    protected const Byte MapWords = 204;
+    protected internal const Byte MapWords = 204;
     /// <summary>Directory record length.</summary>
     protected const Int32 DirRecordSize = 16;
     /// <summary>Default file protection [RWED,RWED,RWED,R] (0160000).</summary>
@@ -459,7 +459,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
         e.FileNumber = ++number;
       foreach (RenderEntry e in entries)
       {
-        Int32 pointers = e.Contiguous ? (e.Blocks + 255) / 256 : e.Blocks;
+        Int32 pointers = (e.Blocks + 255) / 256;
         Int32 headers = Math.Max(1, (pointers + MapWords / 2 - 1) / (MapWords / 2));
         for (Int32 h = 1; h < headers; h++)
         {
@@ -488,7 +488,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
           return informator.Set(StatusCode.FileSystemOverflow, $"Disk full, {e.Name}.{e.Type} needs {e.Blocks} blocks, {Math.Max(0, limit - next)} left");
         for (Int32 b = 0; b < e.Blocks; )
         {
-          Int32 count = e.Contiguous ? Math.Min(256, e.Blocks - b) : 1;
+          Int32 count = Math.Min(256, e.Blocks - b);
           e.Runs.Add(((UInt32)(next + b), (UInt32)count));
           b += count;
         }
@@ -709,11 +709,16 @@ namespace Ru.RenleRen.DEC.FS.PDP11
     {
       UInt32 length = header.Length;
       Byte[] result = new Byte[length * BlockSize];
-      for (UInt32 vbn = 0; vbn < length; vbn++)
+      // The pointers are walked once, in VBN order.
+      UInt32 vbn = 0;
+      for (UInt16 i = 0; i < header.RPCount; i++)
       {
-        UInt32 lbn = header.VBNtoLBN(vbn);
-        if (lbn < MyImage.BlocksCount)
-          Array.Copy(MyImage.BlkGetBytes(lbn, BlockSize), 0, result, vbn * BlockSize, BlockSize);
+        (UInt32 lbn, UInt32 count) = header.GetRP(i);
+        for (UInt32 j = 0; j < count; j++, vbn++)
+        {
+          if (lbn + j < MyImage.BlocksCount)
+            Array.Copy(MyImage.BlkGetBytes(lbn + j, BlockSize), 0, result, vbn * BlockSize, BlockSize);
+        }
       }
       return result;
     }
@@ -815,11 +820,6 @@ namespace Ru.RenleRen.DEC.FS.PDP11
     /// </summary>
     private StatusCode AddFile(ODS1Ufd ufd, String name, String ext, String version, WDateTime date, Byte[] header, Byte[] data, Byte[] image)
     {
-      foreach (BFile f in ufd.Files)
-      {
-        if (f.Name.IsCIEQ(name) && f.Extension.IsCIEQ(ext))
-          return informator.Set(StatusCode.FileSystemDuplicate, $"Duplicate filename {ufd.DirectoryName}{name}{ext}");
-      }
       UInt16 ver = VersionNumber(version);
       Byte[] template;
       if (header.IsNotNull())
@@ -843,6 +843,11 @@ namespace Ru.RenleRen.DEC.FS.PDP11
         UInt16 owner = UfdUic(ufd);
         template = MakeTemplate(owner == 0 ? DefaultOwner : owner, DefaultFileProtection, 0, 0, ufat, name, ext.TrimStart('.'), ver, DateToText(date));
         image = PadToBlocks(data);
+      }
+      foreach (BFile f in ufd.Files)
+      {
+        if (f.Name.IsCIEQ(name) && f.Extension.IsCIEQ(ext) && VersionNumber(f.Version) == ver)
+          return informator.Set(StatusCode.FileSystemDuplicate, $"Duplicate filename {ufd.DirectoryName}{name}{ext};{ver.Octal(1)}");
       }
       SetIdent(template, name, ext.TrimStart('.'), ver);
       PutDWord(template, 14 + 4, image.Length / BlockSize);
