@@ -27,9 +27,8 @@ namespace Ru.RenleRen.Types {
         public MappedToByteArray(MappedToByteArray array, MyRange range, ByteOrder byteOrder = ByteOrder.LittleByteEndian) {
             Bytes = array.Bytes[range];
             Words = array.Words[range, byteOrder];
-            // A view made from a range keeps no backing array, so the setter and the ordered range
-            // indexer rely on the constructor that takes an array.
-            this.array = null;
+            // A view made from a range keeps its range of bytes as its backing array.
+            this.array = Bytes;
         }
 
         public MappedToByteArray this[MyRange pRange] {
@@ -37,10 +36,10 @@ namespace Ru.RenleRen.Types {
                 return new MappedToByteArray(this, pRange);
             }
             set {
-                // Copies over the whole backing array from the start, not only the range given,
-                // and reads the source starting at its first byte.
-                for (int i = 0; i < array.Length; i++)
-                    array[i] = value.Bytes[i];
+                // Copies the range's length from the start of the source into the range given.
+                IArray<byte> target = array[pRange];
+                for (long i = 0; i < target.Length; i++)
+                    target[i] = value.Bytes[i];
             }
         }
         public MappedToByteArray this[MyRange pRange, ByteOrder byteOrder] {
@@ -145,14 +144,15 @@ namespace Ru.RenleRen.Types {
                 return new SmartArray<T>(this, pRange);
             }
             set {
+                // Copies the range's length from the start of the source into the range, so the
+                // source must hold at least that many.
+                long length = this[pRange].Length;
                 if (Parent.IsNotNull()) {
-                    // Copies Length elements from the start of the source into this view, so the
-                    // source must hold at least that many.
-                    for (long i = 0; i < Length; i++)
-                        Parent[MyRange.Start.Value + i] = value[i];
+                    for (long i = 0; i < length; i++)
+                        Parent[MyRange.Start.Value + pRange.Start.Value + i] = value[i];
                 } else if (Iam.IsNotNull()) {
-                    for (long i = 0; i < Length; i++)
-                        Iam[i] = value[i];
+                    for (long i = 0; i < length; i++)
+                        Iam[pRange.Start.Value + i] = value[i];
                 } else
                     throw new NullReferenceException("SmartArray<" + typeof(T).Name + ">.this[MyRange pRange].set Iam is null - check implementation!");
             }
@@ -163,12 +163,13 @@ namespace Ru.RenleRen.Types {
                 return new SmartArray<T>(this, pRange);
             }
             set {
+                long length = this[pRange].Length;
                 if (Parent.IsNotNull()) {
-                    for (long i = 0; i < Length; i++)
-                        Parent[MyRange.Start.Value + i] = value[i];
+                    for (long i = 0; i < length; i++)
+                        Parent[MyRange.Start.Value + pRange.Start.Value + i] = value[i];
                 } else if (Iam.IsNotNull()) {
-                    for (long i = 0; i < Length; i++)
-                        Iam[i] = value[i];
+                    for (long i = 0; i < length; i++)
+                        Iam[pRange.Start.Value + i] = value[i];
                 } else
                     throw new NullReferenceException("SmartArray<" + typeof(T).Name + ">.IArray.this[MyRange pRange].set Iam is null - check implementation!");
             }
@@ -280,7 +281,7 @@ namespace Ru.RenleRen.Types {
             } else {
                 (myBaseFrom, myBaseCount) = Parent is SmartArray<T> parent ? parent.GetMyBaseRange() : (0L, Parent.Length);
                 myBaseFrom += MyRange.Start.Value;
-                myBaseCount -= MyRange.End.Value;
+                myBaseCount = Length;
             }
             return (myBaseFrom, myBaseCount);
         }
@@ -337,7 +338,8 @@ namespace Ru.RenleRen.Types {
         public WordSmartArray(WordSmartArray array, ByteOrder byteOrder) {
             Iam = null;
             Parent = array;
-            MyRange = new MyRange(0, array.Length);
+            // The range is in bytes, as in the other view constructor.
+            MyRange = new MyRange(0, array.Length * 2);
             this.byteOrder = byteOrder;
         }
         public WordSmartArray(WordSmartArray array, MyRange range, ByteOrder byteOrder) {
@@ -348,8 +350,9 @@ namespace Ru.RenleRen.Types {
         }
         public ushort this[long idx] {
             get {
+                // A view in the other byte order than its parent's swaps the bytes of the word.
                 if (Parent.IsNotNull())
-                    return Parent[MyRange.Start.Value / 2 + idx];
+                    return byteOrder == Parent.byteOrder ? Parent[MyRange.Start.Value / 2 + idx] : System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(Parent[MyRange.Start.Value / 2 + idx]);
                 else if (Iam.IsNotNull()) {
                     if (byteOrder == ByteOrder.BigByteEndian)
                         return BytesWordsGenericHelpers.GetBEWord(Iam, idx * 2);
@@ -360,7 +363,7 @@ namespace Ru.RenleRen.Types {
             }
             set {
                 if (Parent.IsNotNull())
-                    Parent[MyRange.Start.Value / 2 + idx] = value;
+                    Parent[MyRange.Start.Value / 2 + idx] = byteOrder == Parent.byteOrder ? value : System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(value);
                 else if (Iam.IsNotNull()) {
                     if (byteOrder == ByteOrder.BigByteEndian)
                         BytesWordsGenericHelpers.PutBEWord(Iam, idx * 2, value);
@@ -376,17 +379,18 @@ namespace Ru.RenleRen.Types {
                 return new WordSmartArray(this, pRange, byteOrder);
             }
             set {
+                // The range is in bytes; the words of the range are copied from the start of the
+                // source.
+                long length = this[pRange].Length;
                 if (Parent.IsNotNull()) {
-                    for (long i = 0; i < Length; i++)
-                        Parent[MyRange.Start.Value / 2 + i] = value[i];
+                    for (long i = 0; i < length; i++)
+                        this[pRange.Start.Value / 2 + i] = value[i];
                 } else if (Iam.IsNotNull()) {
-                    // Writes words starting at byte 0 of the backing array, counting up to half of
-                    // the word length.
-                    for (long i = 0; i < (Length + 1) / 2; i++) {
+                    for (long i = 0; i < length; i++) {
                         if (byteOrder == ByteOrder.BigByteEndian)
-                            BytesWordsGenericHelpers.PutBEWord(Iam, i * 2, value[i]);
+                            BytesWordsGenericHelpers.PutBEWord(Iam, (pRange.Start.Value / 2 + i) * 2, value[i]);
                         else
-                            BytesWordsGenericHelpers.PutLEWord(Iam, i * 2, value[i]);
+                            BytesWordsGenericHelpers.PutLEWord(Iam, (pRange.Start.Value / 2 + i) * 2, value[i]);
                     }
                 } else
                     throw new NullReferenceException("WordSmartArray>.this[MyRange pRange].set Iam is null - check implementation!");
@@ -605,22 +609,26 @@ namespace Ru.RenleRen.Types {
                     totalRead = br.Read(rent, 0, (int)length);
                     // As below, a file shorter than length still counts as a full read.
                     mustRead = Math.Min(length, br.BaseStream.Length - offset);
-                    for (long i = 0; i < array.Length; i++) {
-                        // makeOffset maps each array index to its position in the raw buffer;
-                        // positions beyond what was allocated read as zero.
+                    for (long i = 0; i < length; i++) {
+                        // makeOffset maps each index of the range to its position in the raw
+                        // buffer; positions beyond what was allocated read as zero.
                         long rentOffset = makeOffset(i);
                         byte value = rentOffset < (long)rent.Length ? rent[rentOffset] : (byte)0;
-                        array[i] = value;
+                        array[offset + i] = value;
                     }
                 } else {
-                    (byte[] array, int offset, int length)[] b = array.GetBase(offset, length);
+                    // makeOffset may take a byte from another chunk, so the raw bytes are read
+                    // whole into chunks first and then mapped as above.
+                    LongArray<byte> rent = new LongArray<byte>(length);
+                    (byte[] array, int offset, int length)[] b = rent.GetBase();
                     foreach ((byte[] array, int offset, int length) item in b) {
                         int tOffset = item.offset;
                         int tLength = item.length;
-                        byte[] rent = new byte[tLength];
-                        totalRead += br.Read(rent, tOffset, tLength);
-                        for (long i = tOffset; i < totalRead; i++)
-                            item.array[i] = rent[makeOffset(i)];
+                        totalRead += br.Read(item.array, tOffset, tLength);
+                    }
+                    for (long i = 0; i < length; i++) {
+                        long rentOffset = makeOffset(i);
+                        array[offset + i] = rentOffset < length ? rent[rentOffset] : (byte)0;
                     }
                 }
             } else {
@@ -630,7 +638,7 @@ namespace Ru.RenleRen.Types {
                 for (int i = 0; i < base2.Length; i++) {
                     // Expected count is reduced where the file is shorter than the piece, so a
                     // short file can still count as a full read.
-                    long length2 = br.BaseStream.Length < (base2[i].offset + base2[i].length) ? br.BaseStream.Length - base2[i].offset: base2[i].length;
+                    long length2 = br.BaseStream.Length < (br.BaseStream.Position + base2[i].length) ? br.BaseStream.Length - br.BaseStream.Position: base2[i].length;
                     totalRead += br.Read(base2[i].array, base2[i].offset, base2[i].length);
                     mustRead = mustRead + length2;
                 }
@@ -660,24 +668,26 @@ namespace Ru.RenleRen.Types {
             if (isInterlaced) {
                 if (length < LongArray<byte>.ChunkSize) {
                     byte[] target = new byte[length];
-                    for (long i = 0; i < array.Length; i++) {
-                        // makeOffset moves each array byte to its place in the interleaved output
-                        // buffer.
+                    for (long i = 0; i < length; i++) {
+                        // makeOffset moves each byte of the range to its place in the interleaved
+                        // output buffer.
                         long targetOffset = makeOffset(i);
-                        target[targetOffset] = array[i];
+                        target[targetOffset] = array[offset + i];
                     }
                     bw.Write(target, 0, target.Length);
                 } else {
-                    (byte[] array, int offset, int length)[] base2 = array.GetBase(offset, length);
+                    // makeOffset may move a byte into another chunk, so the whole output is built
+                    // in chunks first and then written.
+                    LongArray<byte> target = new LongArray<byte>(length);
+                    for (long i = 0; i < length; i++) {
+                        long targetOffset = makeOffset(i);
+                        target[targetOffset] = array[offset + i];
+                    }
+                    (byte[] array, int offset, int length)[] base2 = target.GetBase();
                     foreach ((byte[] array, int offset, int length) item in base2) {
                         int tOffset = item.offset;
                         int tLength = item.length;
-                        byte[] target = new byte[tLength];
-                        for (long i = tOffset; i < tLength; i++) {
-                            long targetOffset = makeOffset(i);
-                            target[targetOffset] = item.array[i];
-                        }
-                        bw.Write(target, tOffset, tLength);
+                        bw.Write(item.array, tOffset, tLength);
                     }
                 }
             } else { // Not Interlaced - Plane
