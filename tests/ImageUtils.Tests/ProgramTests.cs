@@ -122,6 +122,13 @@ namespace Ru.RenleRen.Tests
             // Back again, with the plain image's last block held only in part.
             r.Exec("-from", "plain.dsk", "Disk", "-to", "back.dsk", "RX01");
             Assert.Equal(File.ReadAllBytes(r.Path("rx.dsk")), File.ReadAllBytes(r.Path("back.dsk")));
+            // R8X01's 3:1 interleave gives each of a track's 26 sectors a place of its own.
+            r.Exec("-from", "plain.dsk", "Disk", "-to", "r8.dsk", "R8X01");
+            r.Exec("-from", "r8.dsk", "R8X01", "-to", "r8back.dsk", "Disk");
+            Assert.Equal(File.ReadAllBytes(r.Path("plain.dsk")), File.ReadAllBytes(r.Path("r8back.dsk")));
+            // A new card section is 32 MiB, one block of it outside the volume.
+            Assert.Equal(0, r.Exec("-pack", "in", "cf.dsk", "Disk", "cf11[0]", "rt11").Code);
+            Assert.Equal(32 * 1024 * 1024, new FileInfo(r.Path("cf.dsk")).Length);
 
             r.Exec("-pack", "in", "tu.dsk", "TU58", "rt11");
             r.Exec("-from", "tu.dsk", "TU58", "-to", "du.dsk", "Disk", "du[1]");
@@ -175,6 +182,20 @@ namespace Ru.RenleRen.Tests
             Assert.Equal(to, filters[0].ToIndex);
             Assert.Equal(text.StartsWith("0") ? FileSystem.RT11 : FileSystem.NONE, filters[0].FileSystem);
             Assert.Equal(fsNotSet && text == "all", notSet[0]);
+        }
+
+        // Past the 1 GiB sections of a card, the tail's sections follow one another.
+        [Theory]
+        [InlineData(SectionSchemas.CF20)]
+        [InlineData(SectionSchemas.CFb0)]
+        public void CardTailSectionsFollowTheGigabyteOnes(SectionSchemas schema)
+        {
+            long size = 3584L << 20;
+            var s2 = new SectionDescription(2, string.Empty, FileSystem.NONE);
+            var s3 = new SectionDescription(3, string.Empty, FileSystem.NONE);
+            Assert.True(s2.FillSectionInfo(schema, size, false) && s3.FillSectionInfo(schema, size, false));
+            Assert.Equal(2L << 30, s2.Offset);
+            Assert.Equal(s2.Offset + s2.Size, s3.Offset);
         }
 
         [Theory]

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Ru.RenleRen.Tests
@@ -66,6 +67,30 @@ namespace Ru.RenleRen.Tests
 
             Assert.Equal(Bytes(20, 4), File.ReadAllBytes(r.Path("out/[1,1]/A.TXT")));
             Assert.Equal(Bytes(30, 5), File.ReadAllBytes(r.Path("out/[1,1]/A.TXT#1")));
+        }
+
+        // A folder's sections go by their numbers, whatever numbers it holds and in whatever order.
+        [Fact]
+        public async Task FolderSectionsGoByTheirNumbers()
+        {
+            using var r = new Run();
+            Write(r, "in/A.TXT", Bytes(1024, 9), new DateTime(1984, 6, 1));
+            r.Exec("-pack", "in", "tu.dsk", "TU58", "rt11");
+            r.Exec("-from", "tu.dsk", "TU58", "-to", "du.dsk", "Disk", "du[1]");
+            r.Write("raw/$$ection$.002", File.ReadAllBytes(r.Path("tu.dsk")));
+
+            // A lower section into a folder that holds a higher one.
+            var run = Task.Run(() => r.Exec("-from", "du.dsk", "Disk", "du[1]", "-to", "raw", "Path"));
+            Assert.True(await Task.WhenAny(run, Task.Delay(TimeSpan.FromMinutes(2))) == run, "the conversion does not end");
+            Assert.Equal(32 * 1024 * 1024, new FileInfo(r.Path("raw/$$ection$.001")).Length);
+            // Section 2, the second in the folder.
+            r.Exec("-from", "raw", "Path", "path[2:]", "-to", "back.dsk", "TU58");
+            Assert.Equal(File.ReadAllBytes(r.Path("tu.dsk")), File.ReadAllBytes(r.Path("back.dsk")));
+            // One section named for the target goes where the folder's section 1 is read from.
+            r.Exec("-from", "du.dsk", "Disk", "du[1:rt11]", "-to", "f", "Path", "path[1]", "winfs");
+            Assert.Equal(Bytes(1024, 9), File.ReadAllBytes(r.Path("f/$$ection$.001/A.TXT")));
+            r.Exec("-directory", "f", "Path", "path[1]", "winfs");
+            Assert.Contains("$$ection$.001\" has 0 directories, 1 files", File.ReadAllText(r.Path("f.path.s001.Dir.MyLog.txt"), System.Text.Encoding.Unicode));
         }
 
         [Fact]

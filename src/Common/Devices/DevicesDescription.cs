@@ -1983,9 +1983,8 @@ namespace Ru.RenleRen.Common.Devices {
         public static long RX08ToPhysical(long blkNum, long maxBlkNum) {
             long trackN = blkNum / 26;
             long sectorI = (blkNum % 26) * 3;
-            if(sectorI >= 26) {
-                sectorI += 1;
-            }
+            // 3 is coprime to 26, so i * 3 % 26 already gives each sector a slot of its own; a
+            // shift for the wrapped ones would put two sectors on one slot.
             long psn = sectorI % 26;
             trackN = (trackN + 1) % 77;
             return trackN * 26 + psn;
@@ -1998,9 +1997,7 @@ namespace Ru.RenleRen.Common.Devices {
         public static long RX08ToPhysical2(long blkNum, long maxBlkNum) {
             long trackN = blkNum / 26;
             long sectorI = (blkNum % 26) * 3;
-            if(sectorI >= 26) {
-                sectorI += 1;
-            }
+            // As in RX08ToPhysical, no shift: the 26 sectors take 26 distinct slots.
             long psn = ( sectorI +6 * trackN) % 26;
             trackN = (trackN + 1) % 77;
             return trackN * 26 + psn;

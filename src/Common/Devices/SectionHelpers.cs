@@ -151,7 +151,8 @@ namespace Ru.RenleRen.Common.Devices
         }
 
         /// <summary>
-        /// The status is never set to false, so the full cloned list is always returned.
+        /// A section that cannot be placed under the schema sets the status to false, and an empty
+        /// list is returned.
         /// </summary>
         public static (bool status, List<SectionDescription> sectionDescriptions) CloneSections(
             this SectionSchemas schema, List<SectionDescription> sectionDescriptions, long fileSize, bool isCreateImage, FileSystem defaultFileSystem)
@@ -165,7 +166,7 @@ namespace Ru.RenleRen.Common.Devices
                 {
                     newSection.Offset = 0;
                 }
-                FillSectionInfo(newSection, schema, fileSize, isCreateImage);
+                status &= FillSectionInfo(newSection, schema, fileSize, isCreateImage);
                 sections.Add(newSection);
             }
 
@@ -324,8 +325,9 @@ namespace Ru.RenleRen.Common.Devices
 
         public static bool IsMultiSectionsForWinFS(this List<SectionDescription> sections)
         {
-            // Throws on an empty list; it needs both a nonzero index and a name.
-            return sections.Count > 1 || sections[0].Index != 0 && sections[0].Name.IsNotNullOrEmpty();
+            // Throws on an empty list; a nonzero index or a name gives the one section the
+            // subfolder it is stored in.
+            return sections.Count > 1 || sections[0].Index != 0 || sections[0].Name.IsNotNullOrEmpty();
         }
 
         /// <summary>
@@ -470,9 +472,9 @@ namespace Ru.RenleRen.Common.Devices
                         // block and one block. Cases 0 to 4 take these pieces in order.
                         var sectionSize = (tmp - S1Mb - S1Block - S1Block);
                         var subSectionSize = sectionSize / S1Block / 2;
-                        // Reached also when fewer than 8 full GiB fit; the case is then chosen
-                        // from schemaNum - 8, not from the number of steps taken.
-                        switch (schemaNum - int1GbSections)
+                        // Reached also when fewer than 8 full GiB fit; the case is chosen from
+                        // the number of 1 GiB sections stepped over.
+                        switch (schemaNum - int1GNum)
                         {
                             case 0:
                             {
@@ -555,7 +557,7 @@ namespace Ru.RenleRen.Common.Devices
                         // Splits the tail in two, moving 512 MiB (1 GiB when cfBound is 64) from
                         // the second part into the first.
                         var subSectionSize = tmp / S1Block / 2;
-                        if (schemaNum == int1GbSections)
+                        if (schemaNum == int1GNum)
                         {
                             fullSize = subSectionSize * S1Block;
                             fullSize += 512 * 1024 * 1024; // two segments 256Mb each
@@ -613,8 +615,8 @@ namespace Ru.RenleRen.Common.Devices
             else if (isCreateImage)
             {
                 // create new virtual file system
-                section.Size = usableSize;
-                section.UsableSize = fullSize;
+                section.Size = fullSize;
+                section.UsableSize = usableSize;
                 status = true;
             }
 

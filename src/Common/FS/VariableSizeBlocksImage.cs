@@ -122,6 +122,8 @@ namespace Ru.RenleRen.Common.FS
                     currentOffset = offset;
                     CurrentBlock = this[currentBlockNum];
                 }
+                else
+                    CurrentBlock = null;
                 currentBlockNum++;
             }
             else
@@ -295,13 +297,17 @@ namespace Ru.RenleRen.Common.FS
                     length = reader.BaseStream.Length - offset;
 
                 reader.BaseStream.Seek(offset, SeekOrigin.Begin);
-                // Zero length means the whole file; the length check uses the full file size, not
-                // size minus offset.
+                // Zero length means the rest of the file from offset.
                 if (length == 0)
-                    length = reader.BaseStream.Length;
+                    length = reader.BaseStream.Length - offset;
 
                 var block = new LongArray<byte>(length);
-                if (LongArrayReadWrite.Read(reader, block, 0, length, false, null) != length)
+                // Read from the reader's place, offset; LongArrayReadWrite.Read would seek back to
+                // the block's own offset 0.
+                long read = 0;
+                foreach (var (array, at, count) in block.GetBase())
+                    read += reader.Read(array, at, count);
+                if (read != length)
                     throw new IOException("'" + path + "' read error");
 
                 // The loaded data replaces only the fixed part; the variable part and read
@@ -309,7 +315,7 @@ namespace Ru.RenleRen.Common.FS
                 InitFixed(new SmartArray<byte>(block));
 
                 // Returns the file size, not the number of bytes read.
-                return (int)reader.BaseStream.Length;
+                return reader.BaseStream.Length;
             }
         }
 

@@ -138,19 +138,22 @@ namespace Ru.RenleRen.Windows.WindowsFS
 				informator.Fatal($"Requested sections not found in '{ dirImageFileName }'");
 			bool isMultiSections = SectionHelpers.IsMultiSections(dirSectionsFilters);
 
-			TextWriter tw = CreateTWAndWritePrefix( GetFileNameForLog(isMultiSections, filteredDirSectionIndexes, suffixDir), command, IsMultiSections );
+			using TextWriter tw = CreateTWAndWritePrefix( GetFileNameForLog(isMultiSections, filteredDirSectionIndexes, suffixDir), command, IsMultiSections );
 			for( int idx = 0; idx < filteredDirSectionIndexes.Count; ++idx )
 			{
 				FilteredSections filteredDirSectionIndex = filteredDirSectionIndexes[idx];
-				SectionDescription dirSectionDescription = sections[filteredDirSectionIndex.Index];
+				// The list holds the sections in any order and with gaps, so a section is found by
+				// its Index.
+				int dirSectionIdx = sections.FindIndex(x => x.Index == filteredDirSectionIndex.Index);
+				SectionDescription dirSectionDescription = sections[dirSectionIdx];
 				string name = dirSectionDescription.Name.IsNotNullOrEmpty() ? $" ['{ dirSectionDescription.Name }']" : string.Empty;
 				string extLog = IsMultiSections ? string.Format("'{0}'{1} ", dirSectionDescription.Index, name) : string.Empty;
 				if( filteredDirSectionIndex.FileSystem != FileSystem.NONE )
 				{
 					informator.Info($"'{ dirImageFileName }' { extLog }directory show...");
-					if( Mount(filteredDirSectionIndex.Index, filteredDirSectionIndex.FileSystem, true, false) == StatusCode.OK )
+					if( Mount(dirSectionIdx, filteredDirSectionIndex.FileSystem, true, false) == StatusCode.OK )
 					{
-						Dir(tw, isSectionsInRequest, filteredDirSectionIndex.Index);
+						Dir(tw, isSectionsInRequest, dirSectionIdx);
 						// The mounted file system is destroyed right after listing, so each
 						// section is mounted only for its listing.
 						dirSectionDescription.FS?.Destroy();
@@ -279,9 +282,11 @@ namespace Ru.RenleRen.Windows.WindowsFS
 							List<FilteredSections> filteredSectionIndexes = hostImageTo.DeviceInfo.Device != Device.Path ? toFilteredSectionIndexes : fromFilteredSectionIndexes;
 
 							bool isMultiSections = sectionsFilters.IsMultiSections();
-							TextWriter tw = CreateTWAndWritePrefix(dirHostImage.GetFileNameForLog(isMultiSections, filteredSectionIndexes, suffix), command, fromFilteredSectionIndexes.IsNotNullOrEmpty());
+							using TextWriter tw = CreateTWAndWritePrefix(dirHostImage.GetFileNameForLog(isMultiSections, filteredSectionIndexes, suffix), command, fromFilteredSectionIndexes.IsNotNullOrEmpty());
 							bool isSectionsInRequest = fromSectionsFilters.IsNotNullOrEmpty() || toSectionsFilters.IsNotNullOrEmpty();
-							bool isOnlySectionInRequest = !fromFilteredSectionIndexes.IsMultiSections();
+							// A target that mirrors one section takes it in the folder itself; sections
+							// named for the target are saved where Mount puts them.
+							bool isOnlySectionInRequest = toSectionsFilters.IsMultiSections() ? !SectionHelpers.IsMultiSectionsForWinFS(hostImageTo.sections) : !fromFilteredSectionIndexes.IsMultiSections();
 							for( int idx = 0; idx < fromFilteredSectionIndexes.Count; ++idx )
 								SectionConvert(informator, logger, tw, isSectionsInRequest, isOnlySectionInRequest, idx, fromFilteredSectionIndexes, hostImageFrom, toFilteredSectionIndexes, hostImageTo);
 							tw.Close();
@@ -472,6 +477,9 @@ namespace Ru.RenleRen.Windows.WindowsFS
 				sectionDescriptions = new List<SectionDescription>();
 				informator.Set(StatusCode.HostFileError, $"Error while try get info about '{entry}'");
 			}
+			// Folder entries come in no fixed order; EnsureContiguousSections needs the list
+			// ascending by Index.
+			sectionDescriptions.Sort((a, b) => a.Index.CompareTo(b.Index));
 			return sectionDescriptions;
 		}
 
@@ -633,7 +641,7 @@ namespace Ru.RenleRen.Windows.WindowsFS
 							// Only fixed-block images are preallocated to FileSize. Variable-block
 							// images start empty.
 							long size = HostFileDescription.DeviceInfo.Type == DeviceType.FixedBlockSize ? HostFileDescription.FileSize : 0;
-							FileStream fileStream = new FileStream(HostFileDescription.FileName, FileMode.Create, FileAccess.Write, FileShare.None);
+							using FileStream fileStream = new FileStream(HostFileDescription.FileName, FileMode.Create, FileAccess.Write, FileShare.None);
 							if( size > 0 )
 								fileStream.SetLength(size);
 							fileStream.Close();
@@ -794,9 +802,10 @@ namespace Ru.RenleRen.Windows.WindowsFS
 					var sectoinDescription = new SectionDescription(filteredIndex.Index, string.Empty, fileSystem);
 					if(SectionHelpers.FillSectionInfo(sectoinDescription, HostFileDescription.Schema, 0, true))
 					{
-						// The new section is appended at the end. EnsureContiguousSections below
-						// relies on ascending Index order.
-						sections.Add(sectoinDescription);
+						// The new section is inserted before the first higher Index, which keeps
+						// the list ascending for EnsureContiguousSections below.
+						int at = sections.FindIndex(x => x.Index > filteredIndex.Index);
+						sections.Insert(at < 0 ? sections.Count : at, sectoinDescription);
 						needToCheckSizes = true;
 					}
 					else
@@ -1111,9 +1120,10 @@ namespace Ru.RenleRen.Windows.WindowsFS
 
 		private static void SectionConvert(IInformator informator, ILogger logger, TextWriter tw, bool isSectionsInRequest, bool isOnlySectionInRequest, int filteredSectionIndex, List<FilteredSections> filteredFromSectionIndexes, HostImage fromHostImage, List<FilteredSections> filteredToSectionIndexes, HostImage toHostImage)
 		{
-			int fromSectionIndex = filteredFromSectionIndexes[filteredSectionIndex].Index;
+			// Sections are found by their Index, as the lists may hold them in any order and with gaps.
+			int fromSectionIndex = fromHostImage.sections.FindIndex(x => x.Index == filteredFromSectionIndexes[filteredSectionIndex].Index);
 			FileSystem fromFileSystem = filteredFromSectionIndexes[filteredSectionIndex].FileSystem;
-			int toSectionIndex = filteredToSectionIndexes[filteredSectionIndex].Index;
+			int toSectionIndex = toHostImage.sections.FindIndex(x => x.Index == filteredToSectionIndexes[filteredSectionIndex].Index);
 			FileSystem toFileSystem = filteredToSectionIndexes[filteredSectionIndex].FileSystem;
 			// A section without a name is shown by its index.
 			var fromSectionName = fromHostImage.sections[fromSectionIndex].Name.IsNotNullOrEmpty() ? fromHostImage.sections[fromSectionIndex].Name : fromHostImage.sections[fromSectionIndex].Index.ToString();

@@ -156,10 +156,9 @@ namespace Ru.RenleRen.Common.FS.Images
 
         public FixedSizeBlocksImage this[long blkN]
         {
-            // The view's range starts relative to this image's own range start.
-            get { return this[new MyRange(myRange.Start.Value + blkN, myRange.Start.Value + blkN + 1)]; }
-            // The setter treats blkN as absolute, with no base added, unlike the getter.
-            set { Bytes[new MyRange(blkN, blkN + 1)] = value.Bytes; }
+            // Block numbers count from this image's own start, in the getter and the setter alike.
+            get { return this[new MyRange(blkN, blkN + 1)]; }
+            set { this[new MyRange(blkN, blkN + 1)] = value; }
         }
 
         // Работает медленно, нужен только для внешних алгоритмов
@@ -173,7 +172,8 @@ namespace Ru.RenleRen.Common.FS.Images
         public FixedSizeBlocksImage this[MyRange blks]
         {
             get { return new FixedSizeBlocksImage(this, blks); }
-            set { Bytes[GetSmartArrayRange(blks)] = value.Bytes; }
+            // The blocks' bytes are copied in place, as many as the range holds.
+            set { var range = GetSmartArrayRange(blks); data.Put(range.Start.Value, value.Bytes, 0, range.End.Value - range.Start.Value); }
         }
 
         #region Доступ к байтам образа
@@ -401,8 +401,8 @@ namespace Ru.RenleRen.Common.FS.Images
         #region Private methods
 
         /// <summary>
-        /// View over blocks pRange of the parent; it has no parent range of its own, so GetOffset
-        /// uses this view's unset range during construction.
+        /// View over blocks pRange of the parent, counted from the parent's own start; its data is
+        /// that slice, so its own block numbers count from 0.
         /// </summary>
         private FixedSizeBlocksImage(FixedSizeBlocksImage pParent, MyRange pRange)
         {
@@ -425,8 +425,9 @@ namespace Ru.RenleRen.Common.FS.Images
 
         private long GetOffset(long blk, long offset = 0)
         {
-            // Block numbers are relative to this image's range start.
-            return (myRange.Start.Value + blk) * logicalBlockSize + offset;
+            // Block numbers are relative to this image's own data, which a view already holds
+            // sliced at its range.
+            return blk * logicalBlockSize + offset;
         }
         #endregion
     }
