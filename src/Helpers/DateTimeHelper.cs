@@ -97,14 +97,14 @@ namespace Ru.RenleRen.Helpers
         }
 
         /// <summary>
-        /// Year 1 with Month 0 and Day 0 still counts as empty, so both ZeroDate-style values and
+        /// Year 1 with Month 0 and Day 1 or 0 still counts as empty, so both ZeroDate and
         /// UnknownDate give no date.
         /// </summary>
         public bool HasDate
         {
             get
             {
-                return (Year > 1) || (Month != 0) || (Day != 0);
+                return (Year > 1) || (Month != 0) || (Day > 1);
             }
         }
 

@@ -85,13 +85,15 @@ namespace Ru.RenleRen.Helpers
                 res = (T?)ctor!.Invoke(new object?[] { });
                 foreach (var line in lines)
                 {
-                    // A line whose value holds '=' splits into more than two parts and is skipped.
-                    var toks = line.Split('=');
+                    // Only the first '=' ends the name, so a value may hold '='.
+                    var toks = line.Split('=', 2);
                     if (toks.Length == 2)
                     {
                         var name = toks[0];
                         var val = toks[1].Trim(new[] { '\'' });
-                        var all = type.GetMember(name);
+                        // A member is found by the name Serialize wrote: its MappedName, or else its own name.
+                        var all = type.GetMembers().Where(m => (GenericHelpers.GetCustomAttribute(m, typeof(LSerializeAttribute)) as LSerializeAttribute)?.MappedName == name).ToArray();
+                        if (all.Length == 0) all = type.GetMember(name);
 
                         // Overloaded or unknown names give more or less than one member, and the
                         // line is skipped.

@@ -114,6 +114,7 @@ namespace Ru.RenleRen.Helpers
 					var numEl = data.Bytes.Length / structLen;
 					if (elementIndex >= numEl)
 					{
+						trail = trail.Prev;
 						throw new IndexOutOfRangeException();
 					}
 
@@ -359,22 +360,23 @@ namespace Ru.RenleRen.Helpers
 								var numEl = data.Bytes.Length / aLen;
 								if (elementIndex >= numEl)
 								{
+									trail = trail.Prev;
 									throw new IndexOutOfRangeException();
 								}
 								
 								for (int i = 0; i < valueLen; i++)
 								{
-									objSlice.Bytes[currentOffset + offset + i] = valueData.Bytes[valueOffset + i];
+									objSlice.Bytes[currentOffset + i] = valueData.Bytes[valueOffset + i];
 								}
 							}
 							else if (typeof(T) == typeof(byte))
 							{
-								objSlice.Bytes[currentOffset + offset] = Convert.ToByte(value);
+								objSlice.Bytes[currentOffset] = Convert.ToByte(value);
 
 							}
 							else if (typeof(T) == typeof(ushort))
 							{
-								objSlice.Words[currentOffset + offset] = Convert.ToUInt16(value);
+								objSlice.Words[currentOffset] = Convert.ToUInt16(value);
 							}
 							else
 							{
@@ -451,7 +453,7 @@ namespace Ru.RenleRen.Helpers
 						}
 						for (var i = 0; i < valueLen; i++)
 						{
-							objData.Bytes[currentOffset + objOffset + i] = valueData.Bytes[valueOffset + i];
+							objData.Bytes[currentOffset + i] = valueData.Bytes[valueOffset + i];
 						}
 					}
 					else
@@ -511,7 +513,7 @@ namespace Ru.RenleRen.Helpers
 									// варианты длин - 1,2,4, не 1,2,4 - использовать интерфейсы
 									if (vLen == 1)
 									{
-										data.Bytes[currentOffset] = (byte)value;
+										data.Bytes[currentOffset] = unchecked((byte)Convert.ToInt64(value));
 									}
 									else if (vLen == 2)
 									{
@@ -519,7 +521,7 @@ namespace Ru.RenleRen.Helpers
 										if (valueType != typeof(UInt16))
 										{
 											var cast = valueType.GetMethod("op_Explicit", new Type[] { valueType });
-											valAsUInt16 = cast.IsNull() || cast.ReturnType != typeof(UInt16) ? (UInt16)value : (UInt16)cast.Invoke(null, new object[] { value });
+											valAsUInt16 = cast.IsNull() || cast.ReturnType != typeof(UInt16) ? unchecked((UInt16)Convert.ToInt64(value)) : (UInt16)cast.Invoke(null, new object[] { value });
 										}
 										else
 										{
@@ -620,6 +622,8 @@ namespace Ru.RenleRen.Helpers
 					if (setAttr != null)
 					{
 						UpdateOffset(ref currentOffset, setAttr);
+						// ".=N" counts from the object's start
+						if (!setAttr.IsOffset) currentOffset += offset;
 					}
 
 					var attrMap = member.GetCustomAttribute(typeof(MapAttribute)) as MapAttribute;
@@ -638,12 +642,12 @@ namespace Ru.RenleRen.Helpers
 						var attr = member.GetCustomAttribute(typeof(CheckSummAttribute)) as CheckSummAttribute;
 						if (attr != null)
 						{
-							for (long i = offset; i < offset + currentOffset; i += 2)
+							for (long i = offset; i < currentOffset; i += 2)
 							{
 								checker += data.Bytes.GetLEWord(i);
 							}
 							wordLenSumm = true;
-							data.Bytes.GetLEWord(offset + currentOffset);
+							data.Bytes.GetLEWord(currentOffset);
 							obj.SetValue(member, true, null);
 						}
 					}
@@ -755,6 +759,8 @@ namespace Ru.RenleRen.Helpers
 						if (setAttr != null)
 						{
 							UpdateOffset(ref currentOffset, setAttr);
+							// ".=N" counts from the object's start, not from the start of the data
+							if (!setAttr.IsOffset) currentOffset += baseOffset;
 						}
 
 						var attrMap = member.GetCustomAttribute(typeof(MapAttribute)) as MapAttribute;
@@ -831,12 +837,13 @@ namespace Ru.RenleRen.Helpers
 											var elements = Activator.CreateInstance(typeof(List<>).MakeGenericType(new Type[] { memberInfo }));
 											var toArray = elements.GetType().GetMethod("ToArray");
 											var elementList = (IList)elements;
-											long position = 0;
+											long position = currentOffset;
 											while (position < data.Length)
 											{
 												var elm = DynamicCast(data[new MyRange(position, MyIndex.End)], memberInfo, null);
 												elementList.Add(elm);
 												var elemLen = elm.GetOffsetByMemberName();
+												if (elemLen <= 0) break;
 												position += elemLen;
 											}
 											var temp = toArray.Invoke(elements, new object[0]);
@@ -967,11 +974,11 @@ namespace Ru.RenleRen.Helpers
 							if (attr != null)
 							{
 								UInt16 checker = 0;
-								for (long i = baseOffset; i < baseOffset + currentOffset; i += 2)
+								for (long i = baseOffset; i < currentOffset; i += 2)
 								{
 									checker += data.GetLEWord(i);
 								}
-								var checksamm = data.GetLEWord(baseOffset + currentOffset);
+								var checksamm = data.GetLEWord(currentOffset);
 								obj.SetValue(member, checker == checksamm, null);
 							}
 						}
@@ -1159,7 +1166,7 @@ namespace Ru.RenleRen.Helpers
 			else if (prop.IsNotNull())
 			{
 				var setter = prop.GetSetMethod(true);
-				setter?.Invoke(obj, new object[] { buff });
+				setter?.Invoke(obj, new object[] { prop.PropertyType.IsArray ? buff : buff.DynamicCast(prop.PropertyType, attr) });
 			}
 		}
 
@@ -1197,7 +1204,7 @@ namespace Ru.RenleRen.Helpers
 
 							int i = 1;
 							run = i < names.Length;
-							while (run && i < names.Length)
+							while (i < names.Length)
 							{
 								run = true;
 								mType = res.GetType();
@@ -1599,7 +1606,7 @@ namespace Ru.RenleRen.Helpers
 		{
 			object res = source;
 			Type srcType = source.GetType();
-			if (srcType != destType)
+			if (srcType != destType && !destType.IsAssignableFrom(srcType))
 			{
 				var ucast = ReflectionHelpers.MyGetMethod(srcType, "op_Explicit", new Type[] { srcType }, destType);
 				if (ucast.IsNotNull())

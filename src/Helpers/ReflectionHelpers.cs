@@ -88,9 +88,9 @@ namespace Ru.RenleRen.Helpers
         static object? DynamicCast(this object? source, Type destType)
         {
             var res = source;
-            // source must not be null, as GetType is called on it.
-            var srcType = source.GetType();
-            if (srcType != destType)
+            // A null source, or one the member's type already holds, is set as it is.
+            var srcType = source?.GetType();
+            if (srcType is not null && srcType != destType && !destType.IsAssignableFrom(srcType))
             {
                 var castToDestType = srcType.MyGetMethod("op_Explicit", new[] { srcType }, destType);
                 if (GenericHelpers.IsNotNull(castToDestType))

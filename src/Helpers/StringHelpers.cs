@@ -172,6 +172,8 @@ namespace Ru.RenleRen.Helpers
                 res.Append(tok);
                 res.Append(new string(' ', DefaultTabIncrement - modLen));
             }
+            // no tab follows the last segment, so it takes no padding
+            res.Length -= DefaultTabIncrement - toks[^1].Length % DefaultTabIncrement;
             return res.ToString();
         }
 
@@ -194,7 +196,7 @@ namespace Ru.RenleRen.Helpers
             => koi8r.GetString(b.ToArray(), 0, (int)b.Length);
 
         public static string ToASCII(IArray<byte> b, uint from, uint count)
-            => koi8r.GetString(b.ToArray(), 0, (int)b.Length);
+            => koi8r.GetString(b.ToArray(), (int)from, (int)count);
 
         /// <summary>
         /// The UTF-16 little-endian byte order mark comes first so readers can detect the encoding.

@@ -55,8 +55,8 @@ namespace Ru.RenleRen.DEC.OS.PDP11.RT11
         public static UInt16 Encode(WDate t)
         {
             UInt16 result = 0;
-	// The unknown date encodes as zero, so it round-trips with Decode's zero case.
-	if ((t.Year != WDate.UnknownDate.Year) || (t.Month != WDate.UnknownDate.Month) || (t.Day != WDate.UnknownDate.Day)) {
+	// A date with none (the unknown date or ZeroDate) encodes as zero, so it round-trips with Decode's zero case.
+	if (t.HasDate) {
             UInt32 year = t.Year - 1972;
             UInt32 year_base = year / 32;
             year = year % 32;
