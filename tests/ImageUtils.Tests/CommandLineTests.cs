@@ -1,5 +1,9 @@
+using System.IO;
 using Ru.RenleRen.Attributes.CommonAttributes;
 using Ru.RenleRen.Support.CLI;
+using Ru.RenleRen.Support.Converters;
+using Ru.RenleRen.Support.SupportLibs;
+using Ru.RenleRen.Types;
 using Xunit;
 
 namespace Ru.RenleRen.Tests
@@ -58,6 +62,28 @@ namespace Ru.RenleRen.Tests
             Assert.Equal(OptionsStatus.TooFewArguments, p.GetFirst(new[] { "-pack", "dir", "-size", "1" }));
             Assert.Equal(OptionsStatus.IllegalOption, Parser().GetFirst(new[] { "-Pack", "dir", "img" }));
             Assert.Equal(OptionsStatus.TooManyArguments, Parser().GetFirst(new[] { "-pack", "a", "b", "c", "d", "-size", "1" }));
+            // After an undefined option the next call goes on with the following option.
+            Assert.Equal(OptionsStatus.IllegalOption, p.GetFirst(new[] { "-bogus", "-size", "1" }));
+            Assert.Equal(OptionsStatus.OK, p.GetNext());
+            Assert.Equal(Opt.Size, p.CurrentOption);
+        }
+
+        [Fact]
+        public void HelpShowsAnExampleWithoutDescription()
+        {
+            var p = new Options<Opt, Arg>(false);
+            p.DefineOption(Opt.Pack, new[] { Arg.Dir, Arg.File }, null, null, "pack", "dir img.dsk");
+            var help = new StringWriter();
+            p.Help(help, 80, "tool");
+            Assert.Contains("dir img.dsk", help.ToString());
+        }
+
+        [Fact]
+        public void OddValuesAndOddLengths()
+        {
+            Assert.True((-3).IsOdd());
+            // Three bytes: the word 01 02, then the odd last byte on top.
+            Assert.Equal(0x030201ul, new SmartArray<byte>(new byte[] { 1, 2, 3 }).GetBWEWord(0, 3));
         }
 
         [Theory]

@@ -30,10 +30,10 @@ public static class CommandLineSegments
             }
             while (ii < cmdLine.Length && (isMaskQuote || ( zPrev != '\t' && zPrev != ' ' )));
 
-            // This step steps back onto the separator so that the main loop skips it. When the
-            // name reaches the end of the input, ii stays at the length and no further arguments
-            // follow.
-            if (ii < cmdLine.Length) ii--;
+            // This step steps back onto the separator so that the main loop skips it, also when
+            // the separator is the last character. When the name reaches the end of the input,
+            // ii stays at the length and no further arguments follow.
+            if (!isMaskQuote && (zPrev == '\t' || zPrev == ' ')) ii--;
             segmentedCommandLine.Add(cmdLine.Substring( 0, ii));
             isMaskQuote = false;
         } // if (hasProgramName)

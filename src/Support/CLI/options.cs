@@ -61,9 +61,9 @@ public class Options<TOption, TArgument>
         oDescPtr.DefaultArgs       = DefaultArgs!;
         oDescPtr.Info              = Info!;
         oDescPtr.ExampleSimpleCLineArgs   = ExampleSimpleCLineArgs!;
-        oDescPtr.ExampleSimpleInfo        = ExampleSimpleInfo!;
+        oDescPtr.ExampleSimpleInfo        = ExampleSimpleInfo ?? string.Empty;
         oDescPtr.ExampleComplexCLineArgs  = ExampleComplexCLineArgs!;
-        oDescPtr.ExampleComplexInfo       = ExampleComplexInfo!;
+        oDescPtr.ExampleComplexInfo       = ExampleComplexInfo ?? string.Empty;
         // The argument arrays may be null; FixArgCount and MaxArgCount treat null as zero
         // arguments.
         oDescPtr.FixArgs                  = null;
@@ -251,6 +251,7 @@ public class Options<TOption, TArgument>
 
             if (!found)
             {
+                curCLineArgumentIdx++;
                 return ParseError( OptionsStatus.IllegalOption );
             }
 

@@ -149,7 +149,8 @@ namespace Ru.RenleRen.Support.Converters
     }
 
     /// <summary>
-    /// Little-endian 16-bit words with the lower-addressed word least significant.
+    /// Little-endian 16-bit words with the lower-addressed word most significant (PDP-11 order
+    /// of a double word, high word first): bytes 01 02 03 04 give 0x02010403.
     /// </summary>
     public static UInt32 GetBWEDWord(this IArray<Byte> arr, Int64 offset)
     {
@@ -191,14 +192,14 @@ namespace Ru.RenleRen.Support.Converters
     }
 
     /// <summary>
-    /// Pairs of bytes form little-endian words, later words more significant: bytes 01 02 03 04
-    /// give 0x04030201; an odd final byte becomes the top part.
+    /// Pairs of bytes form little-endian words, earlier words more significant: bytes 01 02 03 04
+    /// give 0x02010403; an odd final byte becomes the top part.
     /// </summary>
     public static UInt64 GetBWEWord(this IArray<Byte> arr, Int64 offset, Int64 len)
     {
       UInt64 res = 0;
       UInt64 k = 1;
-      for (Int64 i = len - 2; i >= 0; i -= 2)
+      for (Int64 i = len - 2 - (len & 1); i >= 0; i -= 2)
       {
         res = (arr[offset + i + 1] * 256ul + arr[offset + i]) * k + res;
         k *= 65536;

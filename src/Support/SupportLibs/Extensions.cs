@@ -21,11 +21,11 @@ namespace Ru.RenleRen.Support.SupportLibs
     public static Boolean IsOdd(this UInt64 word) { return (word % 2) == 1; }
 
     /// <summary>
-    /// For negative signed values the remainder is -1, so IsOdd returns false: (-3).IsOdd() is
-    /// false while (-3).IsEven() is also false.
+    /// For negative signed values the remainder is -1, so the test is against 0: (-3).IsOdd() is
+    /// true.
     /// </summary>
-    public static Boolean IsOdd(this Int16 word) { return (word % 2) == 1; }
-    public static Boolean IsOdd(this Int32 word) { return (word % 2) == 1; }
-    public static Boolean IsOdd(this Int64 word) { return (word % 2) == 1; }
+    public static Boolean IsOdd(this Int16 word) { return (word % 2) != 0; }
+    public static Boolean IsOdd(this Int32 word) { return (word % 2) != 0; }
+    public static Boolean IsOdd(this Int64 word) { return (word % 2) != 0; }
   }
 }

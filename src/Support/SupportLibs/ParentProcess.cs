@@ -52,7 +52,7 @@ namespace Ru.RenleRen.Support.SupportLibs
     public static string DirectoryName
     {
       // An empty string stands in when there is no directory, so the trim never sees null.
-      get { return (Path.GetDirectoryName(ParentProcess.FullPath) ?? string.Empty).TrimEnd(Path.PathSeparator); }
+      get { return (Path.GetDirectoryName(ParentProcess.FullPath) ?? string.Empty).TrimEnd(Path.DirectorySeparatorChar); }
     }
 
     const uint TH32CS_SNAPPROCESS = 0x00000002;
@@ -82,6 +82,9 @@ namespace Ru.RenleRen.Support.SupportLibs
     [DllImport("kernel32.dll")]
     static extern bool Process32Next(IntPtr hSnapshot, ref PROCESSENTRY32 lppe);
 
+    [DllImport("kernel32.dll", SetLastError = true)]
+    static extern bool CloseHandle(IntPtr hObject);
+
     /// <summary>
     /// Gets the parent process of current process.
     /// </summary>
@@ -104,6 +107,7 @@ namespace Ru.RenleRen.Support.SupportLibs
       if (!Process32First(hSnapshot, ref procInfo))
       {
         // Returns null when the snapshot holds no first entry.
+        CloseHandle(hSnapshot);
         return null;
       }
 
@@ -116,6 +120,7 @@ namespace Ru.RenleRen.Support.SupportLibs
       }
       while (ppid == 0 && Process32Next(hSnapshot, ref procInfo));
       
+      CloseHandle(hSnapshot);
 
       // The parent may have exited, in which case GetProcessById throws rather than returning
       // null.

@@ -298,8 +298,7 @@ Based on code and ideas of Erik Lund's TU58fs";
                         {
                             int mult = 1;
                             // Size suffixes multiply the number: "10K" gives 10240 and "10M" gives
-                            // 10485760. Int32 multiplication is unchecked, so very large values
-                            // wrap around.
+                            // 10485760. A product past Int32.MaxValue is refused as illegal.
                             if (optArg[^1].ToUpper() == 'K')
                             {
                                 mult = 1024;
@@ -310,7 +309,7 @@ Based on code and ideas of Erik Lund's TU58fs";
                                 mult = 1024 * 1024;
                                 optArg = optArg[0..^1];
                             }
-                            if (Int32.TryParse(optArg, out imageSize))
+                            if (Int32.TryParse(optArg, out imageSize) && imageSize <= Int32.MaxValue / mult)
                                 imageSize *= mult;
                             else
                                 OptionError("<size> illegal");
@@ -758,7 +757,7 @@ Based on code and ideas of Erik Lund's TU58fs";
             string[] vals = val.Split('[');
             // Valid forms are "name" and "name[param]"; more than one '[' or a missing closing ']'
             // is rejected.
-            if (vals.Length > 2 || (vals.Length == 2 && vals[1][^1] != ']'))
+            if (vals.Length > 2 || (vals.Length == 2 && !vals[1].EndsWith(']')))
             {
                 OptionError($"{mess} '{val}', must be in format 'name' or 'name[param]'");
             }
@@ -963,7 +962,7 @@ Based on code and ideas of Erik Lund's TU58fs";
                             // sector, each rebased to its minimum. With heads 0..1 and sectors
                             // 1..10, head 1 sector 3 gives (... + 1) * 10 + 2 within its track
                             // row.
-                            int blockN = ((ii - trackNMax) * (headNMax - trackNMax + 1) + (headN - headNMin))
+                            int blockN = ((ii - trackNMax) * (headNMax - headNMin + 1) + (headN - headNMin))
                                         * (sectorNMax - sectorNMin + 1) + (sectorN - sectorNMin);
                             BadBlockInfo bad = new BadBlockInfo
                             {
