@@ -1,11 +1,17 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Text;
 using Ru.RenleRen.DEC.OS.PDP11;
 using Ru.RenleRen.DEC.OS.PDP11.CAPS11;
 using Ru.RenleRen.DEC.OS.PDP11.DOS11;
 using Ru.RenleRen.DEC.OS.PDP11.RSXMPl.RSXMAC;
 using Ru.RenleRen.DEC.OS.PDP11.RT11;
+using Ru.RenleRen.Common.Devices;
+using Ru.RenleRen.Common.FS;
 using Ru.RenleRen.Helpers;
+using Ru.RenleRen.Support.Std;
+using Ru.RenleRen.Support.SupportLibs;
 using Ru.RenleRen.Types;
 using Xunit;
 
@@ -155,6 +161,31 @@ namespace Ru.RenleRen.Tests
             var r = new MTFileHeader(bytes, 0);
             Assert.Equal((name, "DAT", "[1,2]", (byte)0x9B, extended), (r.FileName, r.FileExt, r.Owner.UserIdentificationCode, r.ProtectionCode, r.IsExtendedName));
             Assert.Equal(15074, DOS11Date.Encode(r.CreationDate.Date));
+        }
+
+        // A host file put on a cassette or a magtape by name is in the volume's directory, so it is
+        // listed and rendered, and is split into the tape's records.
+        [Theory]
+        [InlineData(Device.TU60, FileSystem.CAPS11, 128, "A     .DAT    11")]
+        [InlineData(Device.Tape, FileSystem.DOS11, 512, "A     .DAT     3")]
+        public void HostFilePutOnATapeIsListedAndSplitIntoRecords(Device device, FileSystem fileSystem, int record, string line)
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            using var r = new Run();
+            var info = DevicesDescription.DevicesInfo.First(d => d.Device == device);
+            var informator = new ErrorInfo(new Logger(r.Dir, "!Log.txt"));
+            var image = new VariableSizeBlocksImage();
+            var tape = FSUtils.CreateFS(informator, "t.tap", info, fileSystem, image, false, null, null, false);
+            Assert.Equal(StatusCode.OK, tape.Put("A.DAT", new DateTime(1990, 5, 6), false, new byte[1300]));
+            var listing = new StringWriter();
+            tape.Dir(listing);
+            Assert.Contains(line, listing.ToString());
+
+            Assert.Equal(StatusCode.OK, tape.Render());
+            image.Save(r.Path("t.tap"), 0);
+            var read = FSUtils.CreateFS(informator, "t.tap", info, fileSystem, new VariableSizeBlocksImage(File.ReadAllBytes(r.Path("t.tap"))), true, null, null, false);
+            Assert.Equal(StatusCode.OK, read.Parse());
+            Assert.Equal(record, ((SimpleBlocksImage)read.Get(0).GetStream(Ru.RenleRen.Common.FS.Stream.Data).Data)[0].Length);
         }
 
         [Fact]

@@ -412,12 +412,16 @@ namespace Ru.RenleRen.DEC.FS.PDP11
                     file.CreationDateTime.Date.Year = 1900;
                 if (file.CreationDateTime.Date.Year > 1999)
                     file.CreationDateTime.Date.Year = 1999;
-                // Data goes in as one block holding the whole file, not 128-byte records. The
-                // file keeps the ordinary header CAPS11File starts with.
+                // Data is split into 128-byte records with a shorter last record, as in Put(BFile).
+                // The file keeps the ordinary header CAPS11File starts with.
                 file.DataStream = new BSimpleBlocksStream { Type = Stream.Data, Data = new SimpleBlocksImage() };
-                file.DataStream.Data.Add(new SmartArray<byte>(data));
+                SmartArray<byte> array = new SmartArray<byte>(data);
+                for (int i = 0; i < data.Length; i += CAPS11Consts.DefaultBlockSize)
+                    file.DataStream.Data.Add(array[new MyRange((MyIndex)i, (MyIndex)Math.Min(i + CAPS11Consts.DefaultBlockSize, data.Length))]);
 
-                // Добавление файла в список просмотренных.
+                // Добавление файла в список просмотренных, в единственный каталог.
+                MFD.Files.Add(file);
+                file.Directories.Add(MFD);
                 Files.Add(file);
             }
 

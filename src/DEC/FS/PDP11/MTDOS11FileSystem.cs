@@ -291,7 +291,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 
         /// <summary>
         /// Accepts a host file. A name that matches a metafile replaces that metafile; any other
-        /// file becomes a one-record tape file with no directory.
+        /// file becomes a tape file of 512-byte records in directory [1,1].
         /// </summary>
         public override StatusCode Put(string hostFileName, DateTime hostFileDate, bool isReadonly, byte[] data)
         {
@@ -330,9 +330,18 @@ namespace Ru.RenleRen.DEC.FS.PDP11
                 {
                     Type = Ru.RenleRen.Common.FS.Stream.Data, Data = new SimpleBlocksImage()
                 };
-                // The whole payload goes into one record, unlike Put(BFile), which splits it into
-                // 512-byte records.
-                uFile.DataStream.Data.Add(new SmartArray<byte>(data));
+                // The payload is split into 512-byte records with a shorter last one, as in
+                // Put(BFile).
+                SmartArray<byte> saData = new(data);
+                for ( int n = 0; n < data.Length; n += 512 )
+                {
+                    uFile.DataStream.Data.Add(saData[new MyRange(n, Math.Min(n + 512, data.Length))]);
+                }
+
+                // A file with no directory goes under UIC 1,1, as in Put(BFile).
+                UserFilesDirectory ufd = (UserFilesDirectory) MFD.SearchOrAddDirectory(this, "1,1");
+                ufd.Files.Add(uFile);
+                uFile.Directories.Add(ufd);
                 Files.Add(uFile);
             }
 
