@@ -110,6 +110,18 @@ namespace Ru.RenleRen.Tests
         }
 
         [Fact]
+        public void CassetteKeepsARepeatedName()
+        {
+            // A cassette holding A.DAT twice unpacks as A.DAT and A.DAT#1, which pack back as two files.
+            using var r = new Run();
+            r.Write("in/A.DAT", Bytes(10, 1));
+            r.Write("in/A.DAT#1", Bytes(20, 2));
+            r.Exec("-pack", "in", "c.tap", "TU60", "caps11");
+            r.Exec("-unpack", "c.tap", "out", "TU60", "caps11");
+            Assert.Equal(Bytes(20, 2), File.ReadAllBytes(r.Path("out/A.DAT#1")));
+        }
+
+        [Fact]
         public void DevicesConvertWithoutFileSystemsIntoSections()
         {
             using var r = WithFiles();

@@ -485,8 +485,9 @@ namespace Ru.RenleRen.DEC.FS.PDP11
                 {
                     CAPS11File testFile = Files[i];
                     // Matching ignores case. A header stream and a data stream arriving as
-                    // separate Put calls for one name are merged into the same file.
-                    if (StringHelpers.IsCIEQ(fileName, testFile.Name) && StringHelpers.IsCIEQ(fileExtension, testFile.Extension))
+                    // separate Put calls for one name are merged into the same file; a repeated
+                    // name of the tape (another DoubleCount) is another file.
+                    if (StringHelpers.IsCIEQ(fileName, testFile.Name) && StringHelpers.IsCIEQ(fileExtension, testFile.Extension) && file.DoubleCount == testFile.DoubleCount)
                     {
                         realFile = testFile;
                         break;
@@ -501,7 +502,8 @@ namespace Ru.RenleRen.DEC.FS.PDP11
                         Name = fileName,
                         Extension = fileExtension,
                         Version = file.Version,
-                        CreationDateTime = creationDate
+                        CreationDateTime = creationDate,
+                        DoubleCount = file.DoubleCount
                     };
                     if (realFile.CreationDateTime.Date.Year < 1900)
                         realFile.CreationDateTime.Date.Year = 1900;
