@@ -110,15 +110,20 @@ namespace Ru.RenleRen.Tests
         }
 
         [Fact]
-        public void CassetteKeepsARepeatedName()
+        public void CassetteUnpackedPacksBackWithARepeatedNameAndAnAddedFile()
         {
-            // A cassette holding A.DAT twice unpacks as A.DAT and A.DAT#1, which pack back as two files.
+            // A cassette holding A.DAT twice unpacks as A.DAT and A.DAT#1, which pack back as two files;
+            // a file added to the unpacked folder is written before the closing sentinel.
             using var r = new Run();
             r.Write("in/A.DAT", Bytes(10, 1));
             r.Write("in/A.DAT#1", Bytes(20, 2));
             r.Exec("-pack", "in", "c.tap", "TU60", "caps11");
             r.Exec("-unpack", "c.tap", "out", "TU60", "caps11");
-            Assert.Equal(Bytes(20, 2), File.ReadAllBytes(r.Path("out/A.DAT#1")));
+            r.Write("out/new.txt", Bytes(30, 3));
+            r.Exec("-pack", "out", "c2.tap", "TU60", "caps11");
+            r.Exec("-unpack", "c2.tap", "out2", "TU60", "caps11");
+            Assert.Equal(Bytes(20, 2), File.ReadAllBytes(r.Path("out2/A.DAT#1")));
+            Assert.Equal(Bytes(30, 3), File.ReadAllBytes(r.Path("out2/NEW.TXT")));
         }
 
         [Fact]

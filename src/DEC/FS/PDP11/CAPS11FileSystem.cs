@@ -580,16 +580,22 @@ namespace Ru.RenleRen.DEC.FS.PDP11
         /// </summary>
         public override StatusCode Render()
         {
-            // The order meta file decides the write order, so the sentinel, if present, should
-            // sort last for the check below.
+            // The order meta file decides the write order of the files; the sentinel, if present,
+            // is written after all of them, since a file after it is past the logical end.
             SortFiles(); MyImage.Rewind();
+            CAPS11File sentinelFile = null;
             // Запись данных файлов.
             for (int i = 0; i < Files.Count; i++)
             {
-                RenderFileData(Files[i]);
+                if (Files[i].FileHeader.IsSentinelFile)
+                    sentinelFile = Files[i];
+                else
+                    RenderFileData(Files[i]);
             }
             // Проверка, что "Sentinel File" есть
-            if(Files.Count == 0 || !(Files[Files.Count-1].FileHeader.IsSentinelFile))
+            if (sentinelFile != null)
+                RenderFileData(sentinelFile);
+            else
             {
                 CAPS11FileHeader_S CAPSSentinelFileHeader = new CAPS11FileHeader_S()
                 {
