@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using Ru.RenleRen.DEC.OS.PDP11.DOS11;
+using Ru.RenleRen.Types;
 using Xunit;
 
 namespace Ru.RenleRen.Tests
@@ -135,6 +137,19 @@ namespace Ru.RenleRen.Tests
             Assert.NotEqual(0, Word(img, 19, 4 + first / 16) & (1 << first % 16));
             Assert.Equal(1, Word(img, 19, 4) & 1);
             Assert.Equal(0, Word(img, 19, 4 + 500 / 16));
+        }
+
+        // The archive header's time is two words of 15 bits, high word first: 1:02:03 is 223380
+        // ticks of 1/60 s, words 6 and 26772.
+        [Fact]
+        public void ArchiveHeaderTimeTakesBothWords()
+        {
+            var bytes = new byte[32];
+            bytes[2] = 6;
+            bytes[4] = 26772 & 0xFF;
+            bytes[5] = 26772 >> 8;
+            var time = new CILHeader(new SmartArray<byte>(bytes)).Time.Time;
+            Assert.Equal((1u, 2u, 3u), (time.Hour, time.Minute, time.Second));
         }
 
         // On TU56 a linked file takes every 5th block forward, then runs back from the tape's end in reverse blocks

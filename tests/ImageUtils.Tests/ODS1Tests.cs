@@ -2,6 +2,9 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Ru.RenleRen.DEC.OS.PDP11.RSXMPl;
+using Ru.RenleRen.DEC.OS.PDP11.RSXMPl.RSXMAC;
+using Ru.RenleRen.Types;
 using Xunit;
 
 namespace Ru.RenleRen.Tests
@@ -418,6 +421,26 @@ namespace Ru.RenleRen.Tests
                 Assert.Equal("HELLO\r\nWORLD!\r\n", File.ReadAllText(Path.Combine(r.Path(image + ".out"), "[1,1]", "TEXT.TXT")));
                 Assert.Equal("TWO!!", File.ReadAllText(Path.Combine(r.Path(image + ".out"), "[1,1]", "TEXT.TXT#1")));
             }
+        }
+
+        // An extension header failing its checksum maps nothing: VBN 2 lies in its pointer.
+        [Fact]
+        public void ExtensionHeaderFailingItsChecksumMapsNothing()
+        {
+            var master = new ODS1FileHeader(new SmartArray<byte>(MakeHeader(7, "BIG", "BIN", 1, 0, 512, 3, 0, (100, 2))));
+            byte[] bad = MakeHeader(8, "BIG", "BIN", 1, 0, 512, 3, 0, (200, 2));
+            bad[92] = 1;
+            master.AddExtensionHeader(new ODS1FileHeader(new SmartArray<byte>(bad)));
+            Assert.Equal(101u, master.VBNtoLBN(1));
+            Assert.Throws<ArgumentOutOfRangeException>(() => master.VBNtoLBN(2));
+        }
+
+        // A protection name not in the table is refused, not spilled into the next field.
+        [Fact]
+        public void UnknownProtectionNameIsRefused()
+        {
+            Assert.Equal(0x8E0F, "[,RWED,R,RWE]".ProtectionEncode(FileProtection.Accesses));
+            Assert.Throws<ArgumentException>(() => "[RWED,RWDE,R,R]".ProtectionEncode(FileProtection.Accesses));
         }
 
         [Theory]

@@ -85,7 +85,8 @@ namespace Ru.RenleRen.DEC.OS.PDP11.DOS11 {
             time = Decode(value);
         }
         public DOS11Time(IArray<UInt16> value, int offset) {
-            time = Decode(value[offset]);
+            // The high word comes first, the low word after it.
+            time = Decode((uint)(value[offset] * 65536 + value[offset + 1]));
         }
         public WTime Time { get { return time; } set { time = value; } }
 

@@ -25,7 +25,7 @@ namespace Ru.RenleRen.DEC.OS.PDP11.RSXMPl
 
     /// <summary>
     /// Inverse of ProtectionDecode: field i of the comma list lands in nibble i, so text order is
-    /// world, group, system, owner. Throws on an empty string.
+    /// world, group, system, owner. Throws on an empty string or a name not in desc.
     /// </summary>
     public static UInt16 ProtectionEncode(this String prot, String[] desc) {
       UInt16 retval = 0;
@@ -39,9 +39,10 @@ namespace Ru.RenleRen.DEC.OS.PDP11.RSXMPl
           v = 0;
           while (v < desc.Length && !StringHelpers.IsCIEQ(sp[i], desc[v]))
             v++;
-          // An unmatched name leaves v equal to desc.Length, which is not inverted and is shifted
-          // as is; with 16 names it spills into the next nibble.
+          // An unmatched name leaves v equal to desc.Length and is refused, as it would spill
+          // into the next nibble.
           if (v < desc.Length) v = 15 - v;
+          else throw new ArgumentException("Unknown protection '" + sp[i] + "'", nameof(prot));
         }
         retval += (UInt16)(v << (i * 4));
       }

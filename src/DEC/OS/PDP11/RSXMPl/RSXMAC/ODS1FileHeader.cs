@@ -280,8 +280,8 @@ namespace Ru.RenleRen.DEC.OS.PDP11.RSXMPl.RSXMAC
 
 		/// <summary>
 		/// The VBN is 0-based here because pos starts at 0. Pointers are walked in the same order
-		/// as GetRP, and each one covers the range [pos, pos+count); RPCount and GetRP include the
-		/// extension headers.
+		/// as GetRP, and each one covers the range [pos, pos+count); GetRP includes the extension
+		/// headers, which map only up to the first invalid one.
 		/// </summary>
 		public static UInt32 VBNtoLBN(ODS1FileHeader masterHeader, List<ODS1FileHeader> fileHeaders, UInt32 vbn)
 		{
@@ -290,7 +290,10 @@ namespace Ru.RenleRen.DEC.OS.PDP11.RSXMPl.RSXMAC
 			// below.
 			if (masterHeader.IsValid)
 			{
-				for (UInt16 n = 0; n < masterHeader.RPCount; n++)
+				var rpValid = masterHeader.rpCount;
+				for (Int32 i = 0; i < fileHeaders.Count && fileHeaders[i].IsValid; i++)
+					rpValid += fileHeaders[i].RPCount;
+				for (UInt16 n = 0; n < rpValid; n++)
 				{
 					var (addr, qua) = masterHeader.GetRP(n);
 					if (pos <= vbn && vbn < pos + qua)
