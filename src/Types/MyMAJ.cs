@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Binary;
 using System.Linq.Expressions;
 
 using Ru.RenleRen.Helpers;
@@ -352,7 +353,7 @@ namespace Ru.RenleRen.Types {
             get {
                 // A view in the other byte order than its parent's swaps the bytes of the word.
                 if (Parent.IsNotNull())
-                    return byteOrder == Parent.byteOrder ? Parent[MyRange.Start.Value / 2 + idx] : System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(Parent[MyRange.Start.Value / 2 + idx]);
+                    return byteOrder == Parent.byteOrder ? Parent[MyRange.Start.Value / 2 + idx] : BinaryPrimitives.ReverseEndianness(Parent[MyRange.Start.Value / 2 + idx]);
                 else if (Iam.IsNotNull()) {
                     if (byteOrder == ByteOrder.BigByteEndian)
                         return BytesWordsGenericHelpers.GetBEWord(Iam, idx * 2);
@@ -363,7 +364,7 @@ namespace Ru.RenleRen.Types {
             }
             set {
                 if (Parent.IsNotNull())
-                    Parent[MyRange.Start.Value / 2 + idx] = byteOrder == Parent.byteOrder ? value : System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(value);
+                    Parent[MyRange.Start.Value / 2 + idx] = byteOrder == Parent.byteOrder ? value : BinaryPrimitives.ReverseEndianness(value);
                 else if (Iam.IsNotNull()) {
                     if (byteOrder == ByteOrder.BigByteEndian)
                         BytesWordsGenericHelpers.PutBEWord(Iam, idx * 2, value);

@@ -172,8 +172,7 @@ namespace Ru.RenleRen.Common.FS.Images
         public FixedSizeBlocksImage this[MyRange blks]
         {
             get { return new FixedSizeBlocksImage(this, blks); }
-            // The blocks' bytes are copied in place, as many as the range holds.
-            set { var range = GetSmartArrayRange(blks); data.Put(range.Start.Value, value.Bytes, 0, range.End.Value - range.Start.Value); }
+            set { Bytes[GetSmartArrayRange(blks)] = value.Bytes; }
         }
 
         #region Доступ к байтам образа
