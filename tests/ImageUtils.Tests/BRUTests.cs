@@ -131,6 +131,10 @@ namespace Ru.RenleRen.Tests
             var big = Directory.GetFiles(r.Path("out"), "BIG.DAT", SearchOption.AllDirectories).Single();
             Assert.Contains("1,1", big);
             Assert.Equal(content.Take(612).ToArray(), File.ReadAllBytes(big));
+
+            // Packed again from the folder, the file keeps the version of its header.
+            r.Exec("-pack", "out", "again.tap", "tape", "bru1");
+            Assert.Contains("BIG.DAT;3", Log(r, "again.tap.Pack.MyLog.txt"));
         }
 
         // ---- the jobs, through the program ----

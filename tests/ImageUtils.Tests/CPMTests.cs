@@ -209,6 +209,10 @@ namespace Ru.RenleRen.Tests
             res = r.Exec("-from", "a.dsk", "CPM8", "CPM", "-to", "d.dsk", "CPM8", "CPM");
             Assert.True(res.Code == 0, res.Output);
             Assert.Equal(img, File.ReadAllBytes(r.Path("d.dsk")));
+            // CP/M files have no date; ODS-1 gives them the time of writing, not 01-JAN-2001.
+            res = r.Exec("-from", "a.dsk", "CPM8", "CPM", "-to", "o.dsk", "RX50", "ODS1");
+            Assert.True(res.Code == 0, res.Output);
+            Assert.DoesNotContain("2001", File.ReadAllText(r.Path("o.dsk.FromFsToFs.MyLog.txt")));
         }
 
         // An image made by hand: extent 1 comes before extent 0, and the name and type carry

@@ -368,5 +368,17 @@ namespace Ru.RenleRen.Tests
             Assert.Equal(0, r.Exec("-unpack", "a.dsk", "out", "TU58", "xxdp").Code);
             Assert.Equal(data, File.ReadAllBytes(Directory.GetFiles(r.Path("out"), "BIG.BIN", SearchOption.AllDirectories).Single()));
         }
+
+        // A linked file of more than 1024 blocks reads back whole.
+        [Fact]
+        public void LongLinkedFileReadsBackWhole()
+        {
+            using var r = new Run();
+            var data = Data(1100 * 510, 31);
+            r.Write("src/BIG.BIN", data);
+            Assert.Equal(0, r.Exec("-pack", "src", "a.dsk", "RL02", "dos11").Code);
+            Assert.Equal(0, r.Exec("-unpack", "a.dsk", "out", "RL02", "dos11").Code);
+            Assert.Equal(data, File.ReadAllBytes(Directory.GetFiles(r.Path("out"), "BIG.BIN", SearchOption.AllDirectories).Single()));
+        }
     }
 }

@@ -780,7 +780,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 
 				block0=MyImage.BlkGetWordByWordOffset(tmpVal, intraOffset);
 			}
-			while(numchecked<1024 && block0!=0);
+			while(numchecked<BlocksCount && block0!=0); // a chain longer than the volume loops
 
 			if(isok && block0!=0)
 				return informator.Set(StatusCode.FileSystemFormatError, "DOS11_blocklist_get(): block list too long or recursion");

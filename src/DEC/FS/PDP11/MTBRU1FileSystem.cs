@@ -512,7 +512,8 @@ namespace Ru.RenleRen.DEC.FS.PDP11 {
             };
             if (header.IsContiguous && header.RPCount > 0)
                 file.BlkNum = header.GetRP(0).StartLBN;
-            file.HeaderStream = new BFixedBlocksSizeStream() { Type = Stream.Header, IsValid = true, Data = new FixedSizeBlocksImage(bytes) };
+            // The Header stream in ODS-1's text form, which a host folder carries back.
+            file.HeaderStream = new BFixedBlocksSizeStream() { Type = Stream.Header, IsValid = true, Data = new FixedSizeBlocksImage(ODS1FileSystem.HeaderText(bytes, header)) };
             CheckDoubles(ufd, file);
             ufd.Files.Add(file);
             file.Directories.Add(ufd);
@@ -528,7 +529,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11 {
             file.DataStream = new BFixedBlocksSizeStream() { Type = Stream.Data, IsValid = true, Data = new FixedSizeBlocksImage(ODS1FileSystem.DecodeData(HeaderOf(file), image)) };
         }
 
-        private static byte[] HeaderOf(MTBRU1File file) => file.HeaderStream.Data.Bytes.ToArray();
+        private static byte[] HeaderOf(MTBRU1File file) => ODS1FileSystem.HeaderBytes(file.HeaderStream.Data.Bytes.ToArray());
 
         private static byte[] ImageOf(MTBRU1File file) => file.ImageStream.Data.Bytes.ToArray();
 
@@ -657,7 +658,8 @@ namespace Ru.RenleRen.DEC.FS.PDP11 {
         /// </summary>
         private StatusCode AddFile(MTBRU1Ufd ufd, string name, string ext, string version, WDateTime date, byte[] header, byte[] data, byte[] image) {
             var file = new MTBRU1File(this) { Name = name, Extension = ext, Version = version };
-            ushort ver = VersionOf(file);
+            // A header's own version, when it has one, comes before the host file's.
+            ushort ver = header.IsNotNull() && ODS1FileSystem.GetWord(header, header[0] * 2 + 8) != 0 ? ODS1FileSystem.GetWord(header, header[0] * 2 + 8) : VersionOf(file);
             foreach (BFile f in ufd.Files)
                 if (f.Name.IsCIEQ(name) && f.Extension.IsCIEQ(ext) && VersionOf(f) == ver)
                     return informator.Set(StatusCode.FileSystemDuplicate, $"Duplicate filename {ufd.DirectoryName}{name}{ext};{ver.Octal(1)}");

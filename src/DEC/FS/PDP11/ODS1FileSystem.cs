@@ -1052,7 +1052,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
     /// <summary>Date and time as the ident area holds them: "DDMMMYYHHMMSS".</summary>
     protected internal static String DateToText(WDateTime date)
     {
-      if (date.IsNull() || date.Date.IsNull() || !date.Date.IsDateGood)
+      if (date.IsNull() || date.Date.IsNull() || !date.Date.HasDate || !date.Date.IsDateGood)
         date = WDateTime.Convert(DateTime.Now);
       WTime time = date.Time ?? WTime.ZeroTime;
       return $"{date.Date.Day:00}{WDate.Months[date.Date.Month]}{date.Date.Year % 100:00}{time.Hour:00}{time.Minute:00}{time.Second:00}";
