@@ -55,8 +55,7 @@ namespace Ru.RenleRen.Helpers
                         // Removes the leading comma; an empty array gives name=''.
                         if (val.Length > 0)
                         {
-                            var sub = val;
-                            val = sub.Substring(1, sub.Length - 1);
+                            val = val.Substring(1, val.Length - 1);
                         }
 
                         res.Add(name + "='" + val + "'");

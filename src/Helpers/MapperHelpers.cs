@@ -663,7 +663,7 @@ namespace Ru.RenleRen.Helpers
 
 		public static void StaticFieldsValueUpdater<T>()
 		{
-			// in declaration order: GetMembers() lists static fields after all instance fields, so a label got the end offset
+			// in declaration order: GetMembers() lists static fields after all instance fields, which would give a label the end offset
 			var classMembers = typeof(T).GetMembers().OrderBy(m => m.MetadataToken).ToArray();
 			long currentOffset = 0;
 
@@ -692,8 +692,7 @@ namespace Ru.RenleRen.Helpers
 							prop.SetValue(null, currentOffset.DynamicCast(prop.PropertyType, mapAttr), null);
 						}
 					}
-					var objLen = memberType.GetMemberLength(mapAttr);
-					currentOffset += objLen;
+					currentOffset += memberType.GetMemberLength(mapAttr);
 				}
 			}
 		}
@@ -741,8 +740,7 @@ namespace Ru.RenleRen.Helpers
 
 				foreach (var member in mbInfo)
 				{
-					var ieAttribute = member.GetCustomAttribute(typeof(IgnoreErrorAttribute));
-					var ieAttr = ieAttribute.IsNotNull() ? ieAttribute as IgnoreErrorAttribute : null;
+					var ieAttr = member.GetCustomAttribute(typeof(IgnoreErrorAttribute)) as IgnoreErrorAttribute;
 					var hasIEAttr = ieAttr.IsNotNull();
 					var cond = true;
 
@@ -771,7 +769,7 @@ namespace Ru.RenleRen.Helpers
 							Type memberType = member.GetMemberType();
 							String typeName = memberType.IsNotNull() ? memberType.FullName ?? String.Empty : String.Empty;
 							var memberTypeIsArray = memberType.IsNotNull() && memberType.IsArray;
-							object instQuiter = field.IsNotNull() && field.IsStatic || prop.IsNotNull() && prop.GetAccessors(true)[0].IsStatic ? null : obj;
+							object target = field.IsNotNull() && field.IsStatic || prop.IsNotNull() && prop.GetAccessors(true)[0].IsStatic ? null : obj;
 							long vLen = memberType.GetMemberLength(attrMap);
 
 							int roundTo = 0;
@@ -796,11 +794,11 @@ namespace Ru.RenleRen.Helpers
 										errorProp = errorMember[0] as PropertyInfo;
 										if (errorField.IsNotNull() && errorField.FieldType == typeof(bool))
 										{
-											errorField.SetValue(instQuiter, false);
+											errorField.SetValue(target, false);
 										}
 										else if (errorProp.IsNotNull() && errorProp.PropertyType == typeof(bool))
 										{
-											errorProp.SetValue(instQuiter, false, null);
+											errorProp.SetValue(target, false, null);
 										}
 									}
 								}
@@ -809,13 +807,13 @@ namespace Ru.RenleRen.Helpers
 								{
 									if (memberTypeIsArray)
 									{
-										Type memberInfo = memberType.GetElementType();
+										Type elementType = memberType.GetElementType();
 										if (vLen != 0 || attrMap.MapName.IsNotNullOrEmpty())
 										{
-											instQuiter.SetSet(member, attrMap, data, currentOffset);
-											if (memberInfo.IsNotNull())
+											target.SetSet(member, attrMap, data, currentOffset);
+											if (elementType.IsNotNull())
 											{
-												long elemLen = memberInfo.GetTypeLength();
+												long elemLen = elementType.GetTypeLength();
 												if (attrMap.Field == FieldType.Word)
 													elemLen *= 2;
 												if (attrMap.Field == FieldType.Byte)
@@ -834,26 +832,25 @@ namespace Ru.RenleRen.Helpers
 										}
 										else
 										{
-											var elements = Activator.CreateInstance(typeof(List<>).MakeGenericType(new Type[] { memberInfo }));
+											var elements = Activator.CreateInstance(typeof(List<>).MakeGenericType(new Type[] { elementType }));
 											var toArray = elements.GetType().GetMethod("ToArray");
 											var elementList = (IList)elements;
 											long position = currentOffset;
 											while (position < data.Length)
 											{
-												var elm = DynamicCast(data[new MyRange(position, MyIndex.End)], memberInfo, null);
+												var elm = DynamicCast(data[new MyRange(position, MyIndex.End)], elementType, null);
 												elementList.Add(elm);
 												var elemLen = elm.GetOffsetByMemberName();
 												if (elemLen <= 0) break;
 												position += elemLen;
 											}
-											var temp = toArray.Invoke(elements, new object[0]);
-											instQuiter.SetValue(member, temp, attrMap);
+											target.SetValue(member, toArray.Invoke(elements, new object[0]), attrMap);
 										}
 									}
 									else if (typeName.IsCIEQ("System.String"))
 										{
 											string str = Encoding.ASCII.GetString(data.ToArray(), (int)currentOffset, (int)vLen).TrimEnd('\0');
-											instQuiter.SetValue(member, str, attrMap);
+											target.SetValue(member, str, attrMap);
 										}
 									else if (typeName.IsCIEQ("System.Byte") && vLen == 1)
 									{
@@ -866,7 +863,7 @@ namespace Ru.RenleRen.Helpers
 										{
 											vLen = 0;
 										}
-										instQuiter.SetValue(member, temp, attrMap);
+										target.SetValue(member, temp, attrMap);
 									}
 									else if (typeName.IsCIEQ("System.UInt16") && vLen == 2)
 									{
@@ -879,7 +876,7 @@ namespace Ru.RenleRen.Helpers
 										{
 											vLen = 0;
 										}
-										instQuiter.SetValue(member, temp, attrMap);
+										target.SetValue(member, temp, attrMap);
 									}
 									else if ((typeName.IsCIEQ("System.UInt32") || typeName.IsCIEQ("System.Int32")) && vLen == 4)
 									{
@@ -909,7 +906,7 @@ namespace Ru.RenleRen.Helpers
 										}
 										// An Int32 member takes the word's bits as they are (a SIMH length word with
 										// its class bits set is above Int32.MaxValue).
-										instQuiter.SetValue(member, typeName.IsCIEQ("System.Int32") ? unchecked((int)temp) : temp, attrMap);
+										target.SetValue(member, typeName.IsCIEQ("System.Int32") ? unchecked((int)temp) : temp, attrMap);
 									}
 									else // остальные типы данных
 									{
@@ -921,7 +918,7 @@ namespace Ru.RenleRen.Helpers
 											}
 											else
 											{
-												instQuiter.SetSet(member, attrMap, data, currentOffset);
+												target.SetSet(member, attrMap, data, currentOffset);
 											}
 										}
 									}
@@ -932,11 +929,11 @@ namespace Ru.RenleRen.Helpers
 									{
 										if (errorField.IsNotNull() && errorField.FieldType == typeof(bool))
 										{
-											errorField.SetValue(instQuiter, true);
+											errorField.SetValue(target, true);
 										}
 										else if (errorProp.IsNotNull() && errorProp.PropertyType == typeof(bool))
 										{
-											errorProp.SetValue(instQuiter, true, null);
+											errorProp.SetValue(target, true, null);
 										}
 										else
 										{
@@ -955,7 +952,7 @@ namespace Ru.RenleRen.Helpers
 								var s = attrMap.DataOrder == ByteOrder.BigWordEndian
 									  ? data.GetWords(currentOffset, wordLen).InvertRadix50().Trim()
 									  : data.GetWords(currentOffset, wordLen).Radix50().Trim();
-								instQuiter.SetValue(member, s, attrMap);
+								target.SetValue(member, s, attrMap);
 							}
 							else
 							{
@@ -978,8 +975,8 @@ namespace Ru.RenleRen.Helpers
 								{
 									checker += data.GetLEWord(i);
 								}
-								var checksamm = data.GetLEWord(currentOffset);
-								obj.SetValue(member, checker == checksamm, null);
+								var storedChecksum = data.GetLEWord(currentOffset);
+								obj.SetValue(member, checker == storedChecksum, null);
 							}
 						}
 					}
@@ -998,7 +995,7 @@ namespace Ru.RenleRen.Helpers
 
 				Type objType = obj.GetType();
 				long objLen = objType.GetTypeLength();
-				var reminder = data.GetBWEWord(baseOffset, objLen);
+				var remainder = data.GetBWEWord(baseOffset, objLen);
 
 				MemberInfo[] mbInfo = objType.GetMembers();
 				long currentOffset = baseOffset;
@@ -1017,8 +1014,8 @@ namespace Ru.RenleRen.Helpers
 						Type memberType = member.GetMemberType();
 						long vLen = memberType.GetMemberLength(attrMap);
 						UInt64 divider = Pow(256, objLen - vLen);
-						int elem = (int)(reminder / divider);
-						reminder = reminder % divider;
+						int elem = (int)(remainder / divider);
+						remainder = remainder % divider;
 
 						if (attrMap.DataType == PDP11Type.Plain)
 						{
@@ -1068,9 +1065,9 @@ namespace Ru.RenleRen.Helpers
 			var field = member as FieldInfo;
 			var prop = member as PropertyInfo;
 
-			Type memberInfo = member.GetArrayElementType();
+			Type elementType = member.GetArrayElementType();
 			Array arrValue = CreateArray(member, len, data, offset, attr);
-			if (memberInfo.IsNotNull())
+			if (elementType.IsNotNull())
 			{
 				field?.SetValue(obj, arrValue);
 				if (prop.IsNotNull())
@@ -1082,10 +1079,10 @@ namespace Ru.RenleRen.Helpers
 		{
 			Array res = null;
 
-			Type memberInfo = member.GetArrayElementType();
-			if (memberInfo.IsNotNull())
+			Type elementType = member.GetArrayElementType();
+			if (elementType.IsNotNull())
 			{
-				long aLen = memberInfo.GetTypeLength();
+				long aLen = elementType.GetTypeLength();
 				if (attr.Field == FieldType.Word)
 					len *= 2;
 
@@ -1097,8 +1094,8 @@ namespace Ru.RenleRen.Helpers
 				{
 					throw new ArgumentOutOfRangeException("len", String.Format("{0}.{1} element count {2} exceeds available data", "MapperHelpers", "CreateArray", elements));
 				}
-				res = Array.CreateInstance(memberInfo, elements);
-				var ctor = memberInfo.GetConstructor(new Type[] { data.GetType(), typeof(long) });
+				res = Array.CreateInstance(elementType, elements);
+				var ctor = elementType.GetConstructor(new Type[] { data.GetType(), typeof(long) });
 				if (ctor.IsNotNull())
 				{
 					for (uint i = 0; i < res.Length; i++)
@@ -1110,13 +1107,13 @@ namespace Ru.RenleRen.Helpers
 				}
 				else
 				{
-					ctor = memberInfo.GetConstructor(new Type[] { typeof(MappedToByteArray), typeof(long) });
+					ctor = elementType.GetConstructor(new Type[] { typeof(MappedToByteArray), typeof(long) });
 					if (ctor.IsNotNull())
 					{
-						var buferString = new MappedToByteArray(data, ByteOrder.LittleByteEndian);
+						var mappedData = new MappedToByteArray(data, ByteOrder.LittleByteEndian);
 						for (uint i = 0; i < res.Length; i++)
 						{
-							var newInstance = ctor.Invoke(new object[] { buferString, offset });
+							var newInstance = ctor.Invoke(new object[] { mappedData, offset });
 							res.SetValue(newInstance, i);
 							offset += aLen;
 						}
@@ -1125,7 +1122,7 @@ namespace Ru.RenleRen.Helpers
 					{
 						for (uint i = 0; i < res.Length; i++)
 						{
-							var elem = DynamicCast(attr.Field == FieldType.Word ? data.GetLEWord(offset) : data[offset], memberInfo, null);
+							var elem = DynamicCast(attr.Field == FieldType.Word ? data.GetLEWord(offset) : data[offset], elementType, null);
 							res.SetValue(elem, i);
 							offset += aLen;
 						}
@@ -1180,10 +1177,10 @@ namespace Ru.RenleRen.Helpers
 			bool run = true;
 			while (run && macTrail.IsNotNull())
 			{
-				object tor = macTrail.Obj;
-				while (run && tor.IsNotNull())
+				object current = macTrail.Obj;
+				while (run && current.IsNotNull())
 				{
-					Type mType = tor.GetType();
+					Type mType = current.GetType();
 					MemberInfo[] mbInfo = mType.GetMembers();
 					foreach (var member in mbInfo)
 					{
@@ -1192,14 +1189,14 @@ namespace Ru.RenleRen.Helpers
 						{
 							var field = member as FieldInfo;
 							var prop = member as PropertyInfo;
-							var quit = field.IsNotNull() && field.IsStatic || prop.IsNotNull() && prop.GetAccessors(true)[0].IsStatic ? null : tor;
+							var target = field.IsNotNull() && field.IsStatic || prop.IsNotNull() && prop.GetAccessors(true)[0].IsStatic ? null : current;
 							if (field.IsNotNull())
 							{
-								res = field.GetValue(quit);
+								res = field.GetValue(target);
 							}
 							else if (prop.IsNotNull())
 							{
-								res = prop.GetGetMethod()?.Invoke(quit, null);
+								res = prop.GetGetMethod()?.Invoke(target, null);
 							}
 
 							int i = 1;
@@ -1217,15 +1214,15 @@ namespace Ru.RenleRen.Helpers
 										run = false;
 										field = mmbr as FieldInfo;
 										prop = mmbr as PropertyInfo;
-										quit = field.IsNotNull() && field.IsStatic || prop.IsNotNull() && prop.GetAccessors(true)[0].IsStatic ? null : res;
+										target = field.IsNotNull() && field.IsStatic || prop.IsNotNull() && prop.GetAccessors(true)[0].IsStatic ? null : res;
 										if (field.IsNotNull())
 										{
-											res = field.GetValue(quit);
+											res = field.GetValue(target);
 											break;
 										}
 										if (prop.IsNotNull())
 										{
-											res = prop.GetGetMethod()?.Invoke(quit, null);
+											res = prop.GetGetMethod()?.Invoke(target, null);
 											break;
 										}
 									}
@@ -1241,11 +1238,11 @@ namespace Ru.RenleRen.Helpers
 					}
 					if (mType.IsSubclassOf(typeof(BaseMappedClass)))
 					{
-						tor = typeof(BaseMappedClass).GetField("_Parent", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tor);
+						current = typeof(BaseMappedClass).GetField("_Parent", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(current);
 					}
 					else
 					{
-						tor = null;
+						current = null;
 					}
 				}
 				if (run)
@@ -1582,15 +1579,15 @@ namespace Ru.RenleRen.Helpers
 					}
 					if (vLen.Equals(0))
 					{
-						object tor = ReflectionHelpers.GetValue(obj, member);
-						Type genArg = tor.GetType().BaseType.GetGenericArguments()[0];
+						object memberValue = ReflectionHelpers.GetValue(obj, member);
+						Type genArg = memberValue.GetType().BaseType.GetGenericArguments()[0];
 						if (genArg.IsSubclassOf(typeof(BaseMappedClass)))
 						{
 							vLen = genArg.GetTypeLength();
 							FieldInfo dataFI = typeof(BaseMappedClass).GetField("_Data", BindingFlags.NonPublic | BindingFlags.Instance);
 							FieldInfo offsetFI = typeof(BaseMappedClass).GetField("_BaseOffset", BindingFlags.NonPublic | BindingFlags.Instance);
-							var data = (MappedToByteArray)dataFI.GetValue(tor);
-							var offset = (long)offsetFI.GetValue(tor);
+							var data = (MappedToByteArray)dataFI.GetValue(memberValue);
+							var offset = (long)offsetFI.GetValue(memberValue);
 							vLen = data.Bytes.Length / vLen * genArg.GetTypeLength();
 						}
 					}
@@ -1686,9 +1683,9 @@ namespace Ru.RenleRen.Helpers
 						}
 						else
 						{
-							var srcIsBMC = srcType.Name.IsCSEQ(typeof(MappedToByteArray).Name);
+							var srcIsMappedToByteArray = srcType.Name.IsCSEQ(typeof(MappedToByteArray).Name);
 							var dstIsArray = destType.Name.Split('`')[0].IsCSEQ("IArray");
-							if (srcIsBMC && dstIsArray)
+							if (srcIsMappedToByteArray && dstIsArray)
 							{
 								var s = (MappedToByteArray)source;
 								var itemLength = GetNETTypesLength(destType.GetGenericArguments()[0]);

@@ -205,15 +205,13 @@ namespace Ru.RenleRen.Helpers
         {
             var pre = Encoding.Unicode.GetPreamble();
             var bytes = Encoding.Unicode.GetBytes(s);
-            var res = ArrayHelpers.Concat(pre, bytes);
-            return res;
+            return ArrayHelpers.Concat(pre, bytes);
         }
         public static byte[] ToUnicodeBytes(this StringBuilder sb)
         {
             var pre = Encoding.Unicode.GetPreamble();
             var bytes = Encoding.Unicode.GetBytes(sb.ToString());
-            var res = ArrayHelpers.Concat(pre, bytes);
-            return res;
+            return ArrayHelpers.Concat(pre, bytes);
         }
         /// <summary>
         /// StreamReader detects the byte order mark; lines split on '\n' only, so '\r' stays at

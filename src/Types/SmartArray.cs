@@ -556,14 +556,14 @@ namespace Ru.RenleRen.Types {
                         // chunks start at offset 0.
                         if (offset <= from)
                             r.Item2 = (int)(from - offset);
-                        long r2 = from;
+                        long overlapFrom = from;
                         if (from < offset)
-                            r2 = offset;
-                        long r3 = to;
+                            overlapFrom = offset;
+                        long overlapTo = to;
                         if (chunkLastOffset < to)
-                            r3 = chunkLastOffset;
+                            overlapTo = chunkLastOffset;
                         // Count is the overlap of [from, to] with this chunk, both ends inclusive.
-                        r.Item3 = (int)(r3 - r2 + 1);
+                        r.Item3 = (int)(overlapTo - overlapFrom + 1);
                         res.Add(r);
                     }
                     offset += IamM[i].Length;
@@ -590,9 +590,9 @@ namespace Ru.RenleRen.Types {
     public static class LongArrayReadWrite {
         public static long Read(string path, LongArray<byte> array, long offset, long length, bool isInterlaced = false, MakeOffset makeOffset = null) {
             using (System.IO.FileStream fileStream = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read)) {
-                using (System.IO.BinaryReader bw = new System.IO.BinaryReader(fileStream)) {
-                    long bytesRead = bw.Read(array, offset, length, isInterlaced, makeOffset);
-                    bw.Close();
+                using (System.IO.BinaryReader br = new System.IO.BinaryReader(fileStream)) {
+                    long bytesRead = br.Read(array, offset, length, isInterlaced, makeOffset);
+                    br.Close();
                     fileStream.Close();
                     return bytesRead;
                 }
@@ -606,30 +606,28 @@ namespace Ru.RenleRen.Types {
             _ = br.BaseStream.Seek(offset, System.IO.SeekOrigin.Begin);
             if (isInterlaced) {
                 if (length < LongArray<byte>.ChunkSize) {
-                    byte[] rent = new byte[length];
-                    totalRead = br.Read(rent, 0, (int)length);
+                    byte[] raw = new byte[length];
+                    totalRead = br.Read(raw, 0, (int)length);
                     // As below, a file shorter than length still counts as a full read.
                     mustRead = Math.Min(length, br.BaseStream.Length - offset);
                     for (long i = 0; i < length; i++) {
                         // makeOffset maps each index of the range to its position in the raw
                         // buffer; positions beyond what was allocated read as zero.
-                        long rentOffset = makeOffset(i);
-                        byte value = rentOffset < (long)rent.Length ? rent[rentOffset] : (byte)0;
+                        long rawOffset = makeOffset(i);
+                        byte value = rawOffset < (long)raw.Length ? raw[rawOffset] : (byte)0;
                         array[offset + i] = value;
                     }
                 } else {
                     // makeOffset may take a byte from another chunk, so the raw bytes are read
                     // whole into chunks first and then mapped as above.
-                    LongArray<byte> rent = new LongArray<byte>(length);
-                    (byte[] array, int offset, int length)[] b = rent.GetBase();
+                    LongArray<byte> raw = new LongArray<byte>(length);
+                    (byte[] array, int offset, int length)[] b = raw.GetBase();
                     foreach ((byte[] array, int offset, int length) item in b) {
-                        int tOffset = item.offset;
-                        int tLength = item.length;
-                        totalRead += br.Read(item.array, tOffset, tLength);
+                        totalRead += br.Read(item.array, item.offset, item.length);
                     }
                     for (long i = 0; i < length; i++) {
-                        long rentOffset = makeOffset(i);
-                        array[offset + i] = rentOffset < length ? rent[rentOffset] : (byte)0;
+                        long rawOffset = makeOffset(i);
+                        array[offset + i] = rawOffset < length ? raw[rawOffset] : (byte)0;
                     }
                 }
             } else {
@@ -686,9 +684,7 @@ namespace Ru.RenleRen.Types {
                     }
                     (byte[] array, int offset, int length)[] base2 = target.GetBase();
                     foreach ((byte[] array, int offset, int length) item in base2) {
-                        int tOffset = item.offset;
-                        int tLength = item.length;
-                        bw.Write(item.array, tOffset, tLength);
+                        bw.Write(item.array, item.offset, item.length);
                     }
                 }
             } else { // Not Interlaced - Plane
