@@ -270,7 +270,7 @@ namespace Ru.RenleRen.Common.FS.Images
         public byte[] BlkGetBlocks(long startBlock, long offset, long blockCount)
         {
             if (blockCount <= 0)
-                return EmptyArray<byte>.Value;
+                return Array.Empty<byte>();
 
             // Offset is taken from the first block and subtracted from the total, so the read ends
             // at the end of the last block.
