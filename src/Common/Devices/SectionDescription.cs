@@ -21,7 +21,7 @@ namespace Ru.RenleRen.Common.Devices
         public bool IsDDMayBePatched;
         public BlocksImage Data;
         public BFileSystem FS;
-        private readonly string savedSectionNumber;
+        private readonly string savedSectionName;
         private readonly FileSystem savedFileSystem;
         
         /// <summary>
@@ -33,7 +33,7 @@ namespace Ru.RenleRen.Common.Devices
             Name = sectionName;
             FileSystem = fileSystem;
             IsInFileExists = true;
-            savedSectionNumber = sectionName;
+            savedSectionName = sectionName;
             savedFileSystem = fileSystem;
         }
 
@@ -43,7 +43,7 @@ namespace Ru.RenleRen.Common.Devices
         /// </summary>
         public void Clean()
         {
-            Name = savedSectionNumber;
+            Name = savedSectionName;
             FileSystem = savedFileSystem;
             Offset = 0;
             UsableSize = 0;

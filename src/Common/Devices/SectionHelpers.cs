@@ -380,13 +380,13 @@ namespace Ru.RenleRen.Common.Devices
             return res;
         }
 
-        private static bool FillDU(SectionDescription section, long fileSize, bool isCreateImage, bool isNumeric, int schemaNum)
+        private static bool FillDU(SectionDescription section, long fileSize, bool isCreateImage, bool isNumeric, int sectionIndex)
         {
             var status = false;
             if (isNumeric)
             {
                 // Sections are 32 MiB apart; index 2 starts at 64 MiB.
-                section.Offset = schemaNum * duSectionFullSize;
+                section.Offset = sectionIndex * duSectionFullSize;
                 if (section.Offset + duSectionFullSize <= fileSize)
                 {
                     // has enough bytes for full section
@@ -413,22 +413,22 @@ namespace Ru.RenleRen.Common.Devices
             return status;
         }
 
-        private static bool FillCF1x(SectionDescription section, long fileSize, bool isCreateImage, bool isNumeric, int schemaNum, int cfBound)
+        private static bool FillCF1x(SectionDescription section, long fileSize, bool isCreateImage, bool isNumeric, int sectionIndex, int cfBound)
         {
             var status = false;
             if (isNumeric)
             {
                 // For example with cfBound 32, index 34 sits at 32*32 MiB + 2 GiB = 3 GiB and is 1
                 // GiB long.
-                var baseOffset = Math.Min(schemaNum, cfBound) * cfMBSectionFullSize;
+                var baseOffset = Math.Min(sectionIndex, cfBound) * cfMBSectionFullSize;
                 var fullSize =
-                    (schemaNum < cfBound ? cfMBSectionFullSize : cf1GBSectionFullSize);
+                    (sectionIndex < cfBound ? cfMBSectionFullSize : cf1GBSectionFullSize);
                 var usableSize =
-                    (schemaNum < cfBound ? cfMBSectionUsableSize : cf1GBSectionFullSize);
-                if (schemaNum >= cfBound)
+                    (sectionIndex < cfBound ? cfMBSectionUsableSize : cf1GBSectionFullSize);
+                if (sectionIndex >= cfBound)
                 {
-                    schemaNum -= cfBound;
-                    baseOffset += schemaNum * cf1GBSectionFullSize;
+                    sectionIndex -= cfBound;
+                    baseOffset += sectionIndex * cf1GBSectionFullSize;
                 }
 
                 status = CommonCF(section, isCreateImage, fileSize, baseOffset, fullSize, usableSize);
@@ -437,44 +437,44 @@ namespace Ru.RenleRen.Common.Devices
             return status;
         }
 
-        private static bool FillCF2x(SectionDescription section, long fileSize, bool isCreateImage, bool isNumeric, int schemaNum, int cfBound)
+        private static bool FillCF2x(SectionDescription section, long fileSize, bool isCreateImage, bool isNumeric, int sectionIndex, int cfBound)
         {
             var status = false;
             if (isNumeric)
             {
-                var baseOffset = Math.Min(schemaNum, cfBound) * cfMBSectionFullSize;
+                var baseOffset = Math.Min(sectionIndex, cfBound) * cfMBSectionFullSize;
                 var fullSize =
-                    (schemaNum < cfBound ? cfMBSectionFullSize : cf1GBSectionFullSize);
+                    (sectionIndex < cfBound ? cfMBSectionFullSize : cf1GBSectionFullSize);
                 var usableSize =
-                    (schemaNum < cfBound ? cfMBSectionUsableSize : cf1GBSectionFullSize);
+                    (sectionIndex < cfBound ? cfMBSectionUsableSize : cf1GBSectionFullSize);
                 int int1GbSections = max1GSchemaNum;
-                if (schemaNum >= cfBound)
+                if (sectionIndex >= cfBound)
                 {
-                    schemaNum -= cfBound;
+                    sectionIndex -= cfBound;
                     long int1GNum = 0;
-                    var tmp = fileSize - baseOffset;
+                    var restSize = fileSize - baseOffset;
                     // Steps over 1 GiB sections only while more than 2 GiB remain, so the tail can
                     // still be split.
-                    while (int1GNum < schemaNum &&
+                    while (int1GNum < sectionIndex &&
                            (int1GNum  < int1GbSections &&
-                            tmp > cf2GBSectionFullSize))
+                            restSize > cf2GBSectionFullSize))
                         // max 8 section (8*1Gb=8Gb) of CF and exist enough bytes (>2Gb) in file
                     {
                         int1GNum++;
-                        tmp -= cf1GBSectionFullSize;
+                        restSize -= cf1GBSectionFullSize;
                         baseOffset += cf1GBSectionFullSize;
                     }
 
                     if (int1GNum >= int1GbSections ||
-                        tmp < cf2GBSectionFullSize)
+                        restSize < cf2GBSectionFullSize)
                     {
                         // The tail is split into two halves on block boundaries, then 1 MiB, one
                         // block and one block. Cases 0 to 4 take these pieces in order.
-                        var sectionSize = (tmp - S1Mb - S1Block - S1Block);
+                        var sectionSize = (restSize - S1Mb - S1Block - S1Block);
                         var subSectionSize = sectionSize / S1Block / 2;
                         // Reached also when fewer than 8 full GiB fit; the case is chosen from
                         // the number of 1 GiB sections stepped over.
-                        switch (schemaNum - int1GNum)
+                        switch (sectionIndex - int1GNum)
                         {
                             case 0:
                             {
@@ -520,44 +520,44 @@ namespace Ru.RenleRen.Common.Devices
             return status;
         }
 
-        private static bool FillCFbx(SectionDescription section, long fileSize, bool isCreateImage, bool isNumeric, int schemaNum, int cfBound)
+        private static bool FillCFbx(SectionDescription section, long fileSize, bool isCreateImage, bool isNumeric, int sectionIndex, int cfBound)
         {
             var status = false;
             if (isNumeric)
             {
-                var baseOffset = Math.Min(schemaNum, cfBound) * cfMBSectionFullSize;
+                var baseOffset = Math.Min(sectionIndex, cfBound) * cfMBSectionFullSize;
                 var fullSize =
-                    (schemaNum < cfBound ? cfMBSectionFullSize : cf1GBSectionFullSize);
+                    (sectionIndex < cfBound ? cfMBSectionFullSize : cf1GBSectionFullSize);
                 var usableSize =
-                    (schemaNum < cfBound ? cfMBSectionUsableSize : cf1GBSectionFullSize);
+                    (sectionIndex < cfBound ? cfMBSectionUsableSize : cf1GBSectionFullSize);
                 int int1GbSections = max1GSchemaNum;
                 // With no 32 MiB area, one more 1 GiB section is allowed.
                 if (cfBound == 0)
                 {
                     int1GbSections++;
                 }
-                if (schemaNum >= cfBound)
+                if (sectionIndex >= cfBound)
                 {
-                    schemaNum -= cfBound;
+                    sectionIndex -= cfBound;
                     long int1GNum = 0;
-                    var tmp = fileSize - baseOffset;
-                    while (int1GNum < schemaNum &&
+                    var restSize = fileSize - baseOffset;
+                    while (int1GNum < sectionIndex &&
                            (int1GNum  < int1GbSections &&
-                            tmp > cf2GBSectionFullSize))
+                            restSize > cf2GBSectionFullSize))
                         // max 8 section (8*1Gb=8Gb) of CF and exist enough bytes (>2Gb) in file
                     {
                         int1GNum++;
-                        tmp -= cf1GBSectionFullSize;
+                        restSize -= cf1GBSectionFullSize;
                         baseOffset += cf1GBSectionFullSize;
                     }
 
                     if (int1GNum >= int1GbSections ||
-                        tmp < cf2GBSectionFullSize)
+                        restSize < cf2GBSectionFullSize)
                     {
                         // Splits the tail in two, moving 512 MiB (1 GiB when cfBound is 64) from
                         // the second part into the first.
-                        var subSectionSize = tmp / S1Block / 2;
-                        if (schemaNum == int1GNum)
+                        var subSectionSize = restSize / S1Block / 2;
+                        if (sectionIndex == int1GNum)
                         {
                             fullSize = subSectionSize * S1Block;
                             fullSize += 512 * 1024 * 1024; // two segments 256Mb each
@@ -575,7 +575,7 @@ namespace Ru.RenleRen.Common.Devices
                             {
                                 baseOffset += 512 * 1024 * 1024;
                             }
-                            fullSize = tmp - subSectionSize * S1Block;
+                            fullSize = restSize - subSectionSize * S1Block;
                             fullSize -= 512 * 1024 * 1024; // two segments 256Mb each, for free space
                             if (cfBound == 64)
                             {

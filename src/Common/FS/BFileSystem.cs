@@ -6,7 +6,7 @@ using Ru.RenleRen.Support.Std;
 
 namespace Ru.RenleRen.Common.FS {
   /// <summary>
-  /// Root of all file systems. Get serves meta files at negative indices (-1 .. MetaFiles.MaxMetaFileCount)
+  /// Root of all file systems. Get serves meta files at negative indices (-1 .. MetaFiles.FirstMetaFileIndex)
   /// and files at 0 .. FilesCount-1; Put takes files from another file system.
   /// The constructor does not call Init: a subclass calls it once its own fields are set.
   /// </summary>

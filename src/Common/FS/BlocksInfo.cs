@@ -76,8 +76,7 @@ namespace Ru.RenleRen.Common.FS {
     public (string blockDesc, long blockRefCount) GetPhysical(long BlockNo) {
       long lbi = physicalBlockRefs[BlockNo];
       // A physical block that no logical block covers reads as unused with zero references.
-      var (desc, refCount) = lbi != -1 ? (blockDesc[lbi], blockRefCount[lbi]) : (string.Empty, 0U);
-      return (desc, refCount);
+      return lbi != -1 ? (blockDesc[lbi], blockRefCount[lbi]) : (string.Empty, 0U);
     }
 
     /// <summary>
@@ -103,31 +102,29 @@ namespace Ru.RenleRen.Common.FS {
     /// its track, head and sector, then the rest.
     /// </summary>
     private void RenderLogical(BadBlockInfo[] BadBlocks, List<string> textBuf) {
-      int bi = logicalBlockRefs.GetLength(1);
+      int physicalsPerLogical = logicalBlockRefs.GetLength(1);
       int w = (blockDesc.Length - 1).NumLen();
-      string nnl = new string(' ', w + 1);
+      string noRunEnd = new string(' ', w + 1);
       int si = 0;
       var (siDesc, siRefCount) = GetLogical(si);
       // The extra pass past the end uses the long.MaxValue count sentinel, which always differs
       // from a real count, so the last run is flushed.
       for (int i = 0; i <= blockDesc.Length; i++) {
-        string CINEDESC;
-        long CINERefCount;
+        string currDesc;
+        long currRefCount;
         if (i < blockDesc.Length) {
-          var (Att, Arc) = GetLogical(i);
-          CINEDESC = Att;
-          CINERefCount = Arc;
+          (currDesc, currRefCount) = GetLogical(i);
         }
         else {
-          CINEDESC = string.Empty;
-          CINERefCount = long.MaxValue;
+          currDesc = string.Empty;
+          currRefCount = long.MaxValue;
         }
-        if (siDesc.IsCINE(CINEDESC) || CINERefCount != siRefCount) {
+        if (siDesc.IsCINE(currDesc) || currRefCount != siRefCount) {
           bool isSingle = si == i - 1;
-          string fn = isSingle ? SingleBlock : NBlocks;
-          string nn = !isSingle ? "-" + (i-1).ToString().PadLeft(w) : nnl;
-          string inv = "Logical block" + fn + " " + si.ToString().PadLeft(w) + nn;
-          int invLen = inv.Length;
+          string blockSuffix = isSingle ? SingleBlock : NBlocks;
+          string runEnd = !isSingle ? "-" + (i-1).ToString().PadLeft(w) : noRunEnd;
+          string runLabel = "Logical block" + blockSuffix + " " + si.ToString().PadLeft(w) + runEnd;
+          int runLabelLength = runLabel.Length;
           string links = siRefCount != 0 ? " -> " + siDesc : string.Empty;
           bool hasBlocks = true;
           bool hasBadBlocks = false;
@@ -135,23 +132,23 @@ namespace Ru.RenleRen.Common.FS {
             for (int j = si; j < i; j++) {
               hasBlocks = true;
               for (int k = 0; hasBlocks && k < BadBlocks.Length; k++) {
-                for (int l = 0; hasBlocks && l < bi; l++) {
+                for (int l = 0; hasBlocks && l < physicalsPerLogical; l++) {
                   // A logical block is bad if any of its physical blocks is listed as bad.
                   if (logicalBlockRefs[j, l] == BadBlocks[k].BlockN) {
                     hasBlocks = false;
                     hasBadBlocks = true;
                     if (j != si) {
                       isSingle = si == j - 1;
-                      fn = isSingle ? SingleBlock : NBlocks;
-                      nn = !isSingle ? "-" + (j - 1).ToString().PadLeft(w) : nnl;
-                      inv = "Logical block" + fn + " " + si.ToString().PadLeft(w) + nn;
-                      textBuf.Add(inv + links);
+                      blockSuffix = isSingle ? SingleBlock : NBlocks;
+                      runEnd = !isSingle ? "-" + (j - 1).ToString().PadLeft(w) : noRunEnd;
+                      runLabel = "Logical block" + blockSuffix + " " + si.ToString().PadLeft(w) + runEnd;
+                      textBuf.Add(runLabel + links);
                     }
                     // Padded to the width of the run label so the arrows line up.
-                    inv = ("Logical block  N " + j.ToString().PadLeft(w)).PadRight(invLen);
-                    string trhs = BadBlocks[k].TrackN != -1 ? String.Format(" {0} {1} {2}", BadBlocks[k].TrackN, BadBlocks[k].HeadN, BadBlocks[k].SectorN) : string.Empty;
-                    string vc = "  !! bad block !!" + trhs;
-                    textBuf.Add(inv + links + vc);
+                    runLabel = ("Logical block  N " + j.ToString().PadLeft(w)).PadRight(runLabelLength);
+                    string trackHeadSector = BadBlocks[k].TrackN != -1 ? String.Format(" {0} {1} {2}", BadBlocks[k].TrackN, BadBlocks[k].HeadN, BadBlocks[k].SectorN) : string.Empty;
+                    string badBlockMark = "  !! bad block !!" + trackHeadSector;
+                    textBuf.Add(runLabel + links + badBlockMark);
                     // Later output of this run starts after the bad block.
                     si = j + 1;
                   }
@@ -163,43 +160,41 @@ namespace Ru.RenleRen.Common.FS {
             if (hasBadBlocks) {
               // The run label is rebuilt because its start moved past the last bad block.
               isSingle = si == i - 1;
-              fn = isSingle ? SingleBlock : NBlocks;
-              nn = !isSingle ? "-" + (i - 1).ToString().PadLeft(w) : nnl;
-              inv = "Logical block" + fn + " " + si.ToString().PadLeft(w) + nn;
+              blockSuffix = isSingle ? SingleBlock : NBlocks;
+              runEnd = !isSingle ? "-" + (i - 1).ToString().PadLeft(w) : noRunEnd;
+              runLabel = "Logical block" + blockSuffix + " " + si.ToString().PadLeft(w) + runEnd;
             }
-            textBuf.Add(inv + links);
+            textBuf.Add(runLabel + links);
           }
           si = i;
-          siDesc = CINEDESC;
-          siRefCount = CINERefCount;
+          siDesc = currDesc;
+          siRefCount = currRefCount;
         }
       }
     }
 
     private void RenderPhysical(BadBlockInfo[] BadBlocks, List<string> textBuf) {
       int w = (physicalBlockRefs.Length - 1).NumLen();
-      string nnl = new string(' ', w + 1);
+      string noRunEnd = new string(' ', w + 1);
       int si = 0;
       var (siDesc, siRefCount) = GetPhysical(si);
       textBuf.Add(string.Empty);
       for (int i = 0; i <= physicalBlockRefs.Length; i++) {
-        string CINEDESC;
-        long CINERefCount;
+        string currDesc;
+        long currRefCount;
         if (i < physicalBlockRefs.Length) {
-          var (Att, Arc) = GetPhysical(i);
-          CINEDESC = Att;
-          CINERefCount = Arc;
+          (currDesc, currRefCount) = GetPhysical(i);
         }
         else {
-          CINEDESC = string.Empty;
-          CINERefCount = long.MaxValue;
+          currDesc = string.Empty;
+          currRefCount = long.MaxValue;
         }
-        if (siDesc.IsCINE(CINEDESC) || CINERefCount != siRefCount) {
+        if (siDesc.IsCINE(currDesc) || currRefCount != siRefCount) {
           bool isSingle = si == i - 1;
-          string fn = isSingle ? SingleBlock : NBlocks;
-          string nn = !isSingle ? "-" + (i - 1).ToString().PadLeft(w) : nnl;
-          string inv = "Physical block" + fn + " " + si.ToString().PadLeft(w) + nn;
-          int invLen = inv.Length;
+          string blockSuffix = isSingle ? SingleBlock : NBlocks;
+          string runEnd = !isSingle ? "-" + (i - 1).ToString().PadLeft(w) : noRunEnd;
+          string runLabel = "Physical block" + blockSuffix + " " + si.ToString().PadLeft(w) + runEnd;
+          int runLabelLength = runLabel.Length;
           string links = siRefCount != 0 ? " -> " + siDesc : string.Empty;
           bool hasBlocks = true;
           bool hasBadBlocks = false;
@@ -213,15 +208,15 @@ namespace Ru.RenleRen.Common.FS {
                   hasBadBlocks = true;
                   if (j != si) {
                     isSingle = si == j - 1;
-                    fn = isSingle ? SingleBlock : NBlocks;
-                    nn = !isSingle ? "-" + (j - 1).ToString().PadLeft(w) : nnl;
-                    inv = "Physical block" + fn + " " + si.ToString().PadLeft(w) + nn;
-                    textBuf.Add(inv + links);
+                    blockSuffix = isSingle ? SingleBlock : NBlocks;
+                    runEnd = !isSingle ? "-" + (j - 1).ToString().PadLeft(w) : noRunEnd;
+                    runLabel = "Physical block" + blockSuffix + " " + si.ToString().PadLeft(w) + runEnd;
+                    textBuf.Add(runLabel + links);
                   }
-                  inv = ("Physical block  N " + j.ToString().PadLeft(w)).PadRight(invLen);
-                  string trhs = BadBlocks[k].TrackN != -1 ? String.Format(" {0} {1} {2}", BadBlocks[k].TrackN, BadBlocks[k].HeadN, BadBlocks[k].SectorN) : string.Empty;
-                  string vc = "  !! bad block !!" + trhs;
-                  textBuf.Add(inv + links + vc);
+                  runLabel = ("Physical block  N " + j.ToString().PadLeft(w)).PadRight(runLabelLength);
+                  string trackHeadSector = BadBlocks[k].TrackN != -1 ? String.Format(" {0} {1} {2}", BadBlocks[k].TrackN, BadBlocks[k].HeadN, BadBlocks[k].SectorN) : string.Empty;
+                  string badBlockMark = "  !! bad block !!" + trackHeadSector;
+                  textBuf.Add(runLabel + links + badBlockMark);
                   si = j + 1;
                 }
               }
@@ -230,15 +225,15 @@ namespace Ru.RenleRen.Common.FS {
           if (hasBlocks) {
             if (hasBadBlocks) {
               isSingle = si == i - 1;
-              fn = isSingle ? SingleBlock : NBlocks;
-              nn = !isSingle ? "-" + (i - 1).ToString().PadLeft(w) : nnl;
-              inv = "Physical block" + fn + " " + si.ToString().PadLeft(w) + nn;
+              blockSuffix = isSingle ? SingleBlock : NBlocks;
+              runEnd = !isSingle ? "-" + (i - 1).ToString().PadLeft(w) : noRunEnd;
+              runLabel = "Physical block" + blockSuffix + " " + si.ToString().PadLeft(w) + runEnd;
             }
-            textBuf.Add(inv + links);
+            textBuf.Add(runLabel + links);
           }
           si = i;
-          siDesc = CINEDESC;
-          siRefCount = CINERefCount;
+          siDesc = currDesc;
+          siRefCount = currRefCount;
         }
       }
     }

@@ -6,7 +6,7 @@ using Ru.RenleRen.Common.FS.Images;
 namespace Ru.RenleRen.Common.FS {
   /// <summary>
   /// The meta files every file system serves: Get(-k) describes the meta file of type k, so the
-  /// converters copy files from MaxMetaFileCount (meta files first) up to FilesCount.
+  /// converters copy files from FirstMetaFileIndex (meta files first) up to FilesCount.
   /// </summary>
   public static class MetaFiles {
     private static readonly MetaFileDescription[] descriptions = {
@@ -26,7 +26,7 @@ namespace Ru.RenleRen.Common.FS {
     /// <summary>
     /// The lowest index Get serves a meta file at.
     /// </summary>
-    public static int MaxMetaFileCount => 1 - descriptions.Length;
+    public static int FirstMetaFileIndex => 1 - descriptions.Length;
 
     /// <summary>
     /// Description of the meta file served at a negative index, or null.

@@ -33,8 +33,7 @@ namespace Ru.RenleRen.Common.FS
 
         public VariableSizeBlocksImage(byte[] buf)
         {
-            var data = new SmartArray<byte>(buf);
-            InitFixed(data);
+            InitFixed(new SmartArray<byte>(buf));
             Init();
         }
 
@@ -190,11 +189,11 @@ namespace Ru.RenleRen.Common.FS
                 }
                 else
                 {
-                    var tmp = blkN - fixedPartCount;
+                    var variableIndex = blkN - fixedPartCount;
                     // The variable part is a list indexed by int, so its index must fit in an int.
-                    IsEndOfFile = variablePart.Tape[(int)tmp].IsTapeMark;
-                    offset += variablePart.Tape[(int)tmp].FullLength;
-                    return variablePart.Tape[(int)tmp].Data;
+                    IsEndOfFile = variablePart.Tape[(int)variableIndex].IsTapeMark;
+                    offset += variablePart.Tape[(int)variableIndex].FullLength;
+                    return variablePart.Tape[(int)variableIndex].Data;
                 }
             }
             set
@@ -206,18 +205,18 @@ namespace Ru.RenleRen.Common.FS
                 {
                     fixedPartCount = blkN;
                 }
-                var tmp = blkN - fixedPartCount;
-                if (tmp < variablePart.Tape.Count)
+                var variableIndex = blkN - fixedPartCount;
+                if (variableIndex < variablePart.Tape.Count)
                 {
-                    variablePart.Tape[(int)tmp] = new TAPRecord(value);
+                    variablePart.Tape[(int)variableIndex] = new TAPRecord(value);
                     // Overwriting drops every later variable record from the count, so a write
                     // always becomes the last block.
-                    variablePartCount = tmp + 1;
+                    variablePartCount = variableIndex + 1;
                 }
                 else
                 {
                     // Only appending exactly at the end is allowed; any gap throws.
-                    if (tmp > variablePartCount)
+                    if (variableIndex > variablePartCount)
                         throw new ArgumentException(string.Format("write attempt past end of tape: {0} vs {1}", blkN, BlocksCount));
 
                     variablePart.Tape.Add(new TAPRecord(value));
@@ -331,16 +330,14 @@ namespace Ru.RenleRen.Common.FS
                 {
                     for (int i = 0; i < fixedPartCount; i++)
                     {
-                        var block = fixedPart.Tape[i].ToArray();
-                        writer.Write(block);
+                        writer.Write(fixedPart.Tape[i].ToArray());
                     }
                 }
                 if (variablePartCount > 0)
                 {
                     for (int i = 0; i < variablePartCount; i++)
                     {
-                        var block = variablePart.Tape[i].ToArray();
-                        writer.Write(block);
+                        writer.Write(variablePart.Tape[i].ToArray());
                     }
                 }
 

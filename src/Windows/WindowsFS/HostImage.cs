@@ -1142,7 +1142,7 @@ namespace Ru.RenleRen.Windows.WindowsFS
 					if( toHostImage.Mount(toSectionIndex, toFileSystem, false, false) == StatusCode.OK )
 					{
 						informator.Info($"Converting...");
-						// Meta files sit at the negative indices from MetaFiles.MaxMetaFileCount, so
+						// Meta files sit at the negative indices from MetaFiles.FirstMetaFileIndex, so
 						// they are copied with the ordinary files. The target file system rebuilds
 						// its own metadata in the Render call below. The files of a host folder
 						// without an order meta file go in the target's own file order.
@@ -1152,7 +1152,7 @@ namespace Ru.RenleRen.Windows.WindowsFS
 							names[i] = fromFS.Get(i).FullNameWithDoubleCount;
 						string[] sortedNames = (string[])names.Clone();
 						FileSort.SortFileNames(sortedNames, toHostImage.sections[toSectionIndex].FS.FileOrder());
-						for(int idxFile = MetaFiles.MaxMetaFileCount; idxFile < fromHostImage.sections[fromSectionIndex].FS.FilesCount; idxFile++)
+						for(int idxFile = MetaFiles.FirstMetaFileIndex; idxFile < fromHostImage.sections[fromSectionIndex].FS.FilesCount; idxFile++)
 						{
 							BFile file = fromFS.Get(idxFile < 0 || names.Length == 0 ? idxFile : Array.IndexOf(names, sortedNames[idxFile]));
 							if(file.IsNotNull())

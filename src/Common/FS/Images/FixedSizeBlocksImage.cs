@@ -131,7 +131,7 @@ namespace Ru.RenleRen.Common.FS.Images
             return off;
         }
 
-        public override long Length { get { return (long)data.Length; } }
+        public override long Length { get { return data.Length; } }
         /// <summary>
         /// Partial last block counts as a full block: 1000 bytes at 512 gives 2.
         /// </summary>
@@ -323,7 +323,7 @@ namespace Ru.RenleRen.Common.FS.Images
         {
             StringBuilder sb = new StringBuilder();
             // Partial last block is included as a full block.
-            var ln = (long)((Length + logicalBlockSize - 1) / logicalBlockSize);
+            var ln = (Length + logicalBlockSize - 1) / logicalBlockSize;
 
             for (long j = 0; j < ln; j++)
             {
