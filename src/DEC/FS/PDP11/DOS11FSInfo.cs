@@ -168,11 +168,9 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 				DeviceInfo parent;
 				// дотошная компиляция
 				IDeviceType[] infos = DevicesDescription.DevicesInfo;
-				// The double casts through object compile for any type returned by Search; a
-				// mismatched device kind fails at runtime with an invalid cast, not at compile
-				// time.
-				parent = (DeviceInfo)(object)DeviceInfoHelper.Search<Device>(infos, parentDevice);
-				this.parent = (BlockDeviceInfo)(object)parent;
+				// A mismatched device kind fails at runtime with an invalid cast.
+				parent = (DeviceInfo)DeviceInfoHelper.Search<Device>(infos, parentDevice);
+				this.parent = (BlockDeviceInfo)parent;
 			}
 		}
 	}

@@ -8,7 +8,7 @@ using Ru.RenleRen.Helpers;
 namespace Ru.RenleRen.DEC.FS.PDP11
 {
 	/// <summary>
-	/// Утилитный класс по работе с именем UDF каталога нестандартного формата
+	/// Утилитный класс по работе с именем UFD каталога нестандартного формата
 	/// </summary>
 	public class UserFilesDirectory : BDirectory
 	{
@@ -77,7 +77,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 		}
 
 		/// <summary>
-		/// Проверяет нестандартный формат имени на наличие только числовых частей, что обязательно для UDF
+		/// Проверяет нестандартный формат имени на наличие только числовых частей, что обязательно для UFD
 		/// в DOS-11.
 		/// </summary>
 		/// <param name="dirName">Имя каталога UFD без []</param>
@@ -174,7 +174,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 		}
 
 		/// <summary>
-		/// Доступ к UIC-описания UDF.
+		/// Доступ к UIC-описания UFD.
 		/// </summary>
 		public UIC UIC
 		{

@@ -64,7 +64,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 		}
 		public override void Init()
 		{
-			BlockDesc=new BlocksInfo(MyImage.BlocksCount, (int)(fsInfo.BlockSize/deviceInfo.BlockSize), deviceInfo);
+			BlockDesc=new BlocksInfo(MyImage.BlocksCount, fsInfo.BlockSize/deviceInfo.BlockSize, deviceInfo);
 
 			Bitmap.BlockList.BlockNums.Clear();
 			Bitmap.Used.Clear();
@@ -275,8 +275,8 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 
 				if(outFile.CreationDateTime.Date.Year<1970)
 					outFile.CreationDateTime.Date.Year=1970;
-				else if(outFile.CreationDateTime.Date.Year>1999)
-					outFile.CreationDateTime.Date.Year=1999; // System limits :(
+				else if(outFile.CreationDateTime.Date.Year>DOS11Date.DOS11DateOverflowYear)
+					outFile.CreationDateTime.Date.Year=DOS11Date.DOS11DateOverflowYear; // System limits :(
 
 				outFile.DataStream=new BFixedBlocksSizeStream{Type=Stream.Data, Data=new Images.FixedSizeBlocksImage(data)};
 
@@ -365,8 +365,8 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 
 			if(outFile.CreationDateTime.Date.Year<1970)
 				outFile.CreationDateTime.Date.Year=1970;
-			else if(outFile.CreationDateTime.Date.Year>1999)
-				outFile.CreationDateTime.Date.Year=1999; // System limits :(
+			else if(outFile.CreationDateTime.Date.Year>DOS11Date.DOS11DateOverflowYear)
+				outFile.CreationDateTime.Date.Year=DOS11Date.DOS11DateOverflowYear; // System limits :(
 
 			outFile.DataStream=new BFixedBlocksSizeStream{Type=Stream.Data, Data=new Images.FixedSizeBlocksImage(fileData), IsValid=true};
 
@@ -415,7 +415,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 		}
 		public override void DiagDir(TextWriter stream)
 		{
-			StringBuilder filterStodr=new StringBuilder();
+			StringBuilder blockUsage=new StringBuilder();
 			StringBuilder info=new StringBuilder();
 
 			stream.WriteLine(String.Format("Filesystem has {0} blocks, usage:", VolumeBlocksCount));
@@ -425,7 +425,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 
 			for(UInt16 i=0; i<VolumeBlocksCount; ++i)
 			{
-				filterStodr.Clear();
+				blockUsage.Clear();
 				string bootBlock=String.Empty;
 				string monitor=string.Empty;
 				string mfdFile=String.Empty;
@@ -456,29 +456,29 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 									found=false;
 									if(StringHelpers.IsNotNullOrEmpty(bootBlock))
 									{
-										filterStodr.AppendLine(bootBlock);
-										filterStodr.Append(prefix);
+										blockUsage.AppendLine(bootBlock);
+										blockUsage.Append(prefix);
 										bootBlock=String.Empty;
 									}
 									if(StringHelpers.IsNotNullOrEmpty(monitor))
 									{
-										filterStodr.AppendLine(monitor);
-										filterStodr.Append(prefix);
+										blockUsage.AppendLine(monitor);
+										blockUsage.Append(prefix);
 										monitor=string.Empty;
 									}
 									if(StringHelpers.IsNotNullOrEmpty(mfdFile))
 									{
-										filterStodr.AppendLine(mfdFile);
-										filterStodr.Append(prefix);
+										blockUsage.AppendLine(mfdFile);
+										blockUsage.Append(prefix);
 										mfdFile=string.Empty;
 									}
 									if(outaddCount<0)
 									{
 										outaddCount=0;
-										filterStodr.AppendLine();
-										filterStodr.Append(prefix);
+										blockUsage.AppendLine();
+										blockUsage.Append(prefix);
 									}
-									filterStodr.Append(String.Format(" UFD {0} - {1}/{2}", (ufd.DirectoryName+"    ").Substring(0, 9), j, uFDBlockList.Count));
+									blockUsage.Append(String.Format(" UFD {0} - {1}/{2}", (ufd.DirectoryName+"    ").Substring(0, 9), j, uFDBlockList.Count));
 									++outaddCount;
 									if(outaddCount>=5)
 										outaddCount=-1;
@@ -493,23 +493,23 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 								found=false;
 								if(StringHelpers.IsNotNullOrEmpty(bootBlock))
 								{
-									filterStodr.AppendLine(bootBlock);
-									filterStodr.Append(prefix);
+									blockUsage.AppendLine(bootBlock);
+									blockUsage.Append(prefix);
 									bootBlock=String.Empty;
 								}
 								if(StringHelpers.IsNotNullOrEmpty(monitor))
 								{
-									filterStodr.AppendLine(monitor);
-									filterStodr.Append(prefix);
+									blockUsage.AppendLine(monitor);
+									blockUsage.Append(prefix);
 									monitor=string.Empty;
 								}
 								if(StringHelpers.IsNotNullOrEmpty(mfdFile))
 								{
-									filterStodr.AppendLine(mfdFile);
-									filterStodr.Append(prefix);
+									blockUsage.AppendLine(mfdFile);
+									blockUsage.Append(prefix);
 									mfdFile=string.Empty;
 								}
-								filterStodr.Append(String.Format(" BITMAP - {0}/{1}", j, Bitmap.BlockList.Count));
+								blockUsage.Append(String.Format(" BITMAP - {0}/{1}", j, Bitmap.BlockList.Count));
 							}
 
 					}
@@ -526,23 +526,23 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 								{
 									if(StringHelpers.IsNotNullOrEmpty(bootBlock))
 									{
-										filterStodr.AppendLine(bootBlock);
-										filterStodr.Append(prefix);
+										blockUsage.AppendLine(bootBlock);
+										blockUsage.Append(prefix);
 										bootBlock=String.Empty;
 									}
 									if(StringHelpers.IsNotNullOrEmpty(monitor))
 									{
-										filterStodr.AppendLine(monitor);
-										filterStodr.Append(prefix);
+										blockUsage.AppendLine(monitor);
+										blockUsage.Append(prefix);
 										monitor=string.Empty;
 									}
 									if(StringHelpers.IsNotNullOrEmpty(mfdFile))
 									{
-										filterStodr.AppendLine(mfdFile);
-										filterStodr.Append(prefix);
+										blockUsage.AppendLine(mfdFile);
+										blockUsage.Append(prefix);
 										mfdFile=string.Empty;
 									}
-									filterStodr.Append(String.Format(" file #{0}: \"{1}\" - {2}/{3}", j, file.FullName, (i-first+1), file.DataStream.BlkCount));
+									blockUsage.Append(String.Format(" file #{0}: \"{1}\" - {2}/{3}", j, file.FullName, (i-first+1), file.DataStream.BlkCount));
 								}
 							}
 							else
@@ -555,24 +555,24 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 									{
 										if(StringHelpers.IsNotNullOrEmpty(bootBlock))
 										{
-											filterStodr.AppendLine(bootBlock);
-											filterStodr.Append(prefix);
+											blockUsage.AppendLine(bootBlock);
+											blockUsage.Append(prefix);
 											bootBlock=String.Empty;
 										}
 										if(StringHelpers.IsNotNullOrEmpty(monitor))
 										{
-											filterStodr.AppendLine(monitor);
-											filterStodr.Append(prefix);
+											blockUsage.AppendLine(monitor);
+											blockUsage.Append(prefix);
 											monitor=string.Empty;
 										}
 										if(StringHelpers.IsNotNullOrEmpty(mfdFile))
 										{
-											filterStodr.AppendLine(mfdFile);
-											filterStodr.Append(prefix);
+											blockUsage.AppendLine(mfdFile);
+											blockUsage.Append(prefix);
 											mfdFile=string.Empty;
 										}
 										string filename="\""+file.FullName+"\"";
-										filterStodr.Append(String.Format(" file #{0}: {1,-21} - {2}/{3}", j, filename, k+1, file.BlockList.Count));
+										blockUsage.Append(String.Format(" file #{0}: {1,-21} - {2}/{3}", j, filename, k+1, file.BlockList.Count));
 									}
 								}
 							}
@@ -580,26 +580,26 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 					}
 				}
 				if(StringHelpers.IsNotNullOrEmpty(bootBlock))
-					filterStodr.Append(bootBlock);
+					blockUsage.Append(bootBlock);
 				if(StringHelpers.IsNotNullOrEmpty(monitor))
 				{
 					if(StringHelpers.IsNotNullOrEmpty(bootBlock))
 					{
-						filterStodr.AppendLine();
-						filterStodr.Append(prefix);
+						blockUsage.AppendLine();
+						blockUsage.Append(prefix);
 					}
 
-					filterStodr.Append(monitor);
+					blockUsage.Append(monitor);
 				}
 				if(StringHelpers.IsNotNullOrEmpty(mfdFile))
 				{
 					if(StringHelpers.IsNotNullOrEmpty(bootBlock)||StringHelpers.IsNotNullOrEmpty(monitor))
 					{
-						filterStodr.AppendLine();
-						filterStodr.Append(prefix);
+						blockUsage.AppendLine();
+						blockUsage.Append(prefix);
 					}
 
-					filterStodr.Append(mfdFile);
+					blockUsage.Append(mfdFile);
 				}
 
 				bool bitvalue=Bitmap.Used[i];
@@ -607,11 +607,11 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 				if(bitvalue!=bitmapline)
 				{
 					String vs=bitmapline?"USED":"NOT USED";
-					filterStodr.Append(" Bitmap mismatch, marked as "+vs+"!");
+					blockUsage.Append(" Bitmap mismatch, marked as "+vs+"!");
 				}
 				UInt32 posval=(UInt32)(i*MyImage.LogicalBlockSize);
 				if(bitvalue)
-					stream.WriteLine(String.Format("{0} @ 0x{1:X6} = #{2,8}:  {3}", String.Format(formatLine, i), posval, Convert.ToString(posval, 8), filterStodr));
+					stream.WriteLine(String.Format("{0} @ 0x{1:X6} = #{2,8}:  {3}", String.Format(formatLine, i), posval, Convert.ToString(posval, 8), blockUsage));
 				else
 				{
 					UInt16 free=MyImage.BlkGetWordByWordOffset(i, 0);
@@ -667,9 +667,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 			if(fn.Length==0)
 				fn="_";
 
-			String result=fn+ext;
-
-			return result;
+			return fn+ext;
 		}
 		public override String FromHostFileName(String hostFileName, out String fileName, out String fileExtension)
 		{
@@ -721,7 +719,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 		{
 			public DOS11BlockList UFDBlockList=new DOS11BlockList();
 			// количество слов данных под длину 
-			public int WordNumIntUFDEntry=9;
+			public int UFDEntryWordCount=DOS11Consts.DOS11_UFD_ENTRY_WORDCOUNT;
 
 			public DOSUfd(BFileSystem parent)
 					: base(parent) {}
@@ -1188,7 +1186,7 @@ neededblocks+=fileblocks;
 			SetBlockList(MFDBlockList);
 			UInt16 MFD0BlockNum;
 
-			DOSUfd mfd2=(DOSUfd)MFD.Directories[0];
+			DOSUfd firstUfd=(DOSUfd)MFD.Directories[0];
 			if(MFDVariety==1)
 			{
 				MFD0BlockNum=MFDBlockList.BlockNums[0];
@@ -1208,7 +1206,7 @@ neededblocks+=fileblocks;
 						continue;
 					MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 1+k, (UInt16)new UIC(ufd.SimpleDirectoryName));
 					MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 2+k, ufd.UFDBlockList.BlockNums[0]);
-					MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 3+k, 9);
+					MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 3+k, DOS11Consts.DOS11_UFD_ENTRY_WORDCOUNT);
 					MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 4+k, 0);
 					k+=4;
 				}
@@ -1216,8 +1214,8 @@ neededblocks+=fileblocks;
 			else if(MFDVariety==2)
 			{
 				MFD0BlockNum=MFDBlockList.BlockNums[0];
-				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 1, mfd2.UFDBlockList.BlockNums[0]);
-				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 2, (UInt16)mfd2.UFDBlockList.BlockNums.Count);
+				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 1, firstUfd.UFDBlockList.BlockNums[0]);
+				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 2, (UInt16)firstUfd.UFDBlockList.BlockNums.Count);
 				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 3, Bitmap.BlockList.BlockNums[0]);
 				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 4, (UInt16)Bitmap.BlockList.BlockNums.Count);
 				MyImage.BlkPutWordByWordOffset(MFD0BlockNum, 5, MFD0BlockNum);
@@ -1253,7 +1251,7 @@ neededblocks+=fileblocks;
 						continue;
 					UInt16 entriesPerBlock=CurrentUFDEntriesPerBlock();
 					UInt16 blockInUFD=ufd.UFDBlockList.BlockNums[i/entriesPerBlock];
-					int intraBlockOffset=1+(i%entriesPerBlock)*9; // Первое слово - адрес следующего блока.
+					int intraBlockOffset=1+(i%entriesPerBlock)*DOS11Consts.DOS11_UFD_ENTRY_WORDCOUNT; // Первое слово - адрес следующего блока.
 					++i;
 					String fileName=StringHelpers.MySubstring(file.Name, 0, 3);
 					MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)intraBlockOffset, fileName.Rad50Encode());
@@ -1274,8 +1272,7 @@ neededblocks+=fileblocks;
 						SetBlockList(file.BlockList);
 						MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)(intraBlockOffset+5), file.BlockList.BlockNums[0]);
 						MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)(intraBlockOffset+6), (UInt16)file.BlockList.BlockNums.Count);
-						UInt16 word7=file.BlockList.BlockNums[file.BlockList.Count-1];
-						MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)(intraBlockOffset+7), word7);
+						MyImage.BlkPutWordByWordOffset(blockInUFD, (byte)(intraBlockOffset+7), file.BlockList.BlockNums[file.BlockList.Count-1]);
 					}
 					MyImage[blockInUFD, (intraBlockOffset+8)*2]=file.ProtectionCode;
 				}
@@ -1461,7 +1458,7 @@ neededblocks+=fileblocks;
 				UInt16 ufdBlkNr=MyImage.BlkGetWordByWordOffset(mfdBlkNr, startOffset++);
 				DOSUfd userufd=new DOSUfd(this, new UIC(uicCode))
 				{
-						WordNumIntUFDEntry=MyImage.BlkGetWordByWordOffset(mfdBlkNr, startOffset++)
+						UFDEntryWordCount=MyImage.BlkGetWordByWordOffset(mfdBlkNr, startOffset++)
 				};
 				MFD.Directories.Add(userufd);
 				startOffset++;
@@ -1504,31 +1501,31 @@ neededblocks+=fileblocks;
 				UInt16 bitmapBlock=Bitmap.BlockList.BlockNums[i];
 				UInt16 wordCount=MyImage.BlkGetWordByWordOffset(bitmapBlock, 2);
 				UInt16 startBlock=MyImage.BlkGetWordByWordOffset(bitmapBlock, 3);
-				if(!((wordCount==0&&startBlock==0)||(wordCount<=60&&startBlock==Bitmap.BlockList.BlockNums[0])))
+				if(!((wordCount==0&&startBlock==0)||(wordCount<=DOS11Consts.DOS11_BITMAP_WORDS_PER_MAP&&startBlock==Bitmap.BlockList.BlockNums[0])))
 				{
-					if(wordCount>60)
+					if(wordCount>DOS11Consts.DOS11_BITMAP_WORDS_PER_MAP)
 					{
-						informator.Error(String.Format("Map word count {0} at BitMap block {1} greater when BITMAP_WORDS_PER_MAP:{2}", wordCount, bitmapBlock, (UInt16)0x3C), null);
+						informator.Error(String.Format("Map word count {0} at BitMap block {1} greater when BITMAP_WORDS_PER_MAP:{2}", wordCount, bitmapBlock, DOS11Consts.DOS11_BITMAP_WORDS_PER_MAP), null);
 					}
 					if(startBlock!=Bitmap.BlockList.BlockNums[0])
 					{
 						informator.Error(String.Format("Map Start block num {0} at BitMap block {1} not equal Map Start block num from MFD :{2}", startBlock, bitmapBlock, Bitmap.BlockList.BlockNums[0]), null);
 					}
 					informator.Error(String.Format("BitMap block {0} ignored", bitmapBlock), null);
-					bitmapBits+=60*16;
+					bitmapBits+=DOS11Consts.DOS11_BITMAP_WORDS_PER_MAP*16;
 				}
 				else
 				{
 					if(wordCount==0)
-						wordCount=0x3C;
+						wordCount=DOS11Consts.DOS11_BITMAP_WORDS_PER_MAP;
 					for(UInt32 j=0; j<wordCount; ++j)
 					{
-						UInt16 isFreeBlock=MyImage.BlkGetWordByWordOffset(bitmapBlock, (byte)(j+4));
+						UInt16 bitmapWord=MyImage.BlkGetWordByWordOffset(bitmapBlock, (byte)(j+4));
 						for(UInt32 k=0; k<16; ++k)
 						{
 							if(bitmapBits>=bitmapEnd)
 								break;
-							Bitmap.UsedAsBitMap[bitmapBits]=((isFreeBlock&(1<<(int)k))!=0);
+							Bitmap.UsedAsBitMap[bitmapBits]=((bitmapWord&(1<<(int)k))!=0);
 							++bitmapBits;
 						}
 						if(bitmapBits>=bitmapEnd)
@@ -1549,7 +1546,7 @@ neededblocks+=fileblocks;
 
 		protected UInt16 CurrentUFDEntriesPerBlock()
 		{
-			return (UInt16)(((MyImage.LogicalBlockSize-2)/9)/2); // Слово длины и нулевые пропуски в значащих данных.
+			return (UInt16)(((MyImage.LogicalBlockSize-2)/DOS11Consts.DOS11_UFD_ENTRY_WORDCOUNT)/2); // Слово длины и нулевые пропуски в значащих данных.
 		}
 
 		protected StatusCode ParseUFD()
@@ -1563,22 +1560,22 @@ neededblocks+=fileblocks;
 					UInt16 blockN=userFileDirList.BlockNums[i];
 					for(UInt32 j=0; j<entriesPerBlock; ++j)
 					{
-						byte offset=(byte)(1+j*ufd.WordNumIntUFDEntry);
-						UInt16 fileName=MyImage.BlkGetWordByWordOffset(blockN, offset);
-						if(fileName==0)
+						byte offset=(byte)(1+j*ufd.UFDEntryWordCount);
+						UInt16 word=MyImage.BlkGetWordByWordOffset(blockN, offset);
+						if(word==0)
 							continue;
-						DOS11File outFile=new DOS11File(this){IsChanged=false, IsFixed=false, Name=fileName.Rad50Decode()};
-						fileName=MyImage.BlkGetWordByWordOffset(blockN, (byte)(offset+1));
-						outFile.Name+=fileName.Rad50Decode();
+						DOS11File outFile=new DOS11File(this){IsChanged=false, IsFixed=false, Name=word.Rad50Decode()};
+						word=MyImage.BlkGetWordByWordOffset(blockN, (byte)(offset+1));
+						outFile.Name+=word.Rad50Decode();
 						outFile.Name=outFile.Name.TrimEnd();
-						fileName=MyImage.BlkGetWordByWordOffset(blockN, (byte)(offset+2));
-						outFile.Extension="."+fileName.Rad50Decode().Trim();
+						word=MyImage.BlkGetWordByWordOffset(blockN, (byte)(offset+2));
+						outFile.Extension="."+word.Rad50Decode().Trim();
 
-						fileName=MyImage.BlkGetWordByWordOffset(blockN, (byte)(offset+3));
-						outFile.IsContiguous=((fileName&0x8000)!=0);
-						outFile.CreationDateTime.Date=MyDECOS11DOS11.DOS11Date.Decode((UInt16)(fileName&0x7FFF), informator);
+						word=MyImage.BlkGetWordByWordOffset(blockN, (byte)(offset+3));
+						outFile.IsContiguous=((word&0x8000)!=0);
+						outFile.CreationDateTime.Date=MyDECOS11DOS11.DOS11Date.Decode((UInt16)(word&0x7FFF), informator);
 
-						fileName=MyImage.BlkGetWordByWordOffset(blockN, (byte)(offset+7));
+						word=MyImage.BlkGetWordByWordOffset(blockN, (byte)(offset+7));
 						outFile.ProtectionCode=MyImage[blockN, (offset+8)*2]; //-V2007
 						BFileSystem.CheckDoubles(ufd, outFile);
 						outFile.Directories.Add(ufd);
@@ -1586,10 +1583,10 @@ neededblocks+=fileblocks;
 						Files.Add(outFile);
 						outFile.DataStream=new BFixedBlocksSizeStream{Type=Stream.Data};
 
-						fileName=MyImage.BlkGetWordByWordOffset(blockN, (byte)(offset+5));
+						word=MyImage.BlkGetWordByWordOffset(blockN, (byte)(offset+5));
 						if(outFile.IsContiguous)
 						{
-							outFile.DataStream.BlkNum=fileName;
+							outFile.DataStream.BlkNum=word;
 							outFile.DataStream.BlkCount=MyImage.BlkGetWordByWordOffset(blockN, (byte)(offset+6));
 							for(int k=0; k<outFile.DataStream.BlkCount; ++k)
 							{
@@ -1606,7 +1603,7 @@ neededblocks+=fileblocks;
 						}
 						else
 						{
-							if(GetBlockList(outFile.BlockList, fileName)!=StatusCode.OK)
+							if(GetBlockList(outFile.BlockList, word)!=StatusCode.OK)
 							{
 								informator.Error("DOS11 UFD read: file "+outFile.FullName+": error getting block list.", null);
 							}
@@ -1715,15 +1712,15 @@ neededblocks+=fileblocks;
 			while(unusedBlocks.Count>0)
 			{
 				BlockDescr descr=unusedBlocks[pos];
-				bool A=true;
+				bool linkAtWord0=true;
 				UInt16 block=descr.BlockNum;
 				UInt16 instance=descr.BlockNum;
 				bool found=false;
 				for(int k=0; (!found)&&(k<freeBlockLists.Count); ++k)
 				{
-					DOS11BlockList bla=freeBlockLists[k];
-					for(int j=0; (!found)&&(j<bla.Count); ++j)
-						if(bla.BlockNums[j]==block)
+					DOS11BlockList freeList=freeBlockLists[k];
+					for(int j=0; (!found)&&(j<freeList.Count); ++j)
+						if(freeList.BlockNums[j]==block)
 							found=true;
 				}
 				if(!found)
@@ -1742,7 +1739,7 @@ neededblocks+=fileblocks;
 						block=descr.BlockNumAt0Fixed;
 						instance=descr.BlockNumAt0;
 
-						A=true;
+						linkAtWord0=true;
 						while(block!=0)
 						{
 							found=false;
@@ -1783,7 +1780,7 @@ neededblocks+=fileblocks;
 									{
 										outbl.BlockNums.Add(block);
 										outblinst.BlockNums.Add(instance);
-										if(A)
+										if(linkAtWord0)
 										{
 											block=descr.BlockNumAt0;
 											instance=descr.BlockNumAt0;
@@ -1793,7 +1790,7 @@ neededblocks+=fileblocks;
 											block=descr.BlockNumAt255;
 											instance=descr.BlockNumAt255;
 										}
-										A=!DOS11Helpers.ConvertReverseBlockNum(ref block, fsInfo.Parent.HasReverseIO);
+										linkAtWord0=!DOS11Helpers.ConvertReverseBlockNum(ref block, fsInfo.Parent.HasReverseIO);
 									}
 								}
 								else

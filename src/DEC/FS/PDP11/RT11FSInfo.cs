@@ -89,8 +89,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
         {
             if (GenericHelpers.IsNotNull(DevicesDescription.DevicesInfo))
             {
-                DeviceInfo info = (DeviceInfo)(object)DeviceInfoHelper.Search(DevicesDescription.DevicesInfo, parentDevice);
-                parent = (BlockDeviceInfo)info;
+                parent = (BlockDeviceInfo)DeviceInfoHelper.Search(DevicesDescription.DevicesInfo, parentDevice);
             }
         }
     }

@@ -163,7 +163,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 
         public override void Init()
         {
-            BlockDesc = new BlocksInfo(MyImage.BlocksCount, (int)(fsInfo.BlockSize / deviceInfo.BlockSize), deviceInfo);
+            BlockDesc = new BlocksInfo(MyImage.BlocksCount, fsInfo.BlockSize / deviceInfo.BlockSize, deviceInfo);
             noBootBlock.Init();
             noBootBlock.Type = Stream.Fixed;
             noBootBlock.Data = new FixedSizeBlocksImage(new byte[RT11Definitions.RT11BlockSize]);
