@@ -64,7 +64,7 @@ namespace Ru.RenleRen.DigitalResearch.FS {
 
         private void parentInit() {
             if (GenericHelpers.IsNotNull(DevicesDescription.DevicesInfo)) {
-                parent = (BlockDeviceInfo)(DeviceInfo)(object)DeviceInfoHelper.Search(DevicesDescription.DevicesInfo, parentDevice);
+                parent = (BlockDeviceInfo)DeviceInfoHelper.Search(DevicesDescription.DevicesInfo, parentDevice);
             }
         }
     }

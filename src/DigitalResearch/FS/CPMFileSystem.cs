@@ -137,7 +137,7 @@ namespace Ru.RenleRen.DigitalResearch.FS {
 
         public override void Init() {
             // The second argument is the number of device blocks in one file-system block.
-            BlockDesc = new BlocksInfo(MyImage.BlocksCount, (int)(fsInfo.BlockSize / deviceInfo.BlockSize), deviceInfo);
+            BlockDesc = new BlocksInfo(MyImage.BlocksCount, fsInfo.BlockSize / deviceInfo.BlockSize, deviceInfo);
             // A block count of 0 means the geometry was never set up. This is reported as fatal,
             // because every cluster calculation depends on it.
             if (BlocksCount == 0) {
@@ -439,7 +439,7 @@ namespace Ru.RenleRen.DigitalResearch.FS {
 
         public override void SortFiles() {
             // Meta file slot 2 holds the requested order listing that files are sorted by.
-            FileSort.SortFiles<CPMFile>(MyMetaFiles[2], Files);
+            FileSort.SortFiles<CPMFile>(MyMetaFiles[(int)MetaFileTypes.OrderInfo], Files);
         }
 
         public override StatusCode Render() {
@@ -484,11 +484,9 @@ namespace Ru.RenleRen.DigitalResearch.FS {
         }
 
         public override void Dir(TextWriter stream) {
-            string line = string.Empty;
             string note;
             for (int i = 0; i < Files.Count; i++) {
-                line = DirectoryEntryAsText(Files[i]);
-                stream.WriteLine(line);
+                stream.WriteLine(DirectoryEntryAsText(Files[i]));
             }
             // The note appears only when the block count computed here differs from the one
             // recorded in the file system.
@@ -564,7 +562,7 @@ namespace Ru.RenleRen.DigitalResearch.FS {
             stream.Data = new FixedSizeBlocksImage(MyImage.BlkGetBlocks(start, byteOffset, blkCount));
         }
 
-        private static void Parse2(BFixedBlocksSizeStream stream, byte[] data) {
+        private static void Parse(BFixedBlocksSizeStream stream, byte[] data) {
             stream.Data = new FixedSizeBlocksImage(data);
         }
 
@@ -728,7 +726,7 @@ namespace Ru.RenleRen.DigitalResearch.FS {
                     file.SectorsCount += dirBytes[pos + 15];
                     // Bytes 16..31 are sixteen one-byte cluster numbers. A zero marks an unused
                     // slot and is skipped, which means cluster 0 can never belong to a file.
-                    for (long c = 0; c < 16; c++) {
+                    for (long c = 0; c < ClustersPerEntry; c++) {
                         if (dirBytes[pos + 16 + c] != 0) {
                             file.Clusters.Add((ushort)dirBytes[pos + 16 + c]);
                         }

@@ -89,12 +89,8 @@ namespace Ru.RenleRen.DEC.FS.PDP11
         {
             if (GenericHelpers.IsNotNull(DevicesDescription.DevicesInfo))
             {
-                // The lookup result goes through object before the cast to DeviceInfo, so a wrong
-                // type fails here at run time instead of at compile time.
-                DeviceInfo info = (DeviceInfo)(object)DeviceInfoHelper.Search(DevicesDescription.DevicesInfo, parentDevice);
-
                 // The cast throws if the device found is not a record-oriented device.
-                parent = (RecordDeviceInfo)info;
+                parent = (RecordDeviceInfo)DeviceInfoHelper.Search(DevicesDescription.DevicesInfo, parentDevice);
             }
         }
     }

@@ -66,8 +66,8 @@ namespace Ru.RenleRen.DEC.FS.PDP11
         public BSimpleBlocksStream DataStream
         {
             // Returns whatever stream is registered as Data, cast to the block stream type; the
-            // cast through object fails at run time if another stream type was added under Data.
-            get { return (BSimpleBlocksStream)(object)Streams.GetStream(Stream.Data); }
+            // cast fails at run time if another stream type was added under Data.
+            get { return (BSimpleBlocksStream)Streams.GetStream(Stream.Data); }
             // The setter adds the stream to the collection; which slot it fills depends on the
             // stream's own Type, not on this property.
             set { Streams.AddStream(value); }
@@ -80,7 +80,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
         {
             // The header is kept as a text stream holding the serialized header fields, so it can
             // be exported and imported as text.
-            get { return (BTextStream)(object)Streams.GetStream(Stream.Header); }
+            get { return (BTextStream)Streams.GetStream(Stream.Header); }
             set { Streams.AddStream(value); }
         }
 

@@ -324,7 +324,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
                 MetaFileDescription metaFile = MetaFiles.Get(fileIdx);
                 if (GenericHelpers.IsNotNull(metaFile))
                 {
-                    UserFilesDirectory dir = (UserFilesDirectory)(object)MFD.SearchOrAddDirectory(this, metaFile.DirectoryName);
+                    UserFilesDirectory dir = (UserFilesDirectory)MFD.SearchOrAddDirectory(this, metaFile.DirectoryName);
 
                     if (metaFile.Type == MetaFileTypes.MetaInfo)
                     {
@@ -529,16 +529,16 @@ namespace Ru.RenleRen.DEC.FS.PDP11
                             if (GenericHelpers.IsNotNull(realFile.DataStream))
                                 return informator.Set(StatusCode.FileSystemDuplicate, "Duplicate filename/stream " + fileName + fileExtension + " " + AttributeHelpers.GetExternalName(streamType));
                             byte[] array = stream.Data.ToArray();
-                            SmartArray<byte> array2 = new SmartArray<byte>(array);
+                            SmartArray<byte> smartData = new SmartArray<byte>(array);
                             realFile.DataStream = new BSimpleBlocksStream { Type = Stream.Data };
-                            BSimpleBlocksStream bSimpleBlocksStream = realFile.DataStream;
+                            BSimpleBlocksStream dataStream = realFile.DataStream;
                             // Data is split into 128-byte records with a shorter last record. For
                             // example, 300 bytes gives the ranges 0..128, 128..256 and 256..300.
                             // Empty data gives no records.
                             for (int i = 0; i < array.Length; i += CAPS11Consts.DefaultBlockSize)
                             {
-                                int num = (i + CAPS11Consts.DefaultBlockSize < array.Length) ? (i + CAPS11Consts.DefaultBlockSize) : array.Length;
-                                bSimpleBlocksStream.Data.Add(array2[new MyRange((MyIndex)i, (MyIndex)num)]);
+                                int end = (i + CAPS11Consts.DefaultBlockSize < array.Length) ? (i + CAPS11Consts.DefaultBlockSize) : array.Length;
+                                dataStream.Data.Add(smartData[new MyRange((MyIndex)i, (MyIndex)end)]);
                             }
                         }
                         else if (streamType == Stream.Header)
@@ -668,7 +668,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 
             for (int i = 0; i < dir.Files.Count; i++)
             {
-                CAPS11File file = (CAPS11File)(object)dir.Files[i];
+                CAPS11File file = (CAPS11File)dir.Files[i];
                 // The block total counts data records only; header records are not included.
                 totBlocks += file.DataStream.Data.BlocksCount; filesCount++;
                 stream.WriteLine(DirectoryEntryAsText(file));
@@ -777,17 +777,17 @@ namespace Ru.RenleRen.DEC.FS.PDP11
             output.Add(String.Empty);
 
             // Список файлов
-            int DEFAULT_FILENAME_WIDTH = 13;
+            int fileNameWidth = 13;
             // The wider 22-character column is used only when the first file sits in a named
             // directory.
             if (Files.Count > 0 && Files[0].Directories.Count > 0 && StringHelpers.IsNotNullOrEmpty(Files[0].Directories[0].DirectoryName))
-                DEFAULT_FILENAME_WIDTH = 22; // DOS11 max filename width
+                fileNameWidth = 22; // DOS11 max filename width
             for (int i = 0; i < Files.Count; i++)
             {
                 CAPS11File file = Files[i];
                 // The name is padded with spaces before the cut, so names shorter than the column
                 // do not make Substring throw. Names longer than the padding allows still throw.
-                string filename = (file.FullName + "                     ").Substring(0, DEFAULT_FILENAME_WIDTH);
+                string filename = (file.FullName + "                     ").Substring(0, fileNameWidth);
                 output.Add(String.Format("# File {0,-4} {1}     Data {2,8}/{3} bytes",
                     i, // Порядковый номер
                     filename,

@@ -94,7 +94,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 
             MyImage.Rewind();
             MyImage.Read();
-            bool warned = false;
+            bool isLengthSuspicious = false;
             long offset = 0;
             long block = 0;
             long length = 0;
@@ -173,16 +173,16 @@ namespace Ru.RenleRen.DEC.FS.PDP11
                         // The warning for an odd-length record is held back one record. It is only
                         // issued when the odd record is followed by another data record, so a
                         // short last record before a tape mark is not reported.
-                        if ( warned )
+                        if ( isLengthSuspicious )
                         {
                             informator.Warning(
                                 $"Offset: {offset}, block # {block} - suspicious length {length} (regular is 512)");
-                            warned = false;
+                            isLengthSuspicious = false;
                         }
 
-                        if ( MyImage.CurrentBlock.Length != 512 )
+                        if ( MyImage.CurrentBlock.Length != MTDOS11Consts.DefaultBlockSize )
                         {
-                            warned = true;
+                            isLengthSuspicious = true;
                             offset = MyImage.Offset;
                             block = MyImage.CurrentBlockNum;
                             length = MyImage.CurrentBlock.Length;
@@ -197,7 +197,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
                 else
                 {
                     // A tape mark drops any pending warning, which is the short-final-record case.
-                    warned = false;
+                    isLengthSuspicious = false;
                     if ( isEOFExpected )
                     {
                         BlockDesc.Set(MyImage.CurrentBlockNum, $"{MyImage.Offset} : EOT");
@@ -235,43 +235,43 @@ namespace Ru.RenleRen.DEC.FS.PDP11
             // zero and up select tape files.
             if ( fileIdx < 0 ) //  Read Only!!!
             {
-                MetaFileDescription mfd = MetaFiles.Get(fileIdx);
-                if ( mfd.IsNotNull() )
+                MetaFileDescription desc = MetaFiles.Get(fileIdx);
+                if ( desc.IsNotNull() )
                 {
-                    UserFilesDirectory dir = (UserFilesDirectory) MFD.SearchOrAddDirectory(this, mfd.DirectoryName);
-                    switch ( mfd.Type )
+                    UserFilesDirectory dir = (UserFilesDirectory) MFD.SearchOrAddDirectory(this, desc.DirectoryName);
+                    switch ( desc.Type )
                     {
                         case MetaFileTypes.MetaInfo:
-                            MetaFile res0 = new(this, mfd.Type)
+                            MetaFile metaInfoFile = new(this, desc.Type)
                             {
-                                Name = mfd.FileName, Extension = mfd.ExtensionName
+                                Name = desc.FileName, Extension = desc.ExtensionName
                             };
-                            res0.Directories.Add(dir);
-                            res0.IsFixed = true;
-                            RenderMetaInfo(res0);
-                            result = res0;
+                            metaInfoFile.Directories.Add(dir);
+                            metaInfoFile.IsFixed = true;
+                            RenderMetaInfo(metaInfoFile);
+                            result = metaInfoFile;
 
                             break;
                         case MetaFileTypes.OrderInfo:
-                            MetaFile res1 = new(this, mfd.Type)
+                            MetaFile orderInfoFile = new(this, desc.Type)
                             {
-                                Name = mfd.FileName, Extension = mfd.ExtensionName
+                                Name = desc.FileName, Extension = desc.ExtensionName
                             };
-                            res1.Directories.Add(dir);
-                            res1.IsFixed = true;
-                            RenderOrderInfo(res1);
-                            result = res1;
+                            orderInfoFile.Directories.Add(dir);
+                            orderInfoFile.IsFixed = true;
+                            RenderOrderInfo(orderInfoFile);
+                            result = orderInfoFile;
 
                             break;
                         case MetaFileTypes.VolumeInfo:
-                            MetaFile res2 = new(this, mfd.Type)
+                            MetaFile volumeInfoFile = new(this, desc.Type)
                             {
-                                Name = mfd.FileName, Extension = mfd.ExtensionName
+                                Name = desc.FileName, Extension = desc.ExtensionName
                             };
-                            res2.Directories.Add(dir);
-                            res2.IsFixed = true;
-                            RenderVolumeInfo(res2);
-                            result = res2;
+                            volumeInfoFile.Directories.Add(dir);
+                            volumeInfoFile.IsFixed = true;
+                            RenderVolumeInfo(volumeInfoFile);
+                            result = volumeInfoFile;
 
                             break;
                         case MetaFileTypes.BootBlock:
@@ -321,9 +321,9 @@ namespace Ru.RenleRen.DEC.FS.PDP11
                 {
                     uFile.CreationDateTime.Date.Year = 1970;
                 }
-                else if ( uFile.CreationDateTime.Date.Year > 1999 )
+                else if ( uFile.CreationDateTime.Date.Year > DOS11Date.DOS11DateOverflowYear )
                 {
-                    uFile.CreationDateTime.Date.Year = 1999;
+                    uFile.CreationDateTime.Date.Year = DOS11Date.DOS11DateOverflowYear;
                 }
 
                 uFile.DataStream = new BSimpleBlocksStream()
@@ -333,9 +333,9 @@ namespace Ru.RenleRen.DEC.FS.PDP11
                 // The payload is split into 512-byte records with a shorter last one, as in
                 // Put(BFile).
                 SmartArray<byte> saData = new(data);
-                for ( int n = 0; n < data.Length; n += 512 )
+                for ( int n = 0; n < data.Length; n += MTDOS11Consts.DefaultBlockSize )
                 {
-                    uFile.DataStream.Data.Add(saData[new MyRange(n, Math.Min(n + 512, data.Length))]);
+                    uFile.DataStream.Data.Add(saData[new MyRange(n, Math.Min(n + MTDOS11Consts.DefaultBlockSize, data.Length))]);
                 }
 
                 // A file with no directory goes under UIC 1,1, as in Put(BFile).
@@ -357,26 +357,26 @@ namespace Ru.RenleRen.DEC.FS.PDP11
             bool isMetaDirectory =
                 file.Directories.Count == 1 &&
                 (file.Directories[0].IsMetaDirectory || file.Directories[0].IsLostAndFoundDirectory);
-            bool isInvalidDirectory = false;
+            bool isSupportedDirectory = false;
 
             string errDir = string.Empty;
 
             if ( !isMetaDirectory )
             {
-                for ( int dIdx = 0; !isInvalidDirectory && dIdx < file.Directories.Count; dIdx++ )
+                for ( int dIdx = 0; !isSupportedDirectory && dIdx < file.Directories.Count; dIdx++ )
                 {
                     errDir = file.Directories[dIdx].DirectoryName;
-                    // The name "isInvalidDirectory" is true for empty names and names that pass
-                    // IsNotNamedAndNotZeroZero, and only those paths are imported below.
-                    isInvalidDirectory = errDir.IsNullOrEmpty() || UserFilesDirectory.IsNotNamedAndNotZeroZero(errDir);
-                    if ( isInvalidDirectory )
+                    // True for empty names and names that pass IsNotNamedAndNotZeroZero; only
+                    // those paths are imported below.
+                    isSupportedDirectory = errDir.IsNullOrEmpty() || UserFilesDirectory.IsNotNamedAndNotZeroZero(errDir);
+                    if ( isSupportedDirectory )
                     {
                         break;
                     }
                 }
             }
 
-            if ( isMetaDirectory || isInvalidDirectory )
+            if ( isMetaDirectory || isSupportedDirectory )
             {
                 if ( isMetaDirectory )
                 {
@@ -466,10 +466,10 @@ namespace Ru.RenleRen.DEC.FS.PDP11
                                 };
 
                                 //  Save ProtectionCode
-                                MTDOS11File bfsFile = file as MTDOS11File;
-                                if ( bfsFile.IsNotNull() )
+                                MTDOS11File mtdos11File = file as MTDOS11File;
+                                if ( mtdos11File.IsNotNull() )
                                 {
-                                    uFile.ProtectionCode = bfsFile.ProtectionCode;
+                                    uFile.ProtectionCode = mtdos11File.ProtectionCode;
                                 }
                                 else
                                 {
@@ -492,9 +492,9 @@ namespace Ru.RenleRen.DEC.FS.PDP11
                                 {
                                     uFile.CreationDateTime.Date.Year = 1972;
                                 }
-                                else if ( uFile.CreationDateTime.Date.Year > 1999 )
+                                else if ( uFile.CreationDateTime.Date.Year > DOS11Date.DOS11DateOverflowYear )
                                 {
-                                    uFile.CreationDateTime.Date.Year = 1999;
+                                    uFile.CreationDateTime.Date.Year = DOS11Date.DOS11DateOverflowYear;
                                 }
 
                                 uFile.CreationDateTime.Time.Hour = fDate.Time.Hour;
@@ -529,10 +529,10 @@ namespace Ru.RenleRen.DEC.FS.PDP11
                                         // Splits the payload into 512-byte records, with a shorter
                                         // last one. For 1300 bytes this gives 0..512, 512..1024
                                         // and 1024..1300.
-                                        for ( int n = 0; n < fData.Length; n += 512 )
+                                        for ( int n = 0; n < fData.Length; n += MTDOS11Consts.DefaultBlockSize )
                                         {
-                                            int lr = n + 512 < fData.Length ? n + 512 : fData.Length;
-                                            dataStream.Data.Add(saData[new MyRange(n, lr)]);
+                                            int end = n + MTDOS11Consts.DefaultBlockSize < fData.Length ? n + MTDOS11Consts.DefaultBlockSize : fData.Length;
+                                            dataStream.Data.Add(saData[new MyRange(n, end)]);
                                         }
                                     }
                                     else
@@ -602,8 +602,8 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 
         public override void DiagDir(TextWriter stream)
         {
-            int udfCount = MFD.Directories.MyCount(x => !x.IsSpecialDirectory && x.SimpleDirectoryName.IsNotNullOrEmpty());
-            stream.WriteLine($"Filesystem has {udfCount} ufds, {Files.Count} files and {MyImage.BlocksCount} blocks");
+            int ufdCount = MFD.Directories.MyCount(x => !x.IsSpecialDirectory && x.SimpleDirectoryName.IsNotNullOrEmpty());
+            stream.WriteLine($"Filesystem has {ufdCount} ufds, {Files.Count} files and {MyImage.BlocksCount} blocks");
         }
 
         public override void Dir(TextWriter stream)
@@ -613,26 +613,26 @@ namespace Ru.RenleRen.DEC.FS.PDP11
             stream.WriteLine();
 
             isWideListing = IsWideListingNeeded;
-            foreach ( UserFilesDirectory udf in MFD.Directories.MyCast<UserFilesDirectory>() )
+            foreach ( UserFilesDirectory ufd in MFD.Directories.MyCast<UserFilesDirectory>() )
             {
-                if ( udf.IsMetaDirectory )
+                if ( ufd.IsMetaDirectory )
                 {
                     continue;
                 }
 
-                if ( udf.SimpleDirectoryName.IsNotNullOrEmpty() || udf.Files.Count > 0 )
+                if ( ufd.SimpleDirectoryName.IsNotNullOrEmpty() || ufd.Files.Count > 0 )
                 {
                     long totlBlocks = 0;
                     long totlFiles = 0;
 
                     stream.WriteLine();
-                    stream.WriteLine($@"DIRECTORY {udf.DirectoryName}");
+                    stream.WriteLine($@"DIRECTORY {ufd.DirectoryName}");
                     stream.WriteLine();
                     stream.WriteLine(DateTime.Now.ToString("dd-MMM-yyyy", CultureInfo.InvariantCulture).ToUpperInvariant());
                     stream.WriteLine();
-                    for ( int i = 0; i < udf.Files.Count; i++ )
+                    for ( int i = 0; i < ufd.Files.Count; i++ )
                     {
-                        MTDOS11File file = (MTDOS11File) udf.Files[i];
+                        MTDOS11File file = (MTDOS11File) ufd.Files[i];
                         totlBlocks += file.DataStream.Data.BlocksCount;
                         totlFiles++;
 
@@ -653,15 +653,15 @@ namespace Ru.RenleRen.DEC.FS.PDP11
         /// </summary>
         public override string ToHostFileName(BFile file, string streamName)
         {
-            string fileExtension = Ru.RenleRen.Windows.WindowsFSUtils.Utils.CheckSpecialNames(file.Name.Trim());
-            string fileName = file.Extension.Trim();
+            string fileName = Ru.RenleRen.Windows.WindowsFSUtils.Utils.CheckSpecialNames(file.Name.Trim());
+            string extension = file.Extension.Trim();
 
-            if ( fileExtension.Length == 0 )
+            if ( fileName.Length == 0 )
             {
-                fileExtension = "_";
+                fileName = "_";
             }
 
-            return fileExtension + fileName;
+            return fileName + extension;
         }
 
         public override string FromHostFileName(string hostFileName, out string fileName, out string fileExtension)
@@ -770,8 +770,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
             }
 
             // The date is packed into the DOS-11 date word.
-            DOS11Date date = new(file.CreationDateTime.Date);
-            header.CreationDate = date;
+            header.CreationDate = new DOS11Date(file.CreationDateTime.Date);
             MyImage.Write(header.ToArray());
             for ( int bi = 0; bi < file.DataStream.Data.BlocksCount; bi++ )
             {
