@@ -47,8 +47,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11 {
             tape.Rewind();
             tape.Read();
             while (!tape.IsEndOfTape) {
-                SmartArray<byte> block = tape.CurrentBlock;
-                bytes.AddRange(new TAPRecord(block).ToArray());
+                bytes.AddRange(new TAPRecord(tape.CurrentBlock).ToArray());
                 tape.Read();
             }
             if (bytes.Count > MyDisk.UsableLength)

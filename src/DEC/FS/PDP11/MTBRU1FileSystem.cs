@@ -9,6 +9,7 @@ using Ru.RenleRen.Common.FS.Images;
 using Ru.RenleRen.DEC.Common.PDP11;
 using Ru.RenleRen.DEC.OS.PDP11;
 using Ru.RenleRen.DEC.OS.PDP11.RSXMPl.BRU;
+using Ru.RenleRen.DEC.OS.PDP11.RSXMPl.RSXMAC;
 using Ru.RenleRen.Helpers;
 using Ru.RenleRen.Support.Converters;
 using Ru.RenleRen.Support.Interfaces;
@@ -25,7 +26,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11 {
     /// </summary>
     public class MTBRU1FileSystem : ImageBasedFileSystem {
         protected const int LabelLength = 80;
-        protected const int BlockLength = 512;
+        protected const int BlockLength = ODS1Definitions.ODS1BlockSize;
         protected const int PrefixLength = 48;
         /// <summary>
         /// Blocks per DIRECT, HDRS and DAT record: a DAT record is 48 + 8 * 512 = 4144 bytes.
@@ -672,7 +673,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11 {
                 }
             } else {
                 var ufat = new byte[32];
-                ufat[0] = 1;
+                ufat[0] = (byte)RecordTypes.R_FIX;
                 ODS1FileSystem.PutWord(ufat, 2, BlockLength);
                 ODS1FileSystem.SetEndOfFile(ufat, 0, data.Length);
                 template = ODS1FileSystem.MakeTemplate((ushort)ufd.UIC, 0xE000, 0, 0, ufat, name, ext.TrimStart('.'), ver, ODS1FileSystem.DateToText(date));

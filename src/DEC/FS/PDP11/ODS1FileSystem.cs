@@ -107,7 +107,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
 
     public override void Init()
     {
-      BlockDesc = new BlocksInfo(MyImage.BlocksCount, (Int32)(fsInfo.BlockSize / deviceInfo.BlockSize), deviceInfo);
+      BlockDesc = new BlocksInfo(MyImage.BlocksCount, fsInfo.BlockSize / deviceInfo.BlockSize, deviceInfo);
       MFD = new ODS1Ufd(this, ODS1FSInfo.RootDirectoryName);
       Files = new List<ODS1File>();
       Headers = new SortedDictionary<UInt16, ODS1FileHeaderWithRef>();
@@ -673,7 +673,7 @@ namespace Ru.RenleRen.DEC.FS.PDP11
     /// Volume size in blocks: the image, no more than the device's ODS-1 size and what a storage
     /// bitmap can map.
     /// </summary>
-    private Int64 VolumeBlocks => Math.Min(Math.Min(MyImage.UsableBlocksCount, (Int64)fsInfo.BlockCount), 255L * 4096);
+    private Int64 VolumeBlocks => Math.Min(Math.Min(MyImage.UsableBlocksCount, fsInfo.BlockCount), 255L * 4096);
 
     private static Boolean IsHomeBlockValid(Byte[] b)
     {

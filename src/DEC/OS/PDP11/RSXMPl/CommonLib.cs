@@ -10,22 +10,22 @@ namespace Ru.RenleRen.DEC.OS.PDP11.RSXMPl
   public static class CommonLib
   {
     /// <summary>
-    /// Decodes a 16-bit mask with one nibble per class into "[world,group,system,owner]"; desc
+    /// Decodes a 16-bit mask with one nibble per class into "[system,owner,group,world]"; desc
     /// needs at least 16 entries, indexed by the inverted nibble value (0 to 15).
     /// </summary>
     public static string ProtectionDecode(this UInt16 prot, String[] desc) {
       // Stored bits are inverted before lookup, so a nibble of 0 reads as desc[15] and 15 reads as
       // desc[0]; e.g. 0xF0F0 gives owner desc[0], system desc[15].
-      Byte o = (Byte)(15 - ((prot >> 12) & 0x000F));
-      Byte s = (Byte)(15 - ((prot >>  8) & 0x000F));
-      Byte g = (Byte)(15 - ((prot >>  4) & 0x000F));
-      Byte w = (Byte)(15 - ((prot      ) & 0x000F));
-      return "[" + desc[w] + "," + desc[g] + "," + desc[s] + "," + desc[o] + "]";
+      Byte world  = (Byte)(15 - ((prot >> 12) & 0x000F));
+      Byte group  = (Byte)(15 - ((prot >>  8) & 0x000F));
+      Byte owner  = (Byte)(15 - ((prot >>  4) & 0x000F));
+      Byte system = (Byte)(15 - ((prot      ) & 0x000F));
+      return "[" + desc[system] + "," + desc[owner] + "," + desc[group] + "," + desc[world] + "]";
     }
 
     /// <summary>
     /// Inverse of ProtectionDecode: field i of the comma list lands in nibble i, so text order is
-    /// world, group, system, owner. Throws on an empty string or a name not in desc.
+    /// system, owner, group, world. Throws on an empty string or a name not in desc.
     /// </summary>
     public static UInt16 ProtectionEncode(this String prot, String[] desc) {
       UInt16 retval = 0;

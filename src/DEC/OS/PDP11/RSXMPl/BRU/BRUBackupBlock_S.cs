@@ -6,9 +6,9 @@ using Ru.RenleRen.Types.MappedArrays.Attributes;
 namespace Ru.RenleRen.DEC.OS.PDP11.RSXMPl.BRU
 {
     /// <summary>
-    /// Backup-set control block (80 bytes), the first record after the labels' tape mark. No public
-    /// layout is at hand, so this layout is the program's own: the set's name, the saved volume's
-    /// name and the date, then zeros.
+    /// Backup-set control block (80 bytes), the first record after the labels' tape mark. The
+    /// layout is the program's own: the set's name, the saved volume's name and the date, then
+    /// zeros.
     /// </summary>
     [Serializable]
     [Macro("BACKUP")]

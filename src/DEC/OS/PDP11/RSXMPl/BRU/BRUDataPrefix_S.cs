@@ -6,8 +6,8 @@ using Ru.RenleRen.Types.MappedArrays.Attributes;
 namespace Ru.RenleRen.DEC.OS.PDP11.RSXMPl.BRU
 {
     /// <summary>
-    /// Prefix (48 bytes) of a data record: which file and which of its virtual blocks follow. No
-    /// public layout is at hand, so this layout is the program's own.
+    /// Prefix (48 bytes) of a data record: which file and which of its virtual blocks follow. The
+    /// layout is the program's own.
     /// </summary>
     [Serializable]
     [Macro("DAT")]

@@ -143,7 +143,7 @@ namespace Ru.RenleRen.DEC.OS.PDP11.RSXMPl.RSXMAC
 				{
 					// Strip the leading ", " left by the first flag that is set. An empty string
 					// stays empty.
-					String str = res; res = str.Substring(2, str.Length - 2);
+					res = res.Substring(2, res.Length - 2);
 				}
 
 				return res;
@@ -171,7 +171,7 @@ namespace Ru.RenleRen.DEC.OS.PDP11.RSXMPl.RSXMAC
 
 				if (res.Length > 2)
 				{
-					String str = res; res = str.Substring(2, str.Length - 2);
+					res = res.Substring(2, res.Length - 2);
 				}
 
 				return res;
@@ -247,7 +247,7 @@ namespace Ru.RenleRen.DEC.OS.PDP11.RSXMPl.RSXMAC
 		/// F_EFBK is 1-based and F_FFBY is the byte offset in that last block: F_EFBK = 3 and
 		/// F_FFBY = 100 give 2*512+100 = 1124 bytes. F_EFBK = 0 means the length is 0.
 		/// </summary>
-		public Int64 EffectiveLength => this.H_DUFAT.F_EFBK > 0 ? (this.H_DUFAT.F_EFBK -1)*512 + this.H_DUFAT.F_FFBY : 0;
+		public Int64 EffectiveLength => this.H_DUFAT.F_EFBK > 0 ? (this.H_DUFAT.F_EFBK -1)*ODS1Definitions.ODS1BlockSize + this.H_DUFAT.F_FFBY : 0;
 
 		/// <summary>
 		/// This is the allocated size in blocks, summed from every retrieval pointer, and is not
@@ -260,8 +260,7 @@ namespace Ru.RenleRen.DEC.OS.PDP11.RSXMPl.RSXMAC
 				var res = 0u;
 				for (UInt16 i = 0; i < RPCount; i++)
 				{
-					var x = GetRP(i).Count;
-					res += x;
+					res += GetRP(i).Count;
 				}
 				return res;
 			}
@@ -298,8 +297,7 @@ namespace Ru.RenleRen.DEC.OS.PDP11.RSXMPl.RSXMAC
 					var (addr, qua) = masterHeader.GetRP(n);
 					if (pos <= vbn && vbn < pos + qua)
 					{
-						addr += vbn - pos;
-						return addr;
+						return addr + (vbn - pos);
 					}
 					pos += qua;
 				}
@@ -403,23 +401,19 @@ namespace Ru.RenleRen.DEC.OS.PDP11.RSXMPl.RSXMAC
 			// (105,3) print as 100..107.
 			if (header.rpCount > 0)
 			{
-				string s2 = "Retrieval Ponters              :";
-				UInt32 u2 = 0;
-				UInt32 u3 = 0;
-				(u2, u3) = header.getRP(0);
+				string label = "Retrieval Ponters              :";
+				var (runStart, runLength) = header.getRP(0);
 				for (UInt16 n = 1; n < header.rpCount; n++)
 				{
-					UInt32 a1 = 0;
-					UInt32 a2 = 0;
-					(a1, a2) = header.getRP(n);
-					if (u2 + u3 == a1) { u3 += a2; continue; }
-					sb.AppendLine($"{s2} {u2,10}..{u2 + u3 - 1,-10}");
-					s2 = "                               :";
-					u2 = a1;
-					u3 = a2;
+					var (lbn, count) = header.getRP(n);
+					if (runStart + runLength == lbn) { runLength += count; continue; }
+					sb.AppendLine($"{label} {runStart,10}..{runStart + runLength - 1,-10}");
+					label = "                               :";
+					runStart = lbn;
+					runLength = count;
 				}
 				// This flushes the last pending range, which the loop never prints.
-				sb.AppendLine($"{s2} {u2,10}..{u2 + u3 - 1,-10}");
+				sb.AppendLine($"{label} {runStart,10}..{runStart + runLength - 1,-10}");
 			}
 		}
 
@@ -436,7 +430,7 @@ namespace Ru.RenleRen.DEC.OS.PDP11.RSXMPl.RSXMAC
 			if (num >= rpCount) { throw new ArgumentOutOfRangeException(nameof(num), $"Max Retrieval Pointer value - {M_MAX}"); }
 			// The stored block count is one less than the real count, so a stored 0 means one
 			// block and 255 means 256.
-			return (M_RTRV[num].StartLBN, (UInt32)(M_RTRV[num].Count) + 1);
+			return (M_RTRV[num].StartLBN, M_RTRV[num].Count + 1);
 		}
 	}
 }
