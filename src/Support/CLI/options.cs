@@ -101,7 +101,7 @@ public class Options<TOption, TArgument>
         // the loop adds one more space before each option. With "tool" as the name, indent is 6
         // and wrapped syntax lines start under the first option.
         uint indent       = (uint)programName.Length + 2;
-        string outputLine = programName + new string(' ', (int)((uint)indent - programName.Length - 1));
+        string outputLine = programName + new string(' ', (int)(indent - programName.Length - 1));
 
         for (int i = 0; i < optionDescriptors.Count; i++)
         {
@@ -113,7 +113,7 @@ public class Options<TOption, TArgument>
         // The indent changes here for the option table: the longest name plus the longest synonym
         // list plus 8. Lengths 5 and 3 give 16. The non-option syntax appended next already wraps
         // with this wider indent.
-        indent = (uint)((uint)maxOptionNameLen + (uint)maxSynonymsLen + 8);
+        indent = (uint)maxOptionNameLen + (uint)maxSynonymsLen + 8;
 
         if (GenericHelpers.IsNotNull(nonOptionDescriptor))
         {
@@ -489,7 +489,7 @@ public class Options<TOption, TArgument>
         return OptionsStatus.OK;
     } // Options.GetArgOctal( ushort val)
 
-    public OptionsStatus GetOrgHex(TArgument argument, out uint val)
+    public OptionsStatus GetArgHex(TArgument argument, out uint val)
     {
         val = 0;
         OptionsStatus status;
@@ -514,7 +514,7 @@ public class Options<TOption, TArgument>
             return ArgError(currOption!, OptionsStatus.ArgumentFormatHex, argument, innerVal);
         }
         return OptionsStatus.OK;
-    } // Options.GetOrgHex( uint val)
+    } // Options.GetArgHex( uint val)
 
     /// <summary>
     /// EOF means the argument is defined but was not given on the command line, which can only

@@ -64,8 +64,7 @@ namespace Ru.RenleRen.Support.Converters
         val /= 8;
       } while (val > 0);
       // PadLeft only widens; a longer number is never cut to len.
-      s = s.PadLeft(len, '0');
-      return s;
+      return s.PadLeft(len, '0');
     }
     public static string Octal(this UInt32 val, Int32 len = 1)
     {
@@ -75,8 +74,7 @@ namespace Ru.RenleRen.Support.Converters
         s = ((char)((val % 8) + "060".Octal())).ToString() + s;
         val /= 8;
       } while (val > 0);
-      s = s.PadLeft(len, '0');
-      return s;
+      return s.PadLeft(len, '0');
     }
     public static string Octal(this UInt64 val, Int32 len = 1)
     {
@@ -86,8 +84,7 @@ namespace Ru.RenleRen.Support.Converters
         s = ((char)((val % 8) + "060".Octal())).ToString() + s;
         val /= 8;
       } while (val > 0);
-      s = s.PadLeft(len, '0');
-      return s;
+      return s.PadLeft(len, '0');
     }
     /// <summary>
     /// Returns null rather than an empty array for null or empty input; each value becomes six

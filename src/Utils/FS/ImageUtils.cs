@@ -128,8 +128,7 @@ Based on code and ideas of Erik Lund's TU58fs";
             // as one command line.
             if (args.Length == 1 && args[0][0] == '@')
             {
-                string icfName = args[0];
-                ParseCommandFile(icfName[1..]);
+                ParseCommandFile(args[0][1..]);
             }
             else
                 ParseCommandLine(args);
@@ -138,22 +137,22 @@ Based on code and ideas of Erik Lund's TU58fs";
         private static void ParseCommandFile(string icfName)
         {
             string icfNameOrg = icfName;
-            string actual2 = icfName;
-            bool isFileExists = File.Exists(actual2);
+            string cmdFileName = icfName;
+            bool isFileExists = File.Exists(cmdFileName);
             // The ".cmd" extension is appended only when the name as given does not exist.
-            if (!isFileExists && Path.GetExtension(actual2).IsCINE(".cmd"))
+            if (!isFileExists && Path.GetExtension(cmdFileName).IsCINE(".cmd"))
             {
-                actual2 += ".cmd";
-                isFileExists = File.Exists(actual2);
+                cmdFileName += ".cmd";
+                isFileExists = File.Exists(cmdFileName);
             }
 
             if (isFileExists)
             {
                 // CheckFile pushes the full path onto the include stack only when no loop is found,
                 // so the pop below stays balanced with that push.
-                if (CheckFile(actual2)) // endless recursion check
+                if (CheckFile(cmdFileName)) // endless recursion check
                 {
-                    string[] contents = File.ReadAllLines(actual2, Encoding.GetEncoding(codePage));
+                    string[] contents = File.ReadAllLines(cmdFileName, Encoding.GetEncoding(codePage));
                     bool isEmpty = true;
                     bool proceedNextLine = false;
                     string strBuffer = string.Empty;
@@ -202,15 +201,15 @@ Based on code and ideas of Erik Lund's TU58fs";
                     files.RemoveAt(files.Count - 1);
 
                     if (isEmpty)
-                        Error($"File {actual2} is empty");
+                        Error($"File {cmdFileName} is empty");
                 }
             }
             else
             {
-                if (actual2.IsCINE(icfNameOrg))
-                    Error($"No {icfNameOrg} no {actual2} file exists");
+                if (cmdFileName.IsCINE(icfNameOrg))
+                    Error($"No {icfNameOrg} no {cmdFileName} file exists");
                 else
-                    Error($"File {actual2} does not exists");
+                    Error($"File {cmdFileName} does not exists");
             }
         }
 
@@ -762,10 +761,8 @@ Based on code and ideas of Erik Lund's TU58fs";
                 OptionError($"{mess} '{val}', must be in format 'name' or 'name[param]'");
             }
             if (vals.Length == 2) { vals[1] = vals[1][0..^1]; } // get rid of last ']'
-
-            string valWP = vals[0];
             // The parameter is null when there are no brackets.
-            return (valWP, vals.Length == 2 ? vals[1] : null);
+            return (vals[0], vals.Length == 2 ? vals[1] : null);
         }
 
         /// <summary>
@@ -928,19 +925,19 @@ Based on code and ideas of Erik Lund's TU58fs";
                 }
             }
 
-            string test1 = contents[0][sectorTrackNEntryStart..];
-            string sFlag1 = contents[1][sectorTrackNEntryStart..];
+            string trackTensRow = contents[0][sectorTrackNEntryStart..];
+            string trackUnitsRow = contents[1][sectorTrackNEntryStart..];
 
-            int header1 = 0;
-            if (test1[0] != ' ')
-                header1 = Convert.ToInt32(test1[0].ToString());
+            int trackTens = 0;
+            if (trackTensRow[0] != ' ')
+                trackTens = Convert.ToInt32(trackTensRow[0].ToString());
             // The first track number is read from the tens digit in the header (blank counts as 0)
             // and the units digit in the flag line.
-            int trackNMax = header1 * 10 + Convert.ToInt32(sFlag1[0].ToString());
-            for (int ii = 0; ii < sFlag1.Length; ii++)
+            int trackNMin = trackTens * 10 + Convert.ToInt32(trackUnitsRow[0].ToString());
+            for (int ii = 0; ii < trackUnitsRow.Length; ii++)
             {
-                if (ii < test1.Length && test1[ii] != ' ')
-                    header1 = Convert.ToInt32(test1[ii].ToString());
+                if (ii < trackTensRow.Length && trackTensRow[ii] != ' ')
+                    trackTens = Convert.ToInt32(trackTensRow[ii].ToString());
             }
 
             List<BadBlockInfo> listOfBadBlocks = new List<BadBlockInfo>();
@@ -962,7 +959,7 @@ Based on code and ideas of Erik Lund's TU58fs";
                             // sector, each rebased to its minimum. With heads 0..1 and sectors
                             // 1..10, head 1 sector 3 gives (... + 1) * 10 + 2 within its track
                             // row.
-                            int blockN = ((ii - trackNMax) * (headNMax - headNMin + 1) + (headN - headNMin))
+                            int blockN = ((ii - trackNMin) * (headNMax - headNMin + 1) + (headN - headNMin))
                                         * (sectorNMax - sectorNMin + 1) + (sectorN - sectorNMin);
                             BadBlockInfo bad = new BadBlockInfo
                             {
@@ -1072,7 +1069,7 @@ Based on code and ideas of Erik Lund's TU58fs";
 
             CmdParser.DefineOption(
               Command.Size,
-              new Arguments[1], null,    // 1 named args
+              new Arguments[] { Arguments.Size }, null,    // 1 named args
               null, // No positional word
               "Override size of TU58 imagefile. \n" +
               "<size> is number of bytes; suffix \"K\": * 1024, suffix \"M\": * K * K.\n" +

@@ -799,13 +799,13 @@ namespace Ru.RenleRen.Windows.WindowsFS
 					// Sections missing from the target are created with the default file system,
 					// or as raw when the filter has none.
 					FileSystem fileSystem = filteredIndex.FileSystem != FileSystem.NONE ? HostFileDescription.DefaultFileSystem : FileSystem.NONE;
-					var sectoinDescription = new SectionDescription(filteredIndex.Index, string.Empty, fileSystem);
-					if(SectionHelpers.FillSectionInfo(sectoinDescription, HostFileDescription.Schema, 0, true))
+					var sectionDescription = new SectionDescription(filteredIndex.Index, string.Empty, fileSystem);
+					if(SectionHelpers.FillSectionInfo(sectionDescription, HostFileDescription.Schema, 0, true))
 					{
 						// The new section is inserted before the first higher Index, which keeps
 						// the list ascending for EnsureContiguousSections below.
 						int at = sections.FindIndex(x => x.Index > filteredIndex.Index);
-						sections.Insert(at < 0 ? sections.Count : at, sectoinDescription);
+						sections.Insert(at < 0 ? sections.Count : at, sectionDescription);
 						needToCheckSizes = true;
 					}
 					else
@@ -868,8 +868,8 @@ namespace Ru.RenleRen.Windows.WindowsFS
 								{
 									needToCheckSizes = true;
 									FileSystem fileSystem = sectionsFilter.FileSystem != FileSystem.NONE ? HostFileDescription.DefaultFileSystem : FileSystem.NONE;
-									var sectoinDescription = new SectionDescription(indexSection, string.Empty, fileSystem);
-									if(SectionHelpers.FillSectionInfo(sectoinDescription, HostFileDescription.Schema, 0, true))
+									var sectionDescription = new SectionDescription(indexSection, string.Empty, fileSystem);
+									if(SectionHelpers.FillSectionInfo(sectionDescription, HostFileDescription.Schema, 0, true))
 									{
 										// The new section is inserted before the first higher
 										// Index, which keeps the list ascending for
@@ -878,12 +878,12 @@ namespace Ru.RenleRen.Windows.WindowsFS
 										{
 											if(sections[i].Index > indexSection)
 											{
-												sections.Insert(i, sectoinDescription);
+												sections.Insert(i, sectionDescription);
 												break;
 											}
 										}
 										if(i >= sections.Count)
-											sections.Add(sectoinDescription);
+											sections.Add(sectionDescription);
 									}
 									else
 										throw new System.Exception($"!!!!!! EnsureSections");
@@ -915,10 +915,10 @@ namespace Ru.RenleRen.Windows.WindowsFS
 				if(currentIdx != sections[i].Index)
 				{
 					FileSystem fileSystem = FileSystem.NONE;
-					var sectoinDescription = new SectionDescription(currentIdx, string.Empty, fileSystem);
-					if(SectionHelpers.FillSectionInfo(sectoinDescription, HostFileDescription.Schema, 0, true))
+					var sectionDescription = new SectionDescription(currentIdx, string.Empty, fileSystem);
+					if(SectionHelpers.FillSectionInfo(sectionDescription, HostFileDescription.Schema, 0, true))
 					{
-						sections.Insert( i, sectoinDescription);
+						sections.Insert( i, sectionDescription);
 					}
 					else
 						throw new System.Exception($"!!!!!! EnsureSections");
@@ -931,9 +931,9 @@ namespace Ru.RenleRen.Windows.WindowsFS
 			var idx = -1;
 			if (name.IsNotNullOrEmpty())
 			{
-				var dir = sections.Select(x => x.Name.IsCSEQ(name));
-				if(dir.IsNotNull())
-					idx = dir.Index;
+				var namedSection = sections.Select(x => x.Name.IsCSEQ(name));
+				if(namedSection.IsNotNull())
+					idx = namedSection.Index;
 			}
 			else
 				idx = sections[0].Index;
@@ -992,8 +992,7 @@ namespace Ru.RenleRen.Windows.WindowsFS
 						}
 						else
 						{
-							var sectionImage = new FixedSizeBlocksImageOverSized(section.UsableSize, section.Size);
-							section.Data = sectionImage;
+							section.Data = new FixedSizeBlocksImageOverSized(section.UsableSize, section.Size);
 							section.IsInFileExists = false;
 						}
 
@@ -1230,8 +1229,7 @@ namespace Ru.RenleRen.Windows.WindowsFS
 				// inside it.
 				if(!Directory.Exists(path))
 					Directory.CreateDirectory(path);
-				var baseName = SectionHelpers.GetSectionNameForWinFS(section);
-				path = Combine(path, baseName);
+				path = Combine(path, SectionHelpers.GetSectionNameForWinFS(section));
 			}
 			else if (section.FileSystem == FileSystem.WinFS)
 			{
