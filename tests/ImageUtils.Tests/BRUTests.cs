@@ -14,7 +14,7 @@ namespace Ru.RenleRen.Tests
     // BRU backup sets on tape (Tape, TM11) and on disk, and the SIMH tape records under them.
     public class BRUTests
     {
-        // ---- a BRU tape laid out record by record from the format facts ----
+        // ---- a BRU tape laid out record by record from the published format ----
 
         static byte[] Record(byte[] data) =>
             BitConverter.GetBytes(data.Length).Concat(data).Concat(new byte[data.Length & 1]).Concat(BitConverter.GetBytes(data.Length)).ToArray();
@@ -89,19 +89,19 @@ namespace Ru.RenleRen.Tests
 
         static byte[] HandMadeTape(byte[] content)
         {
-            var direct = new byte[512];
-            Word(direct, 0, 7);
-            Word(direct, 2, 1);
-            Word(direct, 6, "BIG".Rad50Encode());
-            Word(direct, 12, "DAT".Rad50Encode());
-            Word(direct, 14, 3);
+            var directory = new byte[512];
+            Word(directory, 0, 7);
+            Word(directory, 2, 1);
+            Word(directory, 6, "BIG".Rad50Encode());
+            Word(directory, 12, "DAT".Rad50Encode());
+            Word(directory, 14, 3);
             var backup = Text("MYSET", 12).Concat(Text("MYVOL", 12)).Concat(Text("01JAN99120000", 13)).Concat(new byte[43]).ToArray();
             var records = new List<byte[]>
             {
                 Record(Text("VOL1TAPE01")), Record(new byte[512]),
                 Record(Text("HDR1MYSET")), Record(Text("HDR2U0414404144")), TapeMark,
                 Record(backup), Record(new byte[512]), Record(new byte[512]),
-                Record(Ufd(4, "000000")), Record(Ufd(6, "001001")), Record(direct),
+                Record(Ufd(4, "000000")), Record(Ufd(6, "001001")), Record(directory),
                 Record(Text(string.Concat(Enumerable.Repeat("HEAD", 20)))), Record(Ufd(6, "001001")), Record(Header()),
                 Record(Text(string.Concat(Enumerable.Repeat("DATA", 20)))),
                 // The second block comes first: the prefix places it.

@@ -8,7 +8,7 @@ using Xunit;
 namespace Ru.RenleRen.Tests
 {
     // Writing DOS-11 and XXDP volumes through the program: -pack, -directory, -unpack, -squeeze, -from/-to, -size,
-    // the on-disk structures read by the format facts, and the refusals.
+    // the on-disk structures read by the published format, and the refusals.
     public class DOS11Tests
     {
         // Bytes that differ from file to file; sizes in whole linked blocks (510 data bytes) read back equal.
@@ -37,9 +37,6 @@ namespace Ru.RenleRen.Tests
             for (int i = 0; i < Files.Length; i++)
                 r.Write(Path.Combine(dir, Files[i].Name), Data(Files[i].Size, i));
         }
-
-        static string[] Listing(string dir) => Directory.GetFiles(dir, "*", SearchOption.AllDirectories)
-            .Select(f => Path.GetRelativePath(dir, f)).OrderBy(f => f).ToArray();
 
         // Finds the UFD entry (9 words after the link word, 28 per block) of NAME.EXT in a list of UFD blocks.
         static int FindEntry(byte[] img, int ufdBlock, string name, string ext, out int entryWord)
@@ -99,7 +96,7 @@ namespace Ru.RenleRen.Tests
         static string AllOutput(Run r, (int Code, string Output) res) =>
             res.Output + string.Concat(Directory.GetFiles(r.Dir, "*.txt").Select(File.ReadAllText));
 
-        // The structures of a packed TU58 DOS-11 volume read by the format facts: MFD1 at block 1 (link, interleave,
+        // The structures of a packed TU58 DOS-11 volume read by the published format: MFD1 at block 1 (link, interleave,
         // bitmap blocks), MFD2 at block 2 (UIC [1,1] = 0401, first UFD block, 9 words per entry), a UFD entry with
         // the link chain of its linked file, and the bitmap block.
         [Fact]
@@ -232,9 +229,8 @@ namespace Ru.RenleRen.Tests
             for (int i = 0; i < count; i++)
                 r.Write(kind == "duplicate" ? (i == 0 ? "src/dup.txt" : "src/DUP.TXT") : $"src/F{i}.DAT", Data(kind == "full" ? (device == "RK035" ? 4726 : 600) * 510 : 100, i));
             var pack = r.Exec("-pack", "src", "a.dsk", device, "dos11");
-            var text = AllOutput(r, pack);
-            Assert.Contains(kind == "full" ? "Disk full" : "Duplicate filename", text);
-            var dir = r.Exec("-directory", "a.dsk", device, "dos11");
+            Assert.Contains(kind == "full" ? "Disk full" : "Duplicate filename", AllOutput(r, pack));
+            r.Exec("-directory", "a.dsk", device, "dos11");
             var listing = File.ReadAllText(Directory.GetFiles(r.Dir, "*.Dir*").First());
             Assert.Contains("KEEP", listing);
             Assert.Equal(kind == "duplicate" ? 1 : 0, System.Text.RegularExpressions.Regex.Matches(listing, @"(?im)^(DUP|F0) *\.(TXT|DAT)").Count);

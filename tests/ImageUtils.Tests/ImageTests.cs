@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using Ru.RenleRen.Common.FS;
 using Ru.RenleRen.Common.FS.Images;

@@ -113,7 +113,7 @@ namespace Ru.RenleRen.Tests
             Assert.Equal(5, Overlay.S_HEAD);
         }
 
-        // ---- Helpers: mapper, serializer, reflection, strings, dates (issue 21) ----
+        // ---- Helpers: mapper, serializer, reflection, strings, dates ----
 
         // A byte array laid over its data from a base offset, as MappedArray subclasses are.
         public class BytesFrom : MappedArray<byte>

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Ru.RenleRen.Tests
 {
-    // Files-11 ODS-1 volumes: the jobs through the program, and the images read by the format facts.
+    // Files-11 ODS-1 volumes: the jobs through the program, and the images read by the published format.
     public class ODS1Tests
     {
         private static byte[] Bytes(int count, int seed) => Enumerable.Range(0, count).Select(i => (byte)(i * 7 + seed)).ToArray();
@@ -131,7 +131,7 @@ namespace Ru.RenleRen.Tests
             Assert.True(File.Exists(Path.Combine(r.Path("out"), "[1,1]", "A.TXT")));
         }
 
-        // Reads the RL02 image a pack made by the format facts alone (block n at byte n*512).
+        // Reads the RL02 image a pack made by the published format alone (block n at byte n*512).
         [Fact]
         public void PackedVolumeFollowsTheFormat()
         {
@@ -193,7 +193,7 @@ namespace Ru.RenleRen.Tests
             Assert.Equal(0, Block(bitmap + (last + 1) / 4096)[(last + 1) % 4096 / 8] & (1 << (int)((last + 1) % 8)));
         }
 
-        // Walks a file's header chain by the format facts (header n by its file number): segment
+        // Walks a file's header chain by the published format (header n by its file number): segment
         // numbers 0, 1, ..., each pointer starting where the one before ends. Gives the headers
         // and the blocks mapped.
         internal static (int Headers, int Blocks) Chain(Func<int, byte[]> header, int fnum)
@@ -236,7 +236,7 @@ namespace Ru.RenleRen.Tests
             Assert.Equal((2, 26113), Chain(Header, huge));
         }
 
-        // A file header as the format facts give it: ident at word 027, map at word 056.
+        // A file header as the published format gives it: ident at word 027, map at word 056.
         private static byte[] MakeHeader(int fnum, string name, string type, int rtyp, int ratt, int rsiz, int eofBlock, int ffby, params (int Lbn, int Count)[] runs)
         {
             byte[] h = new byte[512];
@@ -451,7 +451,7 @@ namespace Ru.RenleRen.Tests
         {
             using var r = new Run();
             string expected;
-            string output = string.Empty;
+            string output;
             if (fault == "full")
             {
                 r.Write("in/HUGE.BIN", Bytes(300 * 1024, 1));

@@ -8,7 +8,7 @@ using Xunit;
 namespace Ru.RenleRen.Tests
 {
     // RT-11 volumes through the program (paths relative to Run.Dir: a leading "/" starts an option).
-    // The images are read here by the format facts, not by the program.
+    // The images are read here by the published format, not by the program.
     public class RT11Tests
     {
         static readonly DateTime Mar85 = new DateTime(1985, 3, 15, 12, 0, 0);
@@ -24,7 +24,7 @@ namespace Ru.RenleRen.Tests
 
         static byte[] Padded(byte[] data) => data.Concat(new byte[(512 - data.Length % 512) % 512]).ToArray();
 
-        // The files the issue names: empty, 1, 512 and 513 bytes, text, binary, a name longer than 6.3.
+        // Sample files: empty, 1, 512 and 513 bytes, text, binary, a name longer than 6.3.
         static readonly (string Host, string RT11, byte[] Data)[] Set =
         {
             ("EMPTY.DAT", "EMPTY.DAT", new byte[0]),

@@ -17,7 +17,7 @@ using Xunit;
 
 namespace Ru.RenleRen.Tests
 {
-    // On-media records read and written through the first commit's classes, checked against the format facts.
+    // On-media records read and written through the program's record classes, checked against the published format.
     public class RecordTests
     {
         const string Rad50Chars = " ABCDEFGHIJKLMNOPQRSTUVWXYZ$.%0123456789";
